@@ -469,6 +469,7 @@ public partial class MelsavelFighterAI : MonoBehaviour {
             Reposition,
             Cover,
             Extend,
+            Turn,
         }
 
         private enum JetPhase

@@ -180,6 +180,10 @@ namespace VallaTec {
     }
 
     internal static class MelsavelBattlePhase {
+        /// <summary>
+        /// The game state while the battle is on.
+        /// </summary>
+        internal const int Battle = 1;
         internal static int Current {
             get {
                 try {

@@ -45,7 +45,7 @@ namespace VallaTec
         {
             // Pose pinning runs only in the Prepared phase and once a commanded pose exists. In
             // test mode it also waits for battle ground.
-            if (!Live(owner) || MelsavelBattlePhase.Current != MelsavelBattlePhaseState.Prepared || !hasCommandedPose) return;
+            if (!Live(owner) || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !hasCommandedPose) return;
             if (testTank378 && !battleGroundReady416) return;
             if (Time.time >= nextMotionIsolation)
             {

@@ -539,7 +539,7 @@ namespace VallaTec
             Debug.Log(Log + "v181 halftrack terrain / recovery sequence loaded.");
             if (testTank378)
             {
-                WW2TankKind testKind = testEntry382 == null ? WW2TankKind.Panzer4 : testEntry382.Kind;
+                WW2TankKind testKind = testEntry382 == null ? WW2TankKind.PanzerIV : testEntry382.Kind;
                 // A visual is added here only when the catalog path at 350 did not already create
                 // one. It then adopts the model built at 357.
                 if (testVisual382 == null)
@@ -579,7 +579,7 @@ namespace VallaTec
                 return;
             }
             testColliderPhase381 = phase;
-            bool battle = phase == MelsavelBattlePhase.InBattle;
+            bool battle = phase == MelsavelBattlePhase.Battle;
             battleGroundReady416 = false;
             nextGroundInit416 = 0f;
             Array.Clear(terrainProbes117, 0, terrainProbes117.Length);

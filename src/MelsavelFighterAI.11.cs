@@ -144,7 +144,7 @@ namespace VallaTec
             }
             // Only one branch of this chain runs per frame. The two checks after the chain can
             // still override the phase it picked.
-            if (jetPhase == JetPhase.Takeoff && phaseSeconds > 1.35f)
+            if (jetPhase == JetPhase.BuildSpeed && phaseSeconds > 1.35f)
             {
                 ChangeJetPhase(JetPhase.Climb);
             }
@@ -298,7 +298,7 @@ namespace VallaTec
                     float orbit = (Time.time * 0.14f + cruisePhase) % (Mathf.PI * 2f);
                     jetWaypoint = home + new Vector3(Mathf.Cos(orbit) * 140f, JetTopSpeed, Mathf.Sin(orbit) * 140f);
                 }
-                else if (jetPhase == JetPhase.Takeoff)
+                else if (jetPhase == JetPhase.BuildSpeed)
                 {
                     jetWaypoint = Center + Forward * 180f + Vector3.up * YakCruiseSpeed183;
                 }

@@ -132,7 +132,7 @@ namespace VallaTec
             if (target != null && target.Alive && Time.time >= fwNextDefensiveCheck)
             {
                 fwNextDefensiveCheck = Time.time + 0.15f;
-                bool noseThreat = (fwPhase == FwPhase.Enter || fwPhase == FwPhase.Climb
+                bool noseThreat = (fwPhase == FwPhase.Setup || fwPhase == FwPhase.Climb
                     || fwPhase == FwPhase.PullUp || fwPhase == FwPhase.Reposition
                     || fwPhase == FwPhase.Cover || fwPhase == FwPhase.Extend) && FwHasEmergencyRearThreat();
                 bool tailThreat = !fwRecoveryRollActive && (fwPhase == FwPhase.Attack || fwPhase == FwPhase.Exit)
@@ -178,7 +178,7 @@ namespace VallaTec
             age = Time.time - fwPhaseStarted;
             if (target == null || !target.Alive)
             {
-                if (fwPhase != FwPhase.Enter)
+                if (fwPhase != FwPhase.Setup)
                     ChangeFwPhase(FwPhase.Setup);
             }
             else
@@ -214,7 +214,7 @@ namespace VallaTec
                     fwLostShotLaneSeconds = 0f;
                 }
 
-                if (fwPhase == FwPhase.Enter && age >= BfVisualRollSeconds186)
+                if (fwPhase == FwPhase.Setup && age >= BfVisualRollSeconds186)
                     ChangeFwPhase(fwClimbsCompleted == 0 || FwReadyForAltitudeRecovery(target) ? FwPhase.Climb : FwPhase.Attack);
                 else
                 {
@@ -298,7 +298,7 @@ namespace VallaTec
             }
 
             age = Time.time - fwPhaseStarted;
-            if (fwPhase == FwPhase.Enter && fwBreakHeading.sqrMagnitude < 0.01f
+            if (fwPhase == FwPhase.Setup && fwBreakHeading.sqrMagnitude < 0.01f
                 && target != null && target.Alive)
             {
                 // The break heading is chosen once, while entering with a live target.
@@ -316,7 +316,7 @@ namespace VallaTec
                         + new Vector3(Mathf.Sin(Time.time * 0.3f + cruisePhase) * JetAttackSpeed, 0f,
                             Mathf.Cos(Time.time * 0.3f + cruisePhase) * JetAttackSpeed);
                 }
-                else if (fwPhase == FwPhase.Enter)
+                else if (fwPhase == FwPhase.Setup)
                 {
                     fwWaypoint = Center + fwBreakHeading * JetCruiseSpeed + Vector3.up * 72f;
                 }
@@ -435,7 +435,7 @@ namespace VallaTec
             if (desiredPlanar.sqrMagnitude < 1f) desiredPlanar = flatForward * 45f;
 
             float desiredPitchProfile;
-            if (fwPhase == FwPhase.Enter || fwPhase == FwPhase.Climb)
+            if (fwPhase == FwPhase.Setup || fwPhase == FwPhase.Climb)
             {
                 if (target != null && target.Alive)
                 {
@@ -475,7 +475,7 @@ namespace VallaTec
                     desiredPitchProfile = Mathf.Max(desiredPitchProfile, 20f);
             }
 
-            float pitchIntent = desiredPlanar.magnitude * (fwPhase == FwPhase.Enter ? 0.75f
+            float pitchIntent = desiredPlanar.magnitude * (fwPhase == FwPhase.Setup ? 0.75f
                 : fwPhase == FwPhase.Climb ? 1.16f
                 : fwPhase == FwPhase.PullUp ? 1.48f
                 : fwPhase == FwPhase.Attack ? YakWeaveExitExtra315

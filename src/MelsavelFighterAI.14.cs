@@ -426,7 +426,7 @@ namespace VallaTec
             try { FlightTick327(); }
             finally
             {
-                if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Happening || !flightStarted || crashed)
+                if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !flightStarted || crashed)
                 { visualLoopStart370 = -1f; visualBoostUntil370 = 0f; }
                 EndHitReaction328(); ReportHitFeedback327(); CaptureRenderPose366();
             }

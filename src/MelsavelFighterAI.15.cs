@@ -21,7 +21,7 @@ StopHitFeedback327();
 return;
 }
 if (!flightStarted) BeginFlight();
-if (damageStage!=DamageStage.Healthy && engineSmoke!=null && !engineSmoke.isPlaying) engineSmoke.Play();
+if (damageStage!=AircraftDamageStage.Healthy && engineSmoke!=null && !engineSmoke.isPlaying) engineSmoke.Play();
 if (crashed) return;
 if (!Alive) {
 // A dead plane crashes only after spawn protection; until then the tick just returns.
@@ -189,7 +189,7 @@ if (duelTracking && BfYakDeparting237) desiredY=bfYakExitHeight196;
 else if (duelTracking && bfYakDecision196==BfYakDecision196.Reattack) desiredY=Mathf.Lerp(desiredY,Mathf.Clamp(target.Center.y,minimumY+6f,terrainHeight+66f),.55f);
 if (duelTracking && Time.time<bfYakGunCommit196 && !BfYakDeparting237) desiredY=Mathf.Lerp(desiredY,target.Center.y,.75f);
 }
-float climbDiveOffset=(FacingSpitfire || spitfireHunting || (duelTracking && bfYakDecision196!=BfYakDecision196.Approach))?0f:GroupClimbDiveOffset();
+float climbDiveOffset=(FacingSpitfire || spitfireHunting || (duelTracking && bfYakDecision196!=BfYakDecision196.Engage))?0f:GroupClimbDiveOffset();
 if (Mathf.Abs(climbDiveOffset)>.01f && target!=null && target.Alive) {
 Vector3 contact=target.Center-Center;
 float gap=contact.magnitude;
@@ -299,7 +299,7 @@ actualWantedSpeed=duelTracking && targetAlongHeading<-.38f && bfDuelNose>.25f &&
 Vector3.Dot(AircraftVelocity-target.AircraftVelocity,bfDuelDirection),EffectiveTravelSpeed/Mathf.Max(1f,speed))
 :BfDuelAttackSpeed235(actualWantedSpeed,bfDuelGap,bfDuelNose,targetAlongHeading,target.EffectiveTravelSpeed,duelTracking);
 }
-if (duelTracking && bfDuel && bfDuelAttack && (bfYakDecision196==BfYakDecision196.Approach || bfYakDecision196==BfYakDecision196.Reattack)
+if (duelTracking && bfDuel && bfDuelAttack && (bfYakDecision196==BfYakDecision196.Engage || bfYakDecision196==BfYakDecision196.Reattack)
 && bfDuelGap>6f && bfDuelGap<32f && bfDuelNose<BfPostLoopTurnBonusFraction
 && Time.time>=bfYakGunCommit196 && !attacking) {
 // The pace eases in by gap from 12 to 32 units and is only ever used to lower the request.
@@ -310,7 +310,7 @@ if (beforeTightTurn-actualWantedSpeed>.5f && Time.time>=bfYakTightTurnNextLog285
 }
 // Added after every cap above, so the group dive can exceed them.
 if (groupDogfight && climbDiveOffset<-2f) actualWantedSpeed+=FwLoopDiveSeconds;
-if (duelTracking && !bfDuel && target!=null && target.Alive && bfYakDecision196==BfYakDecision196.Approach) {
+if (duelTracking && !bfDuel && target!=null && target.Alive && bfYakDecision196==BfYakDecision196.Engage) {
 float loopGap=Vector3.Distance(Center,target.Center);
 // At 40 units or closer the pace is BfCruiseSpeed; at 80 or more the request stands. At 60 it is
 // halfway (smoothstep 0.5).

@@ -335,7 +335,7 @@ namespace VallaTec
         {
             RestoreRenderPose366();
             // Outside battle, variation and teamwork state are ended and nothing fires.
-            if (MelsavelBattlePhase.Current != BattlePhase.Battle)
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
             {
                 if (repetition374 != null) ResetVariation374("battle ended");
                 if (teamwork372 != null) EndTeamwork372("battle ended");

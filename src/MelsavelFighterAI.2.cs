@@ -187,7 +187,7 @@ namespace VallaTec
         private void CaptureRenderPose366()
         {
             if (model == null || !flightStarted || crashed ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Fighting)
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
             {
                 renderReady366 = false;
                 return;
@@ -209,7 +209,7 @@ namespace VallaTec
                 return;
 
             if (!flightStarted || crashed ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Fighting)
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
             {
                 // When the aircraft leaves the fight, the model gets back the local rotation
                 // captured before any visual offset.
@@ -559,7 +559,7 @@ namespace VallaTec
             get
             {
                 return hitReactionLive328 && flightStarted && !crashed &&
-                    MelsavelBattlePhase.Current == MelsavelBattlePhase.Fighting &&
+                    MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle &&
                     Time.time < hitReactionUntil328;
             }
         }
@@ -568,7 +568,7 @@ namespace VallaTec
             string cause = "hp-loss")
         {
             if (!flightStarted || crashed || !Alive ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Fighting ||
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 Time.time < hitReactionReadyAt328)
                 return;
 

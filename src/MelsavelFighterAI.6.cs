@@ -372,7 +372,7 @@ namespace VallaTec {
             // denied, so section coverage still engages after the maneuver.
             if (!IsFw190 && FacingSpitfire) {
                 if (Time.time < bfAttackCommitUntil ||
-                    spitfireResponse != SpitfireResponse.Sustained)
+                    spitfireResponse != SpitfireResponse.Engage)
                     return ordinary;
             }
             // A close current target is kept; a Fw 190 keeps it only while it
@@ -511,7 +511,7 @@ namespace VallaTec {
             } else if (FacingSpitfire) {
                 if (Time.time < bfAttackCommitUntil ||
                     Time.time < bfPostLoopAgilityUntil ||
-                    spitfireResponse != SpitfireResponse.Sustained)
+                    spitfireResponse != SpitfireResponse.Engage)
                     return ordinary;
             }
 

@@ -574,7 +574,7 @@ namespace VallaTec
 
                 turnStallSeconds = 0f;
                 attackWindowUntil = 0f;
-                spitfireResponse = keepVerticalLoop ? SpitfireResponse.VerticalLoop : SpitfireResponse.None;
+                spitfireResponse = keepVerticalLoop ? SpitfireResponse.VerticalLoop : SpitfireResponse.Engage;
                 spitfireResponseEnds = Time.time + FwLoopDiveSeconds;
                 bfTailPressure = 0f;
                 bfLosingTurn = 0f;

@@ -230,8 +230,7 @@ namespace VallaTec
         public bool IsFw190;
         public bool IsMe262;
         private float aaFireUntil;
-        private enum BombRun { None, Approach, Attack, Escape, StrafeBomb, Departure }
-        private BombRun bombRun = BombRun.None;
+        private BombRun bombRun = BombRun.Approach;
         private Unit groundTarget;
         private Vector3 approachPoint, escapeDirection;
         private float runStarted, bombReadyAt, nextGroundScan;
@@ -381,7 +380,6 @@ namespace VallaTec
         private float yakFwLastGap184, yakFwLastSample184, yakFwStallSeconds184;
         private float yakFwCatchupUntil184, yakFwCatchupReadyAt184;
         private bool strafeActive135;
-        private enum StrafeStage135 { None, Scan, Setup, Run, Exit }
         private StrafeStage135 strafeStage135;
         private Unit strafeVictim135;
         private float strafeNextScan135, strafeStageAt135, strafeNextRun135;
@@ -393,7 +391,6 @@ namespace VallaTec
         private float strafeNextAltitudeLog138;
         private float strafeNextAirBlockLog139;
         private float strafeNextHeightLog139;
-        private enum JetPhase { Cruise, Exit, Descent, Attack, Climb, ReturnEscape, Return, Circle }
         private JetPhase jetPhase;
         private float jetPhaseAt, jetNextWaypointAt, jetAttackStartHealth;
         private Vector3 jetWaypoint, jetExitHeading, jetExitOrigin, jetReturnWaypoint, jetReturnHeading;
@@ -425,8 +422,7 @@ namespace VallaTec
         private float jetLastStatusAtV95;
         private int jetBattleShots134, jetBattleHits134, jetBattleAttacks134;
         private float jetNextBattleReport134;
-        private enum FwPhase { Cruise, Attack, Evade, ReturnClimb, Sustain }
-        private FwPhase fwPhase = FwPhase.Cruise;
+        private FwPhase fwPhase = FwPhase.Setup;
         private float fwPhaseStarted, fwNextWaypoint, fwNextDefensiveCheck;
         private float fwNextEvadeReady, fwNextGunLog, fwNextStateLog;
         private Vector3 fwWaypoint, fwExitHeading, fwEvadeHeading;
@@ -500,7 +496,7 @@ namespace VallaTec
         private Quaternion flightRotation, placementRotation;
         private bool flightStarted;
         private float speed;
-        private AircraftDamageStage damageStage = AircraftDamageStage.Normal;
+        private AircraftDamageStage damageStage = AircraftDamageStage.Healthy;
         private float nextDamageCheck, hitFeedbackUntil327;
         private bool hitReportPending327;
         private string hitBefore327;
@@ -528,7 +524,6 @@ namespace VallaTec
         private float bfYakLoopPressure193, bfYakLoopRetryAt193, bfYakLoopNextLog241;
         private int bfYakRealLoops193;
         private const int BfYakMaxRealLoops193 = 5;
-        private enum BfYakDecision196 { None, ArcRear, ArcTop }
         private BfYakDecision196 bfYakDecision196;
         private MelsavelFighterAI bfYakDecisionTarget196;
         private float bfYakDecisionStarted196, bfYakNextEscape196;
@@ -573,7 +568,7 @@ namespace VallaTec
         private float bfAdaptiveBurstDamage;
         private float bfAdaptiveEmergencyUntil;
         private float bfAdaptiveEmergencyReadyAt;
-        private SpitfireResponse spitfireResponse = SpitfireResponse.None;
+        private SpitfireResponse spitfireResponse = SpitfireResponse.Engage;
         private float spitfireResponseEnds;
 
         private float bfTailPressure;
@@ -681,10 +676,6 @@ namespace VallaTec
         private float spawnProtectionUntil;
         private static Material tracerMaterial;
         private bool suspendedTestFighter;
-        /// <summary>
-        /// Reset zeroes both pass counts together and sets lastSec to -1.
-        /// </summary>
-        private struct DuelPasses239 { public int yak, bf; public float lastSec; public void Reset() { yak = bf = 0; lastSec = -1f; } }
         private DuelPasses239 bfPasses239;
         private float bfSetupReady239;
         private const float BfYakExtendMinRange237 = 42f;

@@ -201,9 +201,9 @@ namespace VallaTec
                 u.GetComponent<MelsavelLightAACrewGun0931257>() != null)
                 return false;
             TransformCatalog.RigType rig = u.RigType;
-            if (rig != TransformCatalog.RigType.HUMANOID && rig != TransformCatalog.RigType.CROCKETMAN)
+            if (rig != TransformCatalog.RigType.Humanoid && rig != TransformCatalog.RigType.Giant)
             {
-                if (rig != TransformCatalog.RigType.DEFAULT || u.data.footLeft == null || u.data.footRight == null) return false;
+                if (rig != TransformCatalog.RigType.Gecko || u.data.footLeft == null || u.data.footRight == null) return false;
             }
             Melsavel251Rider0931298 rider = u.GetComponent<Melsavel251Rider0931298>();
             if (rider != null && rider.Mounted) return false;
@@ -263,7 +263,7 @@ namespace VallaTec
         // 0.6.303 hook: cover network pulses with their detonation point.
         internal static void ObserveBlast(Vector3 point, float radius)
         {
-            if (!Enabled || observed.Count == 0 || MelsavelBattlePhase.Current != BattlePhase.BattleActive) return;
+            if (!Enabled || observed.Count == 0 || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             // Splash mortars need no human witness; one very near observer can ignite
             // suppression in a full same-frame column without weakening its proximity scale.
             BattlefieldEvent blast = new BattlefieldEvent

@@ -34,7 +34,7 @@ namespace VallaTec
             // 0.6.290: the startup banners stay in Player.log only. The compact
             // exercise HUD is a 42px strip at the screen centre and is intentionally
             // absent everywhere outside the battle phase.
-            bool battle = MelsavelBattlePhase.Current == BattlePhase.BattleActive;
+            bool battle = MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle;
             if (battle || Time.unscaledTime < statusVisibleUntil271)
             {
                 float y = Mathf.Max(8f, Screen.height -

@@ -66,7 +66,7 @@ namespace VallaTec
         private void FixedUpdate()
         {
             if (exploded) { return; }
-            if (shooter == null || MelsavelBattlePhase.Current != MelsavelBattlePhase.Beginning) { UnityEngine.Object.Destroy(gameObject); return; }
+            if (shooter == null || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) { UnityEngine.Object.Destroy(gameObject); return; }
             // Position comes from elapsed time, not from adding up steps, so frame timing cannot
             // drift the arc. The clamp holds the shell at the arc's end point once the time is
             // used up.

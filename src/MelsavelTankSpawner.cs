@@ -102,7 +102,7 @@ namespace VallaTec
             if (spawnDefinition == null && !MelsavelTankSpawner172.TryGetDefinition(marker, out spawnDefinition)) return;
             // Outside battle the state is reset, so each battle starts with a fresh count and
             // delay.
-            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.InBattle)
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
             {
                 battleStarted = false;
                 ReleaseSpawner();

@@ -163,8 +163,8 @@ namespace VallaTec
             Vector3 p = root.position; float yaw = root.eulerAngles.y;
             // Outside the attack phase the sample keeps following the vehicle, so the first attack
             // frame does not turn earlier movement into a sudden spin.
-            if (!sampled || MelsavelBattlePhase.Current != MelsavelBattlePhase.ReadyToAttack || Time.deltaTime <= 0f)
-            { lastPosition = p; lastYaw = yaw; sampled = MelsavelBattlePhase.Current == MelsavelBattlePhase.ReadyToAttack; return; }
+            if (!sampled || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || Time.deltaTime <= 0f)
+            { lastPosition = p; lastYaw = yaw; sampled = MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle; return; }
             // Limits updates to about 30 per second of unscaled time. lastPosition changes only
             // here, so movement between updates builds up rather than being lost.
             if (Time.unscaledTime < nextUpdate) return;

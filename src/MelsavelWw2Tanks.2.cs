@@ -119,8 +119,8 @@ namespace VallaTec
             __state = null;
             var moves = __instance.objectsToSpawnAsChildren;
             if (!PostureEnabled || __1 == null || (!Gun(__instance.RightWeapon) && !Gun(__instance.LeftWeapon) && (__instance.Entity == null || !IsProneMG182(__instance.Entity.Name)))) return;
-            if (__1.RigType == Stitcher.TransformCatalog.RigType.Humanoid || __1.RigType == Stitcher.TransformCatalog.RigType.Soldier ||
-                (__1.RigType == Stitcher.TransformCatalog.RigType.GenericPrefab && __1.data != null && __1.data.footLeft != null))
+            if (__1.RigType == Stitcher.TransformCatalog.RigType.Humanoid || __1.RigType == Stitcher.TransformCatalog.RigType.Giant ||
+                (__1.RigType == Stitcher.TransformCatalog.RigType.Gecko && __1.data != null && __1.data.footLeft != null))
             { if (__1.GetComponent<MelsavelStandingGunner343>() == null) __1.gameObject.AddComponent<MelsavelStandingGunner343>(); }
             // With no lay-down move, __state stays null and the finalizer leaves the array alone.
             if (moves == null || !System.Linq.Enumerable.Any(moves, LayMove)) return;

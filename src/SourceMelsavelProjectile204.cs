@@ -81,7 +81,7 @@ namespace VallaTec
             FindSource204();
             // Sweeps happen only during the Gunplay phase and while the source still carries the
             // weapon.
-            return MelsavelBattlePhase.Current == MelsavelBattlePhase.Phase.Gunplay &&
+            return MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle &&
                    MelsavelInfantryATWeapon204.CarriedBy(source);
         }
 
@@ -149,7 +149,7 @@ namespace VallaTec
 
         private void Observe204()
         {
-            if (completed || MelsavelBattlePhase.Current != MelsavelBattlePhase.Phase.Gunplay) return;
+            if (completed || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             FindSource204();
             Vector3 now = transform.position;
             Vector3 delta = now - previous;

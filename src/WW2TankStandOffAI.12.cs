@@ -236,7 +236,7 @@ namespace VallaTec
             if (!GlobalRouteTest121 || !AdvancedNavigationEnabled ||
                 Kind == WW2TankKind.StuGIII || globalSearching121 || globalRouteActive121 ||
                 anchor == null || enemy == null || !hasTarget || recoveryActive ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Engage ||
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 Time.time < globalRetryAt121 || Time.time < nextGlobalSearchStart121)
                 return;
             MeasureNativeHull0934();

@@ -1,4 +1,3 @@
-using VallaTec.MelsavelRegistry;
 using UnityEngine;
 
 namespace VallaTec
@@ -33,7 +32,7 @@ namespace VallaTec
             // globalStartedAt121 is refreshed on every expansion, so the 17 s limit acts as a
             // stall timeout, not a cap on total search time.
             if (anchor == null || enemy == null || !hasTarget ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Fight ||
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 FlatDistance(enemy.position, globalTarget121) > 20f ||
                 FlatDistance(anchor.position, globalStartPoint121) > DrivingAlignmentDegrees090 ||
                 Time.time - globalStartedAt121 > 17f)

@@ -234,7 +234,7 @@ namespace VallaTec
         }
         private void WatchZeroThrottleDeadlock179()
         {
-            if (body == null || anchor == null || dead || !hasTarget || enemy == null || recoveryActive || holdingForShot || firingHoldXZLocked178 || mode != DriveMode.Advance || MelsavelBattlePhase.Current != MelsavelBattlePhase.Phase.Battle || !AdvancedNavigationEnabled || Time.time < ai179NextIntervention || preWallBacking0931239 || preWallTurning0931238 || turnStageActive0931300) { ai179SampleValid = false; ai179NoProgressSeconds = 0f; return; }
+            if (body == null || anchor == null || dead || !hasTarget || enemy == null || recoveryActive || holdingForShot || firingHoldXZLocked178 || mode != DriveMode.Advance || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !AdvancedNavigationEnabled || Time.time < ai179NextIntervention || preWallBacking0931239 || preWallTurning0931238 || turnStageActive0931300) { ai179SampleValid = false; ai179NoProgressSeconds = 0f; return; }
             // These labels must match, character for character, the state strings passed to the
             // motor. Renaming a stop label disables the deadlock watch for that state.
             bool expectedMotor = unifiedMotorState09310.StartsWith("LANE:") || unifiedMotorState09310 == "FRONT OBSTRUCTED" || unifiedMotorState09310 == "VERY SHARP PIVOT" || unifiedMotorState09310 == "ROUTE TURN HOLD: SAFE PIVOT" || unifiedMotorState09310 == "WALL CLEARANCE: CHECKED PIVOT" || unifiedMotorState09310 == "TURN-SPACE UNAVAILABLE" || unifiedMotorState09310 == "TURN-SPACE WAIT FOR REPLAN";

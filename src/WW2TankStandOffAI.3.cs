@@ -158,7 +158,7 @@ namespace VallaTec
         /// </summary>
         bool ProbeStaticHullPenetration190(bool forceAfterStall)
         {
-            if (anchor == null || body == null || body.isKinematic || MelsavelBattlePhase.Current != MelsavelBattlePhase.Mode.Combat) return false;
+            if (anchor == null || body == null || body.isKinematic || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return false;
             // Between probes this repeats the last verdict for 0.48 s. That is slightly longer
             // than the 0.45 s probe period, so a confirmed penetration stays true until the next
             // real probe refreshes or clears it.

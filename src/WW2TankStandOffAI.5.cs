@@ -15,7 +15,7 @@ namespace VallaTec
             if (Time.time < nextSlopeProbe) return;
             nextSlopeProbe = Time.time + 0.22f;
             uphillTraction = 0f;
-            if (mode != DriveMode.Drive || recoveryActive || !hasTarget || anchor == null || body == null || !terrainKnown || Time.time < escapeRetryAt) return;
+            if (mode != DriveMode.Advance || recoveryActive || !hasTarget || anchor == null || body == null || !terrainKnown || Time.time < escapeRetryAt) return;
             Vector3 facing = Horizontal(anchor.forward), route = Horizontal(desiredDirection);
             if (facing.sqrMagnitude < .01f || route.sqrMagnitude < .01f || Vector3.Angle(facing, route) > DrivingAlignmentDegrees090) return;
             float baseY;
@@ -47,7 +47,7 @@ namespace VallaTec
         }
         private void ApplyUphillTraction(Vector3 facing, Vector3 flatVelocity, float targetForwardSpeed)
         {
-            if (uphillTraction <= .001f || mode != DriveMode.Drive || recoveryActive || forwardBlocked || !hasTarget || FriendlyInLane(Horizontal(facing), 6.5f, .65f) != null) return;
+            if (uphillTraction <= .001f || mode != DriveMode.Advance || recoveryActive || forwardBlocked || !hasTarget || FriendlyInLane(Horizontal(facing), 6.5f, .65f) != null) return;
             Vector3 forward = Horizontal(facing);
             if (forward.sqrMagnitude < .01f || Vector3.Angle(forward, Horizontal(desiredDirection)) > DrivingAlignmentDegrees090) return;
             float measured = Vector3.Dot(flatVelocity, forward);
@@ -86,7 +86,7 @@ namespace VallaTec
         private void ApplyClearGroundMotorFallback0938(Vector3 forward, Vector3 flatVelocity)
         {
             forwardFallbackTarget0938=Kind==WW2TankKind.Panzer38t?3.15f:Kind==WW2TankKind.CharB1Bis?2.05f:Kind==WW2TankKind.MatildaII?2f:Kind==WW2TankKind.PanzerII?3.65f:Kind==WW2TankKind.KV1?2.15f:Kind==WW2TankKind.KV2?1.75f:Kind==WW2TankKind.PanzerIII?3.12f:Kind==WW2TankKind.T34||Kind==WW2TankKind.T34L11?3.25f:Kind==WW2TankKind.Sherman||Kind==WW2TankKind.Sherman76||Kind==WW2TankKind.Firefly?3.05f:Kind==WW2TankKind.IS2?1.95f:Kind==WW2TankKind.TigerII?2.05f:Kind==WW2TankKind.TigerI?2.4f:Kind==WW2TankKind.Panther?2.8f:2.75f;
-            if(body==null||anchor==null||!hasTarget||enemy==null||mode!=DriveMode.Drive||recoveryActive||forwardBlocked||turningLaneBlocked0935||holdingForShot||Time.time<escapeRetryAt||Time.time-recentWallTime077<1.35f||(Time.time-lastMotorDecision0935<.7f&&motorCommand0935<.5f)||FriendlyInLane(forward,6.5f,.65f)!=null||desiredDirection.sqrMagnitude<.01f){forwardFallbackStatus0938="inactive: motor/state/traffic";return;}
+            if(body==null||anchor==null||!hasTarget||enemy==null||mode!=DriveMode.Advance||recoveryActive||forwardBlocked||turningLaneBlocked0935||holdingForShot||Time.time<escapeRetryAt||Time.time-recentWallTime077<1.35f||(Time.time-lastMotorDecision0935<.7f&&motorCommand0935<.5f)||FriendlyInLane(forward,6.5f,.65f)!=null||desiredDirection.sqrMagnitude<.01f){forwardFallbackStatus0938="inactive: motor/state/traffic";return;}
             if(Vector3.Angle(forward,Horizontal(desiredDirection))>42f){forwardFallbackStatus0938="pivoting before forward drive";return;}
             float measured=Vector3.Dot(flatVelocity,forward);
             // No assist within 0.18 m/s of the target, or if flat speed, including sideways drift,
@@ -106,7 +106,7 @@ namespace VallaTec
         {
             // Every rejection resets the slow-terrain timer, so the 0.45 s delay restarts only
             // after uninterrupted slow driving. StuGIII skips the throttle requirement.
-            if (body==null || anchor==null || !hasTarget || recoveryActive || mode!=DriveMode.Drive || forwardBlocked || Time.time<escapeRetryAt || Time.time-recentWallTime077<1.1f || FriendlyInLane(forward,6.5f,.65f)!=null || desiredDirection.sqrMagnitude<.01f || (Kind!=WW2TankKind.StuGIII && (currentThrottle<.5f || Time.time-lastThrottleSample>ProbeRadius)) || Vector3.Angle(forward,Horizontal(desiredDirection))>23f){ slowTerrainSince079=-1f; return; }
+            if (body==null || anchor==null || !hasTarget || recoveryActive || mode!=DriveMode.Advance || forwardBlocked || Time.time<escapeRetryAt || Time.time-recentWallTime077<1.1f || FriendlyInLane(forward,6.5f,.65f)!=null || desiredDirection.sqrMagnitude<.01f || (Kind!=WW2TankKind.StuGIII && (currentThrottle<.5f || Time.time-lastThrottleSample>ProbeRadius)) || Vector3.Angle(forward,Horizontal(desiredDirection))>23f){ slowTerrainSince079=-1f; return; }
             float measured=Vector3.Dot(flatVelocity,forward);
             // Only creeping between -0.7 and 1.35 m/s forward counts as stalled.
             if(measured>1.35f||measured<-.7f){ slowTerrainSince079=-1f; return; }

@@ -93,7 +93,7 @@ namespace VallaTec
             // Advance is accepted only for a measured stall. While a recovery is already running,
             // only Turn mode may hand over.
             if (anchor == null || body == null || body.isKinematic || !hasTarget || enemy == null ||
-                holdingForShot || MelsavelBattlePhase.Current != MelsavelBattlePhase.GeneralAdvance ||
+                holdingForShot || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 (mode != DriveMode.WaitPath && mode != DriveMode.Turn && !(measuredStall332 && mode == DriveMode.Advance)) ||
                 (recoveryActive && mode != DriveMode.Turn))
                 return false;
@@ -275,7 +275,7 @@ namespace VallaTec
         /// </summary>
         private bool TryMeasuredStallBackout332()
         {
-            if (!AdvancedNavigationEnabled || MelsavelBattlePhase.Current != MelsavelBattlePhase.GeneralAdvance ||
+            if (!AdvancedNavigationEnabled || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 !hasTarget || enemy == null || anchor == null || body == null || body.isKinematic ||
                 holdingForShot || firingHoldXZLocked178 || stugHoldingPosition || NavigationOwnsHull251() ||
                 trafficBacking228 || (mode != DriveMode.WaitPath && mode != DriveMode.Turn && mode != DriveMode.Advance))

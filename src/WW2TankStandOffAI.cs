@@ -36,8 +36,7 @@ namespace VallaTec
         private const float ReverseAcceleration0936 = 44f;
         private const float DrivingAlignmentDegrees090 = 18f;
         private const int MaxExpansions = 290;
-        private enum DriveMode { Outflank, StandOff, Wall, Escape, WaitPath, Turn }
-        private DriveMode mode = DriveMode.Outflank;
+        private DriveMode mode = DriveMode.Advance;
         private MonoBehaviour unit;
         private Transform enemy;
         private Unit groundTargetUnit;
@@ -489,7 +488,7 @@ namespace VallaTec
         /// </summary>
         private void SampleNavigationTest195()
         {
-            if (!NavigationTest195 || anchor == null || body == null || MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat)
+            if (!NavigationTest195 || anchor == null || body == null || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
                 return;
             float now = Time.time;
             // The first sample after a reset only records a baseline position and goal, then
@@ -530,7 +529,7 @@ namespace VallaTec
             // neither build up stall time nor trigger route validation.
             bool activeDrive = hasTarget && enemy != null && !holdingForShot && !recoveryActive
                 && !preWallBacking0931239 && !preWallTurning0931238 && !turnStageActive0931300
-                && (mode == DriveMode.Outflank || mode == DriveMode.WaitPath || mode == DriveMode.Turn);
+                && (mode == DriveMode.Advance || mode == DriveMode.WaitPath || mode == DriveMode.Turn);
             // Consecutive stall time. A sample that moves under 0.25 units while more than 2.5
             // units from the goal adds its dt; any other sample resets the count to zero, so a
             // stop close to the waypoint never accumulates.

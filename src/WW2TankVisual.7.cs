@@ -142,7 +142,7 @@ namespace VallaTec
                 return;
             }
 
-            if (Kind == WW2TankKind.Panzer2)
+            if (Kind == WW2TankKind.PanzerIV)
             {
                 SolidBox("PanzerTurretLower", turret, new Vector3(0, 0.29f, 0.03f), new Vector3(1.36f, 0.30f, 1.18f), basePaint);
                 SolidBox("PanzerTurretUpper", turret, new Vector3(0, 0.57f, -0.02f), new Vector3(1.18f, 0.22f, 1.02f), lightPaint);
@@ -174,20 +174,20 @@ namespace VallaTec
 
             // firstBurst is the number of vertices around each ring; 14 gives a step of about 25.7
             // degrees.
-            int firstBurst = Kind == WW2TankKind.Panzer2 ? 8 :
+            int firstBurst = Kind == WW2TankKind.PanzerIV ? 8 :
                              Kind == WW2TankKind.T34 ? PanzerIIBurstSize0931245 : 14;
             float[] y = { 0.04f, 0.30f, 0.69f, 0.79f };
-            float[] radiusX = Kind == WW2TankKind.Panzer2 ? new[] { 0.76f, 0.80f, 0.69f, 0.63f } :
+            float[] radiusX = Kind == WW2TankKind.PanzerIV ? new[] { 0.76f, 0.80f, 0.69f, 0.63f } :
                               Kind == WW2TankKind.Sherman ? new[] { 0.76f, 0.91f, 0.70f, 0.47f } :
                               Kind == WW2TankKind.T34 ? new[] { 0.77f, 0.85f, 0.68f, 0.49f } :
                               new[] { 0.84f, 1.03f, 1.10f, 0.91f, 0.67f };
-            float[] radiusZ = Kind == WW2TankKind.Panzer2 ? new[] { 0.71f, 0.77f, 0.66f, 0.60f } :
+            float[] radiusZ = Kind == WW2TankKind.PanzerIV ? new[] { 0.71f, 0.77f, 0.66f, 0.60f } :
                               Kind == WW2TankKind.Sherman ? new[] { 0.78f, 0.90f, 0.71f, 0.53f } :
                               Kind == WW2TankKind.T34 ? new[] { 0.76f, 0.83f, 0.70f, 0.53f } :
                               new[] { 1.04f, 1.16f, 1.19f, 1.01f, 0.82f };
             // Kinds reaching here use five-entry radii, so y needs five entries too, since ring r
             // reads y[r], radiusX[r] and radiusZ[r].
-            if (!(Kind == WW2TankKind.Panzer2 || Kind == WW2TankKind.Sherman || Kind == WW2TankKind.T34))
+            if (!(Kind == WW2TankKind.PanzerIV || Kind == WW2TankKind.Sherman || Kind == WW2TankKind.T34))
             {
                 y = new[] { 0.035f, 0.24f, 0.51f, 0.70f, VisualRearShift082 };
             }
@@ -232,7 +232,7 @@ namespace VallaTec
 
             float mantletY = Kind == WW2TankKind.IS2 ? 0.30f : 0.36f;
             float mantletZ = Kind == WW2TankKind.IS2 ? 1.02f : 0.80f;
-            float barrelLength = Kind == WW2TankKind.Panzer2 ? 2.03f :
+            float barrelLength = Kind == WW2TankKind.PanzerIV ? 2.03f :
                                  (Kind == WW2TankKind.Sherman || Kind == WW2TankKind.Sherman76 || Kind == WW2TankKind.Firefly) ? 1.86f :
                                  Kind == WW2TankKind.T34 ? 2.18f : 2.92f;
             float gunRadius = Kind == WW2TankKind.IS2 ? 0.132f : 0.105f;
@@ -258,7 +258,7 @@ namespace VallaTec
             Cylinder("MuzzleRing", turret, new Vector3(0, mantletY, mantletZ + barrelLength + 0.07f), gunRadius * 1.35f, 0.18f, darkPaint, true);
             Cylinder("MuzzleDarkHole", turret, new Vector3(0, mantletY, mantletZ + barrelLength + 0.168f), gunRadius * 0.82f, 0.014f, black, true);
 
-            float cupolaX = Kind == WW2TankKind.Panzer2 ? 0f : 0.43f;
+            float cupolaX = Kind == WW2TankKind.PanzerIV ? 0f : 0.43f;
             // Roof parts sit 0.06 above the top ring of the shaped armour.
             float roofY = y[y.Length - 1] + 0.06f;
             if (Kind == WW2TankKind.IS2)

@@ -55,7 +55,7 @@ namespace VallaTec
         private void FirePanzerIICoax0931248()
         {
             if (Kind != WW2TankKind.PanzerII || panzerIICoaxMuzzle0931248 == null || turret == null ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat || Time.time < panzerIICoaxNextShot0931248) return;
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || Time.time < panzerIICoaxNextShot0931248) return;
             var owner = sourceUnit as Unit;
             if (owner == null || owner.data == null || owner.data.Dead) return;
             Vector3 origin = panzerIICoaxMuzzle0931248.position;
@@ -141,7 +141,7 @@ namespace VallaTec
         {
             if (Kind != WW2TankKind.PanzerII || panzerIIMuzzle0931245 == null || turret == null ||
                 Time.time < panzerIINextShot0931245 ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat) return;
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             var owner = sourceUnit as Unit;
             if (owner == null || owner.data == null || owner.data.Dead) return;
             var selected = panzerIISelected0931248;
@@ -192,7 +192,7 @@ namespace VallaTec
         {
             if (Kind != WW2TankKind.CharB1Bis || model == null || charB1Hull75Muzzle0931250 == null ||
                 Time.time < charB1NextHull75Shot0931250 ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat) return;
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             var owner = sourceUnit as Unit;
             if (owner == null || owner.data == null || owner.data.Dead) return;
             var ai = owner.GetComponent<WW2TankStandOffAI>();
@@ -237,7 +237,7 @@ namespace VallaTec
             // Throttled to one line per 4 s per tank and only during combat, so per-frame failure
             // reasons do not flood the log.
             if (Time.time < nextTigerIIFireTrace162 ||
-                MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat) return;
+                MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             nextTigerIIFireTrace162 = Time.time + 4f;
             Debug.Log("[MelsavelGun246] " + Kind + "#" + GetInstanceID() + " shot=" + reason +
                 " target=" + (target != null ? target.GetInstanceID().ToString() : "none") +
@@ -311,7 +311,7 @@ namespace VallaTec
         {
             // These two models fire through their own gun routines, not this main gun.
             if (Kind == WW2TankKind.PanzerII || Kind == WW2TankKind.StuGIII) return;
-            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Combat || model == null) return;
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || model == null) return;
             if (visualCannonMuzzle0931253 == null || turret == null)
             {
                 TraceTigerIIFire162("NO VISIBLE MUZZLE/TURRET", null);
