@@ -199,7 +199,7 @@ namespace VallaTec
             Vector3 m = Muzzle;
             inRange = 0; nearestEnemy = float.PositiveInfinity; rejectedCollider = null;
             bool bestHead = false;
-            List<Unit> units = MelsavelUnitRoster.All();
+            List<Unit> units = new List<Unit>(MelsavelUnitRoster.All());
             for (int i = 0; i < units.Count; i++)
             {
                 Unit unit = units[i];

@@ -239,7 +239,7 @@ namespace VallaTec
             {
                 // Any failed patch removes every hook already applied, so partial hook sets never
                 // stay installed.
-                hooks.UnpatchSelf();
+                hooks.UnpatchAll(hooks.Id);
                 hooks = null;
                 UnityEngine.Debug.LogError("[MelsavelPossession424] Native possession hooks unavailable: " + e.Message);
             }

@@ -110,13 +110,13 @@ namespace VallaTec
             // squared lengths skips a square root, so a range of 40 compares against 1600.
             return d.y <= 17.0f && d.sqrMagnitude <= range * range;
         }
-        internal static bool IsPriorityClass326(Landfall.TABS.Unit item, bool stug)
+        internal static bool IsPriorityClass326(Landfall.TABS.Unit item, bool stug = false)
         {
             return item != null && (MelsavelStuGTargeting.IsTank(item) ||
                 (stug && MelsavelTankArmorHooks.IsNewATGunTarget0931290(item)));
         }
         internal static bool LocalPriorityChange326(Landfall.TABS.Unit owner, Landfall.TABS.Unit current,
-            Landfall.TABS.Unit proposed, Vector3 origin, float range, bool stug)
+            Landfall.TABS.Unit proposed, Vector3 origin, float range, bool stug = false)
         {
             // The proposed target must be in range itself; the switch is urgent when the current
             // one is out of range or the proposal outranks it by class.

@@ -182,7 +182,7 @@ namespace VallaTec
                     {
                         var best = MelsavelStuGTargeting.FindEnemyUnit(ownerUnit, visualMuzzle,
                             MelsavelTankRanges.ForVehicle(Kind, sourceUnit as Unit),
-                            diagnose: false);
+                            movementTarget: false);
                         bool current = MelsavelSelectionLatch325.Valid(ownerUnit, stugGunTarget276);
                         Transform aim = current ? MelsavelGroundTargeting.AimTransform(stugGunTarget276) : null;
                         current = aim != null && (aim.position - visualMuzzle).sqrMagnitude <=

@@ -293,7 +293,7 @@ namespace VallaTec
         }
 
         private GameObject Cylinder(string name, Transform parent, Vector3 position, float radius,
-            float length, Material material, bool alongZ)
+            float length, Material material, bool alongZ = false)
         {
             // Unity's cylinder primitive is 2 units tall and 1 unit across. Half the length as y
             // scale therefore gives the full length, and the radius value becomes the full width.

@@ -121,6 +121,7 @@ namespace Landfall.TABS
             p.AddComponent<ProjectileEntity>().Entity.Name = name;
             p.AddComponent<ProjectileHit>().damage = damage;
             p.AddComponent<MoveTransform>().gravity = 0.1f;
+            p.AddComponent<RaycastTrail>();
             db.AddProjectile(p);
             content.AssetLoader.Add(p.GetComponent<ProjectileEntity>().Entity.GUID, p);
             return p;

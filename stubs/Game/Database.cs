@@ -78,6 +78,7 @@ namespace Landfall.TABS
         public GameObject LeftWeapon;
         public bool holdinigWithTwoHands;
         public GameObject[] objectsToSpawnAsChildren = new GameObject[0];
+        public GameObject[] m_props = new GameObject[0];
         public List<IMovementComponent> MovementComponents = new List<IMovementComponent>();
         UnitBlueprint[] Riders = new UnitBlueprint[0];
 

@@ -202,7 +202,7 @@ public class RotationHandler : MonoBehaviour
 
 public class RiderHolder : MonoBehaviour
 {
-    public List<Unit> riders = new List<Unit>();
+    public List<GameObject> riders = new List<GameObject>();
 }
 
 /// <summary>A part of the body that the game's physics drives.</summary>
@@ -211,6 +211,12 @@ public class UnitRig : MonoBehaviour
     /// <summary>Where a piece of gear sits on the body.</summary>
     public enum GearType { Head, Neck, Shoulder, Torso, Arm, Wrist, Waist, Legs, Feet }
     public Rigidbody rig;
+}
+
+/// <summary>A piece of clothing or gear that a unit wears, and where it sits.</summary>
+public class PropItem : MonoBehaviour
+{
+    public UnitRig.GearType GearT;
 }
 
 /// <summary>Moves a wheeled unit; the stand-in units walk, so it only marks the kind.</summary>

@@ -178,6 +178,12 @@ public class MoveTransform : MonoBehaviour
     }
 }
 
+/// <summary>The layers a projectile's path can hit.</summary>
+public class RaycastTrail : MonoBehaviour
+{
+    public LayerMask mask = Physics.DefaultRaycastLayers;
+}
+
 /// <summary>A projectile's hit: the first collider along its path takes the damage, then it is gone.</summary>
 public class ProjectileHit : MonoBehaviour
 {
@@ -191,7 +197,7 @@ public class ProjectileHit : MonoBehaviour
         if (born < 0f) born = Time.time;
         float length = delta.magnitude;
         if (length > 1e-5f)
-            foreach (RaycastHit hit in Physics.RaycastAll(transform.position, delta, length, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(transform.position, delta, length, GetComponent<RaycastTrail>()?.mask ?? Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 Unit unit = hit.collider.GetComponentInParent<Unit>();
                 if (unit != null && (unit == owner || unit.Dead)) continue;

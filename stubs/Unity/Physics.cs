@@ -219,6 +219,17 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>A terrain's collider; the stand-in has no terrain, only the type.</summary>
+    public class TerrainCollider : Collider { }
+
+    /// <summary>A wheel's collider, as a sphere of its radius.</summary>
+    public class WheelCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Shape GetShape() => Shape.Capsule(transform.TransformPoint(center), transform.TransformPoint(center), radius * Math.Abs(transform.lossyScale.y));
+    }
+
     /// <summary>A collider's world shape: an oriented box, or a capsule (a sphere has both ends at one point).</summary>
     internal struct Shape
     {

@@ -53,6 +53,8 @@ namespace UnityEngine
         public void SetInt(string name, int i) => properties[name] = (float)i;
         public void SetTexture(string name, Texture t) => properties[name] = t;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? v as Texture : null;
+        public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
+        public string GetTag(string tag, bool searchFallbacks) => properties.TryGetValue("tag:" + tag, out object v) ? (string)v : "";
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
@@ -67,6 +69,11 @@ namespace UnityEngine
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float f) => values[name] = f;
         public bool isEmpty => values.Count == 0;
+        internal void CopyFrom(MaterialPropertyBlock other)
+        {
+            values.Clear();
+            if (other != null) foreach (var p in other.values) values[p.Key] = p.Value;
+        }
     }
 
     public class Texture : Object
@@ -191,8 +198,11 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        /// <summary>The sprite's extent in units, centred on its pivot.</summary>
+        public Bounds bounds => new Bounds(new Vector3((0.5f - pivot.x) * rect.width, (0.5f - pivot.y) * rect.height, 0f) / pixelsPerUnit, new Vector3(rect.width, rect.height, 0.2f) / pixelsPerUnit);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 
     public class Mesh : Object
@@ -216,11 +226,14 @@ namespace UnityEngine
         }
         public Bounds bounds { get; set; }
         public Rendering.IndexFormat indexFormat { get; set; }
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); submeshes[submesh] = (int[])t.Clone(); }
+        public void SetTriangles(int[] t, int submesh, bool calculateBounds) { SetTriangles(t, submesh); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
         public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
         public void Clear() { verts = new Vector3[0]; submeshes.Clear(); submeshes.Add(new int[0]); normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; bounds = default; }
@@ -324,7 +337,9 @@ namespace UnityEngine
         readonly HashSet<Material> owned = new HashSet<Material>();
         MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock b) => block = b;
-        public void GetPropertyBlock(MaterialPropertyBlock b) { b.Clear(); }
+        public void SetPropertyBlock(MaterialPropertyBlock b, int materialIndex) => block = b;
+        public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
+        public void GetPropertyBlock(MaterialPropertyBlock b, int materialIndex) => b.CopyFrom(block);
         public virtual Bounds bounds
         {
             get
@@ -343,6 +358,35 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
+
+    public struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+    }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Renderer[] renderers;
+        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; this.renderers = renderers; }
+    }
+
+    public class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
+        public int lodCount => lods.Length;
+    }
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
@@ -453,4 +497,5 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }
