@@ -658,5 +658,110 @@ private bool UpdateCornerExit309()
             }
             return false;
         }
+
+        /// <summary>
+        /// Runs the active recovery each frame and returns true while it owns the hull. Contact
+        /// relief is left to UpdateContactRelief077. A reverse runs to reverseGoal with its rear
+        /// re-probed and its progress sampled, then turns; a traffic reverse just ends. The
+        /// recovery turn drives its escape leg and ends through FinishCorner309.
+        /// </summary>
+        private bool UpdateWallRecovery()
+        {
+            // A traffic reverse is a recovery, so its flag ends with the recovery.
+            if (!recoveryActive) { trafficBacking228 = false; return false; }
+            if (UpdateContactRelief077()) return true;
+            float now = Time.time;
+            if (mode == DriveMode.Reverse)
+            {
+                // Progress is projected on the reverse travel, so sideways drift is not counted.
+                float reversed = Vector3.Dot(anchor.position - recoveryOrigin, -reverseHeading);
+                bool done = reversed >= reverseGoal;
+                // The rear is re-probed every 0.25 s over what is left, at least 0.4 and at most
+                // 1.35, as the pre-wall backoff does.
+                if (!done && now >= nextRearProbe)
+                {
+                    nextRearProbe = now + 0.25f;
+                    rearClear = SafeReverse(reverseHeading, Mathf.Clamp(reverseGoal - reversed, 0.4f, 1.35f), false, false);
+                }
+                // Like other departures, the reverse must make 0.16 per 1.65 s window.
+                bool stalled = false;
+                if (now - recoverySampleTime >= 1.65f)
+                {
+                    stalled = Vector3.Dot(anchor.position - recoverySamplePosition, -reverseHeading) < 0.16f;
+                    recoverySamplePosition = anchor.position;
+                    recoverySampleTime = now;
+                }
+                if (!done && rearClear && !stalled && now < modeUntil) return true;
+                if (trafficBacking228)
+                {
+                    // Backing for an ally only makes room, so it ends without a recovery turn.
+                    recoveryActive = trafficBacking228 = false;
+                    lastPlanTime = -10f;
+                    SetMode(DriveMode.Advance, 0f);
+                    NavEvent("Traffic reverse ended; rejoining route");
+                    return true;
+                }
+                // A reverse cut short by a closed rear, a stall or its time limit gets one angled
+                // retry before the turn.
+                if (!done && TryAlternateRearUnstick()) return true;
+                BeginRecoveryTurn();
+                return true;
+            }
+            // Recovery turn and escape leg. Travel counts only along the escape heading.
+            float escaped = Vector3.Dot(anchor.position - escapeOrigin, escapeHeading);
+            if (escapingWall && escaped >= escapeLegLength093 && RecoveryHullClear0931(escapeHeading))
+            {
+                FinishCorner309(true, "recovery escape leg cleared the obstruction");
+                return true;
+            }
+            // A hull that has neither turned onto the heading nor left the spot when the turn
+            // time runs out is a failed pivot.
+            if (escaped < 0.5f && now >= modeUntil && Vector3.Angle(Horizontal(anchor.forward), escapeHeading) > 8f)
+            {
+                failedPivotHeading0931235 = escapeHeading; failedPivotSpot0931235 = anchor.position; failedPivotAt0931235 = now;
+                FinishCorner309(false, "recovery pivot stalled", escapeHeading);
+                return true;
+            }
+            if (now < escapeUntil) return true;
+            // One extension per recovery when the leg is under way and its lane is still clear.
+            if (escapeExtensions0931 == 0 && escaped >= 1f && ContactDepartureClear077(escapeHeading, 2.85f))
+            {
+                escapeExtensions0931++;
+                escapeUntil = now + 2f;
+                return true;
+            }
+            FinishCorner309(false, "recovery escape leg stalled", escapeHeading);
+            return true;
+        }
+
+        /// <summary>
+        /// The last recovery stage: turn to a checked escape heading and drive an escape leg of
+        /// escapeLegLength093 along it. TrySideHeading310 picks the heading, so its yaw sweep and
+        /// lane are verified and remembered failures are skipped. Without one, a verified straight
+        /// exit is tried, and otherwise the recovery ends and waits for a new path.
+        /// </summary>
+        private void BeginRecoveryTurn()
+        {
+            Vector3 facing = Horizontal(anchor.forward);
+            // Turn mode comes first, since only a recovery in Turn mode may hand over to the
+            // verified straight exit. The hull has 5 s to turn onto the heading, as a pre-wall
+            // pivot does.
+            SetMode(DriveMode.Turn, 5f);
+            escapingWall = forwardBlocked = false;
+            Vector3 heading;
+            if (enemy == null || facing.sqrMagnitude < 0.01f || !TrySideHeading310(facing, escapeLegLength093, out heading))
+            {
+                RecoveryRejected0931235("RECOVERY TURN", "no escape heading with a clear yaw sweep and lane");
+                if (TryVerifiedDeadlockExit192("recovery turn: every escape heading rejected", true)) return;
+                FinishCorner309(false, "recovery turn found no checked escape heading", facing, false);
+                return;
+            }
+            escapingWall = true;
+            escapeHeading = desiredDirection = heading;
+            escapeOrigin = anchor.position;
+            // The leg gets the 5 s turn, its length at the 2.2 escape speed, and 1 s to spare.
+            escapeUntil = Time.time + 6f + escapeLegLength093 / 2.2f;
+            NavEvent("Recovery turn: escaping along a checked heading");
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace VallaTec
                     continue;
                 if (blockedShot && LiveRangeContact312(fireTarget, checkedUnit)) {
                     Vector3 muzzle = candidate + Vector3.up * muzzleHeight;
-                    Unit blocker = RangeGunBlocker322(fireTarget, checkedUnit, muzzle, shotTarget);
+                    Collider blocker = RangeGunBlocker322(fireTarget, checkedUnit, muzzle, shotTarget);
                     if (blocker != null) {
                         Vector3 upperAim;
                         // A blocked low shot may still count if the upper aim point is clear,

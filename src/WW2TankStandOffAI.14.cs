@@ -79,9 +79,9 @@ namespace VallaTec
                     if (Kind == WW2TankKind.StuGIII)
                     {
                         float toPlayer = FlatDistance(point, enemy.position);
-                        score += Mathf.Max(0f, MelsavelTankRanges.ForVehicle(Kind, unit) - 5f - toPlayer) * 4.2f;
+                        score += Mathf.Max(0f, MelsavelTankRanges.ForVehicle(Kind, unit as Unit) - 5f - toPlayer) * 4.2f;
                         if (StuGCandidateFireLane093122(point)) score -= 32f;
-                        else if (toPlayer < MelsavelTankRanges.ForVehicle(Kind, unit) - 1f) score += 26f;
+                        else if (toPlayer < MelsavelTankRanges.ForVehicle(Kind, unit as Unit) - 1f) score += 26f;
                     }
 
                     // The comparison is strict, so on a tie the earlier candidate wins: the
@@ -196,7 +196,7 @@ namespace VallaTec
 
         private void Update()
         {
-            var own = unit;
+            var own = unit as Unit;
             // While possessed or player-driven, nothing else runs, including the target refresh.
             if (MelsavelPossession424.Owns(own) || IsUnderPlayerControl232())
             {
@@ -216,7 +216,7 @@ namespace VallaTec
             }
             // Applied before the ownership check, so the native target is overridden even when
             // this component does not drive.
-            MelsavelGroundTargeting.OverrideNativeTarget(unit, groundTargetUnit);
+            MelsavelGroundTargeting.OverrideNativeTarget(unit as Unit, groundTargetUnit);
             if (!SyncNavigationOwnership243()) return;
             // Optional sandbox only. It runs after ownership is known
             // but before any native navigation, pivot, wall or combat layer.
@@ -238,7 +238,7 @@ namespace VallaTec
             else if (hasTarget && enemy != null && !NavigationOwnsHull251() &&
                      mode != DriveMode.Hold && groundTargetUnit != null &&
                      FlatDistance(anchor.position, enemy.position) <=
-                         MelsavelTankRanges.ForVehicle(Kind, unit) + 2f)
+                         MelsavelTankRanges.ForVehicle(Kind, unit as Unit) + 2f)
             {
                 // The visual component is looked up once and cached.
                 if (cannonVisual094 == null) cannonVisual094 = GetComponent<WW2TankVisual>();
@@ -415,7 +415,7 @@ namespace VallaTec
                 }
                 // Without a model, hold inside range - 1 when line of sight is clear.
                 if (stugFireStatus == "WAITING FOR MODEL" &&
-                    stugDistance <= MelsavelTankRanges.ForVehicle(Kind, unit) - 1f &&
+                    stugDistance <= MelsavelTankRanges.ForVehicle(Kind, unit as Unit) - 1f &&
                     !obstructedTarget)
                 {
                     EnterClearShotHold(stugToEnemy);
@@ -690,7 +690,7 @@ namespace VallaTec
 
             if (!hadPath)
             {
-                float range = MelsavelTankRanges.ForVehicle(Kind, unit);
+                float range = MelsavelTankRanges.ForVehicle(Kind, unit as Unit);
                 // Confirm with the current muzzle evidence before committing
                 // to a detour.
                 bool rangeMustMove0931217 = rangeHoldStaticBlocked289 || obstructedTarget || MuzzleBlocked094() ||

@@ -232,6 +232,19 @@ namespace VallaTec
             }
             UnifiedMotorApply09310(tightClearance ? "ADVANCE: TIGHT WALL CLEARANCE" : "ADVANCE", forward, speed, 11f, drive, false, tightClearance);
         }
+        // A recovery turn may creep along the desired heading only when the yaw sweep to it, the
+        // leading face over 1.2 ahead and the hull pose there are all clear. The answer is reused
+        // for 0.25 s.
+        private bool RecoveryMovingTurnClear0931228(Vector3 forward, Vector3 desired)
+        {
+            if (desired.sqrMagnitude < 0.01f) return false;
+            if (Time.time < nextPivotCreepProbe0931228) return pivotCreepClear0931228;
+            nextPivotCreepProbe0931228 = Time.time + 0.25f;
+            pivotCreepClear0931228 = PreWallYawSweepClear0931238(forward, desired) &&
+                LeadingFaceClear68(anchor.position, desired, 1.2f, false, false) &&
+                HullPoseClear(anchor.position + desired * 1.2f, desired);
+            return pivotCreepClear0931228;
+        }
         private void WatchZeroThrottleDeadlock179()
         {
             if (body == null || anchor == null || dead || !hasTarget || enemy == null || recoveryActive || holdingForShot || firingHoldXZLocked178 || mode != DriveMode.Advance || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !AdvancedNavigationEnabled || Time.time < ai179NextIntervention || preWallBacking0931239 || preWallTurning0931238 || turnStageActive0931300) { ai179SampleValid = false; ai179NoProgressSeconds = 0f; return; }
@@ -384,6 +397,49 @@ namespace VallaTec
                 " groundCheck=" + unifiedMotorLaneReason0931273 + " cachedTraffic=" + trafficStatus + " cachedTrafficUnit=" + (trafficBlocker == null ? "none" : trafficBlocker.GetInstanceID().ToString()) +
                 " pairedUnit=" + (pairedTank251 == null ? "none" : pairedTank251.GetInstanceID().ToString()) +
                 " constraints=" + body.constraints + " lastCollider=" + lastHullBlocker150);
+        }
+        // The bow check: every 0.2 s the leading face is swept ahead, 0.6 at rest plus 0.4 per unit
+        // of forward speed up to 2.2. A solid face there sets forwardBlocked, which stops an
+        // advance (FRONT OBSTRUCTED) and an escape leg.
+        private void ForwardSafety()
+        {
+            if (Time.time < nextForwardSafety) return;
+            nextForwardSafety = Time.time + 0.2f;
+            Vector3 forward = Horizontal(anchor.forward);
+            float speed = Mathf.Max(0f, Vector3.Dot(body.velocity, forward));
+            forwardBlocked = forward.sqrMagnitude > 0.01f &&
+                !LeadingFaceClear68(anchor.position, forward, Mathf.Clamp(0.6f + speed * 0.4f, 0.6f, 2.2f), false, false);
+        }
+        // Stall watch for an advancing tank. The watchdog restarts when the hull moves
+        // StuckThreshold from its mark, reaches a new waypoint, or is not advancing (recovery,
+        // another mode, parked at range); blockedSeconds is the time since, never counted from
+        // before the current mode began. Every 0.5 s a progress sample adds to noProgress while
+        // the hull neither moved 0.25 nor closed 0.1 on the same goal.
+        private void WatchForBlockedMotion()
+        {
+            float now = Time.time;
+            int goal = waypointIndex < waypoints.Count ? waypointIndex : -1;
+            if (recoveryActive || mode != DriveMode.Advance || firingHoldXZLocked178 || goal != lastProgressWaypoint ||
+                FlatDistance(anchor.position, watchdogPosition) >= StuckThreshold)
+            {
+                lastProgressWaypoint = goal;
+                watchdogPosition = anchor.position; watchdogTime = now; blockedSeconds = 0f;
+            }
+            else blockedSeconds = now - Mathf.Max(watchdogTime, modeStarted);
+            // Update restarts the sample every frame for the StuG and for holds, so noProgress
+            // never builds up there.
+            if (now - lastSample < 0.5f) return;
+            float goalDistance = FlatDistance(anchor.position, goal >= 0 ? waypoints[goal] : enemy.position);
+            bool closing = goal == lastGoalWaypointIndex && lastGoalDistance >= 0f && lastGoalDistance - goalDistance > 0.1f;
+            noProgress = blockedSeconds > 0f && !closing && FlatDistance(anchor.position, lastPosition) < 0.25f
+                ? noProgress + (now - lastSample) : 0f;
+            lastPosition = anchor.position; lastSample = now;
+            lastGoalDistance = goalDistance; lastGoalWaypointIndex = goal;
+            // After 3.2 s blocked with the hull standing still for StuckThreshold seconds,
+            // StartRecovery decides: an open lane is replanned, and an obstructed one gets a
+            // physical recovery once blocked for 4.4 s.
+            if (blockedSeconds >= 3.2f && noProgress >= StuckThreshold)
+                StartRecovery("no progress for " + blockedSeconds.ToString("F1") + "s");
         }
         private void FixedUpdate()
         {

@@ -285,5 +285,51 @@ namespace VallaTec
             }
             return waypoints.Count > 0;
         }
+
+        /// <summary>
+        /// World position of a local grid cell. Cell (Center, Center) is the start, and each index
+        /// step is Cell units along right or forward.
+        /// </summary>
+        private static Vector3 WorldAt(int sideIndex, int forwardIndex, Vector3 start, Vector3 right, Vector3 forward)
+        {
+            return start + right * ((sideIndex - Center) * Cell) + forward * ((forwardIndex - Center) * Cell);
+        }
+
+        /// <summary>
+        /// Tests a local cell once per plan, like GlobalNodeClear121: the node drops onto the
+        /// ground found from referenceY, and a sphere at hull height must be free of other bodies
+        /// and of static geometry rising more than 0.38 above that ground. Later calls reuse the
+        /// answer.
+        /// </summary>
+        private bool NodePassable(int node, float referenceY)
+        {
+            if (nodeChecked[node]) return nodeSafe[node];
+            nodeChecked[node] = true;
+            Vector3 point = nodeWorld[node]; point.y = referenceY;
+            float groundY;
+            if (!GroundY(point, out groundY, false)) return false;
+            point.y = groundY;
+            // The node keeps its ground height, so legs and grade checks start from the ground.
+            nodeWorld[node] = point;
+            nodeGroundHeight[node] = groundY;
+            Vector3 test = point + Vector3.up * 1.05f;
+            int count = Physics.OverlapSphereNonAlloc(test, Mathf.Min(0.65f, EffectiveHalfWidth), clearanceHits,
+                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            // A full hit buffer may have dropped colliders, so the node counts as blocked.
+            if (count >= clearanceHits.Length) return false;
+            for (int i = 0; i < count; i++)
+            {
+                Collider c = clearanceHits[i];
+                if (IgnoreNavCollider329(c) || IsPushableBody(c) || IsSupportingFloor(c, point, groundY))
+                    continue;
+                if (c.attachedRigidbody != null || SafeClosestPoint(c, test).y > groundY + 0.38f)
+                {
+                    NoteHullReject150("LOCAL GRID NODE", c);
+                    return false;
+                }
+            }
+            nodeSafe[node] = true;
+            return true;
+        }
     }
 }

@@ -226,7 +226,7 @@ namespace VallaTec
         {
             unifiedMotorNextLaneProbe09310=0f;unifiedMotorLaneClear09310=false;unifiedMotorLaneReason0931273="not sampled";
         }
-        private void SetMode(DriveMode next,float seconds)
+        private void SetMode(DriveMode next,float seconds=0f)
         {
             // The ground sample and contact route reset only on a real mode change. The contact
             // stage is cleared on every call except ContactRelief.
