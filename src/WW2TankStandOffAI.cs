@@ -525,7 +525,7 @@ namespace VallaTec
             testLastGoalDistance195 = testGoalDistance195;
 
             // Deliberate stops don't count as driving: firing hold, recovery, pre-wall backing or
-            // turning, turn staging, and modes other than Outflank, WaitPath and Turn. They
+            // turning, turn staging, and modes other than Advance, WaitPath and Turn. They
             // neither build up stall time nor trigger route validation.
             bool activeDrive = hasTarget && enemy != null && !holdingForShot && !recoveryActive
                 && !preWallBacking0931239 && !preWallTurning0931238 && !turnStageActive0931300
