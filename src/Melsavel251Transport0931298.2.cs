@@ -43,7 +43,7 @@ namespace VallaTec
 
         private void LateUpdate()
         {
-            // Pose pinning runs only in the Prepared phase and once a commanded pose exists. In
+            // Pose pinning runs only in the battle phase and once a commanded pose exists. In
             // test mode it also waits for battle ground.
             if (!Live(owner) || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !hasCommandedPose) return;
             if (testTank378 && !battleGroundReady416) return;

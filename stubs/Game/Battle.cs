@@ -195,7 +195,8 @@ namespace Landfall.TABS
             input.inputDirection = distance > range.PreferredRange ? flat.normalized : Vector3.zero;
             if (flat.sqrMagnitude > 1e-4f) u.data.groundedMovementDirectionObject.rotation = Quaternion.LookRotation(flat);
             u.api.SetLookDirection(flat, false);
-            if (distance <= range.AttackRange + 0.5f)
+            // A disabled weapon handler does not attack (its own update would not run).
+            if (distance <= range.AttackRange + 0.5f && u.WeaponHandler.enabled)
                 u.WeaponHandler.Attack(target.data.mainRig.worldCenterOfMass, target.data.mainRig, Vector3.zero);
         }
     }
