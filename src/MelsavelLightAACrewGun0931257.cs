@@ -159,9 +159,9 @@ namespace VallaTec
 
         private bool Eligible(Unit u)
         {
-            // The initial soldier bypasses the infantry filter but must still be friendly and not
-            // mounted elsewhere.
-            if(!IsFriendly(u)||(u!=initialSoldier&&!IsInfantry(u)))return false;
+            // The initial soldier bypasses the infantry filter but must still be alive, friendly and
+            // not mounted elsewhere.
+            if(!Live(u)||!IsFriendly(u)||(u!=initialSoldier&&!IsInfantry(u)))return false;
             var gunner=u.GetComponent<MelsavelLightAAGunner0931257>();
             var crew=u.GetComponent<MelsavelMortarCrewMember0931260>();
             // A unit already mounted on another light AA gun or a mortar is not taken.

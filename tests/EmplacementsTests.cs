@@ -7,6 +7,8 @@ namespace MelsavelWw2Tanks.Tests
     public class EmplacementsTests
     {
         const string Pak40 = "Melsavel PaK 40 Anti-Tank Gun (v93.12.89)";
+        const string Mortar = "Melsavel Crew Mortar (50 Range v93.12.60)";
+        const string LightAA = "Melsavel Light AA Crew MG (v93.12.57)";
 
         /// <summary>Health of each unit of that name in the --report lines, in placing order.</summary>
         static float[] Health(HostRun run, string unit) => run.With("[Host] unit " + unit + " |")
@@ -32,6 +34,36 @@ namespace MelsavelWw2Tanks.Tests
                 "--unit", "Musketeer@blue:12,-10", "--unit", "Musketeer@blue:15,-6", "--unit", "Musketeer@blue:10,-14");
             Assert.Contains("[MelsavelAT115] Exposed operator eliminated; emplacement disabled.", run.Log);
             Assert.Contains("[Game] " + Pak40 + " (Red) died to Musketeer.", run.Log);
+        }
+
+        [Fact]
+        public void MortarShellLandsAndDamagesEnemyInfantry()
+        {
+            HostRun run = new HostRun().Run("--seconds", "8", "--report",
+                "--custom", Mortar + "=Musketeer#155@red:0,0", "--unit", "Musketeer@blue:0,38", "--unit", "Musketeer@blue:3,38");
+            Assert.Contains("[MelsavelMortar67] Shot at Musketeer", run.Log);
+            Assert.Contains(Health(run, "Musketeer"), h => h < 130f);
+        }
+
+        [Fact]
+        public void MortarHoldsFireWhileItsTargetIsBeyondRange()
+        {
+            HostRun run = new HostRun().Run("--seconds", "4", "--key", "F9@0.5",
+                "--custom", Mortar + "=Musketeer#155@red:0,0", "--unit", "Musketeer@blue:0,100");
+            Assert.Contains("[MelsavelMortar63] Waiting: no eligible infantry target within 70 units", run.Log);
+            Assert.DoesNotContain("[MelsavelMortar67] Shot at", run.Log);
+        }
+
+        [Fact]
+        public void LightAaRecruitsFriendlyInfantryWhenItsFirstGunnerDies()
+        {
+            // The snipers stand beyond the gun's 46 ground range and shoot its first gunner; the
+            // tough friendly rifleman beside it must take over, not the corpse.
+            HostRun run = new HostRun().Run("--seconds", "8",
+                "--custom", LightAA + "=Musketeer#175@red:0,0", "--custom", "Rifleman=Sniper#2000@red:2,-1.5",
+                "--unit", "Sniper@blue:0,63", "--unit", "Sniper@blue:4,63", "--unit", "Sniper@blue:-4,63", "--unit", "Sniper@blue:8,63");
+            Assert.Contains("[Game] " + LightAA + " (Red) died to Sniper.", run.Log);
+            Assert.Contains("[MelsavelLightAA] Rifleman now operating light AA", run.Log);
         }
     }
 }

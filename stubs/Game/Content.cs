@@ -80,6 +80,7 @@ namespace Landfall.TABS
             var sniper = Unit("Sniper", 100f, 400, "Sniper Rifle");
             var gunner = Unit("Machine Gunner", 150f, 600, "MG-42");
             var gatling = Unit("Gatling Gun", 700f, 1000, "Minigun", 1.3f);
+            StockLooks.GatlingCart(gatling.UnitBase);
             var tank = Unit("Tank", 3000f, 6000, "Tank Barrel", 2.2f);
             tank.massMultiplier = 40f;
 
@@ -122,6 +123,7 @@ namespace Landfall.TABS
             p.AddComponent<ProjectileHit>().damage = damage;
             p.AddComponent<MoveTransform>().gravity = 0.1f;
             p.AddComponent<RaycastTrail>();
+            StockLooks.Projectile(p);
             db.AddProjectile(p);
             content.AssetLoader.Add(p.GetComponent<ProjectileEntity>().Entity.GUID, p);
             return p;

@@ -21,8 +21,8 @@ public class WeaponHandler : MonoBehaviour
     public void Attack(Vector3 position, Rigidbody target, Vector3 forcedDirection, ForceWeapon which = ForceWeapon.NONE)
     {
         if (data == null || data.Dead) return;
-        if (rightWeapon != null && which != ForceWeapon.LEFT) rightWeapon.Attack(position, target, forcedDirection);
-        if (leftWeapon != null && which != ForceWeapon.RIGHT) leftWeapon.Attack(position, target, forcedDirection);
+        if (rightWeapon != null && rightWeapon.isActiveAndEnabled && which != ForceWeapon.LEFT) rightWeapon.Attack(position, target, forcedDirection);
+        if (leftWeapon != null && leftWeapon.isActiveAndEnabled && which != ForceWeapon.RIGHT) leftWeapon.Attack(position, target, forcedDirection);
     }
 }
 
