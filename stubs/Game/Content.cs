@@ -76,6 +76,7 @@ namespace Landfall.TABS
             var squire = Unit("Squire", 200f, 120, "Sword");
             var archer = Unit("Archer", 80f, 140, "Bow");
             var musketeer = Unit("Musketeer", 130f, 240, "Musket");
+            StockRig.Dress(musketeer);
             var cavalry = Unit("Cavalry", 300f, 400, "Sword", 1.2f);
             var sniper = Unit("Sniper", 100f, 400, "Sniper Rifle");
             var gunner = Unit("Machine Gunner", 150f, 600, "MG-42");

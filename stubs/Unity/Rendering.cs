@@ -284,6 +284,24 @@ namespace UnityEngine
                     break;
             }
             m = new Mesh { name = type.ToString(), vertices = pts.ToArray() };
+            // The faces over those corners: the cube's six sides, the flat pair, or the round sides and both caps.
+            var tris = new List<int>();
+            if (type == PrimitiveType.Cube)
+                foreach ((int a, int b, int c) in new[] { (1, 2, 4), (2, 4, 1), (4, 1, 2) })
+                    for (int s = 0; s < 2; s++)
+                    {
+                        int o = s * a;
+                        tris.AddRange(new[] { o, o + b, o + c, o + b, o + b + c, o + c });
+                    }
+            else if (pts.Count == 4) tris.AddRange(new[] { 0, 2, 1, 2, 3, 1 });
+            else
+                for (int i = 0; i < 8; i++)
+                {
+                    int j = (i + 1) % 8;
+                    tris.AddRange(new[] { 2 * i, 2 * i + 1, 2 * j, 2 * j, 2 * i + 1, 2 * j + 1 });
+                    if (i > 0 && i < 7) tris.AddRange(new[] { 0, 2 * i, 2 * j, 1, 2 * j + 1, 2 * i + 1 });
+                }
+            m.triangles = tris.ToArray();
             return primitives[type] = m;
         }
     }
