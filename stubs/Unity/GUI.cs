@@ -63,9 +63,8 @@ namespace UnityEngine
 
     public static class GUI
     {
-        static readonly Dictionary<string, string> shown = new Dictionary<string, string>();
-        static Dictionary<string, string> frame = new Dictionary<string, string>();
-        static List<string> order = new List<string>();
+        static HashSet<string> shown = new HashSet<string>();
+        static List<string> frame = new List<string>();
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
@@ -75,33 +74,23 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        /// <summary>Text drawn in the last frame, in drawing order; the host and tests read it.</summary>
-        public static IReadOnlyCollection<string> LastFrame => shown.Values;
+        /// <summary>Text drawn in the last frame, in drawing order.</summary>
+        public static IReadOnlyCollection<string> LastFrame => shown;
 
-        internal static void BeginFrame()
-        {
-            frame = new Dictionary<string, string>();
-            order = new List<string>();
-        }
+        internal static void BeginFrame() => frame = new List<string>();
 
+        /// <summary>Writes each text that the last frame did not draw; a label that only moves is not written again.</summary>
         internal static void EndFrame()
         {
-            foreach (string key in order)
-            {
-                string text = frame[key];
-                if (!shown.TryGetValue(key, out string before) || before != text) Debug.Write(LogType.Log, "[GUI] " + text);
-            }
-            shown.Clear();
-            foreach (var p in frame) shown[p.Key] = p.Value;
+            var now = new HashSet<string>();
+            foreach (string text in frame)
+                if (now.Add(text) && !shown.Contains(text)) Debug.Write(LogType.Log, "[GUI] " + text);
+            shown = now;
         }
 
         static void Text(Rect r, string text)
         {
-            if (string.IsNullOrEmpty(text)) return;
-            string key = (int)r.x + "," + (int)r.y + "," + (int)r.width + "," + (int)r.height;
-            if (frame.TryGetValue(key, out string existing)) { if (existing == text) return; text = existing + " | " + text; }
-            else order.Add(key);
-            frame[key] = text;
+            if (!string.IsNullOrEmpty(text)) frame.Add(text);
         }
 
         public static void Box(Rect position, string text) => Text(position, text);
