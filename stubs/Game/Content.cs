@@ -124,6 +124,9 @@ namespace Landfall.TABS
             p.AddComponent<ProjectileHit>().damage = damage;
             p.AddComponent<MoveTransform>().gravity = 0.1f;
             p.AddComponent<RaycastTrail>();
+            SphereCollider body = p.AddComponent<SphereCollider>();
+            body.radius = 0.05f;
+            body.isTrigger = true;
             StockLooks.Projectile(p);
             db.AddProjectile(p);
             content.AssetLoader.Add(p.GetComponent<ProjectileEntity>().Entity.GUID, p);

@@ -184,7 +184,7 @@ public class RaycastTrail : MonoBehaviour
     public LayerMask mask = Physics.DefaultRaycastLayers;
 }
 
-/// <summary>A projectile's hit: the first collider along its path takes the damage, then it is gone.</summary>
+/// <summary>A projectile's hit: the first solid collider along its path takes the damage, then it is gone; triggers it passes through get OnTriggerEnter with its collider.</summary>
 public class ProjectileHit : MonoBehaviour
 {
     public float damage = 20f;
@@ -197,11 +197,20 @@ public class ProjectileHit : MonoBehaviour
         if (born < 0f) born = Time.time;
         float length = delta.magnitude;
         if (length > 1e-5f)
-            foreach (RaycastHit hit in Physics.RaycastAll(transform.position, delta, length, GetComponent<RaycastTrail>()?.mask ?? Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(transform.position, delta, length, GetComponent<RaycastTrail>()?.mask ?? Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide))
             {
+                if (hit.collider.transform.IsChildOf(transform)) continue;
+                if (hit.collider.isTrigger)
+                {
+                    Collider own = GetComponent<Collider>();
+                    if (own == null) continue;
+                    hit.collider.gameObject.SendMessage("OnTriggerEnter", own);
+                    Rigidbody body = hit.collider.attachedRigidbody;
+                    if (body != null && body.gameObject != hit.collider.gameObject) body.gameObject.SendMessage("OnTriggerEnter", own);
+                    continue;
+                }
                 Unit unit = hit.collider.GetComponentInParent<Unit>();
                 if (unit != null && (unit == owner || unit.Dead)) continue;
-                if (hit.collider.transform.IsChildOf(transform)) continue;
                 transform.position = hit.point;
                 Hit(hit, delta);
                 return;
@@ -215,7 +224,7 @@ public class ProjectileHit : MonoBehaviour
     {
         Damagable victim = hit.collider.GetComponentInParent<Damagable>();
         if (victim != null) victim.TakeDamage(damage, direction, owner, DamageType.Bullet);
-        foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>()) b.SendMessage("OnProjectileHit", hit);
+        gameObject.SendMessage("OnProjectileHit", hit);
         Destroy(gameObject);
     }
 }
