@@ -241,7 +241,7 @@ namespace VallaTec
             nextTigerIIFireTrace162 = Time.time + 4f;
             Debug.Log("[MelsavelGun246] " + Kind + "#" + GetInstanceID() + " shot=" + reason +
                 " target=" + (target != null ? target.GetInstanceID().ToString() : "none") +
-                " muzzle=" + (visualCannonMuzzle0931253 != null ? visualCannonMuzzle0931253.position.ToString("F1") : "MISSING") +
+                " muzzle=" + (Muzzle424 != null ? Muzzle424.position.ToString("F1") : "MISSING") +
                 (sharedTestModel380 && sourceUnit != null ? " owner=" + sourceUnit.GetInstanceID() : ""));
         }
 

@@ -28,7 +28,9 @@ namespace Landfall.TABS
             rig.constraints = RigidbodyConstraints.FreezeRotation;
             rig.drag = 0.5f;
             var body = root.AddComponent<CapsuleCollider>();
-            body.height = 2f;
+            // The body stands from the ground to 3 m, so aim points 1.05-1.34 m above the main rig meet the chest.
+            body.center = new Vector3(0f, 0.5f, 0f);
+            body.height = 3f;
             body.radius = 0.3f;
 
             Transform Part(string name, Transform parent, Vector3 local)

@@ -39,6 +39,7 @@ namespace Landfall.TABS
             GameObject round = Projectile("MG Round", 14f, db, content);
             GameObject pistolRound = Projectile("Pistol Round", 11f, db, content);
             GameObject shell = Projectile("Tank Shell", 300f, db, content);
+            shell.AddComponent<ExplodeOnHit>();
             var weapons = new Dictionary<string, GameObject>
             {
                 ["Pitchfork"] = Melee("Pitchfork", 25f, 1.6f, 1.1f),

@@ -73,7 +73,23 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public Vector3 centerOfMass { get; set; }
+        /// <summary>As Unity: worked out from the enabled solid colliders on this body, by volume, until a script sets it.</summary>
+        public Vector3 centerOfMass { get => centerOfMassSet ?? AutomaticCenterOfMass(); set => centerOfMassSet = value; }
+        Vector3? centerOfMassSet;
+        Vector3 AutomaticCenterOfMass()
+        {
+            Vector3 sum = Vector3.zero;
+            float total = 0f;
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+            {
+                if (!c.Active || c.isTrigger || c.attachedRigidbody != this) continue;
+                Bounds b = c.bounds;
+                float volume = Math.Max(b.size.x * b.size.y * b.size.z, 1e-6f);
+                sum += b.center * volume;
+                total += volume;
+            }
+            return total > 0f ? transform.InverseTransformPoint(sum / total) : Vector3.zero;
+        }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public int solverIterations { get; set; } = 6;
         internal Vector3 force, torque;
