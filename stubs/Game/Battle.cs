@@ -13,14 +13,18 @@ using AiRange = Landfall.TABS.AI.Components.Range;
 
 namespace Landfall.TABS
 {
-    /// <summary>Builds a unit object from its blueprint: a capsule body on one rigidbody, with torso, head, feet and hands.</summary>
+    /// <summary>
+    /// Builds a unit object from its blueprint: a capsule body on one rigidbody, with torso, head,
+    /// feet and hands. The root, which is the main rig, rides at hip height, 0.5 above the ground;
+    /// the body reaches 1.8 up, so aim points a metre or so above the root meet the chest.
+    /// </summary>
     public static class UnitFactory
     {
         public static Unit Build(UnitBlueprint blueprint, Vector3 position, Quaternion rotation, Team team, float size)
         {
             float scale = size * blueprint.sizeMultiplier;
             var root = new GameObject(blueprint.Entity.Name);
-            root.transform.SetPositionAndRotation(new Vector3(position.x, Mathf.Max(position.y, 0f) + 1f * scale, position.z), Quaternion.Euler(0f, rotation.eulerAngles.y, 0f));
+            root.transform.SetPositionAndRotation(new Vector3(position.x, Mathf.Max(position.y, 0f) + 0.5f * scale, position.z), Quaternion.Euler(0f, rotation.eulerAngles.y, 0f));
             root.transform.localScale = Vector3.one * scale;
 
             Rigidbody rig = root.AddComponent<Rigidbody>();
@@ -28,9 +32,8 @@ namespace Landfall.TABS
             rig.constraints = RigidbodyConstraints.FreezeRotation;
             rig.drag = 0.5f;
             var body = root.AddComponent<CapsuleCollider>();
-            // The body stands from the ground to 3 m, so aim points 1.05-1.34 m above the main rig meet the chest.
-            body.center = new Vector3(0f, 0.5f, 0f);
-            body.height = 3f;
+            body.center = new Vector3(0f, 0.4f, 0f);
+            body.height = 1.8f;
             body.radius = 0.3f;
 
             Transform Part(string name, Transform parent, Vector3 local)
@@ -40,12 +43,12 @@ namespace Landfall.TABS
                 go.transform.localPosition = local;
                 return go.transform;
             }
-            Transform torso = Part("Torso", root.transform, new Vector3(0f, 0.35f, 0f));
+            Transform torso = Part("Torso", root.transform, new Vector3(0f, 0.75f, 0f));
             torso.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.6f, 0.3f);
             Transform head = Part("Head", torso, new Vector3(0f, 0.5f, 0f));
             head.gameObject.AddComponent<SphereCollider>().radius = 0.15f;
-            Transform footLeft = Part("FootLeft", root.transform, new Vector3(-0.15f, -0.95f, 0f));
-            Transform footRight = Part("FootRight", root.transform, new Vector3(0.15f, -0.95f, 0f));
+            Transform footLeft = Part("FootLeft", root.transform, new Vector3(-0.15f, -0.45f, 0f));
+            Transform footRight = Part("FootRight", root.transform, new Vector3(0.15f, -0.45f, 0f));
             Transform handRight = Part("HandRight", torso, new Vector3(0.3f, 0.05f, 0.3f));
             handRight.gameObject.AddComponent<HandRight>();
             Transform handLeft = Part("HandLeft", torso, new Vector3(-0.3f, 0.05f, 0.3f));
@@ -68,7 +71,7 @@ namespace Landfall.TABS
             data.characterForwardObject = Part("CharacterForward", root.transform, Vector3.zero);
             data.groundedMovementDirectionObject = Part("MovementDirection", root.transform, Vector3.zero);
             data.maxHealth = data.health = blueprint.health;
-            data.baseHeight = 1f;
+            data.baseHeight = 0.5f;
 
             var unit = root.AddComponent<Unit>();
             unit.unitBlueprint = blueprint;
