@@ -52,6 +52,7 @@ namespace Landfall.TABS
                 ["M2 Browning"] = Ranged("M2 Browning", round, 60f, 0.11f, 2.5f, 100, 200f),
                 ["Minigun"] = Ranged("Minigun", round, 45f, 0.04f, 5f, 200, 200f),
                 ["Tank Barrel"] = Ranged("Tank Barrel", shell, 60f, 6f, 0.8f, 1, 150f),
+                ["Mosin M91"] = Ranged("Mosin M91", bullet, 70f, 1.2f, 0.8f, 5, 200f),
             };
             foreach (GameObject w in weapons.Values) AddWeapon(w);
 
@@ -82,6 +83,13 @@ namespace Landfall.TABS
             var gatling = Unit("Gatling Gun", 700f, 1000, "Minigun", 1.3f);
             var tank = Unit("Tank", 3000f, 6000, "Tank Barrel", 2.2f);
             tank.massMultiplier = 40f;
+            // Machine guns make their holder lie down while firing, and the gunner carries the lay-down move.
+            weapons["MG-42"].AddComponent<LayDownWhileShooting>();
+            weapons["M2 Browning"].AddComponent<LayDownWhileShooting>();
+            GameObject layDown = Prefab("Lay Down");
+            layDown.AddComponent<Landfall.TABS.UnitEditor.SpecialAbility>().Entity.Name = "Lay Down";
+            layDown.AddComponent<LayDownWhileShooting>();
+            gunner.objectsToSpawnAsChildren = new[] { layDown };
 
             Faction Faction(string name, params UnitBlueprint[] units)
             {

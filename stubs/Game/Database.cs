@@ -24,6 +24,7 @@ namespace Landfall.TABS
     }
 
     /// <summary>A database entry's name, id and icon.</summary>
+    [Serializable]
     public class DatabaseEntity
     {
         static int nextID = 1000;

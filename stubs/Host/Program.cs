@@ -147,7 +147,15 @@ namespace Host
             GameEvents.Died += (unit, killer) => CheckDecided();
             Say(output, "placement: " + placements.Count + " orders");
             foreach (Placement p in placements)
-                if (p.Wall != null) Wall(p.Wall); else placed.Add(p.Spawn());
+                if (p.Wall != null) Wall(p.Wall);
+                else if (p.Weapon == null) placed.Add(p.Spawn());
+                else
+                {
+                    // Plug-ins add weapons in their first frames, so a unit made with a weapon is placed once the game runs.
+                    int slot = placed.Count;
+                    placed.Add(null);
+                    events.Add(new Timed { At = 0.1f, What = "unit creator: " + p.NewName + " with " + p.Weapon, Do = () => placed[slot] = p.Spawn() });
+                }
             events.Add(new Timed { At = start, What = "battle start", Do = () => ServiceLocator.GetService<GameStateManager>().EnterBattleState() });
             events.Sort((x, y) => x.At.CompareTo(y.At));
 

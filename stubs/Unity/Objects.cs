@@ -49,7 +49,21 @@ namespace UnityEngine
         {
             Object copy = CloneObject();
             copy.ResetIdentity();
+            CopySerializedClasses(copy);
             return copy;
+        }
+        /// <summary>As Unity's Instantiate: fields holding [Serializable] plain classes (not engine objects) get their own copies.</summary>
+        static void CopySerializedClasses(object target)
+        {
+            for (Type t = target.GetType(); t != null && t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object v = f.FieldType.IsValueType ? null : f.GetValue(target);
+                    if (v == null || v is Object || v.GetType().Assembly == typeof(object).Assembly || !v.GetType().IsDefined(typeof(SerializableAttribute), false)) continue;
+                    object own = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null);
+                    CopySerializedClasses(own);
+                    f.SetValue(target, own);
+                }
         }
         void ResetIdentity()
         {
@@ -61,31 +75,27 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            T copy = Instantiate(original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            t?.SetParent(parent, worldPositionStays);
-            return copy;
+            return Instantiate(original, t => t.SetParent(parent, worldPositionStays));
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T copy = Instantiate(original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (t != null)
+            return Instantiate(original, t =>
             {
                 if (parent != null) t.SetParent(parent, false);
                 t.SetPositionAndRotation(position, rotation);
-            }
-            return copy;
+            });
         }
-        public static Object Instantiate(Object original)
+        public static Object Instantiate(Object original) => Instantiate(original, (Action<Transform>)null);
+        /// <summary>As in Unity, a copy is placed (parent, position) before its behaviours wake and are enabled.</summary>
+        static T Instantiate<T>(T original, Action<Transform> place) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return go.CloneHierarchy();
-            if (original is Component c) return ((GameObject)c.gameObject.CloneHierarchy()).components[c.gameObject.components.IndexOf(c)];
+            if (original is GameObject go) return (T)(Object)go.CloneHierarchy(place);
+            if (original is Component c) return (T)(Object)((GameObject)c.gameObject.CloneHierarchy(place)).components[c.gameObject.components.IndexOf(c)];
             Object copy = original.CloneFresh();
             copy.name = original.name + "(Clone)";
-            return copy;
+            return (T)copy;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<T>(false).ToArray();
@@ -216,7 +226,7 @@ namespace UnityEngine
             return go;
         }
 
-        internal GameObject CloneHierarchy()
+        internal GameObject CloneHierarchy(Action<Transform> place = null)
         {
             var map = new Dictionary<Object, Object>();
             GameObject copy = CloneInto(map, null);
@@ -224,8 +234,11 @@ namespace UnityEngine
             foreach (Object o in map.Values)
                 if (o is Component c) Remap(c, map);
             copy.name = name + "(Clone)";
+            place?.Invoke(copy.transform);
             foreach (Object o in map.Values)
                 if (o is GameObject g && g.activeInHierarchy) Engine.ActivationChanged(g, true, onlyNew: true);
+            // A copy placed under an inactive parent sleeps, but its behaviours are known for when it wakes.
+            if (!copy.activeInHierarchy) Engine.ActivationChanged(copy, true, onlyNew: true);
             return copy;
         }
         GameObject CloneInto(Dictionary<Object, Object> map, Transform parent)
