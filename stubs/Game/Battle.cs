@@ -124,6 +124,7 @@ namespace Landfall.TABS
     public class BattleSystems : MonoBehaviour
     {
         readonly PreUpdateBarrier barrier = new PreUpdateBarrier();
+        readonly Dictionary<Unit, Unit> handed = new Dictionary<Unit, Unit>();
 
         void FixedUpdate()
         {
@@ -146,6 +147,11 @@ namespace Landfall.TABS
                 if (battle && e != null && e.EntityManager.Exists(e.Entity))
                     byEntity.TryGetValue(e.EntityManager.GetComponentData<HasTargetTag>(e.Entity).Target, out target);
                 if (target != null && target.Dead) target = null;
+                // The AI hands the unit a new target when its choice changes; in between, the unit keeps the target its data holds.
+                handed.TryGetValue(u, out Unit before);
+                Unit held = u.data.targetMainRig != null ? u.data.targetMainRig.GetComponentInParent<Unit>() : null;
+                handed[u] = target;
+                if (target == before && held != null && !held.Dead && held.Team != u.Team) target = held;
                 u.data.targetData = target?.data;
                 u.data.targetMainRig = target?.data.mainRig;
                 Act(u, target, e);
@@ -187,6 +193,7 @@ namespace Landfall.TABS
         {
             GeneralInput input = u.data.input;
             if (u.api.IsPossessed || !u.api.Active || u.data.mainRig.isKinematic) return;
+            u.api.SetMovementSpeed(1f, false);
             if (target == null) { input.inputDirection = Vector3.zero; return; }
             Vector3 to = target.data.mainRig.position - u.data.mainRig.position;
             Vector3 flat = new Vector3(to.x, 0f, to.z);

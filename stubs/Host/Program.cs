@@ -340,7 +340,8 @@ namespace Host
         {
             foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
                 Say(output, "unit " + u.name + " | " + u.Team + " | " + (u.Dead ? "dead" : "alive") + " | health " +
-                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) + " | at " + u.transform.position.ToString("F1"));
+                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) + " | at " + u.transform.position.ToString("F1") +
+                    (!u.Dead && u.data.targetData != null ? " | target " + u.data.targetData.unit.name + " #" + u.data.targetData.unit.GetInstanceID() : ""));
         }
     }
 }
