@@ -147,7 +147,15 @@ namespace Host
             GameEvents.Died += (unit, killer) => CheckDecided();
             Say(output, "placement: " + placements.Count + " orders");
             foreach (Placement p in placements)
-                if (p.Wall != null) Wall(p.Wall); else placed.Add(p.Spawn());
+                if (p.Wall != null) Wall(p.Wall);
+                else if (p.Weapon == null) placed.Add(p.Spawn());
+                else
+                {
+                    // Plug-ins add weapons in their first frames, so a unit made with a weapon is placed once the game runs.
+                    int slot = placed.Count;
+                    placed.Add(null);
+                    events.Add(new Timed { At = 0.1f, What = "unit creator: " + p.NewName + " with " + p.Weapon, Do = () => placed[slot] = p.Spawn() });
+                }
             events.Add(new Timed { At = start, What = "battle start", Do = () => ServiceLocator.GetService<GameStateManager>().EnterBattleState() });
             events.Sort((x, y) => x.At.CompareTo(y.At));
 
@@ -332,7 +340,8 @@ namespace Host
         {
             foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
                 Say(output, "unit " + u.name + " | " + u.Team + " | " + (u.Dead ? "dead" : "alive") + " | health " +
-                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) + " | at " + u.transform.position.ToString("F1"));
+                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) + " | at " + u.transform.position.ToString("F1") +
+                    (!u.Dead && u.data.targetData != null ? " | target " + u.data.targetData.unit.name + " #" + u.data.targetData.unit.GetInstanceID() : ""));
         }
     }
 }
