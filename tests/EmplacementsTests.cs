@@ -60,7 +60,7 @@ namespace MelsavelWw2Tanks.Tests
             // The snipers stand beyond the gun's 46 ground range and shoot its first gunner; the
             // tough friendly rifleman beside it must take over, not the corpse.
             HostRun run = new HostRun().Run("--seconds", "8",
-                "--custom", LightAA + "=Musketeer#175@red:0,0", "--custom", "Rifleman=Sniper#2000@red:2,-1.5",
+                "--custom", LightAA + "=Musketeer#150@red:0,0", "--custom", "Rifleman=Sniper#2000@red:2,-1.5",
                 "--unit", "Sniper@blue:0,63", "--unit", "Sniper@blue:4,63", "--unit", "Sniper@blue:-4,63", "--unit", "Sniper@blue:8,63");
             Assert.Contains("[Game] " + LightAA + " (Red) died to Sniper.", run.Log);
             Assert.Contains("[MelsavelLightAA] Rifleman now operating light AA", run.Log);

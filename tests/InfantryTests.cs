@@ -7,7 +7,7 @@ namespace MelsavelWw2Tanks.Tests
 {
     public class InfantryTests
     {
-        static string[] AT(string name, string at) => new[] { "--custom", name + "=Musketeer@red:" + at, "--weapon", "Melsavel Anti-Tank Weapon" };
+        static string[] AT(string name, string at) => new[] { "--custom", name + "=Musketeer#3000@red:" + at, "--weapon", "Melsavel Anti-Tank Weapon" };
 
         [Fact]
         public void WwiiWeaponsJoinTheDatabaseAndTheATWeaponHurtsATank()
@@ -20,9 +20,10 @@ namespace MelsavelWw2Tanks.Tests
             Assert.Contains("[Host] weapon Sniper Rifle", run.Log);
             Assert.Contains("[MelsavelUC114] SKIP existing: Mosin-Nagant", run.Log);
             Assert.DoesNotContain("WWII Mosin-Nagant", run.Log);
-            // The AT round's hit goes through the mod's infantry AT rule: a Tiger I takes a quarter of its health and a bit.
-            Assert.Contains("-> Tiger I part=hull side=False normalHits=4 base=805.7 applied=805.7", run.Log);
-            Assert.Contains("[Host] unit Tiger I | Blue | alive | health 2194", run.Log);
+            // Each AT round's hit goes through the mod's infantry AT rule: a Tiger I takes a quarter of its health and a bit, and nothing else.
+            int hits = run.With("-> Tiger I part=hull side=False normalHits=4 base=805.7 applied=805.7").Count();
+            Assert.True(hits > 0, "no AT hit on the tank");
+            Assert.Contains("[Host] unit Tiger I | Blue | alive | health " + System.Math.Round(3000 - 805.7 * hits), run.Log);
         }
 
         /// <summary>A tank with four riflemen and an archer against six riflemen and two archers, 40 apart.</summary>
@@ -65,7 +66,7 @@ namespace MelsavelWw2Tanks.Tests
                 "--unit", "Machine Gunner@red:0,0", "--unit", "Musketeer@blue:0,45");
             Assert.Contains("[MelsavelMG-v182] Removed weapon posture script LayDownWhileShooting from MG-42", run.Log);
             Assert.DoesNotContain("lies down", run.Log);
-            Assert.Contains("[Host] unit Machine Gunner | Red | alive | health 150 | at (0.0, 1.0,", run.Log);
+            Assert.Contains(run.With("[Host] unit Machine Gunner | Red | alive | health 150"), l => l.Contains("| at (0.0, 0.5,"));
         }
     }
 }

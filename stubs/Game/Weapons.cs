@@ -222,6 +222,13 @@ public class ProjectileHit : MonoBehaviour
 
     void Hit(RaycastHit hit, Vector3 direction)
     {
+        // The projectile's trigger collider touches what it hit: both sides get the contact, as in Unity.
+        Collider own = GetComponent<Collider>();
+        if (own != null)
+        {
+            gameObject.SendMessage("OnTriggerEnter", hit.collider);
+            hit.collider.gameObject.SendMessage("OnTriggerEnter", own);
+        }
         Damagable victim = hit.collider.GetComponentInParent<Damagable>();
         if (victim != null) victim.TakeDamage(damage, direction, owner, DamageType.Bullet);
         gameObject.SendMessage("OnProjectileHit", hit);

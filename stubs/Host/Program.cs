@@ -340,8 +340,9 @@ namespace Host
         {
             foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
                 Say(output, "unit " + u.name + " | " + u.Team + " | " + (u.Dead ? "dead" : "alive") + " | health " +
-                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) + " | at " + u.transform.position.ToString("F1") +
-                    (!u.Dead && u.data.targetData != null ? " | target " + u.data.targetData.unit.name + " #" + u.data.targetData.unit.GetInstanceID() : ""));
+                    u.data.health.ToString("F0", CultureInfo.InvariantCulture) +
+                    (!u.Dead && u.data.targetData != null ? " | target " + u.data.targetData.unit.name + " #" + u.data.targetData.unit.GetInstanceID() : "") +
+                    " | at " + u.transform.position.ToString("F1"));
         }
     }
 }
