@@ -76,7 +76,8 @@ namespace Landfall.TABS
             data.unit = unit;
             data.healthHandler = root.AddComponent<HealthHandler>();
             root.AddComponent<MovementHandler>().data = data;
-            root.AddComponent<RotationHandler>().data = data;
+            if (blueprint.wheeled) { rig.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ; root.AddComponent<WheelMovementHandler>().data = data; }
+            else root.AddComponent<RotationHandler>().data = data;
             var weapons = root.AddComponent<WeaponHandler>();
             weapons.data = data;
             data.weaponHandler = unit.WeaponHandler = weapons;

@@ -82,6 +82,7 @@ namespace Landfall.TABS
             var gatling = Unit("Gatling Gun", 700f, 1000, "Minigun", 1.3f);
             var tank = Unit("Tank", 3000f, 6000, "Tank Barrel", 2.2f);
             tank.massMultiplier = 40f;
+            tank.wheeled = true;
 
             Faction Faction(string name, params UnitBlueprint[] units)
             {

@@ -81,6 +81,8 @@ namespace Landfall.TABS
         public GameObject[] m_props = new GameObject[0];
         public List<IMovementComponent> MovementComponents = new List<IMovementComponent>();
         UnitBlueprint[] Riders = new UnitBlueprint[0];
+        /// <summary>A wheeled body yaws freely and is steered by its WheelMovementHandler instead of a RotationHandler.</summary>
+        internal bool wheeled;
 
         public int GetUnitCost(bool includeRiders = true) => cost + (includeRiders ? Riders.Where(r => r != null).Sum(r => r.GetUnitCost(true)) : 0);
 

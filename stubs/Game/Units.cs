@@ -219,8 +219,26 @@ public class PropItem : MonoBehaviour
     public UnitRig.GearType GearT;
 }
 
-/// <summary>Moves a wheeled unit; the stand-in units walk, so it only marks the kind.</summary>
-public class WheelMovementHandler : MonoBehaviour { }
+/// <summary>Steers a wheeled unit: its body yaws toward where it drives, or where it looks when it stands, at the turn speed.</summary>
+public class WheelMovementHandler : MonoBehaviour
+{
+    internal DataHandler data;
+    internal float turnSpeed = 90f;
+
+    void FixedUpdate()
+    {
+        if (data == null || data.Dead || data.mainRig == null || data.mainRig.isKinematic) return;
+        Vector3 drive = Vector3.ProjectOnPlane(data.input.inputDirection, Vector3.up);
+        Vector3 target = drive.sqrMagnitude > 0.01f ? drive : Vector3.ProjectOnPlane(data.characterForwardObject.forward, Vector3.up);
+        Vector3 forward = Vector3.ProjectOnPlane(data.mainRig.transform.forward, Vector3.up);
+        if (target.sqrMagnitude < 1e-4f || forward.sqrMagnitude < 1e-4f) return;
+        float error = Vector3.SignedAngle(forward, target, Vector3.up);
+        float limit = turnSpeed * Mathf.Deg2Rad;
+        Vector3 w = data.mainRig.angularVelocity;
+        w.y = Mathf.Clamp(error * Mathf.Deg2Rad * 4f, -limit, limit);
+        data.mainRig.angularVelocity = w;
+    }
+}
 
 namespace Landfall.TABS.AI
 {

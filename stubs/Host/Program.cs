@@ -31,6 +31,7 @@ namespace Host
   --possess N@T           possess the N-th placed unit (from 1) through the possess camera at T; --possess 0@T leaves
   --pause T+D             pause the game mode's time service from T for D seconds
   --new-battle T          load a new battle map at T (placed units are gone)
+  --reset T               reset the battle at T on the same map, as the game's reset does: the battle's units are removed, the placed army is placed again and the battle starts 1 s later
   --config SECTION/KEY=V  write a value into the plug-in's config file before it loads
   --list                  list each faction with its units (name, health, cost) after start
   --weapons               list the weapon database after start
@@ -129,6 +130,13 @@ namespace Host
                         events.Add(new Timed { At = at, What = "new battle", Do = () => { placed.Clear(); NewBattle(); } });
                         break;
                     }
+                    case "--reset":
+                    {
+                        float at = Num(Next());
+                        events.Add(new Timed { At = at, What = "battle reset", Do = () => ResetBattle(placed, placements) });
+                        events.Add(new Timed { At = at + 1f, What = "battle start", Do = () => ServiceLocator.GetService<GameStateManager>().EnterBattleState() });
+                        break;
+                    }
                     default: throw new ArgumentException("Unknown option " + a);
                 }
             }
@@ -201,6 +209,7 @@ namespace Host
             public Team Team;
             public float X, Z;
             public float[] Wall;
+            public UnitBlueprint Created; // the unit creator's clone, made once and placed again on a reset
 
             public static Placement Parse(string spec, string newName)
             {
@@ -223,7 +232,7 @@ namespace Host
                 if (NewName != null)
                 {
                     GameObject weapon = Weapon == null ? null : Database.GetWeapon(Weapon) ?? throw new ArgumentException("No weapon named " + Weapon);
-                    blueprint = UnitCreator.Create(blueprint, NewName, Health, weapon);
+                    blueprint = Created ?? (Created = UnitCreator.Create(blueprint, NewName, Health, weapon));
                 }
                 Quaternion facing = Quaternion.Euler(0f, Team == Team.Red ? 0f : 180f, 0f);
                 blueprint.Spawn(new Vector3(X, 0f, Z), facing, Team, out Unit unit);
@@ -255,6 +264,17 @@ namespace Host
             SceneManager.LoadScene("Battle");
             BattleScene.Build();
             ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
+            decided = false;
+        }
+
+        /// <summary>The game's battle reset: every unit goes, the placement state returns and the placed army is placed again.</summary>
+        static void ResetBattle(List<Unit> placed, List<Placement> placements)
+        {
+            foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>()) UnityEngine.Object.Destroy(u.gameObject);
+            placed.Clear();
+            ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
+            foreach (Placement p in placements)
+                if (p.Wall == null) placed.Add(p.Spawn());
             decided = false;
         }
 

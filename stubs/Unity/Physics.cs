@@ -669,6 +669,8 @@ namespace UnityEngine
             // Friction against what it rests on.
             if (n.y > 0.5f) { Vector3 flat = new Vector3(v.x, 0f, v.z); v -= flat * 0.1f; }
             body.velocity = v;
+            // The same friction turns against a spin about the upward axis.
+            if (n.y > 0.5f) body.angularVelocity -= new Vector3(0f, body.angularVelocity.y * 0.1f, 0f);
         }
 
         static void Report(Dictionary<(Collider, Collider), bool> now)
