@@ -86,6 +86,7 @@ namespace Landfall.TABS
             StockLooks.GatlingCart(gatling.UnitBase);
             var tank = Unit("Tank", 3000f, 6000, "Tank Barrel", 2.2f);
             tank.massMultiplier = 40f;
+            tank.wheeled = true;
             // Machine guns make their holder lie down while firing, and the gunner carries the lay-down move.
             weapons["MG-42"].AddComponent<LayDownWhileShooting>();
             weapons["M2 Browning"].AddComponent<LayDownWhileShooting>();
