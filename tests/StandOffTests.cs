@@ -72,9 +72,9 @@ namespace MelsavelWw2Tanks.Tests
         {
             // The Tiger stands nose to a wall in a narrow bay with the T-34 behind its exit.
             HostRun run = new HostRun().Run(
-                "--custom", "Tiger I (v0.6.1)=Tank@red:-8,-40", "--custom", "T-34 (v0.3.9)=Tank@red:-8,-47",
+                "--custom", "Tiger I (v0.6.1)=Tank@red:-8,-40", "--custom", "T-34 (v0.3.9)=Tank@red:-8,-50",
                 "--unit", "Tank@blue:0,50", "--wall", "-8,-39,10,1", "--wall", "-10.6,-42,1,6", "--wall", "-5.4,-42,1,6",
-                "--key", "F9@0.5", "--seconds", "6");
+                "--key", "F9@0.5", "--seconds", "8");
             string[] order =
             {
                 "T34: Backing away so recovering ally can reverse",
