@@ -209,6 +209,7 @@ namespace VallaTec
                 {
                     CreateEngineSmoke();
                 }
+                CreateHitFeedback327();
                 if (IsDiveBomber)
                 {
                     model.transform.localScale = new Vector3(1.25f, YakWeaveExitExtra315, 1.15f);

@@ -105,6 +105,7 @@ namespace UnityEngine
     }
 
     /// <summary>Counts live particles from emission and lifetime; draws nothing.</summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         internal bool playing, loopFlag = true, playOnAwakeFlag = true, emissionOn = true;
