@@ -210,7 +210,9 @@ public class ProjectileHit : MonoBehaviour
                     continue;
                 }
                 Unit unit = hit.collider.GetComponentInParent<Unit>();
-                if (unit != null && (unit == owner || unit.Dead)) continue;
+                // A projectile passes through its own side's units.
+                TeamHolder side = GetComponent<TeamHolder>();
+                if (unit != null && (unit == owner || unit.Dead || (side != null && unit.Team == side.team))) continue;
                 transform.position = hit.point;
                 Hit(hit, delta);
                 return;
