@@ -238,7 +238,7 @@ public class ProjectileHit : MonoBehaviour
     }
 }
 
-/// <summary>A blast: damage falling off with distance, and a push.</summary>
+/// <summary>A blast: damage falling off with distance, and a push; an owned blast spares its own side.</summary>
 public class Explosion : MonoBehaviour
 {
     public float damage = 100f;
@@ -259,6 +259,9 @@ public class Explosion : MonoBehaviour
         {
             Damagable victim = c.GetComponentInParent<Damagable>();
             if (victim == null || !done.Add(victim)) continue;
+            // A blast with an owner spares the owner's side.
+            Unit hurt = victim.GetComponent<Unit>();
+            if (ownUnit != null && hurt != null && hurt.Team == ownUnit.Team) continue;
             float fall = 1f - Mathf.Clamp01(Vector3.Distance(center, c.ClosestPoint(center)) / radius);
             DataHandler data = victim.GetComponent<DataHandler>();
             float amount = damage * fall + (data != null ? data.maxHealth * percentDamage * fall : 0f);
