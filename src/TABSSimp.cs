@@ -87,19 +87,12 @@ namespace VallaTec.TABSSimp
             internalObject.m_displayColor = new UnityEngine.Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255f, (rgb & 255) / 255f);
         }
 
-        /// <summary>Clones the named stock unit under a new name into this faction.</summary>
+        /// <summary>Clones the named stock unit under a new name into this faction, as the game's unit creator does.</summary>
         public ModUnit NewUnit(string name, string baseUnitName)
         {
             UnitBlueprint source = Utilities.GetUnit(baseUnitName);
             if (source == null) return null;
-            UnitBlueprint copy = UnityEngine.Object.Instantiate(source);
-            copy.name = name;
-            copy.Entity = source.Entity.Clone();
-            copy.Entity.GenerateNewID();
-            copy.Entity.Name = name;
-            copy.MovementComponents = new List<IMovementComponent>(source.MovementComponents);
-            copy.objectsToSpawnAsChildren = (GameObject[])source.objectsToSpawnAsChildren.Clone();
-            Mod.Database.AddUnit(copy);
+            UnitBlueprint copy = UnitCreator.Create(source, name, null, null);
             units.Add(copy);
             return new ModUnit(copy);
         }
