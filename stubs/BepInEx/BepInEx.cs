@@ -66,10 +66,8 @@ namespace BepInEx.Logging
         /// <summary>Written as BepInEx writes its console: level and source, then the text.</summary>
         public void Log(LogLevel level, object data) => UnityEngine.Debug.Log("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

@@ -72,7 +72,6 @@ namespace Landfall.TABS
         public float massMultiplier = 1f;
         public float movementSpeedMultiplier = 1f;
         public float turnSpeed = 360f;
-        public float attackRange = 2f;
         public TransformCatalog.RigType rigType = TransformCatalog.RigType.Humanoid;
         public GameObject UnitBase;
         public GameObject RightWeapon;
@@ -156,8 +155,6 @@ namespace Landfall.TABS
         readonly List<Faction> m_factions = new List<Faction>();
 
         public IEnumerable<GameObject> GetWeapons() => m_weapons.Values;
-        public IEnumerable<GameObject> GetProjectiles() => m_projectiles.Values;
-        public IEnumerable<UnitBlueprint> GetUnitBlueprints() => m_unitBlueprints.Values;
         public IEnumerable<Faction> GetFactions() => m_factions;
         public void AddUnit(UnitBlueprint blueprint) { m_unitBlueprints[blueprint.Entity.GUID] = blueprint; }
         public void AddFaction(Faction faction) { if (!m_factions.Contains(faction)) m_factions.Add(faction); }

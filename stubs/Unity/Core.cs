@@ -9,15 +9,10 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
         static float frameDelta, unscaledFrameDelta;
         public static float deltaTime => inFixedTimeStep ? fixedDeltaTime : frameDelta;
-        public static float unscaledDeltaTime => unscaledFrameDelta;
-        public static float smoothDeltaTime => frameDelta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime { get; internal set; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
@@ -56,7 +51,6 @@ namespace UnityEngine
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         public static void SetKey(KeyCode key, bool pressed) { if (pressed) wanted.Add(key); else wanted.Remove(key); }
-        public static void SetMouseButton(int button, bool pressed) => SetKey(KeyCode.Mouse0 + button, pressed);
         public static void SetAxis(string axis, float value) => axes[axis] = value;
 
         internal static void BeginFrame()
@@ -71,15 +65,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
         public static float GetAxisRaw(string axis) => axes.TryGetValue(axis, out float v) ? v : 0f;
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
-        public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -104,9 +91,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         /// <summary>The host sets it to a folder of its own.</summary>
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
-        public static string dataPath => AppContext.BaseDirectory;
         public static string version => "1.0";
-        public static string productName => "Stand-in";
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -120,7 +105,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception e) => Write(LogType.Exception, e);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }

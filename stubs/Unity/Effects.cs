@@ -18,11 +18,6 @@ namespace UnityEngine
             Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels));
             return true;
         }
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
@@ -38,12 +33,8 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
-        public bool mute { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying => startedAt >= 0f && clip != null && (loop || Time.time - startedAt < clip.length / Math.Max(0.01f, Math.Abs(pitch)));
         public float time => isPlaying ? Time.time - startedAt : 0f;
         public void Play() => startedAt = Time.time;
@@ -73,17 +64,7 @@ namespace UnityEngine
     {
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t));
-            return keys[keys.Length - 1].value;
-        }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => Linear(t0, v0, t1, v1);
     }
 
     public struct GradientColorKey
@@ -116,9 +97,6 @@ namespace UnityEngine
         int emitted;
 
         public bool isPlaying => playing;
-        public bool isStopped => !playing;
-        public bool isEmitting => playing && emissionOn;
-        public int particleCount => Math.Min(maxCount, emitted);
         public void Play() => playing = true;
         public void Play(bool withChildren) => playing = true;
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -135,7 +113,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         public struct MinMaxCurve
         {
@@ -220,9 +197,7 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public float speed { get; set; } = 1f;
-        public void SetBool(string name, bool value) { }
         public void SetFloat(string name, float value) { }
-        public void SetTrigger(string name) { }
     }
 }
 
@@ -249,8 +224,6 @@ namespace UnityEngine.SceneManagement
         internal int id;
         public string name { get; internal set; }
         public int handle => id;
-        public int buildIndex => id;
-        public bool isLoaded => id != 0;
         public bool IsValid() => id != 0;
         public static bool operator ==(Scene a, Scene b) => a.id == b.id;
         public static bool operator !=(Scene a, Scene b) => a.id != b.id;
@@ -265,8 +238,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static int sceneCount => 1;
-        public static Scene GetActiveScene() => active;
 
         internal static Scene SceneOf(GameObject go) => go.transform.root.gameObject.persistent ? keep : active;
 
@@ -294,6 +265,5 @@ namespace UnityEngine.Assertions
 {
     public static class Assert
     {
-        public static void IsTrue(bool condition) { if (!condition) throw new Exception("Assertion failed"); }
     }
 }

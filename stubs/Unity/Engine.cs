@@ -330,7 +330,6 @@ namespace UnityEngine
         }
 
         /// <summary>Every live root object, for the host's listing.</summary>
-        public static GameObject[] Roots() => objects.Where(g => !g.destroyed && g.transform.parent == null).ToArray();
     }
 
     public class YieldInstruction { }

@@ -37,8 +37,6 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public RectOffset padding { get; set; } = new RectOffset();
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * 8f, 20f);
     }
 
     public class RectOffset
@@ -69,13 +67,11 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         /// <summary>Text drawn in the last frame, in drawing order.</summary>
-        public static IReadOnlyCollection<string> LastFrame => shown;
 
         internal static void BeginFrame() => frame = new List<string>();
 
@@ -100,7 +96,6 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Text(position, text);
         public static void Label(Rect position, GUIContent content) => Text(position, content?.text);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Text(position, content?.text);
-        public static bool Button(Rect position, string text) { Text(position, text); return false; }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode mode) { }
     }
@@ -110,6 +105,5 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static void RotateAroundPivot(float angle, Vector2 pivot) { }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { }
     }
 }

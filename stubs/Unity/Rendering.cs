@@ -23,7 +23,6 @@ namespace UnityEngine
             if (!shaders.TryGetValue(name, out Shader s)) shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -49,15 +48,10 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => properties[name] = c;
         public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float f) => properties[name] = f;
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInt(string name, int i) => properties[name] = (float)i;
         public void SetTexture(string name, Texture t) => properties[name] = t;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? v as Texture : null;
         public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => properties.TryGetValue("tag:" + tag, out object v) ? (string)v : "";
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         protected override Object CloneObject() => new Material(this);
     }
 
@@ -68,7 +62,6 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => values[name] = c;
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float f) => values[name] = f;
-        public bool isEmpty => values.Count == 0;
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             values.Clear();
@@ -82,7 +75,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -108,11 +100,6 @@ namespace UnityEngine
             }
         }
         public void SetPixels32(Color32[] colors) { if (colors.Length >= pixels.Length) Array.Copy(colors, pixels, pixels.Length); }
-        public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -213,7 +200,6 @@ namespace UnityEngine
         public Mesh() { }
         public bool isReadable => true;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public int vertexCount => verts.Length;
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
@@ -225,13 +211,11 @@ namespace UnityEngine
             set { while (submeshes.Count < value) submeshes.Add(new int[0]); while (submeshes.Count > value && value > 0) submeshes.RemoveAt(submeshes.Count - 1); }
         }
         public Bounds bounds { get; set; }
-        public Rendering.IndexFormat indexFormat { get; set; }
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); submeshes[submesh] = (int[])t.Clone(); }
         public void SetTriangles(int[] t, int submesh, bool calculateBounds) { SetTriangles(t, submesh); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
@@ -246,8 +230,6 @@ namespace UnityEngine
         }
         public void RecalculateNormals() => normals = verts.Select(v => v.normalized).ToArray();
         public void RecalculateTangents() => tangents = new Vector4[verts.Length];
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         protected override Object CloneObject()
         {
             var m = new Mesh { verts = (Vector3[])verts.Clone(), normals = normals, uv = uv, colors = colors, bounds = bounds };
@@ -326,11 +308,9 @@ namespace UnityEngine
         Material[] mats = { Material.Default };
         bool enabledFlag = true;
         public bool enabled { get => enabledFlag; set => enabledFlag = value; }
-        public bool isVisible => enabledFlag && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
         public Material material
@@ -387,8 +367,6 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
     }
 
     public struct LOD
@@ -402,14 +380,11 @@ namespace UnityEngine
     {
         LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
-        public int lodCount => lods.Length;
     }
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.vertices = sharedMesh.vertices; }
         public override Bounds bounds
         {
@@ -426,8 +401,6 @@ namespace UnityEngine
         Vector3[] points = new Vector3[2];
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 p) { if (index >= 0 && index < points.Length) points[index] = p; }
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] p) { positionCount = p.Length; Array.Copy(p, points, p.Length); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -436,9 +409,7 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
     }
 
     public class TrailRenderer : Renderer
@@ -450,8 +421,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public void Clear() { }
@@ -482,12 +451,7 @@ namespace UnityEngine
         }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         /// <summary>Perspective projection of the camera's transform; z is the depth in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -496,18 +460,12 @@ namespace UnityEngine
             float z = Math.Abs(l.z) < 1e-5f ? 1e-5f : l.z;
             return new Vector3(Screen.width * 0.5f + l.x / z * f, Screen.height * 0.5f + l.y / z * f, l.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            Vector3 s = WorldToScreenPoint(p);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
-        }
         public Vector3 ScreenToWorldPoint(Vector3 s)
         {
             float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             return transform.TransformPoint(new Vector3((s.x - Screen.width * 0.5f) / f * s.z, (s.y - Screen.height * 0.5f) / f * s.z, s.z));
         }
         public Ray ScreenPointToRay(Vector3 s) => new Ray(transform.position, ScreenToWorldPoint(new Vector3(s.x, s.y, 1f)) - transform.position);
-        public Ray ViewportPointToRay(Vector3 v) => ScreenPointToRay(new Vector3(v.x * Screen.width, v.y * Screen.height, 1f));
     }
 }
 
