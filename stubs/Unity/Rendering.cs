@@ -11,7 +11,6 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
 
     public class Shader : Object
     {
@@ -460,18 +459,11 @@ namespace UnityEngine
             float z = Math.Abs(l.z) < 1e-5f ? 1e-5f : l.z;
             return new Vector3(Screen.width * 0.5f + l.x / z * f, Screen.height * 0.5f + l.y / z * f, l.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s)
-        {
-            float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return transform.TransformPoint(new Vector3((s.x - Screen.width * 0.5f) / f * s.z, (s.y - Screen.height * 0.5f) / f * s.z, s.z));
-        }
-        public Ray ScreenPointToRay(Vector3 s) => new Ray(transform.position, ScreenToWorldPoint(new Vector3(s.x, s.y, 1f)) - transform.position);
     }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }
