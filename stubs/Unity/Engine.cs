@@ -101,24 +101,27 @@ namespace UnityEngine
             if (value) Wake(b); else Sleep(b);
         }
 
-        internal static void ActivationChanged(GameObject go, bool active, bool onlyNew = false)
+        internal static void ActivationChanged(GameObject go, bool active)
         {
             foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if (active && b.gameObject.activeInHierarchy)
-                {
-                    if (onlyNew && !behaviours.Contains(b)) { behaviours.Add(b); behavioursDirty = true; }
-                    Wake(b);
-                }
+                if (active && b.gameObject.activeInHierarchy) Wake(b);
                 else if (!active)
                 {
                     Sleep(b);
                     coroutines.RemoveAll(r => r.owner == b);
                 }
             }
-            if (onlyNew)
-                foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour>(true))
-                    if (!behaviours.Contains(b)) { behaviours.Add(b); behavioursDirty = true; }
+        }
+
+        /// <summary>Registers a copied hierarchy's behaviours; those active in the hierarchy wake.</summary>
+        internal static void Adopt(GameObject root)
+        {
+            foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                if (!behaviours.Contains(b)) { behaviours.Add(b); behavioursDirty = true; }
+                if (b.gameObject.activeInHierarchy) Wake(b);
+            }
         }
 
         internal static void ChildrenChanged(Transform parent)

@@ -232,10 +232,7 @@ namespace UnityEngine
                 if (o is Component c) Remap(c, map);
             copy.name = name + "(Clone)";
             place?.Invoke(copy.transform);
-            foreach (Object o in map.Values)
-                if (o is GameObject g && g.activeInHierarchy) Engine.ActivationChanged(g, true, onlyNew: true);
-            // A copy placed under an inactive parent sleeps, but its behaviours are known for when it wakes.
-            if (!copy.activeInHierarchy) Engine.ActivationChanged(copy, true, onlyNew: true);
+            Engine.Adopt(copy);
             return copy;
         }
         GameObject CloneInto(Dictionary<Object, Object> map, Transform parent)
