@@ -341,6 +341,8 @@ namespace VallaTec
                 nativeBodies[i].isKinematic = true;
             }
             MelsavelTacticsCompatibility.Enforce(owner);
+            MonoBehaviour[] activeBeforeIsolation = GetComponentsInChildren<MonoBehaviour>(true)
+                .Where(m => m != null && m.enabled).ToArray();
             IsolateNativeMovement();
             nativeColliders = GetComponentsInChildren<Collider>(true);
             oldColliderStates = new bool[nativeColliders.Length];
@@ -359,6 +361,7 @@ namespace VallaTec
                 }
             }
             // v27 renderer-only proxy; hull/shell carried by this transform.
+            HidePendingVisual030();
             foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
             {
                 if (r != null)
@@ -383,6 +386,27 @@ namespace VallaTec
             if (mesh == null)
             {
                 Debug.LogError(Log + "Model unavailable; disabling carrier to avoid invisible vehicle.");
+                for (int i = 0; i < nativeBodies.Length; i++)
+                {
+                    if (nativeBodies[i] != null)
+                    {
+                        nativeBodies[i].isKinematic = oldBodyKinematic[i];
+                    }
+                }
+                for (int i = 0; i < nativeColliders.Length; i++)
+                {
+                    if (nativeColliders[i] != null)
+                    {
+                        nativeColliders[i].enabled = oldColliderStates[i];
+                    }
+                }
+                foreach (MonoBehaviour mb in activeBeforeIsolation)
+                {
+                    if (mb != null)
+                    {
+                        mb.enabled = true;
+                    }
+                }
                 enabled = false;
                 return;
             }

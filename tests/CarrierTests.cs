@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -49,6 +50,18 @@ namespace MelsavelWw2Tanks.Tests
             // The crew MG fires; a 75-damage musket ball on the hull does 7.5.
             Assert.True(run.Has("v293 mounted MG opened fire on B"), run.Log);
             Assert.True(run.Has("[Melsavel251-112] Bullet armor: 75.0 incoming -> 7.5 HP"), run.Log);
+        }
+
+        /// <summary>Without its model the carrier hands the unit back to the game: it walks and bullets reach it.</summary>
+        [Fact]
+        public void WithoutItsModelTheCarrierLeavesTheUnitToTheGame()
+        {
+            var run = new HostRun();
+            File.Delete(Path.Combine(run.Root, "BepInEx", "plugins", "MelsavelWw2Tanks", "Models", "SdKfz251AusfD.obj"));
+            run.Run("--seconds", "15", "--report", "--custom", Carrier + "=Peasant#1000@red:0,-30", "--unit", "Musketeer@blue:0,30");
+            string carrier = run.With("[Host] unit " + Carrier).Single();
+            Assert.DoesNotContain("health 1000", carrier);
+            Assert.DoesNotContain("at (0.0, 0.5, -30.0)", carrier);
         }
     }
 }
