@@ -416,7 +416,7 @@ namespace VallaTec
             float anticipation = Mathf.Clamp(dist / (closureSpeed * 2f), 0.12f, 1.6f);
             Vector3 leadPoint = tPos + tFwd * target.speed * anticipation;
             // This dot is positive when this plane sits behind the target.
-            float dot = dist > 0.01f ? Vector3.Dot(tFwd, (Center - tPos) / dist) : 0f;
+            float dot = dist > 0.01f ? Vector3.Dot(tFwd, (tPos - Center) / dist) : 0f;
             if (dot >= RearDotThreshold)
             {
                 // From behind, the plane aims short of the lead point by 24% of the distance, at
