@@ -160,7 +160,7 @@ namespace VallaTec {
                 Collider col = hits[i].collider;
                 // Skips the unit's own colliders and moving physics bodies, so only static or
                 // kinematic ground counts.
-                if (col == null || col.transform.IsChildOf(transform)) continue;
+                if (col == null || col.transform.IsChildOf(transform) || col.transform.IsChildOf(model.transform)) continue;
                 if (col.attachedRigidbody != null && !col.attachedRigidbody.isKinematic) continue;
                 // Rejects surfaces with normal.y under 0.55 (steeper than about 57 degrees). The
                 // hits come unsorted, so the model moves for each nearer hit and ends at the
