@@ -112,7 +112,7 @@ namespace VallaTec
                     // out with.
                     float run = 2f * Mathf.Max(0f, trackBounds[side].size.z - 2f * r), total = run + 2f * Mathf.PI * r;
                     g.TrackPitch = total / Mathf.Max(1f, Mathf.Round(total / Pitch));
-                    g.Mat = renderer.sharedMaterial;
+                    g.Mat = renderer.material;
                     bool hadTexture = g.Mat.mainTexture != null;
                     g.Mat.mainTexture = TreadTexture();
                     g.Mat.mainTextureScale = Vector2.one;
