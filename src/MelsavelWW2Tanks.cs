@@ -40,7 +40,7 @@ public sealed class MelsavelWW1GameRound352 : MonoBehaviour {
         }
         // The two-point line is used only when the shared visual failed. FixedUpdate keeps it as a
         // 1-unit streak behind the round.
-        if (!added353 && tracerMaterial != null) { round.tracer = bullet.AddComponent<LineRenderer>(); round.tracer.sharedMaterial = tracerMaterial; round.tracer.useWorldSpace = true; round.tracer.positionCount = 2; round.tracer.startWidth = 0.027f; round.tracer.endWidth = 0.005f; round.tracer.SetPosition(0, from); round.tracer.SetPosition(1, from); }
+        if (!added353 && tracerMaterial != null) { GameObject streak = new GameObject("MelsavelWW1_TABSVisualRound353Line"); streak.transform.SetParent(bullet.transform, false); round.tracer = streak.AddComponent<LineRenderer>(); round.tracer.sharedMaterial = tracerMaterial; round.tracer.useWorldSpace = true; round.tracer.positionCount = 2; round.tracer.startWidth = 0.027f; round.tracer.endWidth = 0.005f; round.tracer.SetPosition(0, from); round.tracer.SetPosition(1, from); }
     }
 
     private void FixedUpdate() {
