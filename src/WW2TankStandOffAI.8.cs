@@ -421,7 +421,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
             if (dir.sqrMagnitude < 0.01f || BlockedReturnLaneAhead0931227(anchor.position, dir)
                 || RepeatedFailedRoute0931(anchor.position + dir.normalized * 3.2f, dir)
                 || FailurePenalty(anchor.position + dir.normalized * 3.2f, dir) > DrivingAlignmentDegrees090
-                || FriendlyInLane(Horizontal(anchor.forward), 7f, 0.65f) != null) return false;
+                || FriendlyInLane(dir.normalized, 7f, 0.65f) != null) return false;
             Vector3 p = anchor.position + dir * 4.25f;
             if (!DrivableShortGround079(dir) || !CorridorClear(anchor.position, p, false)
                 || !HullPoseClear(p, dir) || !HullLinkClear(anchor.position, p)
