@@ -85,7 +85,8 @@ namespace VallaTec
             }
             foreach (MelsavelFighterAI aircraft in MelsavelFighterAI.Aircraft)
             {
-                if (aircraft == null || !aircraft.IsFlying)
+                if (aircraft == null || !aircraft.IsFlying
+                    || (aircraft.AircraftUnit != null && aircraft.AircraftUnit.Team == owner.Team))
                 {
                     continue;
                 }

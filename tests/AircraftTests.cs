@@ -51,6 +51,16 @@ namespace MelsavelWw2Tanks.Tests
         }
 
         [Fact]
+        public void TwinAAGunSparesAFriendlyFighterInItsLineOfFire()
+        {
+            HostRun run = new HostRun().Run("--seconds", "30", "--report",
+                "--custom", Custom(Bomber, "#5000", "red:0,-20"),
+                "--custom", Custom(Spitfire, "#806", "blue:5,20"),
+                "--custom", Custom(TwinAA, "", "blue:0,20"));
+            Assert.Contains("health 806", run.With("[Host] unit " + Spitfire).Single());
+        }
+
+        [Fact]
         public void AircraftConfigSwitchesOffPilotStylesAndTeamwork()
         {
             HostRun run = new HostRun().Run("--seconds", "2",
