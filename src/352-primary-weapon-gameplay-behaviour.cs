@@ -275,7 +275,7 @@ namespace VallaTec
         {
             // FixedUpdate only keeps up a hold that Update started. It never starts one.
             if (!holding354) return;
-            if (!Live(owner) || !Live(target) || MelsavelBattlePhase.Current != 1) { ReleaseHold354(); return; }
+            if (!Live(owner) || !Live(target) || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) { ReleaseHold354(); return; }
             Hold354();
         }
         private void OnDisable() { ReleaseHold354(); target = null; wasInBattle = false; }
@@ -293,7 +293,7 @@ namespace VallaTec
                 return;
             }
             // Phase 1 is treated as battle. Any other phase drops the target and the hold.
-            if (MelsavelBattlePhase.Current != 1) { target = null; wasInBattle = false; ReleaseHold354(); return; }
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) { target = null; wasInBattle = false; ReleaseHold354(); return; }
             // On the first battle frame, a search and a shot are both allowed at once.
             if (!wasInBattle)
             {

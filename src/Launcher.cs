@@ -62,7 +62,7 @@ namespace VallaTec {
             }
             // When the keys are disabled or the phase is anything but 1, the speed is released on
             // every frame. Leaving the battle therefore returns time to normal.
-            if (!battleTimeEnabled.Value || MelsavelBattlePhase.Current != 1) {
+            if (!battleTimeEnabled.Value || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) {
                 ReleaseBattleSpeed();
                 return;
             }

@@ -68,7 +68,7 @@ if(!(deadOwner&&testVisual382!=null&&testVisual382.PreserveTestWreck383())&&mesh
 if(owner!=null&&owner.data!=null&&owner.data.Dead)
     CreateDestroyedWreck09312113(transform.position);
 Debug.LogWarning(Log+"Owner dead or missing; releasing riders for cleanup. Net displacement="+farthestDistanceFromOrigin.ToString("F1"));ReleaseAll();enabled=false;return;}
-if(MelsavelBattlePhase.Current!=1)return;
+if(MelsavelBattlePhase.Current!=MelsavelBattlePhase.Battle)return;
 if(testTank378){return;}
 // Watchdog: riders aboard, 3s past departure, and less than 1u from the departure origin.
 if(deliveryStarted304&&!completedDrop&&!dismounting&&passengers.Count>0&&Time.time>departureAt+3f&&farthestDistanceFromOrigin<1f&&Time.time>=nextDriveNotice)ReportDriveProblem("no physical progress; last state="+drivingStatus);
@@ -229,7 +229,7 @@ void FixedUpdate(){
 // Refresh the test tank's colliders in FixedUpdate as well as in Update.
 if(testTank378)RefreshTestTankColliders381();
 // While unloading, the carrier does not move.
-if(!Live(owner)||MelsavelBattlePhase.Current!=1||dismounting)return;
+if(!Live(owner)||MelsavelBattlePhase.Current!=MelsavelBattlePhase.Battle||dismounting)return;
 if(testTank378){
  if(!EnsureBattleGround416())return;
  // A possessed hull keeps owning the controls even while its pose is unsupported.

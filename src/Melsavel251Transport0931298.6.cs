@@ -167,7 +167,7 @@ namespace VallaTec
             // Test vehicles return here, so they neither leave a wreck nor reach ReleaseAll.
             if (testTank378) return;
             // A wreck is made only when the owner is dead and MelsavelBattlePhase.Current is 1.
-            if (!wreckCreated09312113 && owner != null && owner.data != null && owner.data.Dead && MelsavelBattlePhase.Current == 1) CreateDestroyedWreck09312113(transform.position);
+            if (!wreckCreated09312113 && owner != null && owner.data != null && owner.data.Dead && MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle) CreateDestroyedWreck09312113(transform.position);
             ReleaseAll();
         }
     }

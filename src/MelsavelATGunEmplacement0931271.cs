@@ -346,7 +346,7 @@ namespace VallaTec
             // Probes run at most every 0.2 seconds of unscaled time, so timescale changes do not
             // affect them.
             if (!immediate && now < nextGroundCheck060) return;
-            if (!immediate && carriageGrounded060 && !drifted && phase == 1 && now >= settleUntil060) return; // prep/battle state changes still re-seat.
+            if (!immediate && carriageGrounded060 && !drifted && phase == MelsavelBattlePhase.Battle && now >= settleUntil060) return; // prep/battle state changes still re-seat.
             nextGroundCheck060 = now + 0.2f;
 
             float referenceY = owner.transform.position.y; float centreGround;
@@ -473,7 +473,7 @@ namespace VallaTec
             if (operatorKilled115) return;
             RefreshCarriageGround060(false);
             // Anchoring, loaders and firing happen only in phase 1.
-            if (MelsavelBattlePhase.Current != 1) return;
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             FreezeNativeUnit();
             UpdateLoader0931285();
             if (!Live(target)) target = null;

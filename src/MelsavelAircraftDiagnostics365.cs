@@ -73,7 +73,7 @@ namespace VallaTec {
         private static void EndWindow(string reason) {
             // Writes only while a window is open, then drops the records so the next window starts
             // empty.
-            if (lastPhase != 1) return;
+            if (lastPhase != MelsavelBattlePhase.Battle) return;
             Line("OBSERVATION_END reason=" + reason + " duration=" + F(Time.time - startTime) + " uniqueObserved=" + records.Count);
             foreach (var pair in records) {
                 var r = pair.Value;
@@ -96,7 +96,7 @@ namespace VallaTec {
                     // The old window closes before the new phase is stored, so its summary is
                     // written under the old round number.
                     EndWindow("phaseChange"); lastPhase = p;
-                    if (p == 1) {
+                    if (p == MelsavelBattlePhase.Battle) {
                         round++; startTime = Time.time; nextSample = 0f;
                         Line("OBSERVATION_BEGIN phase=1 scope=three_shared_fighters");
                     }

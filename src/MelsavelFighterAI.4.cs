@@ -227,7 +227,7 @@ namespace VallaTec
                     " type=" + HitFeedbackType327() + " phase=" + phase);
                 // Only phase 1 lifts the plane now. In other phases it stays at its placement pose
                 // with speed 0.
-                if (phase == 1) BeginFlight();
+                if (phase == MelsavelBattlePhase.Battle) BeginFlight();
             }
             catch (Exception ex)
             {
@@ -305,7 +305,7 @@ namespace VallaTec
             int phase = MelsavelBattlePhase.Current;
             // Flight resumes only in phase 1 and only if the unit is within 0.5 m (0.25 squared)
             // of where it was flying.
-            bool keepFlight = phase == 1 &&
+            bool keepFlight = phase == MelsavelBattlePhase.Battle &&
                 (transform.position - flightPosition).sqrMagnitude <= 0.25f;
             if (!keepFlight)
             {

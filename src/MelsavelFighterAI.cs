@@ -108,7 +108,7 @@ namespace VallaTec
                 // crashed, in battle phase 1, before visualBoostUntil370. Clearing the loop toggle
                 // switches it off at once.
                 return BfArcadeLoop370 && testProfile == SharedFighterProfile.Bf109 && flightStarted && !crashed &&
-                    MelsavelBattlePhase.Current == 1 && Time.time < visualBoostUntil370;
+                    MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle && Time.time < visualBoostUntil370;
             }
         }
 

@@ -21,7 +21,7 @@ namespace VallaTec
         private bool battleStarted,groundSnapped;
         internal static readonly List<MelsavelLightAACrewGun0931257> ActiveGuns=new List<MelsavelLightAACrewGun0931257>();
 
-        internal bool IsOperationalForAir203{get{return enabled&&Live(operatorUnit)&&MelsavelBattlePhase.Current==1;}}
+        internal bool IsOperationalForAir203{get{return enabled&&Live(operatorUnit)&&MelsavelBattlePhase.Current==MelsavelBattlePhase.Battle;}}
         internal Unit Operator203{get{return operatorUnit;}}
         internal int TeamId203{get{return friendlyTeamId;}}
         internal Vector3 ThreatPosition203{get{return Muzzle;}}
@@ -341,7 +341,7 @@ namespace VallaTec
         private void LateUpdate()
         {
             SnapToGround();
-            if(MelsavelBattlePhase.Current!=1)
+            if(MelsavelBattlePhase.Current!=MelsavelBattlePhase.Battle)
             {
                 // Once the battle has started, the gun survives a phase change shorter than 0.18
                 // s. After that it frees its operator and destroys itself.

@@ -342,7 +342,7 @@ namespace VallaTec {
                 return;
             }
             // Targets are scanned and fired on only while MelsavelBattlePhase.Current is 1.
-            if (MelsavelBattlePhase.Current != 1) return;
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             if (!IsLive(target)) target = null;
             if (Time.time >= nextTargetScan) {
                 nextTargetScan = Time.time + 0.25f;

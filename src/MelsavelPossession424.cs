@@ -354,7 +354,7 @@ namespace VallaTec
         private bool ShouldExit()
         {
             // The session also ends outside battle phase 1.
-            if (!Launcher.Possession424.Value || Owner == null || Owner.data == null || Owner.data.Dead || view == null || sight == null || !sight.isActiveAndEnabled || hull == null || gun == null || MelsavelBattlePhase.Current != 1) return true;
+            if (!Launcher.Possession424.Value || Owner == null || Owner.data == null || Owner.data.Dead || view == null || sight == null || !sight.isActiveAndEnabled || hull == null || gun == null || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return true;
             GameModeService service = ServiceLocator.GetService<GameModeService>();
             BaseGameMode mode = service != null ? service.CurrentGameMode : null;
             return mode == null || mode.MatchOver;

@@ -376,7 +376,7 @@ public static class MelsavelShermanObj {
         // Parsing waits frame by frame while the battle phase is 1, then loads one file per step
         // to spread the work.
         foreach(var file in files){
-            while(MelsavelBattlePhase.Current==1)yield return null;
+            while(MelsavelBattlePhase.Current==MelsavelBattlePhase.Battle)yield return null;
             // A failed file is logged and skipped. ready counts only files that gave at least one
             // mesh.
             try{var parts=GetMeshes(Path.Combine(folder,file));if(parts!=null&&parts.Count>0)ready++;else UnityEngine.Debug.LogWarning("[MelsavelSpawn030] Visual cache missing: "+file);}

@@ -20,7 +20,7 @@ public sealed class MelsavelWW1GameRound352 : MonoBehaviour {
     internal static void Fire(Unit owner, Vector3 from, Vector3 direction, float hpDamage, float gameRange) {
         // A near-zero direction cannot be normalized into a usable rotation. Rounds are also
         // refused outside battle phase 1.
-        if (owner == null || direction.sqrMagnitude < 0.01f || MelsavelBattlePhase.Current != 1) { return; }
+        if (owner == null || direction.sqrMagnitude < 0.01f || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) { return; }
         GameObject bullet = new GameObject("MelsavelWW1_TABSVisualRound353"); bullet.transform.position = from; bullet.transform.rotation = Quaternion.LookRotation(direction.normalized);
         MelsavelWW1GameRound352 round = bullet.AddComponent<MelsavelWW1GameRound352>();
         // The round lives at most 0.6 s. At 175 units/s that caps travel near 105 units, even when
@@ -46,7 +46,7 @@ public sealed class MelsavelWW1GameRound352 : MonoBehaviour {
     private void FixedUpdate() {
         // Rounds die with their shooter, when the battle phase leaves 1, at expiry, or when range
         // runs out.
-        if (shooter == null || shooter.data == null || shooter.data.Dead || MelsavelBattlePhase.Current != 1 || Time.time >= expiry || remaining <= 0f) { Destroy(gameObject); return; }
+        if (shooter == null || shooter.data == null || shooter.data.Dead || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || Time.time >= expiry || remaining <= 0f) { Destroy(gameObject); return; }
         Vector3 start = transform.position;
         // Each step is clamped to the range left. For example, 175 × 0.02 s gives 3.5 per step,
         // but with 2 left the last step is 2.

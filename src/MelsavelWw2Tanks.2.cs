@@ -21,7 +21,7 @@ namespace VallaTec
         {
             // Any exit from phase 1, or death, lifts the freeze instead of leaving the unit
             // pinned.
-            if (owner == null || owner.data == null || owner.data.Dead || MelsavelBattlePhase.Current != 1) { if (rig != null) Release(); return; }
+            if (owner == null || owner.data == null || owner.data.Dead || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) { if (rig != null) Release(); return; }
             // Only the freeze bits that were not already set are recorded, so a later Release
             // keeps constraints that someone else set.
             if (rig == null && owner.data.mainRig != null) { rig = owner.data.mainRig; added = (RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ) & ~rig.constraints; rig.constraints |= added; }
@@ -38,7 +38,7 @@ namespace VallaTec
         void Awake() { soldier = GetComponent<Landfall.TABS.Unit>(); }
         void FixedUpdate()
         {
-            if (soldier == null || soldier.data == null || soldier.data.Dead || soldier.IsRider || MelsavelBattlePhase.Current != 1) return;
+            if (soldier == null || soldier.data == null || soldier.data.Dead || soldier.IsRider || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle) return;
             var data = soldier.data; MonoBehaviour[] parts;
             // The scan reruns only after the children change. It skips components whose nearest
             // Unit is another unit, such as a mount or rider.

@@ -129,7 +129,7 @@ namespace VallaTec
             // The StuG always participates in the shared route, wall, traffic
             // and combat-pivot pipeline, whatever the movement hooks say.
             if ((MelsavelTankMovementHooks.Enabled || Kind == WW2TankKind.StuGIII) &&
-                MelsavelBattlePhase.Current == 1 && isActiveAndEnabled && !dead &&
+                MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle && isActiveAndEnabled && !dead &&
                 anchor != null && body != null && !body.isKinematic &&
                 !IsUnderPlayerControl232())
             {
@@ -258,7 +258,7 @@ namespace VallaTec
             // have passed.
             if (ai179GlobalPlanPending)
             {
-                if (!hasTarget || MelsavelBattlePhase.Current != 1 ||
+                if (!hasTarget || MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                     !GlobalRouteTest121 || !AdvancedNavigationEnabled)
                 {
                     ai179GlobalPlanPending = false;
@@ -331,7 +331,7 @@ namespace VallaTec
                 currentThrottle = 0f;
                 // Without a usable target the StuG holds. The progress sample is reset so idle
                 // time does not count as a stall.
-                if (MelsavelBattlePhase.Current != 1 || !hasTarget || enemy == null || anchor == null)
+                if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle || !hasTarget || enemy == null || anchor == null)
                 {
                     ExitClearShotHold();
                     mode = DriveMode.Hold;
@@ -880,7 +880,7 @@ namespace VallaTec
             // The StuG is not parked by this X/Z hold.
             if (Kind == WW2TankKind.StuGIII) return;
             bool shouldLock = body != null && !body.isKinematic && anchor != null &&
-                              MelsavelBattlePhase.Current == 1 && !dead && !recoveryActive &&
+                              MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle && !dead && !recoveryActive &&
                               hasTarget && enemy != null &&
                               ((mode == DriveMode.Hold && holdingForShot) || rangeBrake232);
             if (!shouldLock)

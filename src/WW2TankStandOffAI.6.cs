@@ -455,7 +455,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
 
     bool PanzerIIMobileActive290() {
         return Kind == WW2TankKind.PanzerII && PanzerIIMobileArcade290 && anchor != null
-            && !dead && hasTarget && enemy != null && MelsavelBattlePhase.Current == 1
+            && !dead && hasTarget && enemy != null && MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle
             && !NavigationOwnsHull251() && !rangeHoldStaticBlocked289
             && rangeHoldSceneBlockedSince289 < 0f && mode != DriveMode.Yield
             && mode != DriveMode.WaitPath && Time.time < pzMobileUntil290

@@ -348,7 +348,7 @@ namespace VallaTec
                 // destroyed with this component.
                 if (model != null && !wrecked) Destroy(model);
             }
-            else if (!wrecked && MelsavelBattlePhase.Current == 1 && UnitIsDead())
+            else if (!wrecked && MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle && UnitIsDead())
                 PreserveTestWreck383();
             // Materials created at runtime are not freed with their GameObject.
             foreach (Material m in madeMaterials) if (m != null) Destroy(m);

@@ -112,7 +112,7 @@ namespace VallaTec
             if (model == null || sourceRoot == null || wrecked) return;
             // Outside phase 1 the tilt is zeroed and tiltInitialized is cleared, so the next
             // phase-1 frame snaps instead of blending from a stale tilt.
-            if (MelsavelBattlePhase.Current != 1)
+            if (MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle)
             {
                 model.transform.localRotation = Quaternion.identity;
                 smoothedHullTilt = Quaternion.identity;
@@ -271,7 +271,7 @@ namespace VallaTec
             // Remote corrections can briefly mark a unit Dead.  By v1.0.24 the
             // live-defeat cue belongs to the TanksChar clientFireSync path;
             // the old v0.7.3a hook also played it after a possession exit.
-            if (MelsavelBattlePhase.Current == 1 && !wrecked && model != null) MakeWreck();
+            if (MelsavelBattlePhase.Current == MelsavelBattlePhase.Battle && !wrecked && model != null) MakeWreck();
         }
 
         private void MakeWreck()
