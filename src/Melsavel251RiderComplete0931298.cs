@@ -19,9 +19,9 @@ namespace VallaTec
     {
         internal bool Mounted { get; private set; }
         internal bool Gunner { get; private set; }
-        // v310: one-shot respawn draft can happen even before the gate opens.
+        // One-shot respawn draft can happen even before the gate opens.
         internal bool CanBoardNow { get { return !Mounted && !releasePending && !hasDismounted302 && Time.time >= nextBoardingCheck302; } }
-        // v312b: re-arm boarding for a new respawn life, never after a real exit
+        // Re-arm boarding for a new respawn life, never after a real exit
         // during the same life.
         internal void BeginRespawnLife()
         {
@@ -62,7 +62,7 @@ namespace VallaTec
         // v302 (TABS 2.3.5): soldiers are guests. One draft, one native exit.
         private bool hasDismounted302;
         private float nextBoardingCheck302;
-        // v303: remember the clicked dismount target/ground so the ragdoll can settle there,
+        // Remember the clicked dismount target/ground so the ragdoll can settle there,
         // not back on top of the carrier. Collision remains ignored until the body has cleared.
         private float dismountGroundY;
         private bool hasDismountGround;
@@ -108,7 +108,7 @@ namespace VallaTec
             // it.
             if (crewRig == null || !crewRig.transform.IsChildOf(candidate.transform)) return false;
 
-            // v307/v310: only seat a candidate close to the carrier whose ragdoll is
+            // Only seat a candidate close to the carrier whose ragdoll is
             // still gathered around its main rigidbody.
             var snapshottedBodies = candidate.GetComponentsInChildren<Rigidbody>(true);
             Vector3 entryDelta;
@@ -341,7 +341,7 @@ namespace VallaTec
             {
                 Quaternion facing = transport != null ? Quaternion.Euler(0f, transport.transform.eulerAngles.y, 0f)
                                                       : Quaternion.Euler(0f, soldier.transform.eulerAngles.y, 0f);
-                // v303: store actual exit-ground elevation. The TABS unit position is
+                // Store actual exit-ground elevation. The TABS unit position is
                 // its capsule/root pivot; pelvis/joint offsets can place limbs slightly
                 // different from that point. A tiny one-shot clearance also lets those
                 // separately enabled rigidbodies rest on the ground instead of being
@@ -366,7 +366,7 @@ namespace VallaTec
             }
             // Native TABS handlers remain restored while leaving; only the B-local
             // ragdoll/carrier stabilisation is delayed until the first real physics tick.
-            // v303: one explicit native-handoff record. The passenger is considered
+            // One explicit native-handoff record. The passenger is considered
             // stopped/removed from the squad whether it disembarks normally or dies here.
             hasDismounted302 = true;
             Mounted = false;
@@ -387,7 +387,7 @@ namespace VallaTec
             for (int i = 0; i < colliders.Length; i++)
             {
                 Collider collider = colliders[i];
-                // v303: never align the seat OBB or attached gun colliders.
+                // Never align the seat OBB or attached gun colliders.
                 // Only real locomotion rigidbody colliders define the feet.
                 if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy ||
                     collider.isTrigger || collider.attachedRigidbody == null ||
@@ -410,7 +410,7 @@ namespace VallaTec
         }
 
 
-        // v304: the mount temporarily pins the crewman to the carrier and freezes TABS
+        // The mount temporarily pins the crewman to the carrier and freezes TABS
         // movement controllers. At the handoff, the unit's grounded/velocity tracking is
         // reset so the carried ride is not folded into its locomotion.
         private void ResetTransportMotion()
@@ -599,7 +599,7 @@ namespace VallaTec
         private static void Record(Unit __1)
         {
             if (__1 == null) return;
-            // v312: a new respawn-time eligibility window should re-arm. Do not make that
+            // A new respawn-time eligibility window should re-arm. Do not make that
             // decision after SpawnNewOne; only Domination's respawn callback has this truth.
             var oldRider = __1.GetComponent<Melsavel251Rider0931298>();
             if (oldRider != null) oldRider.BeginRespawnLife();

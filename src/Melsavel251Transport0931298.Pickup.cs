@@ -206,14 +206,14 @@ void TickTestTank378(){
 if(Time.time>=nextSearch||(nearestEnemy!=null&&!Live(nearestEnemy))){nextSearch=Time.time+.25f;RefreshTestSelection394();}
 if(!Live(nearestEnemy)){hasDropPoint=false;ResetPickupSteering();testHolding378=false;drivingStatus="no ground unit";SyncNativeRig();return;}
 Vector3 goal=TransportTargetPosition300(nearestEnemy);float d=HorizontalDistance(transform.position,goal);
-// v389: use the same 3D muzzle length as direct gun checks.
+// Use the same 3D muzzle length as direct gun checks.
 Vector3 scanOrigin=mesh!=null?mesh.transform.position:transform.position;
 Vector3 toGoal=goal-scanOrigin;float scanDistance=toGoal.magnitude;
 // Hysteresis on the hold edge: approaching stops 0.35 short of TestStopRange378, but an existing
 // hold survives up to 0.05 short. With a stop range of 20, the hold starts at 19.65 and ends past
 // 19.95.
 float scanLimit=Mathf.Max(0f,TestStopRange378-(testHolding378?.05f:.35f));
-// v390: a turreted tank facing a non-tank target also needs a real gun bearing;
+// A turreted tank facing a non-tank target also needs a real gun bearing;
 // otherwise it keeps driving instead of squatting in the hold state.
 bool rangeReady=d<=TestStopRange378&&scanDistance<=scanLimit;
 if(rangeReady&&testVisual382!=null&&testVisual382.Kind!=WW2TankKind.StuGIII&&!MelsavelStuGTargeting.IsTank(nearestEnemy)&&!testVisual382.VisualGunCanReach230(nearestEnemy,TestStopRange378))rangeReady=false;

@@ -94,14 +94,14 @@ namespace VallaTec
         private Quaternion commandedRotation;
         private bool hasCommandedPose;
 
-        // v39: route around an impassable obstacle; do not phase through it.
+        // Route around an impassable obstacle; do not phase through it.
         private Vector3 bypassDirection;
         private float bypassUntil;
         private Vector3 bypassWaypoint;
         private bool bypassCommitted;
         private float bypassCommittedUntil;
 
-        // v40.4: a recovery manoeuvre is only complete after real progress,
+        // A recovery manoeuvre is only complete after real progress,
         // not merely after time passes or after a single-axis preview.
         private float bypassBestRemaining404;
         private bool turnWatch404;
@@ -111,7 +111,7 @@ namespace VallaTec
         private Vector3 failedDetourFrom405, failedDetourDirection405;
         private float failedDetourUntil405;
 
-        // v40.5: choose a real side-and-goal route, not just a Y-angle curve.
+        // Choose a real side-and-goal route, not just a Y-angle curve.
         private const int RouteSide406 = 21;   // 84m total side offset
         private const int RouteCenter406 = 10; // 40m ahead
         private const float RouteStep406 = 4f;
@@ -131,7 +131,7 @@ namespace VallaTec
         private float wideBestDistance406;
         private int wideIndex406;
 
-        // v40.8: only a commitment parked on every deployment slot may end
+        // Only a commitment parked on every deployment slot may end
         // once the original goal is close. Native blockers remain an obstacle.
         private Unit holdCheckUnit406;
         private float nextHoldCheck406;
@@ -159,7 +159,7 @@ namespace VallaTec
         private Quaternion fallbackBase395;
         private int fallbackHeading395, fallbackMoveSign395;
 
-        // v41: undrivable terrain is tested before it becomes a committed
+        // Undrivable terrain is tested before it becomes a committed
         // pose. Successive rejected reverse requests share one memory.
         private bool terrainReverseDenied390;
         private Vector3 terrainDeniedPosition390;
@@ -182,7 +182,7 @@ namespace VallaTec
         private Quaternion lastSupportedRotation;
         private bool haveSupportedPose;
 
-        // v57: the vehicle is always grounded and aligned to this reference.
+        // The vehicle is always grounded and aligned to this reference.
         private float homeGroundHeight;
         private bool haveHomeGround;
 
@@ -212,7 +212,7 @@ namespace VallaTec
         /// </summary>
         private string Log => testTank378 ? "[MelsavelTestTank378] " : "[Melsavel251-111] ";
 
-        // v130: native-style tank gizmo. This is a visual convenience only;
+        // Native-style tank gizmo. This is a visual convenience only;
         // it does not apply player orders or change the 251 crew's AI state.
         private Unit testLocalSelection394;
         internal Unit TestSelection394 => testTank378 && MelsavelSelectionLatch325.Valid(owner, nearestEnemy) ? nearestEnemy : null;
@@ -230,7 +230,7 @@ namespace VallaTec
             return u != null && u.data != null && !u.data.Dead;
         }
 
-        // v30: begin the spawned allied unit as invisible as the 080 test.
+        // Begin the spawned allied unit as invisible as the 080 test.
         // The renderers remain for bounds/lifecycle until the carrier proxy is ready.
         internal void HidePendingVisual030()
         {
@@ -360,7 +360,7 @@ namespace VallaTec
                     nativeColliders[i].enabled = false;
                 }
             }
-            // v27 renderer-only proxy; hull/shell carried by this transform.
+            // Renderer-only proxy; hull/shell carried by this transform.
             HidePendingVisual030();
             foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
             {
@@ -444,7 +444,7 @@ namespace VallaTec
                 testPlacementCollider381.center = col.center * s;
                 testPlacementCollider381.size = col.size * s;
                 testHullCollider381 = col;
-                // v35: the existing v32 track samples are the test model's ground contract.
+                // The existing v32 track samples are the test model's ground contract.
                 float trackX = footprintX * 0.32f * s;
                 float trackZ = footprintZ * 0.32f * s;
                 testTrackOffsets385 = new[]{new Vector3(-trackX,0f,trackZ), new Vector3(trackX,0f,trackZ),
@@ -496,7 +496,7 @@ namespace VallaTec
                 }
             }
 
-            // v38: establish support before accepting any absolute model height.
+            // Establish support before accepting any absolute model height.
             // Native TABS transform/scale values are not a reliable zero reference.
             groundOffset = groundFound
                 ? Mathf.Clamp(transform.position.y - ground, 0.10f, 0.48f) : 0.20f;
@@ -675,7 +675,7 @@ namespace VallaTec
             }
             if (testTank378)
             {
-                // v34: narrow paired samples 0.18 m either side of the contact.
+                // Narrow paired samples 0.18 m either side of the contact.
                 Vector3 sideTest = facing * Vector3.right * 0.18f;
                 Vector3 fwdTest = facing * Vector3.forward * 0.18f;
                 // && binds tighter than ||, so the side pair and the front/rear pair are
@@ -715,7 +715,7 @@ namespace VallaTec
             return false;
         }
 
-        // v35: a path from centre to hub, sampled in small increments. No
+        // A path from centre to hub, sampled in small increments. No
         // midpoint, roadwheel count or terrain type grants a gap exemption.
         private bool ContinuousTrackSlope385(Vector3 centerPoint, Vector3 contact,
                                              float centerGround, out float contactGround)
@@ -751,7 +751,7 @@ namespace VallaTec
                                         out float meanGround)
         {
             meanGround = 0f;
-            // v43: a normal four-wheel trailer may be grounded by any two
+            // A normal four-wheel trailer may be grounded by any two
             // opposite-side pairs (left/right or front/rear). Corner sums
             // falsely rejected a bumpy-but-drivable berm.
             Vector3[] offsets = TerrainOffsets385;

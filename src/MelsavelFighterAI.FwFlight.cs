@@ -231,7 +231,7 @@ namespace VallaTec
                             || age > 8f && Center.y < target.Center.y + FwDiveBrakeSpeed && !HasFighterShot()))
                         ChangeFwPhase(FwPhase.PullUp);
 
-                    // v93.12.26: after a sample of passes under pressure, release
+                    // After a sample of passes under pressure, release
                     // the consumed gun lane.
                     else if (fwPhase == FwPhase.Attack && age > 1.7f && fwNearbyHostiles >= 2 && fwPassShots >= 3
                         && (fwAlignedPursuers > 0 && (Time.time < fwRecentlyHitUntil || age > 3.2f) && (!HasFighterShot() || age > 3.7f) || fwNearbyHostiles >= 3 && age > 4.2f && !HasFighterShot()))
@@ -255,7 +255,7 @@ namespace VallaTec
                         ChangeFwPhase(FwPhase.Exit);
                     else if (fwPhase == FwPhase.Exit && age >= 1.25f && Time.time >= fwRecoveryExitUntil)
                     {
-                        // v402: use an actual air loop on the exit lane. Failed
+                        // Use an actual air loop on the exit lane. Failed
                         // passes still choose the safer recycle.
                         if (fwFailedPasses > 0)
                             ChangeFwPhase(FwPhase.Reposition);
@@ -280,7 +280,7 @@ namespace VallaTec
                         // regardless.
                         bool repositionComplete = Vector3.Distance(Center, fwRepositionPoint) < 38f;
                         bool noseSetupReady = targetDot > 0.65f && flatDistance > 65f && flatDistance < 190f;
-                        // v330: if the target already sits in the forward gun window
+                        // If the target already sits in the forward gun window
                         // while we are still turning, roll onto that live lane immediately.
                         if (age > FwPostRollAgilityFadeSeconds && HasFighterShot()
                             || age > 1.4f && (repositionComplete || noseSetupReady)
@@ -289,7 +289,7 @@ namespace VallaTec
                     }
                     else if (fwPhase == FwPhase.Extend && Time.time >= fwExtendUntil)
                     {
-                        // v0.5.67: resume the setup side; do not re-attack the tail.
+                        // Resume the setup side; do not re-attack the tail.
                         ChangeFwPhase(FwPhase.Reposition);
                     }
                     else if (fwPhase == FwPhase.Evasive && age >= BfVisualRollSeconds186)
@@ -410,7 +410,7 @@ namespace VallaTec
                     // Lead time is 0.09 s at or beyond MaxFireDistance and shrinks toward 0.035 s
                     // as the range closes.
                     float t = Mathf.Lerp(0.09f, 0.035f, Mathf.Clamp01((MaxFireDistance - leadDist) / JetAttackSpeed));
-                    // v0.7.22.51: once the bow gun already has the target, stop
+                    // Once the bow gun already has the target, stop
                     // chasing a future point and steer at the target itself.
                     Vector3 fixedAim = HasFighterShot() ? target.Center : FwPredictedTargetPoint(t);
                     rawDesired = fixedAim - (Center + Forward * 4.7f) + AvoidAntiAir();
@@ -535,7 +535,7 @@ namespace VallaTec
             model.transform.localRotation = Quaternion.Euler(0f, 0f, bank + visualRoll);
             SeparateOverlappingPlanes();
         }
-        // v135: hard ground-mode veto. Allied air does not veto ground-strafe mode;
+        // Hard ground-mode veto. Allied air does not veto ground-strafe mode;
         // living hostile aircraft anywhere do. Unit lists are cached.
         private static void RefreshStrafeUnitCache135()
         {

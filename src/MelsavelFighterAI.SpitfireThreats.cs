@@ -12,14 +12,14 @@ namespace VallaTec
         {
             // Duel roster (v235); aggregate reset.
             bfDuelRoster235 = bfGroupFightSeen235 = bfDuelLogged235 = false;
-            // v236: short post-loop agility.
-            // v317 Yak pursuit lifecycle: clear groups/goals; one-shot init.
+            // Short post-loop agility.
+            // Yak pursuit lifecycle: clear groups/goals; one-shot init.
             bfDuelReadyAt235 = Time.time + BfPostLoopAgilityFadeSeconds;
             spitfireObservedDuelTarget = null; 
             spitfireHasObservation = false; 
             spitfireNextObservation = 0f;
             yakDuelStall = yakLastDuelNose = 0f;
-            // v313 Yak acrobatics: bounded timers re-established from sortie start.
+            // Yak acrobatics: bounded timers re-established from sortie start.
             yakWeaveThreat313 = null;
             yakWeaveUntil313 = yakWeaveReadyAt313 = 0f;
             yakWeaveExitAt315 = -1f;
@@ -40,20 +40,20 @@ namespace VallaTec
                 Debug.Log("[MelsavelYakState-v318] Group state priority enabled; optional weave disabled in v324; solo fights and other aircraft unchanged.");
                 Debug.Log("[MelsavelYakState-v323] v318 restored on v322; shared timed group-state observation and lifecycle cleanup enabled.");
             }
-            // v315 solo reaim lifecycle.
+            // Solo reaim lifecycle.
             ResetBfYakReaim315(null);
             yakGroupTrackedTarget277 = null; yakGroupMode277 = false;
             // v294-v295: Yak side cover/reset lifecycle and retarget cooldown.
             yakGroupHoldNextLog286 = 0f; yakGroupRetargetAt295 = 0f;
             yakCoverEnemy296 = yakCoverAlly296 = null;
             yakCoverUntil296 = yakCoverReadyAt296 = 0f;
-            // v297: Yak tail-defense and attack ownership locks.
+            // Yak tail-defense and attack ownership locks.
             yakTailThreat297 = null; yakDefenseUntil297 = yakTailNextLog297 = 0f;
             yakTailCandidate298 = null; yakTailCandidateAt298 = yakAttackHeldNextLog298 = 0f;
             groupGunChecks298 = groupGunShots298 = groupGunHits298 = 0;
             groupGunClose298 = groupGunFar298 = groupGunAngle298 = groupGunBlocked298 = 0;
             groupGunDamage298 = 0f;
-            // v296: Yak close-range orbit and unstick lifecycle.
+            // Yak close-range orbit and unstick lifecycle.
             yakCloseOrbit296 = yakResetAt296 = yakResetReadyAt296 = 0f;
             yakReentryUntil296 = 0f; yakSpacingOut296 = false;
             ResetFlightDiagnostics283();
@@ -61,7 +61,7 @@ namespace VallaTec
             ResetYakTracking237();
             yakNextDuelShotLog = 0f;
             duelShotStages238 = 0; nextDuelSample238 = 0f;
-            // v184: Fw emergency catch-up.
+            // Fw emergency catch-up.
             yakFwObservedOpponent184 = null;
             yakFwLastGap184 = yakFwLastSample184 = 0f;
             yakFwStallSeconds184 = 0f;
@@ -86,7 +86,7 @@ namespace VallaTec
                 jetTrackedAt133 = jetTargetTurnDegPerSec133 = 0f;
                 jetNextSupportScanAt = jetSupportUntil = jetSupportReadyAt = 0f;
                 jetSupportAlly = jetSupportEnemy = null;
-                // v95: limited lock commitment, reload, and targeted second attack.
+                // Limited lock commitment, reload, and targeted second attack.
                 jetAttackCommitUntil = 0f;
                 // Every sortie starts with full magazines. The machine gun's first shot trails the
                 // cannon's by 0.13 s.
@@ -223,7 +223,7 @@ namespace VallaTec
                 ResetDamageStage();
                 ResetAceState();
                 target = null;
-                // v93.12.5 reset every Spitfire team flag before inert parked state.
+                // Reset every Spitfire team flag before inert parked state.
                 spitfireCommittedTarget = null;
                 spitfireAttackCommitUntil = spitfireAttackRecoveryUntil = 0f;
                 spitfireNextCommitCheck = 0f;
@@ -334,7 +334,7 @@ namespace VallaTec
             bool duel = enemy.IsBfDuelAgainst236(ally);
             if (duel)
             {
-                // v316: a Bf duel approach counts only when close and nose-on.
+                // A Bf duel approach counts only when close and nose-on.
                 if (range > 90f || Vector3.Dot(enemy.Forward, direct) < 0.87f)
                 {
                     return false;

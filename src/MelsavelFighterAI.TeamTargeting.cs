@@ -395,7 +395,7 @@ namespace VallaTec {
                 : float.MaxValue;
 
             MelsavelFighterAI best = null;
-            // v88.9: initialize to float.MinValue, NOT 0. v88.8 left this at "0",
+            // Initialize to float.MinValue, NOT 0. v88.8 left this at "0",
             // which aborted an over-support expression whenever its best scored
             // candidate was negative -- i.e. whenever the fighter was already
             // roughly abreast and relatively motionless, which is exactly the
@@ -432,7 +432,7 @@ namespace VallaTec {
                 // distance. Example: an ordinary target at 100 units allows candidates up to about
                 // 126.
                 if (distSqr < 25f * 25f || distSqr > 205f * 205f ||
-                    // v88.7: economy reassignments cannot exceed the native
+                    // Economy reassignments cannot exceed the native
                     // Stuka lead-pursuit reassignment envelope.
                     distSqr > ordinaryDistSqr * 1.6f)
                     continue;
@@ -549,7 +549,7 @@ namespace VallaTec {
 
                 float score = 130f - distance * 0.34f + facing * AvoidanceRadius;
                 if (IsFw190) {
-                    // v88.16: prefer targets ahead and below. Y is vertical in
+                    // Prefer targets ahead and below. Y is vertical in
                     // this world.
                     score += facing * 12f;
                     // Example: an enemy 40 units below adds 6. The bonus reaches its cap of 10 at
@@ -562,7 +562,7 @@ namespace VallaTec {
                     }
                 }
 
-                // v88.7: penalize enemies already under several German gun lines.
+                // Penalize enemies already under several German gun lines.
                 int lineSupporters = 0;
                 // Track a possible Fw 190 pair opening and whether the enemy is
                 // aiming at a German fighter.
@@ -693,7 +693,7 @@ namespace VallaTec {
         }
 
         private bool YakGroupShotWindow318() {
-            // v323 observes targets that are already in a group fight. During
+            // Observes targets that are already in a group fight. During
             // the observed shot window the caller may hold the attack.
             if (!IsYak3 || !IsLiveFighter295(target) ||
                 !target.IsBf109Visual186 || !target.bfGroupFightSeen235 ||

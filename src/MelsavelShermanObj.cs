@@ -207,7 +207,7 @@ public static class MelsavelShermanObj {
                 var p=line.Split(new[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries);
                 if(p.Length>=4)vertices.Add(new Vector3(ParseNumber(p[1]),ParseNumber(p[2]),ParseNumber(p[3])));
             } else if(f2v403&&line.StartsWith("vn ")){
-                // v403: preserve the WW2 bundle's precomputed normals. They
+                // Preserve the WW2 bundle's precomputed normals. They
                 // are on the same imported hull/track triangles as the PNG tones.
                 var p=line.Split(new[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries);
                 if(p.Length>=4)vnormal403.Add(new Vector3(ParseNumber(p[1]),ParseNumber(p[2]),ParseNumber(p[3])));

@@ -29,7 +29,7 @@ namespace VallaTec
             }
             catch (Exception e) { Debug.LogWarning("[MelsavelNav330] Placement observer setup failed: " + e.Message); }
 
-            // v93.12.75 safety rollback: v93.12.74's transform/direction UnitAPI path caused
+            // Safety rollback: v93.12.74's transform/direction UnitAPI path caused
             // a local tank listing right and driving off at zero look-vector, so core
             // Landfall movement is left native.
             Debug.LogWarning("[MelsavelTanksV039] v93.12.75 SAFE ROLLBACK: UnitAPI movement hooks DISABLED after v74 zero-look-vector regression; v73 movement behavior restored.");

@@ -374,7 +374,7 @@ private bool UpdateCornerExit309()
                         FinishCorner309(false, "checked corner stage made no progress");
                         return true;
                     }
-                    // v341: another lateral yaw or reverse translation is not
+                    // Another lateral yaw or reverse translation is not
                     // a new exit when travel repeatedly reports zero. Prefer
                     // an independent corner route after two measured stalls;
                     // otherwise retry the previously verified forward lane.
@@ -437,7 +437,7 @@ private bool UpdateCornerExit309()
             return true;
         }
 
-        // v3.6.3: same full-width spine chain as SafeReverse. The old
+        // Same full-width spine chain as SafeReverse. The old
         // middle-ray test could certify forward motion over backstage edges or
         // low front obstructions.
         private bool LeadingFaceClear68(Vector3 at, Vector3 facing,
@@ -576,7 +576,7 @@ private bool UpdateCornerExit309()
             }
             if (!LeadingFaceClear68(anchor.position, lateCheckFirst68, distance,
                 !forwardEscape68, explainRejection0931235)) return false;
-            // v341: prove the actual centre-origin translation at a fixed
+            // Prove the actual centre-origin translation at a fixed
             // 1.2u cadence, including endpoints.
             int sampleCount = Mathf.Max(1, Mathf.CeilToInt(distance / 1.2f));
             for (int i = 1; i <= sampleCount; i++)

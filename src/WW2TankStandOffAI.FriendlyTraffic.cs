@@ -129,7 +129,7 @@ namespace VallaTec
             return false;
         }
 
-        // v331 compound queue: a yielding nose cannot help if that nose is
+        // Compound queue: a yielding nose cannot help if that nose is
         // itself mechanically stopped nose-to-nose with its own blocker.
         private bool StoppedQueueNeedsRoom331(WW2TankStandOffAI front)
         {

@@ -403,7 +403,7 @@ namespace VallaTec
                     && body != null && Horizontal(body.velocity).sqrMagnitude < 0.4f)
                 && TryCornerRoute242())
                 return;
-            // v192: a completed halt plus a repeated checked route rejection is a jam.
+            // A completed halt plus a repeated checked route rejection is a jam.
             // Recover with verified forward or reverse motion; never rotate blindly or
             // accept laterals.
             if (!recoveryActive && TryVerifiedDeadlockExit192("stalled WaitPath: " + why, false))

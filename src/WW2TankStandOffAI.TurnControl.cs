@@ -82,7 +82,7 @@ private void TryReleaseFalseWait09310() {
     unifiedMotorNextWaitProbe09310 = Time.time + 0.5f;
     // First try to resume a short clear lane.
     if (TryResumeShortClearLane0939()) { unifiedMotorWaitReleases09310++; return; }
-    // v93.9: do not launch from WaitPath during a fresh wall retreat; the next
+    // Do not launch from WaitPath during a fresh wall retreat; the next
     // bounded plan must decide.
     if (Time.time - recentWallTime077 < 2.5f) return;
     if (!terrainKnown) return;
@@ -153,7 +153,7 @@ private void UnifiedMotorApply09310(string state, Vector3 travel, float targetSp
     bool recoveryReverse = recoveryActive && (mode == DriveMode.Reverse || mode == DriveMode.ContactRelief);
     Vector3 measuredTravel = Horizontal(travel);
     bool coveredAsset = CoveredRange312() && !NavigationOwnsHull251() && mode == DriveMode.Advance && !(waypointIndex < waypoints.Count);
-    // v9.5: explicit gun-range predicate. Inside range, remove any attempt to
+    // Explicit gun-range predicate. Inside range, remove any attempt to
     // continue inward, while leaving standoff retreat and firing routes available.
     rangeBrake232 = !brake && targetSpeed > 0.05f && !recoveryReverse && (coveredAsset || WouldDriveIntoRange230(measuredTravel, true));
     // In recovery, the range brake applies only when the hull is clear. Taking it ends recovery

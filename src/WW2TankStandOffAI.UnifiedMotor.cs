@@ -12,7 +12,7 @@ namespace VallaTec
 {
     public partial class WW2TankStandOffAI : MonoBehaviour
     {
-        // v93.10: MOTOR is owned here every FixedUpdate. Native speed remains zero.
+        // MOTOR is owned here every FixedUpdate. Native speed remains zero.
         private void ApplyUnifiedMotor09310()
         {
             if (body == null || anchor == null) return;
@@ -162,7 +162,7 @@ namespace VallaTec
                     passPivotHeading329 = desired;
                     passPivotClear329 = PivotSweep0931300(anchor.position, forward, desired) == 0;
                 }
-                // v150: pivot only when the whole pivot sweep is clear; otherwise stop in place.
+                // Pivot only when the whole pivot sweep is clear; otherwise stop in place.
                 UnifiedMotorApply09310(passPivotClear329 ? "PASS: TURN TO CLEAR LANE" : "PASS: SWING BLOCKED",
                     Vector3.zero, 0f, 0f, passPivotClear329 ? desired : Vector3.zero, true, true);
                 return;
@@ -273,7 +273,7 @@ namespace VallaTec
                 // false, control falls through to the replan below.
                 if (ProbeStaticHullPenetration190(true) && new Vector2(body.velocity.x, body.velocity.z).magnitude < 0.65f)
                 {
-                    // v190: a measured static overlap hands over to the existing recovery;
+                    // A measured static overlap hands over to the existing recovery;
                     // if recovery does not start, fall through to a route replan.
                     ai179NextIntervention = now + 4f;
                     StartRecovery("recent hull contact: v190 measured static overlap", false);

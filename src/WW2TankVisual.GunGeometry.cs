@@ -260,7 +260,7 @@ namespace VallaTec
   Transform muzzle=Kind==WW2TankKind.PanzerII?panzerIIMuzzle0931245:visualCannonMuzzle0931253;
   position=muzzle!=null?muzzle.position:Vector3.zero;return muzzle!=null;
  }
- // v0.9.162: geometry axis of the actual protruding barrel, not the historical muzzle marker.
+ // Geometry axis of the actual protruding barrel, not the historical muzzle marker.
  public bool TryGetCannonAxis094(out Vector3 origin,out Vector3 direction,out float length){
   origin=direction=Vector3.zero;length=0f;if(turret==null)return false;
   // Built once. An empty list keeps returning false later on.

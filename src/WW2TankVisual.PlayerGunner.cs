@@ -21,7 +21,7 @@ namespace VallaTec
             Vector3 hullForward = hullRotation * Vector3.forward;
             Vector3 hullRight = hullRotation * Vector3.right;
 
-            // v0.8.2 pivots at the XZ hull origin, not the rear of the tracks.
+            // Pivots at the XZ hull origin, not the rear of the tracks.
             // The map recess begins in the engine deck, so this correction is
             // confined to the visual layer and leaves the spawning contract
             // untouched.
@@ -327,7 +327,7 @@ namespace VallaTec
                 if (testAudioLoops399 != null) testAudioLoops399.End();
                 MelsavelTestAudio399.Play(ventWreck ? 6 : 5, model.transform.position, 0.68f, 1.00f);
             }
-            // v0.9.30 removes the thin dynamic one-shot ovals beneath and
+            // Removes the thin dynamic one-shot ovals beneath and
             // around the v0.9.26 tank wreck. The side-vent and burst
             // presentation may continue to run without that decal prefab layer.
             try
@@ -430,7 +430,7 @@ namespace VallaTec
             Vector3 protectedSeat;
             switch (Kind)
             {
-                // v0.8.2 seats are aligned to the current panzer visual family
+                // Seats are aligned to the current panzer visual family
                 // above.  Panzer 38(t) is deliberately refitted for v0.8.3: its
                 // original entry was recessed and overhanging inside the hull
                 // and was offset toward the basket.  The seat is re-measured
@@ -458,7 +458,7 @@ namespace VallaTec
                 case WW2TankKind.KV2: protectedSeat = new Vector3(0f, 1.67f, 0.58f); break;
                 case WW2TankKind.IS2: protectedSeat = new Vector3(0f, 1.53f, 0.55f); break;
                 case WW2TankKind.Sherman: protectedSeat = new Vector3(-0.47f, 1.78f, 0.43f); break;
-                // v0.9.19 keeps the M4A2(76)W family's real Easy Eight
+                // Keeps the M4A2(76)W family's real Easy Eight
                 // turret builder as the current body, but its v0.8.6
                 // pivot/returned-export coordinates must not retain the
                 // catalogue M4A1 seat. Measure both gunner and driver from the
@@ -519,7 +519,7 @@ namespace VallaTec
             // procedural optic lens alone is left approximately at the rider;
             // the v0.8.8 600mm eye offsets for other tanks are unchanged.
             if (publicLabel011 == "IS-2" && model.name.StartsWith("Pub027_IS2", StringComparison.Ordinal)) optic.z = 1.60f;
-            // v1.0.94 replaces that provisional Tiger I eye with the direct
+            // Replaces that provisional Tiger I eye with the direct
             // MelsavelTigerIImportedVisual path: enough measured forward offset
             // to reach the 500mm draft optic, while the raised measured seat is
             // retained so the embedded gunner's sight origin is unchanged.
@@ -568,7 +568,7 @@ namespace VallaTec
                 best=hit.distance;hitUnit=unit;
             }
             if(armor424==null)armor424=new List<WW2TankVisual>();
-            // v0.9.28 rescans production hulk/plinth/legacy-wreck material every
+            // Rescans production hulk/plinth/legacy-wreck material every
             // 0.45s so a target destroyed after this roster snapshot no longer
             // remains authoritative for three seconds in primary/coaxial lines.
             if(Time.time>=nextArmorScan424)
@@ -615,7 +615,7 @@ namespace VallaTec
                 // method.
                 Transform pitchPivot=isCasemate?turret:elevation424;
                 float currentPitch=Mathf.DeltaAngle(0f,pitchPivot.localEulerAngles.x);
-                // v0.6.4: raw possession mouse input is applied continuously
+                // Raw possession mouse input is applied continuously
                 // before the visual slew limiter. Keyboard/base-model controls
                 // elsewhere remain manual-only; no vehicle carries an autoturn.
                 float inputYaw=seat.LookDelta425.x*2f;
@@ -637,7 +637,7 @@ namespace VallaTec
             // the turret and pitch only the elevation pivot.
             turret.localRotation=Quaternion.Euler(isCasemate?pitchNow:0f,yawNow,0f);
             if(!isCasemate)elevation424.localRotation=Quaternion.Euler(pitchNow,0f,0f);
-            // v0.6.4c: possession follows only its own simulated traverse and
+            // Possession follows only its own simulated traverse and
             // elevation. This avoids mirroring one remote MP player's aim onto
             // local friends nearby while retaining actual possessed motion.
             seat.NoteVisual426(yaw424,yawNow);

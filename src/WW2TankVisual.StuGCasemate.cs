@@ -20,7 +20,7 @@ namespace VallaTec
                 // one level down, and the next line dereferences the result.
                 turret = imported.transform.Find("SU85_LimitedGunMount");
                 stugMuzzle = turret.Find("StuG_Muzzle");
-                // v339: authored scale-up only; the native unit keeps its collider.
+                // Authored scale-up only; the native unit keeps its collider.
                 imported.transform.localScale = Vector3.one * 1.20f;
                 hullLength = 5.82f;
                 hullWidth = 2.865397f;
@@ -34,7 +34,7 @@ namespace VallaTec
                 return;
             }
             Debug.LogWarning("[MelsavelSU85-v334] Using v333 fallback visual; reinstall v334 model files.");
-            // v333 fallback built from primitives.
+            // Fallback built from primitives.
             hullLength = 4.85f;
             hullWidth = 2.72f;
             trackBottom = 0.04f;
@@ -162,7 +162,7 @@ namespace VallaTec
         internal Vector3 StuGDriveBearing250(Vector3 driveForward, Unit target)
         {
             if (model == null || turret == null || target == null)return driveForward;
-            // v250: aim from the gun pivot so the hull turns onto the
+            // Aim from the gun pivot so the hull turns onto the
             // cannon line.
             Vector3 localTarget=model.transform.InverseTransformDirection(
                 MelsavelStuGTargeting.StuGFireAimPoint(target)-turret.position);
@@ -228,7 +228,7 @@ namespace VallaTec
             if(owner!=null)owner.GetComponent<WW2TankStandOffAI>();
             Unit realTarget=stugGunTarget276;
             if(realTarget==null||realTarget.data==null||realTarget.data.Dead)return;
-            // v320: key off the same aim point the firing path uses.
+            // Key off the same aim point the firing path uses.
             if(MelsavelGroundTargeting.AimTransform(realTarget)==null)return;
             Vector3 aim=MelsavelStuGTargeting.StuGFireAimPoint(realTarget);
             Vector3 local=model.transform.InverseTransformDirection(aim-turret.position);
@@ -247,7 +247,7 @@ namespace VallaTec
             // happens once the gun is already on target.
             if(GetStuGFireStatus(realTarget)!="READY TO FIRE")return;
             Vector3 shot=aim-stugMuzzle.position;
-            // v311: targets that take the normal game shell are fired on with
+            // Targets that take the normal game shell are fired on with
             // AP; all others get HE.
             bool he=!MelsavelStuGTargeting.UsesNormalGameShell311(realTarget);
             if(MelsavelStuGTargeting.IsHalftrack311(realTarget))
