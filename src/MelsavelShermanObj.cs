@@ -494,13 +494,13 @@ public static class MelsavelShermanObj {
         catch (Exception e) { UnityEngine.Debug.LogWarning("[MelsavelWW1-346] OBJ import: "+e.Message); }
         root.SetActive(false);UnityEngine.Object.Destroy(root);return null;
     }
-    public static GameObject CreatePanzerIVF2Instance403() => CreateSovietInstance("PanzerIVF2_403","PanzerIVF2Hull.obj","PanzerIVF2Turret.obj",new Vector3(-0.0339327f,1.4462241f,-0.2337248f),new Vector3(0f,0.2265828f,3.1816995f));
-    public static GameObject CreatePanzerIVInstance() => CreateSovietInstance("Pub018_PanzerIVH","Pub018_PanzerIVHHull.obj","Pub018_PanzerIVHTurret.obj",new Vector3(-0.0000357f,1.3788878f,0.0994706f),new Vector3(-0.0002079f,0.3147053f,3.3359125f));
+    public static GameObject CreatePanzerIVF2Instance403() => CreateHullTurretInstance("PanzerIVF2_403","PanzerIVF2Hull.obj","PanzerIVF2Turret.obj",new Vector3(-0.0339327f,1.4462241f,-0.2337248f),new Vector3(0f,0.2265828f,3.1816995f));
+    public static GameObject CreatePanzerIVInstance() => CreateHullTurretInstance("Pub018_PanzerIVH","Pub018_PanzerIVHHull.obj","Pub018_PanzerIVHTurret.obj",new Vector3(-0.0000357f,1.3788878f,0.0994706f),new Vector3(-0.0002079f,0.3147053f,3.3359125f));
     /// <summary>
     /// Builds every turreted tank: hull, then a turret pivot, then turret art and muzzle under the
     /// pivot so both turn with it. Missing files return null before any object is created.
     /// </summary>
-    private static GameObject CreateSovietInstance(string label,string hullFile,string turretFile,Vector3 turretPivot,Vector3 visualMuzzle) {
+    private static GameObject CreateHullTurretInstance(string label,string hullFile,string turretFile,Vector3 turretPivot,Vector3 visualMuzzle) {
         string folder=Path.Combine(Path.GetDirectoryName(typeof(Launcher).Assembly.Location), "Models");
         string hull=Path.Combine(folder,hullFile),turret=Path.Combine(folder,turretFile);
         if(!File.Exists(hull)||!File.Exists(turret)) {
@@ -546,36 +546,36 @@ public static class MelsavelShermanObj {
         }catch(Exception e){UnityEngine.Debug.LogError("[MelsavelTanksV046] Cosmetic model load failed for "+label+": "+e);if(root!=null)UnityEngine.Object.Destroy(root);return null;}
     }
     public static GameObject CreateT34L11Original1940Instance153() {
-        var visual = CreateSovietInstance("T34L11_1940_HollowayGltf_v156","T34L11Hull.obj","T34L11Turret.obj",
+        var visual = CreateHullTurretInstance("T34L11_1940_HollowayGltf_v156","T34L11Hull.obj","T34L11Turret.obj",
             new Vector3(0,1.49981f,.47725f),new Vector3(.005f,.246f,2.253f));
         if(visual!=null)UnityEngine.Debug.Log("[MelsavelT34L11-v156] Holloway T-34 1940 glTF-derived 60-section visual loaded (five large road wheels per side); 5.5s reload unchanged; NOT Panzer III.");
         return visual;
     }
     public static GameObject CreatePublicSherman011(string label) {
         switch(label){
-        case "M4A2 Sherman": return CreateSovietInstance("Pub011_M4A2","Pub011_M4A2Hull.obj","Pub011_M4A2Turret.obj",new Vector3(0f,1.8352925f,-0.0564785f),new Vector3(0f,0.2960748f,2.8895626f));
-        case "M4 Sherman 76mm": return CreateSovietInstance("Pub011_M4A176","Pub011_M4A176Hull.obj","Pub011_M4A176Turret.obj",new Vector3(0f,1.9347432f,-0.1758635f),new Vector3(.0000713f,.4289884f,4.53276f));
-        case "M4A3E8 Easy Eight": return CreateSovietInstance("Pub011_EasyEight","Pub011_EasyEightHull.obj","Pub011_EasyEightTurret.obj",new Vector3(0,1.8595221f,.1283462f),new Vector3(0,.4868617f,4.278613f));
+        case "M4A2 Sherman": return CreateHullTurretInstance("Pub011_M4A2","Pub011_M4A2Hull.obj","Pub011_M4A2Turret.obj",new Vector3(0f,1.8352925f,-0.0564785f),new Vector3(0f,0.2960748f,2.8895626f));
+        case "M4 Sherman 76mm": return CreateHullTurretInstance("Pub011_M4A176","Pub011_M4A176Hull.obj","Pub011_M4A176Turret.obj",new Vector3(0f,1.9347432f,-0.1758635f),new Vector3(.0000713f,.4289884f,4.53276f));
+        case "M4A3E8 Easy Eight": return CreateHullTurretInstance("Pub011_EasyEight","Pub011_EasyEightHull.obj","Pub011_EasyEightTurret.obj",new Vector3(0,1.8595221f,.1283462f),new Vector3(0,.4868617f,4.278613f));
         default: return null;
         }
     }
-    public static GameObject CreateEasyEightInstance417() => CreateSovietInstance("V417_EasyEight","Pub011_EasyEightHull.obj","Pub011_EasyEightTurret.obj",new Vector3(0,1.8595221f,.1283462f),new Vector3(0,.4868617f,4.278613f));
-    public static GameObject CreateSherman76Instance163() => CreateSovietInstance("M4A1_Sherman76_Whitcombe_v163","Sherman76Hull.obj","Sherman76Turret.obj",new Vector3(0f,1.8525f,-0.285f),new Vector3(0f,0.48735f,4.23586f));
+    public static GameObject CreateEasyEightInstance417() => CreateHullTurretInstance("V417_EasyEight","Pub011_EasyEightHull.obj","Pub011_EasyEightTurret.obj",new Vector3(0,1.8595221f,.1283462f),new Vector3(0,.4868617f,4.278613f));
+    public static GameObject CreateSherman76Instance163() => CreateHullTurretInstance("M4A1_Sherman76_Whitcombe_v163","Sherman76Hull.obj","Sherman76Turret.obj",new Vector3(0f,1.8525f,-0.285f),new Vector3(0f,0.48735f,4.23586f));
 
     public static GameObject CreateShermanFireflyInstance165() {
-        var visual=CreateSovietInstance("ShermanFirefly_Obj_v165","FireflyHull.obj","FireflyTurret.obj",new Vector3(0f,1.7800000f,-0.570f),new Vector3(0f,.392f,4.946f));
+        var visual=CreateHullTurretInstance("ShermanFirefly_Obj_v165","FireflyHull.obj","FireflyTurret.obj",new Vector3(0f,1.7800000f,-0.570f),new Vector3(0f,.392f,4.946f));
         if(visual!=null)UnityEngine.Debug.Log("[MelsavelFirefly-v165] Source OBJ hull, track links, independent turret and long gun loaded. Stats are provisional until user supplies them.");
         return visual;
     }
-    public static GameObject CreateT3476Instance076()=>CreateSovietInstance("Pub076_T34","Pub076_T34Hull.obj","Pub076_T34Turret.obj",new Vector3(0,1.4146602f,.485941f),new Vector3(0,.236f,2.8f));
-    public static GameObject CreateT3485Instance() => CreateSovietInstance("Pub016_T34","Pub016_T34Hull.obj","Pub016_T34Turret.obj",new Vector3(0f,1.3086272f,.4922359f),new Vector3(0f,.5413728f,3.2177641f));
+    public static GameObject CreateT3476Instance076()=>CreateHullTurretInstance("Pub076_T34","Pub076_T34Hull.obj","Pub076_T34Turret.obj",new Vector3(0,1.4146602f,.485941f),new Vector3(0,.236f,2.8f));
+    public static GameObject CreateT3485Instance() => CreateHullTurretInstance("Pub016_T34","Pub016_T34Hull.obj","Pub016_T34Turret.obj",new Vector3(0f,1.3086272f,.4922359f),new Vector3(0f,.5413728f,3.2177641f));
     public static GameObject CreateBT7ReferenceInstance144() {
-        var visual=CreateSovietInstance("BT7Reference144","BT7ReferenceHull.obj","BT7ReferenceTurret.obj",new Vector3(-0.00116f,1.79124f,.80012f),new Vector3(.000732f,.050968f,2.016272f));
+        var visual=CreateHullTurretInstance("BT7Reference144","BT7ReferenceHull.obj","BT7ReferenceTurret.obj",new Vector3(-0.00116f,1.79124f,.80012f),new Vector3(.000732f,.050968f,2.016272f));
         if(visual!=null)UnityEngine.Debug.Log("[MelsavelBT7-v144] Exact user FBX-derived BT-7 hull + independent turret loaded; only cosmetic geometry changed.");
         return visual;
     }
     public static GameObject CreateKV1ReferenceInstance143() {
-        var visual=CreateSovietInstance("KV1Reference143","KV1ReferenceHull.obj","KV1ReferenceTurret.obj",new Vector3(0f,1.83084f,.37247f),new Vector3(0f,.406f,3.117f));
+        var visual=CreateHullTurretInstance("KV1Reference143","KV1ReferenceHull.obj","KV1ReferenceTurret.obj",new Vector3(0f,1.83084f,.37247f),new Vector3(0f,.406f,3.117f));
         if(visual!=null)UnityEngine.Debug.Log("[MelsavelKV1-v143] User FBX converted and optimized: separate detailed hull, 6 wheels/side, complete tread assemblies and independent rotating turret. Cosmetic ONLY.");
         return visual;
     }
@@ -622,30 +622,30 @@ public static class MelsavelShermanObj {
             return root;
         }catch(Exception e){UnityEngine.Debug.LogError("[MelsavelKV2-v188] Original model import failed: "+e);UnityEngine.Object.Destroy(root);return null;}
     }
-    public static GameObject CreateIS2Instance() => CreateSovietInstance("Pub027_IS2","Pub027_IS2Hull.obj","Pub027_IS2Turret.obj",new Vector3(-.0013227f,1.472488f,.8016409f),new Vector3(.0095463f,.2627645f,5.0584965f));
-    public static GameObject CreatePantherGInstance() => CreateSovietInstance("Pub020_PantherD","Pub020_PantherHull.obj","Pub020_PantherTurret.obj",new Vector3(-.0001864f,1.6398506f,-.1144038f),new Vector3(.0004169f,.3431516f,4.745642f));
+    public static GameObject CreateIS2Instance() => CreateHullTurretInstance("Pub027_IS2","Pub027_IS2Hull.obj","Pub027_IS2Turret.obj",new Vector3(-.0013227f,1.472488f,.8016409f),new Vector3(.0095463f,.2627645f,5.0584965f));
+    public static GameObject CreatePantherGInstance() => CreateHullTurretInstance("Pub020_PantherD","Pub020_PantherHull.obj","Pub020_PantherTurret.obj",new Vector3(-.0001864f,1.6398506f,-.1144038f),new Vector3(.0004169f,.3431516f,4.745642f));
     /// <summary>
     /// If the newer Tiger II files fail, the older pair is tried before giving up.
     /// </summary>
     public static GameObject CreateTigerIIInstance() {
-        var visual=CreateSovietInstance("TigerIIHenschelUserFBX_v191","TigerII191Hull.obj","TigerII191Turret.obj",new Vector3(.1f,1.7f,-.44f),new Vector3(0,.62f,6.18f));
+        var visual=CreateHullTurretInstance("TigerIIHenschelUserFBX_v191","TigerII191Hull.obj","TigerII191Turret.obj",new Vector3(.1f,1.7f,-.44f),new Vector3(0,.62f,6.18f));
         if(visual!=null){UnityEngine.Debug.Log("[MelsavelTigerII-v191] User-supplied Henschel FBX model loaded: real turret, long cannon, road wheels, track meshes and original camouflage texture.");return visual;}
         UnityEngine.Debug.LogWarning("[MelsavelTigerII-v191] Model unavailable, using v190 Tiger II visual fallback.");
-        return CreateSovietInstance("TigerII","TigerIIHull.obj","TigerIITurret.obj",new Vector3(0,1.65f,.25f),new Vector3(0,.55f,5.02f));
+        return CreateHullTurretInstance("TigerII","TigerIIHull.obj","TigerIITurret.obj",new Vector3(0,1.65f,.25f),new Vector3(0,.55f,5.02f));
     }
-    public static GameObject CreateTigerIInstance() => CreateSovietInstance("Pub017_TigerI","Pub017_TigerIHull.obj","Pub017_TigerITurret.obj",new Vector3(.0197535f,1.7297006f,.0775491f),new Vector3(-.0197535f,.5002994f,4.192451f));
+    public static GameObject CreateTigerIInstance() => CreateHullTurretInstance("Pub017_TigerI","Pub017_TigerIHull.obj","Pub017_TigerITurret.obj",new Vector3(.0197535f,1.7297006f,.0775491f),new Vector3(-.0197535f,.5002994f,4.192451f));
     public static GameObject CreatePanzerIIInstance() {
-        return CreateSovietInstance("PanzerII","V417_P2Hull.obj","V417_P2Turret.obj",new Vector3(.11674349f,1.1336104f,.18891647f),new Vector3(.20446338f,.14315367f,1.2854869f));
+        return CreateHullTurretInstance("PanzerII","V417_P2Hull.obj","V417_P2Turret.obj",new Vector3(.11674349f,1.1336104f,.18891647f),new Vector3(.20446338f,.14315367f,1.2854869f));
     }
-    public static GameObject CreatePanzerIIIInstance() { var visual=CreateSovietInstance("PanzerIII_BennetGltf_v158","Panzer3Hull.obj","Panzer3Turret.obj",new Vector3(0f,1.55f,0f),new Vector3(.076f,.296f,2.574f)); if(visual!=null)UnityEngine.Debug.Log("[MelsavelP3-v158] NEW user glTF Panzer III Ausf. J mesh loaded: 26 source parts, separate hull/turret, 4.9s reload unchanged."); return visual; }
+    public static GameObject CreatePanzerIIIInstance() { var visual=CreateHullTurretInstance("PanzerIII_BennetGltf_v158","Panzer3Hull.obj","Panzer3Turret.obj",new Vector3(0f,1.55f,0f),new Vector3(.076f,.296f,2.574f)); if(visual!=null)UnityEngine.Debug.Log("[MelsavelP3-v158] NEW user glTF Panzer III Ausf. J mesh loaded: 26 source parts, separate hull/turret, 4.9s reload unchanged."); return visual; }
     public static GameObject CreatePanzer38tInstance() {
-        return CreateSovietInstance("Panzer38t","V417_P38Hull.obj","V417_P38Turret.obj",new Vector3(0,1.3804255f,.32825083f),new Vector3(0,.22186974f,1.9243999f));
+        return CreateHullTurretInstance("Panzer38t","V417_P38Hull.obj","V417_P38Turret.obj",new Vector3(0,1.3804255f,.32825083f),new Vector3(0,.22186974f,1.9243999f));
     }
     public static GameObject CreateCharB1BisInstance() {
-        return CreateSovietInstance("CharB1Bis","CharB1BisHull.obj","CharB1BisTurret.obj",new Vector3(0f,1.92f,.4f),new Vector3(0f,.295f,1.77f));
+        return CreateHullTurretInstance("CharB1Bis","CharB1BisHull.obj","CharB1BisTurret.obj",new Vector3(0f,1.92f,.4f),new Vector3(0f,.295f,1.77f));
     }
     public static GameObject CreateMatildaIIInstance() {
-        return CreateSovietInstance("MatildaII","MatildaIIHull.obj","MatildaIITurret.obj",new Vector3(0f,1.57f,.18f),new Vector3(.015f,.36f,2.62f));
+        return CreateHullTurretInstance("MatildaII","MatildaIIHull.obj","MatildaIITurret.obj",new Vector3(0f,1.57f,.18f),new Vector3(.015f,.36f,2.62f));
     }
     public static GameObject CreateMGEmplacementInstance() {
         string folder=Path.Combine(Path.GetDirectoryName(typeof(Launcher).Assembly.Location),"Models");
