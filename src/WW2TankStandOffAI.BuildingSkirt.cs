@@ -59,12 +59,12 @@ namespace VallaTec
                         hullChecks++;
                         if (!HullLinkClear(lateral, exit) || !HullPoseClear(exit, forward)) continue;
                         // Lateral travel is weighted 0.45 and exit distance to the enemy 0.35.
-                        // Failure memory at the stage is scaled by TankHalfWidth.
+                        // Failure memory at the stage is scaled by 1.5.
                         float hiddenScore = FlatDistance(start, lateral) * 0.45f +
                             lateralScore +
                             WallProximityCost233(depth, HasWallRoom233(lateral, exit)) +
                             FlatDistance(exit, enemy.position) * 0.35f +
-                            FailurePenalty(lateral, lateralHeading) * TankHalfWidth +
+                            FailurePenalty(lateral, lateralHeading) * 1.5f +
                             FailurePenalty(exit, forward) +
                             FriendlyNodePenalty(lateral) + FriendlyNodePenalty(exit) +
                             (side == 0 ? 0f : 2f);

@@ -94,7 +94,7 @@ private bool UpdateCornerExit309()
         FinishCorner309(true, "cleared the corner and drove forward");
         return true;
     }
-    if (travelled - cornerExitBestDistance309 > WallYawMovingSquared233)
+    if (travelled - cornerExitBestDistance309 > 0.2f)
     {
         cornerExitBestDistance309 = travelled;
         cornerExitProgressAt309 = Time.time;
@@ -166,11 +166,11 @@ private bool UpdateCornerExit309()
             {
                 float stageRemaining = stagedRearApproved150 - travelled;
                 Vector3 currentHull = Horizontal(anchor.forward);
-                // The staged corner leg counts as done within WallYawMovingSquared233 of its
+                // The staged corner leg counts as done within 0.2 of its
                 // approved length. The turn is held until horizontal speed squared drops to 0.05
                 // or less (about 0.22 u/s). If that takes past one second after
                 // contactReliefUntil077, the stage is abandoned.
-                if (stageRemaining <= WallYawMovingSquared233)
+                if (stageRemaining <= 0.2f)
                 {
                     Vector2 arrestedRoad = new Vector2(body.velocity.x, body.velocity.z);
                     if (arrestedRoad.sqrMagnitude > 0.05f)
@@ -224,11 +224,10 @@ private bool UpdateCornerExit309()
             if (verifiedDeadlockExitActive192 && !contactRoute242 &&
                 Time.time >= nextMeasuredRearCheck332)
             {
-                // WallYawMovingSquared233 is used here as the recheck interval in seconds.
-                nextMeasuredRearCheck332 = Time.time + WallYawMovingSquared233;
+                nextMeasuredRearCheck332 = Time.time + 0.2f;
                 float measuredRemaining = stagedRearApproved150 - travelled;
                 Vector3 currentHull = Horizontal(anchor.forward);
-                if (measuredRemaining > WallYawMovingSquared233)
+                if (measuredRemaining > 0.2f)
                 {
                     Vector3 measuredReverse = -currentHull;
                     // Absolute dot: the hull may point either way along the axis as long as it

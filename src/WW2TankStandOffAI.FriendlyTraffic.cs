@@ -223,9 +223,9 @@ namespace VallaTec
         {
             if(anchor==null||body==null||holdingForShot||recoveryActive||!OwnsNavigation243())return false;
             Vector3 forward=Horizontal(anchor.forward);
-            // The tank can give ground if it can reverse 2.6, 1.2 or CoveredRangeFraction312 and
+            // The tank can give ground if it can reverse 2.6, 1.2 or 0.85 and
             // is not stalled backward.
-            return !StalledHere242(-forward)&&(SafeReverse(forward,2.6f,false,false)||SafeReverse(forward,1.2f,false,false)||SafeReverse(forward,CoveredRangeFraction312,false,false));
+            return !StalledHere242(-forward)&&(SafeReverse(forward,2.6f,false,false)||SafeReverse(forward,1.2f,false,false)||SafeReverse(forward,0.85f,false,false));
         }
         private bool YieldsTo251(WW2TankStandOffAI other)
         {
@@ -270,7 +270,7 @@ namespace VallaTec
             }
             // The yield timer restarts whenever the blocking ally changes.
             if(trafficBlocker!=front)trafficYieldSince=-1f;trafficBlocker=front;
-            if(!holdingForShot&&trafficYieldSince>=0f&&Time.time-trafficYieldSince>1.4f&&Time.time>=nextTrafficMakeRoom0934&&Time.time-recentWallTime077<TankHalfWidth&&body!=null&&
+            if(!holdingForShot&&trafficYieldSince>=0f&&Time.time-trafficYieldSince>1.4f&&Time.time>=nextTrafficMakeRoom0934&&Time.time-recentWallTime077<1.5f&&body!=null&&
                FlatDistance(anchor.position,recentWallTankPosition0931288)<1f)
             {
                 if(new Vector2(body.velocity.x,body.velocity.z).sqrMagnitude<.25f){nextTrafficMakeRoom0934=Time.time+2f;if(TryShortBackout0939("verified scenery contact while yielding",false)){return true;}}
@@ -297,8 +297,8 @@ namespace VallaTec
             {
                 nextTrafficMakeRoom0934=Time.time+3f;
                 // Use the longest reverse that is verified safe, trying 4.5, then 2.6, then 1.6,
-                // then CoveredRangeFraction312. Use 0 if the tank is stalled going backward.
-                float rearRoom=StalledHere242(-forward)?0f:SafeReverse(forward,4.5f,false,false)?4.5f:SafeReverse(forward,2.6f,false,false)?2.6f:SafeReverse(forward,1.6f,false,false)?1.6f:SafeReverse(forward,CoveredRangeFraction312,false,false)?CoveredRangeFraction312:0f;
+                // then 0.85. Use 0 if the tank is stalled going backward.
+                float rearRoom=StalledHere242(-forward)?0f:SafeReverse(forward,4.5f,false,false)?4.5f:SafeReverse(forward,2.6f,false,false)?2.6f:SafeReverse(forward,1.6f,false,false)?1.6f:SafeReverse(forward,0.85f,false,false)?0.85f:0f;
                 if(rearRoom<=.01f&&!facesMe)AskAllyForRearSpace243(-forward,3.5f);
                 if(rearRoom>.01f)
                 {

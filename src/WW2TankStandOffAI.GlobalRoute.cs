@@ -126,11 +126,11 @@ namespace VallaTec
                 float owner = FlatDistance(ownerStart, candidate);
                 float cost = owner * 0.37f + Mathf.Abs(error - (range - 10f)) * 0.48f +
                     friendly * 2f + FailurePenalty(candidate, tacticalHeading) *
-                    TankHalfWidth + (plen == 0 ? 0f : 1.8f);
+                    1.5f + (plen == 0 ? 0f : 1.8f);
                 // Only five candidates get the expensive corridor checks. The cheap cost filters
-                // first, with DrivingAlignmentDegrees090 as slack over the current best. The
+                // first, with 18 as slack over the current best. The
                 // budget is spent even when a candidate then fails.
-                if (cost >= bestCost + DrivingAlignmentDegrees090 || validated <= 0)
+                if (cost >= bestCost + 18f || validated <= 0)
                     continue;
                 validated--;
                 if (!CorridorClear(ownerStart, candidate, true) ||
@@ -192,10 +192,10 @@ namespace VallaTec
                 return false;
             // The hull pose is sampled partway along the edge; diagonal edges get one extra
             // sample.
-            if (!HullPoseClear(Vector3.Lerp(from, to, WallYawMovingSquared233), heading) ||
+            if (!HullPoseClear(Vector3.Lerp(from, to, 0.2f), heading) ||
                 !HullPoseClear(Vector3.Lerp(from, to, 0.55f), heading) ||
                 (diagonal && !HullPoseClear(Vector3.Lerp(
-                    from, to, CoveredRangeFraction312), heading)))
+                    from, to, 0.85f), heading)))
                 return false;
             return LeadingFaceClear68(from, heading, FlatDistance(from, to),
                 false, false);
@@ -262,7 +262,7 @@ namespace VallaTec
             // of seed points is tried.
             seedSpacing329 = Mathf.Clamp(
                 (HullFront68 + HullRear68) * (retryNeighbour ? 0.42f : 0.65f),
-                CoveredRangeProbe312, globalCell121);
+                2.25f, globalCell121);
             if (gridForward242.sqrMagnitude < 0.01f) gridForward242 = Vector3.forward;
             gridRight242 = Vector3.Cross(Vector3.up, gridForward242);
             // The grid is indexed around cell 25 at the midpoint between tank and enemy; the start
@@ -467,7 +467,7 @@ namespace VallaTec
                 CrossesBlockedReturn243(accepted, point) ||
                 !CorridorClear(accepted, point, true) ||
                 !HullLinkClear(accepted, point) ||
-                !DepartureClear228(accepted, current, point, WallYawMovingSquared233)) {
+                !DepartureClear228(accepted, current, point, 0.2f)) {
                 // One failed segment aborts the whole route, and the corner is remembered so later
                 // plans avoid the same turn.
                 RememberRejectedHullTurn0931255(accepted, outgoing);
@@ -480,7 +480,7 @@ namespace VallaTec
             if (sparse.Count == 0 || enemy == null ||
                 WouldDriveIntoRange230(Horizontal(sparse[0] - anchor.position), false) ||
                 FlatDistance(enemy.position, globalTarget121) > 20f ||
-                FlatDistance(anchor.position, globalStartPoint121) > DrivingAlignmentDegrees090)
+                FlatDistance(anchor.position, globalStartPoint121) > 18f)
                 return false;
             waypoints.Clear(); waypoints.AddRange(sparse); waypointIndex = 0;
             if (partial) { lastPartialEnd243 = sparse[sparse.Count - 1]; lastPartialUntil243 = Time.time + 24f; }

@@ -34,7 +34,7 @@ namespace VallaTec
             if (anchor == null || enemy == null || !hasTarget ||
                 MelsavelBattlePhase.Current != MelsavelBattlePhase.Battle ||
                 FlatDistance(enemy.position, globalTarget121) > 20f ||
-                FlatDistance(anchor.position, globalStartPoint121) > DrivingAlignmentDegrees090 ||
+                FlatDistance(anchor.position, globalStartPoint121) > 18f ||
                 Time.time - globalStartedAt121 > 17f)
             {
                 FailGlobalRoute121("cancelled: target changed or planning timed out");
@@ -111,7 +111,7 @@ namespace VallaTec
                     baselineDistance - currentDistance >= globalCell121 * 1.4f &&
                     FlatDistance(currentPoint, globalStartPoint121) >= globalCell121 * 2f &&
                     (Time.time >= lastPartialUntil243 ||
-                     FlatDistance(currentPoint, lastPartialEnd243) > globalCell121 * TankHalfWidth))
+                     FlatDistance(currentPoint, lastPartialEnd243) > globalCell121 * 1.5f))
                 {
                     float score = currentDistance + globalSearch228.Cost(current) * 0.40f;
                     // The friendly penalty is only computed when the cheaper score could still
@@ -190,7 +190,7 @@ namespace VallaTec
                     // The check is repeated because the wall-proximity cost can make the edge
                     // lose.
                     if (!globalSearch228.Improves(arrival, candidate)) continue;
-                    if (turn > 5f && !PlannedYawSweepWithMargin0931282(currentPoint, currentHeading, heading, WallYawMovingSquared233))
+                    if (turn > 5f && !PlannedYawSweepWithMargin0931282(currentPoint, currentHeading, heading, 0.2f))
                     {
                         if (firstEdge) seedYawRejects244++;
                         continue;

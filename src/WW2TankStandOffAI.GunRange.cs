@@ -10,7 +10,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
         // Footprint ends get a 0.13 margin on top of any extra clearance.
         at.y = ground; float front = HullFront68 + 0.13f + extraClearance, rear = HullRear68 + 0.13f + extraClearance;
         Vector3 side = Vector3.Cross(Vector3.up, heading).normalized;
-        float bow = 0f; float bf = front * CoveredRangeFraction312, rf = rear * CoveredRangeFraction312;
+        float bow = 0f; float bf = front * 0.85f, rf = rear * 0.85f;
         for (int i = 0; i < 2; i++) {
             float fwd = i == 0 ? -rf : bf;
             Vector3 point = at + heading * fwd;
@@ -198,7 +198,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
             }
             // Upward-facing surfaces within 2 units of the eye are ground near the hull, not a
             // blocker.
-            if (rayHits[i].normal.y > CoveredRangeFraction312
+            if (rayHits[i].normal.y > 0.85f
                 && rayHits[i].distance < 2f) { continue; }
             return false;
         }
@@ -224,7 +224,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
                 if (c == null || IsOurCollider(c)) { continue; }
                 if (c.attachedRigidbody != null && !c.attachedRigidbody.isKinematic) { continue; }
                 if (enemy != null && (c.transform == enemy || c.transform.IsChildOf(enemy))) { continue; }
-                if (rayHits[i].normal.y > CoveredRangeFraction312
+                if (rayHits[i].normal.y > 0.85f
                     && rayHits[i].distance < distance) { continue; }
                 blocked = true;
             }
@@ -353,7 +353,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
             if (MelsavelStuGTargeting.IsVerifiedEnemyInfantrySphere0931212(c, owner, candidate)) { continue; }
             // Upward-facing hits within 2 units of the start are treated as ground by the hull and
             // skipped.
-            if (!actualGunLane && hits[i].normal.y > CoveredRangeFraction312 && hits[i].distance < 2f) { continue; }
+            if (!actualGunLane && hits[i].normal.y > 0.85f && hits[i].distance < 2f) { continue; }
             return c;
         }
         return null;

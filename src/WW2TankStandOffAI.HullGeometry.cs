@@ -98,7 +98,7 @@ namespace VallaTec
             // and no friendly within 7 m.
             if(Time.time>=nextForwardFallbackProbe0938){nextForwardFallbackProbe0938=Time.time+.22f;var probe=anchor.position+forward*3.25f;bool ground=DrivableShortGround079(forward)&&CorridorClear(anchor.position,probe,false);bool proof=ground&&HullPoseClear(anchor.position+forward*WaypointRadius,forward);forwardFallbackLaneSafe0938=proof||(ground&&Time.time-recentWallTime077>2.5f&&ContactDepartureClear077(forward,2.85f)&&FriendlyInLane(forward,7f,.65f)==null);}
             if(!forwardFallbackLaneSafe0938){forwardFallbackStatus0938="blocked: full hull/ground check";return;}
-            float shortfall=Mathf.Min(Mathf.Max(0f,forwardFallbackTarget0938-measured),Cell*Time.fixedDeltaTime);
+            float shortfall=Mathf.Min(Mathf.Max(0f,forwardFallbackTarget0938-measured),4.6f*Time.fixedDeltaTime);
             if(shortfall>.001f)body.AddForce(forward*shortfall,ForceMode.VelocityChange);
             forwardFallbackStatus0938="ACTIVE: native motor idle, clear lane";
         }
@@ -106,7 +106,7 @@ namespace VallaTec
         {
             // Every rejection resets the slow-terrain timer, so the 0.45 s delay restarts only
             // after uninterrupted slow driving. StuGIII skips the throttle requirement.
-            if (body==null || anchor==null || !hasTarget || recoveryActive || mode!=DriveMode.Advance || forwardBlocked || Time.time<escapeRetryAt || Time.time-recentWallTime077<1.1f || FriendlyInLane(forward,6.5f,.65f)!=null || desiredDirection.sqrMagnitude<.01f || (Kind!=WW2TankKind.StuGIII && (currentThrottle<.5f || Time.time-lastThrottleSample>ProbeRadius)) || Vector3.Angle(forward,Horizontal(desiredDirection))>23f){ slowTerrainSince079=-1f; return; }
+            if (body==null || anchor==null || !hasTarget || recoveryActive || mode!=DriveMode.Advance || forwardBlocked || Time.time<escapeRetryAt || Time.time-recentWallTime077<1.1f || FriendlyInLane(forward,6.5f,.65f)!=null || desiredDirection.sqrMagnitude<.01f || (Kind!=WW2TankKind.StuGIII && (currentThrottle<.5f || Time.time-lastThrottleSample>0.6f)) || Vector3.Angle(forward,Horizontal(desiredDirection))>23f){ slowTerrainSince079=-1f; return; }
             float measured=Vector3.Dot(flatVelocity,forward);
             // Only creeping between -0.7 and 1.35 m/s forward counts as stalled.
             if(measured>1.35f||measured<-.7f){ slowTerrainSince079=-1f; return; }
@@ -328,7 +328,7 @@ namespace VallaTec
             // even if measuring throws, so later calls are not stuck in refresh mode.
             try{MeasureNativeHull0934();}finally{refreshingHull340=false;}
         }
-        private float HullFallbackHalfLength68 { get { return Kind==WW2TankKind.TigerII?3.28f:Kind==WW2TankKind.KV2?3.35f:Kind==WW2TankKind.KV1?2.89f:Kind==WW2TankKind.TigerI?2.75f:Kind==WW2TankKind.StuGIII?CornerCrawlProbe310:2.5f; } }
+        private float HullFallbackHalfLength68 { get { return Kind==WW2TankKind.TigerII?3.28f:Kind==WW2TankKind.KV2?3.35f:Kind==WW2TankKind.KV1?2.89f:Kind==WW2TankKind.TigerI?2.75f:Kind==WW2TankKind.StuGIII?2.4f:2.5f; } }
         private float HullFront68 { get { return nativeMeasured0934?nativeFront0934:HullFallbackHalfLength68; } }
         private float HullRear68 { get { return nativeMeasured0934?nativeRear0934:HullFallbackHalfLength68; } }
 

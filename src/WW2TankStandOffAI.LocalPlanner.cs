@@ -143,7 +143,7 @@ namespace VallaTec
                     }
                     if (Kind != WW2TankKind.StuGIII && targetHidden &&
                         enemyDistance < MelsavelTankRanges.ForVehicle(Kind, unit as Landfall.TABS.Unit) + 38f)
-                        score += Mathf.Max(0f, MelsavelTankRanges.ForVehicle(Kind, unit as Landfall.TABS.Unit) * ProbeRadius - enemyFlat) * 1.1f;
+                        score += Mathf.Max(0f, MelsavelTankRanges.ForVehicle(Kind, unit as Landfall.TABS.Unit) * 0.6f - enemyFlat) * 1.1f;
                     // A small bias toward the preferred side breaks ties.
                     score += sideIndex < Center ? -0.12f * turnPreference : 0.12f * turnPreference;
                     if (score < bestScore) { best = encoded; bestScore = score; }
@@ -195,10 +195,10 @@ namespace VallaTec
                     // The improvement check is repeated after the wall cost is added.
                     if (!localSearch228.Improves(arrival, edgeScore)) continue;
                     if (step > 5f && !PlannedYawSweepWithMargin0931282(
-                            world, heading, enter, WallYawMovingSquared233))
+                            world, heading, enter, 0.2f))
                     { rejectedYawTurns0931255++; continue; }
                     localSearch228.Offer(arrival, encoded, edgeScore,
-                        edgeScore + CoveredRangeFraction312 * FlatDistance(nodeWorld[neighbor], enemy.position));
+                        edgeScore + 0.85f * FlatDistance(nodeWorld[neighbor], enemy.position));
                 }
             }
             if (best < 0) { predictiveRouteStatus09312 = "A*: no reachable waypoint; v55 hull legs=" + rejectedHullEdges0931255 + " yaw=" + rejectedYawTurns0931255; return false; }
@@ -238,9 +238,9 @@ namespace VallaTec
                 }
                 Vector3 chosen = nodes[selected];
                 Vector3 edgeHeading = Horizontal(chosen - segmentStart);
-                // When only the next node is chosen, the stricter moving-wall yaw margin applies
+                // When only the next node is chosen, a yaw margin of 0.2 applies
                 // instead of 0.65.
-                float yawMargin = selected == nodeIndex ? WallYawMovingSquared233 : 0.65f;
+                float yawMargin = selected == nodeIndex ? 0.2f : 0.65f;
                 bool hullFailure = !CorridorClear(segmentStart, chosen) || !HullLinkClear(segmentStart, chosen);
                 if (hullFailure || !DepartureClear228(segmentStart, currentHeading, chosen, yawMargin))
                 {

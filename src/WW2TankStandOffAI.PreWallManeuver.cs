@@ -27,7 +27,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
 
             // The step is clamped to at most 1.65, so a 1.65 step tries reverse distances 1.65,
             // 3.3 … 11.55. The first one that passes all checks is used.
-            float min = Mathf.Clamp((HullFront68 + HullRear68) * WallYawMovingSquared233, CoveredRangeFraction312, 1.65f);
+            float min = Mathf.Clamp((HullFront68 + HullRear68) * 0.2f, 0.85f, 1.65f);
             for (int distanceIndex = 1; distanceIndex <= 7; distanceIndex++) {
                 float distance = min * distanceIndex;
                 Vector3 target = anchor.position - facing * distance;
@@ -113,9 +113,9 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
                         if (!ShortcutKeepsWallRoom233(
                             anchor.position, waypoints[waypointIndex + 1])) break;
                     }
-                    // Close nodes are checked with the WallYawMovingSquared233 fill radius,
+                    // Close nodes are checked with a 0.2 fill radius,
                     // farther ones with 0.30.
-                    float fillR = d0 < 0.55f ? WallYawMovingSquared233 : 0.30f;
+                    float fillR = d0 < 0.55f ? 0.2f : 0.30f;
                     bool yawOk = CorridorClear(anchor.position, waypoints[waypointIndex + 1], false)
                         && HullLinkClear(anchor.position, waypoints[waypointIndex + 1])
                         && PlannedYawSweepWithMargin0931282(anchor.position,
@@ -420,7 +420,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
             Vector3 dir = Horizontal(enemy.position - anchor.position);
             if (dir.sqrMagnitude < 0.01f || BlockedReturnLaneAhead0931227(anchor.position, dir)
                 || RepeatedFailedRoute0931(anchor.position + dir.normalized * 3.2f, dir)
-                || FailurePenalty(anchor.position + dir.normalized * 3.2f, dir) > DrivingAlignmentDegrees090
+                || FailurePenalty(anchor.position + dir.normalized * 3.2f, dir) > 18f
                 || FriendlyInLane(dir.normalized, 7f, 0.65f) != null) return false;
             Vector3 p = anchor.position + dir * 4.25f;
             if (!DrivableShortGround079(dir) || !CorridorClear(anchor.position, p, false)
@@ -607,7 +607,7 @@ public partial class WW2TankStandOffAI : MonoBehaviour {
                     // with no failure penalty, scores 21.
                     float exitPenalty = FlatDistance(point, enemy.position) +
                         FailurePenalty(point, direction) +
-                        (Mathf.Sign(angles[angleIndex]) == turnPreference ? 0f : TankHalfWidth) +
+                        (Mathf.Sign(angles[angleIndex]) == turnPreference ? 0f : 1.5f) +
                         (distances[distanceIndex] < 5f ? 1f : 0f);
                     // Track a physically legal lateral exit even when no rejoin
                     // leg is feasible, until a rejoining exit has been found.

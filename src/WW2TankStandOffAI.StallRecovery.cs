@@ -15,7 +15,7 @@ namespace VallaTec
         /// </summary>
         private bool VerifiedStraightRearLane192(Vector3 backward, float length, bool finishingStage = false)
         {
-            if (anchor == null || length < (finishingStage ? WallYawMovingSquared233 : 0.65f)) return false;
+            if (anchor == null || length < (finishingStage ? 0.2f : 0.65f)) return false;
             Vector3 facing = Horizontal(anchor.forward);
             if (facing.sqrMagnitude < 0.01f || Mathf.Abs(Vector3.Dot(facing, backward)) < 0.986f) return false;
             // A positive dot means the lane runs forward, so the ally check also covers the hull
@@ -117,9 +117,9 @@ namespace VallaTec
 
             // Without one of these kinds of evidence, the route planner keeps control of the wait.
             bool staticBlocked = !CorridorClear(anchor.position, anchor.position + facing * 3.2f, false);
-            bool repeatedFailedPivot = Time.time - failedPivotAt0931235 < DrivingAlignmentDegrees090 &&
+            bool repeatedFailedPivot = Time.time - failedPivotAt0931235 < 18f &&
                                         FlatDistance(anchor.position, failedPivotSpot0931235) < 4f;
-            bool recentTankContact = Time.time - recentWallTime077 < DrivingAlignmentDegrees090 &&
+            bool recentTankContact = Time.time - recentWallTime077 < 18f &&
                                       FlatDistance(anchor.position, recentWallTankPosition0931288) < 2f;
             if (!staticBlocked && !repeatedFailedPivot && !recentTankContact && !rejectedAllPivots && !measuredStall332)
             {
@@ -135,7 +135,7 @@ namespace VallaTec
             Vector3 choice = -facing;
             // Lengths are tried in this order and the first one that passes is used. Reverse is
             // always tried before forward.
-            float[] desired = { 2.2f, TankHalfWidth, CoveredRangeFraction312 };
+            float[] desired = { 2.2f, TankHalfWidth, 0.85f };
             float approved = 0f;
             // Forward is tried only after a measured stall or 3.8 s of waiting, so a fresh wait
             // can only back out.
@@ -199,9 +199,9 @@ namespace VallaTec
             contactReliefOrigin077 = anchor.position;
             contactReliefSample077 = anchor.position;
             contactReliefSampleAt077 = Time.time;
-            // The relief window and the mode duration share CornerForwardRun310, so both end
+            // The relief window and the mode duration both last 3.6 s, so both end
             // together.
-            contactReliefUntil077 = Time.time + CornerForwardRun310;
+            contactReliefUntil077 = Time.time + 3.6f;
             stagedRearApproved150 = approved;
             noYawContactSlide173 = false;
             contactExtension0931 = false;
@@ -212,7 +212,7 @@ namespace VallaTec
             contactReliefStatus077 = "v340 verified longitudinal exit from stuck route";
             verifiedDeadlockExitStatus192 = "ACTIVE " + approved.ToString("F1") +
                 (forwardExit ? "u straight forward; cause=" : "u straight rear; cause=") + reason;
-            SetMode(DriveMode.ContactRelief, CornerForwardRun310);
+            SetMode(DriveMode.ContactRelief, 3.6f);
             NavEvent("v340 stalled navigation: verified longitudinal escape");
             if (global::MelsavelDiagnostics.Verbose)
                 Debug.Log("[MelsavelNav192] " + Kind + " " + verifiedDeadlockExitStatus192);
@@ -229,10 +229,10 @@ namespace VallaTec
         /// </summary>
         private bool ObserveStationaryTurns369(float now, Vector3 center, Vector3 facing)
         {
-            bool recentWall = now - recentWallTime077 < DrivingAlignmentDegrees090 &&
+            bool recentWall = now - recentWallTime077 < 18f &&
                               SameRouteLevel369(anchor.position, recentWallTankPosition0931288) &&
                               FlatDistance(anchor.position, recentWallTankPosition0931288) < 2f;
-            bool failedPivot = now - failedPivotAt0931235 < DrivingAlignmentDegrees090 &&
+            bool failedPivot = now - failedPivotAt0931235 < 18f &&
                                SameRouteLevel369(anchor.position, failedPivotSpot0931235) &&
                                FlatDistance(anchor.position, failedPivotSpot0931235) < 4f;
             if (!recentWall && !failedPivot) { ResetTurnWatch369(); return false; }
@@ -367,8 +367,7 @@ namespace VallaTec
             nextProbe = Mathf.Min(nextProbe, Time.time + 0.25f);
             if (!recoveryActive && enemy != null && hasTarget && Time.time >= nextWaitRouteProbe09312)
             {
-                // WaypointRadius is used here as the interval between route probes.
-                nextWaitRouteProbe09312 = Time.time + WaypointRadius;
+                nextWaitRouteProbe09312 = Time.time + 1.45f;
                 Vector3 toward = Horizontal(enemy.position - anchor.position);
                 if (toward.sqrMagnitude > 0.01f)
                 {
@@ -398,7 +397,7 @@ namespace VallaTec
             if (!recoveryActive
                 && !holdingForShot
                 && Time.time >= plannerWindowUntil242
-                && Time.time - pathWaitStarted > TankHalfWidth
+                && Time.time - pathWaitStarted > 1.5f
                 && ((Time.time - recentWallTime077 < 5f || scanExpired)
                     && body != null && Horizontal(body.velocity).sqrMagnitude < 0.4f)
                 && TryCornerRoute242())
@@ -416,7 +415,7 @@ namespace VallaTec
                 Time.time >= plannerWindowUntil242 &&
                 stillStopped &&
                 recentContact &&
-                Time.time - pathWaitStarted > TankHalfWidth &&
+                Time.time - pathWaitStarted > 1.5f &&
                 Time.time - lastRecoveryBlockedAt0937 > 1f)
             {
                 // Contact recovery is retried at most every 3 s unless the tank has moved more
@@ -557,7 +556,7 @@ namespace VallaTec
             recoverySampleTime = Time.time;
             rearUnstickRetries = 0; escapeExtensions0931 = 0;
             // The reverse goal grows with each recovery and is capped at 7 units.
-            reverseGoal = Mathf.Min(7f, 4.2f + recoveryCount * ProbeRadius);
+            reverseGoal = Mathf.Min(7f, 4.2f + recoveryCount * 0.6f);
             currentThrottle = 0f;
             blockedSeconds = 0f;
             if (TryStagedStraightBack0931288(false))

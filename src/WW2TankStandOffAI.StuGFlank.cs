@@ -50,10 +50,10 @@ namespace VallaTec
                         continue;
                     }
                     // A clear fire lane scores −65 against +12, a 77 gap that outweighs most
-                    // distance terms. Distance from range − 6 costs ProbeRadius per unit.
+                    // distance terms. Distance from range − 6 costs 0.6 per unit.
                     float score = (StuGCandidateFireLane093122(candidate) ?
                         -65f : 12f) +
-                        Mathf.Abs(candidateFlat - (MelsavelTankRanges.ForVehicle(Kind, unit as Landfall.TABS.Unit) - 6f)) * ProbeRadius +
+                        Mathf.Abs(candidateFlat - (MelsavelTankRanges.ForVehicle(Kind, unit as Landfall.TABS.Unit) - 6f)) * 0.6f +
                         FailurePenalty(candidate, direction) * 2f +
                         FriendlyNodePenalty(candidate) +
                         PredictWaypointRisk09312(candidate, direction) +

@@ -664,7 +664,7 @@ namespace VallaTec
             if (!terrainKnown || anchor == null) return false;
             Vector3 flatDirection = Horizontal(direction);
             if (flatDirection.sqrMagnitude < 0.01f) return false;
-            Vector3 behind = contact - flatDirection * CoveredRangeFraction312;
+            Vector3 behind = contact - flatDirection * 0.85f;
             Vector3 ahead = contact + flatDirection * 0.95f;
             float behindY;
             float aheadY;

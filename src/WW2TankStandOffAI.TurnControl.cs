@@ -98,7 +98,7 @@ private void TryReleaseFalseWait09310() {
     var start = anchor.position;
     var exit = start + h * (TankHalfWidth + 1.1f);
     if (!DrivableShortGround079(h) || !CorridorClear(start, exit, false) || !HullPoseClear(start + h * TankHalfWidth, h) ||
-        !PlannedYawSweepWithMargin0931282(start, h, wp, WallYawMovingSquared233) || !ContactDepartureClear077(h, 2.85f)) return;
+        !PlannedYawSweepWithMargin0931282(start, h, wp, 0.2f) || !ContactDepartureClear077(h, 2.85f)) return;
     // The blocked timer and watchdog baseline restart here, so stall tracking counts from the
     // release.
     forwardBlocked = false; turningLaneBlocked0935 = false; desiredDirection = h;
@@ -197,7 +197,7 @@ private void ExecuteDrive424(string state, Vector3 travel, float targetSpeed,
         if (!recoveryActive && hasTarget && (rangeBrake232 ||
             (Kind == WW2TankKind.StuGIII && (stugStandOffReached0931210 || holdingForShot)) ||
             (Kind != WW2TankKind.StuGIII && holdingForShot))) BrakeHorizontalMotion();
-        else { Vector3 g = Vector3.ClampMagnitude(-velocity, Time.fixedDeltaTime * DrivingAlignmentDegrees090); body.AddForce(g, ForceMode.VelocityChange); }
+        else { Vector3 g = Vector3.ClampMagnitude(-velocity, Time.fixedDeltaTime * 18f); body.AddForce(g, ForceMode.VelocityChange); }
     }
     else if (h0.sqrMagnitude > 0.01f)
     {
@@ -276,13 +276,13 @@ private int PivotSweep0931300(Vector3 at, Vector3 facing, Vector3 exit) {
     // Degenerate directions or a missing body report a blocked start pose.
     if (f.sqrMagnitude < 0.01f || e.sqrMagnitude < 0.01f || body == null) return 1;
     if (!HullPoseClearWithMargin0931282(at, f, 0f)) return 1;
-    return PlannedYawSweepWithMargin0931282(at, f, e, WallYawMovingSquared233) ? 0 : 2;
+    return PlannedYawSweepWithMargin0931282(at, f, e, 0.2f) ? 0 : 2;
 }
 
 // Rate-limited log for the turn-space aids.
 private void TurnLog0931300(string message) {
-    // The minimum log interval, in seconds, equals TankHalfWidth.
-    if (Time.time - turnSpaceLogAt0931300 < TankHalfWidth) return;
+    // The minimum log interval is 1.5 s.
+    if (Time.time - turnSpaceLogAt0931300 < 1.5f) return;
     turnSpaceLogAt0931300 = Time.time;
     UnityEngine.Debug.Log("[MelsavelTurn125] " + Kind + " @" + (anchor != null ? anchor.position.ToString("F0") : "?") + ": " + message);
 }
@@ -301,7 +301,7 @@ private bool TurnSpaceGate0931300(Vector3 forward, Vector3 desired, float turn) 
         bool interrupted = advanced || Time.time > turnStageUntil0931300 || Vector3.Angle(forward, turnStageHeading0931300) > 25f || interruptClear;
         if (!interrupted) {
             turnSpaceStatus0931300 = "forward to turning space";
-            UnifiedMotorApply09310("TURN-SPACE STAGE FORWARD", turnStageHeading0931300, CornerCrawlProbe310, 14f, turnStageHeading0931300, false);
+            UnifiedMotorApply09310("TURN-SPACE STAGE FORWARD", turnStageHeading0931300, 2.4f, 14f, turnStageHeading0931300, false);
             return true; // v181: never replace an existing stage with a later target's fresh backoff probe in the same percept.
         }
         turnStageActive0931300 = false; turnSpaceNextProbe0931300 = 0f;
@@ -358,7 +358,7 @@ private bool TryForwardTurnStage233(Vector3 forward, Vector3 desired) {
             turnStageDistance0931300 = d; turnStageUntil0931300 = Time.time + 2f + d * 0.6f; turnSpaceCooldownUntil0931300 = Time.time + 7f;
             TurnLog0931300("staging forward " + d.ToString("F1") + "u for turn room"); turnSpaceStatus0931300 = "forward to turning space";
             NavEvent("Turn space: staging forward " + d.ToString("F1") + "u before turning hull");
-            UnifiedMotorApply09310("TURN-SPACE STAGE FORWARD", turnStageHeading0931300, CornerCrawlProbe310, 14f, turnStageHeading0931300, false); return true;
+            UnifiedMotorApply09310("TURN-SPACE STAGE FORWARD", turnStageHeading0931300, 2.4f, 14f, turnStageHeading0931300, false); return true;
         }
     }
     return false;

@@ -45,24 +45,24 @@ namespace VallaTec
                     {
                         // The remaining distance is the approved rear travel minus the
                         // displacement projected onto the travel vector. The stage ends once it
-                        // drops to the WallYawMovingSquared233 threshold, and speed scales with
+                        // drops to the 0.2 threshold, and speed scales with
                         // what remains, clamped to 0.7–3.1.
                         float stageRear = stagedRearApproved150 - Vector3.Dot(anchor.position - contactReliefOrigin077, contactReliefTravel077);
-                        bool stageDone = stageRear <= WallYawMovingSquared233;
-                        UnifiedMotorApply09310(stageDone ? "CORNER STAGE BRAKE" : "CORNER STAGE", stageDone ? Vector3.zero : contactReliefTravel077, stageDone ? 0f : Mathf.Clamp(stageRear * TankHalfWidth, 0.7f, 3.1f), 25f, cornerStageFacing309, stageDone, true);
+                        bool stageDone = stageRear <= 0.2f;
+                        UnifiedMotorApply09310(stageDone ? "CORNER STAGE BRAKE" : "CORNER STAGE", stageDone ? Vector3.zero : contactReliefTravel077, stageDone ? 0f : Mathf.Clamp(stageRear * 1.5f, 0.7f, 3.1f), 25f, cornerStageFacing309, stageDone, true);
                         return;
                     }
                     if (verifiedDeadlockExitActive192)
                     {
                         float rear = stagedRearApproved150 - Vector3.Dot(anchor.position - contactReliefOrigin077, contactReliefTravel077);
                         bool done = rear <= 0.12f; bool forwardExit = Vector3.Dot(contactReliefTravel077, reverseHeading) > 0f;
-                        UnifiedMotorApply09310(done ? "VERIFIED EXIT BRAKE" : (forwardExit ? "VERIFIED FORWARD EXIT" : "VERIFIED BACKOUT"), done ? Vector3.zero : contactReliefTravel077, done ? 0f : Mathf.Clamp(rear * TankHalfWidth, 0.55f, 3.1f), 25f, reverseHeading, done, true); return;
+                        UnifiedMotorApply09310(done ? "VERIFIED EXIT BRAKE" : (forwardExit ? "VERIFIED FORWARD EXIT" : "VERIFIED BACKOUT"), done ? Vector3.zero : contactReliefTravel077, done ? 0f : Mathf.Clamp(rear * 1.5f, 0.55f, 3.1f), 25f, reverseHeading, done, true); return;
                     }
                     if (noYawContactSlide173 && stagedRearApproved150 > 0f)
                     {
                         float rear = stagedRearApproved150 - Vector3.Dot(anchor.position - contactReliefOrigin077, contactReliefTravel077);
                         bool done = rear <= 0.12f;
-                        UnifiedMotorApply09310(done ? "CONTACT STAGE BRAKE" : "CONTACT RELIEF", done ? Vector3.zero : contactReliefTravel077, done ? 0f : Mathf.Clamp(rear * TankHalfWidth, 0.55f, 2.1f), 25f, forward, done, false);
+                        UnifiedMotorApply09310(done ? "CONTACT STAGE BRAKE" : "CONTACT RELIEF", done ? Vector3.zero : contactReliefTravel077, done ? 0f : Mathf.Clamp(rear * 1.5f, 0.55f, 2.1f), 25f, forward, done, false);
                     }
                     else UnifiedMotorApply09310("CONTACT RELIEF", contactReliefTravel077, 3.1f, 25f, forward, false, false);
                     return;
@@ -306,7 +306,7 @@ namespace VallaTec
                 TraceNavigation243("drive stalled moved=" + moved.ToString("F2") + "u motor=" + unifiedMotorState09310 + " constraints=" + body.constraints.ToString() + " blocker=" + lastHullBlocker150);
                 ai179Status = "replan blocked motor #" + ai179Replans;
                 ai179NextIntervention = now + 5f; ai179SampleValid = false; ai179NoProgressSeconds = 0f;
-                SetMode(DriveMode.WaitPath, 0f); pathWaitStarted = now; nextWaitRouteProbe09312 = now + ProbeRadius;
+                SetMode(DriveMode.WaitPath, 0f); pathWaitStarted = now; nextWaitRouteProbe09312 = now + 0.6f;
                 Debug.Log("[MelsavelAI-v179] " + Kind + " zero-throttle deadlock at " + anchor.position.ToString("F1") + " state=" + unifiedMotorState09310 + " -> checked replan; repeated=" + ai179RepeatedDeadlocks + ", no teleport/force");
             }
         }

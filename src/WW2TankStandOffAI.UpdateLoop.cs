@@ -61,13 +61,13 @@ namespace VallaTec
 
                     Vector3 targetDir = Horizontal(enemy.position - point);
                     // True when the 7-unit lane from the candidate toward the enemy is not clear.
-                    // Such candidates cost DrivingAlignmentDegrees090 more.
+                    // Such candidates cost 18 more.
                     bool points = targetDir.sqrMagnitude > .01f &&
                                   !CorridorClear(point, point + targetDir * 7f, false);
                     float score = FlatDistance(point, enemy.position) +
                                   WallProximityCost233(11.5f, ShortcutKeepsWallRoom233(
                                       anchor.position, point)) +
-                                  (points ? DrivingAlignmentDegrees090 : 0f) +
+                                  (points ? 18f : 0f) +
                                   FailurePenalty(point, dir) * 2f +
                                   FriendlyNodePenalty(point) +
                                   PredictWaypointRisk09312(point, dir) +
@@ -663,7 +663,7 @@ namespace VallaTec
                             {
                                 globalRouteActive121 = false;
                                 globalRetryAt121 = Mathf.Max(globalRetryAt121,
-                                    Time.time + TankHalfWidth);
+                                    Time.time + 1.5f);
                                 globalStatus121 = "physical hull blocked route; replan";
                             }
                             if (tacticalWaypointActive0931217)
@@ -823,7 +823,7 @@ namespace VallaTec
             // Drift is measured along the hull's flat right axis.
             Vector3 lateral = Vector3.Cross(Vector3.up, facing).normalized;
             float lateralSpeed = Vector3.Dot(flatVelocity, lateral);
-            if (Mathf.Abs(lateralSpeed) < WallYawMovingSquared233) return;
+            if (Mathf.Abs(lateralSpeed) < 0.2f) return;
 
             // Damping is proportional but capped at 2 per second of velocity change. Example:
             // lateral speed 3 with fixedDeltaTime .02 gives -0.108, clamped to -0.04 for that

@@ -20,7 +20,7 @@ namespace VallaTec
             if (forward.sqrMagnitude < 0.01f) return false;
             // A rear direction pointing into the recorded wall is refused outright.
             if (Vector3.Dot(back, Horizontal(recentWallAway077)) < -0.04f ||
-                FriendlyBlocksRear(back, distance + WallYawMovingSquared233)) return false;
+                FriendlyBlocksRear(back, distance + 0.2f)) return false;
             var currentHull = new HashSet<Collider>();
             var targetHull = new HashSet<Collider>();
             // The start-pose set is the baseline of existing contacts that the later samples are
@@ -230,14 +230,14 @@ namespace VallaTec
             if (anchor == null || body == null ||
                 Time.time < nextNoYawContactSlide173 ||
                 Time.time - recentWallTime077 > 2.5f ||
-                new Vector2(body.velocity.x, body.velocity.z).magnitude > CoveredRangeFraction312)
+                new Vector2(body.velocity.x, body.velocity.z).magnitude > 0.85f)
                 return false;
             Vector3 outward = Horizontal(recentWallAway077).normalized;
             if (outward.sqrMagnitude < 0.01f) return false;
             Vector3[] lateralChoices =
             {
                 outward,
-                Horizontal(Quaternion.AngleAxis(DrivingAlignmentDegrees090, Vector3.up) * outward),
+                Horizontal(Quaternion.AngleAxis(18f, Vector3.up) * outward),
                 Horizontal(Quaternion.AngleAxis(-18f, Vector3.up) * outward)
             };
             float[] depthChoices = { 2.3f, TankHalfWidth, 0.9f };
@@ -255,8 +255,8 @@ namespace VallaTec
                         if (!recoveryActive) recoveryBeganAt0931235 = Time.time;
                         recoveryActive = true;
                         noYawContactSlide173 = true;
-                        nextNoYawContactSlide173 = Time.time + CornerForwardRun310;
-                        nextNoYawContactProbe173 = Time.time + WallYawMovingSquared233;
+                        nextNoYawContactSlide173 = Time.time + 3.6f;
+                        nextNoYawContactProbe173 = Time.time + 0.2f;
                         stagedRearApproved150 = depth;
                         contactReliefTravel077 = heading;
                         contactReliefOrigin077 = anchor.position;
@@ -346,11 +346,11 @@ namespace VallaTec
             Vector3 flat = Horizontal(direction);
             // Two remembered failures are checked. A match needs a recent time, an origin within
             // TankHalfWidth of the tank, and a direction within about 35° (dot 0.82).
-            if (Time.time - lastJammedDepartureAt093 < DrivingAlignmentDegrees090 &&
+            if (Time.time - lastJammedDepartureAt093 < 18f &&
                 FlatDistance(anchor.position, lastJammedOrigin252) < TankHalfWidth &&
                 Vector3.Dot(flat, lastJammedDeparture093) > 0.82f)
                 return true;
-            if (Time.time - previousJammedDepartureAt093 < DrivingAlignmentDegrees090 &&
+            if (Time.time - previousJammedDepartureAt093 < 18f &&
                 FlatDistance(anchor.position, previousJammedOrigin252) < TankHalfWidth &&
                 Vector3.Dot(flat, previousJammedDeparture093) > 0.82f)
                 return true;
@@ -432,7 +432,7 @@ namespace VallaTec
                     {
                         bool proximityExit = UnityEngine.Time.time - recentWallTime077 < 2.5f &&
                             Vector3.Dot(candidate,
-                                Horizontal(recentWallAway077)) > WallYawMovingSquared233 &&
+                                Horizontal(recentWallAway077)) > 0.2f &&
                             hullClear;
                         if (!proximityExit)
                         {
@@ -478,7 +478,7 @@ namespace VallaTec
             // The sweep result is cached for 0.18 s. It is recomputed sooner if the tank moves, or
             // if the bearing or facing changes by more than 4°.
             if (Time.time >= pivotProbeUntil251 ||
-                FlatDistance(anchor.position, pivotProbeAt251) > WallYawMovingSquared233 ||
+                FlatDistance(anchor.position, pivotProbeAt251) > 0.2f ||
                 Vector3.Angle(bearing, pivotProbeBearing251) > 4f ||
                 Vector3.Angle(forward, pivotProbeFacing251) > 4f)
             {
@@ -625,7 +625,7 @@ namespace VallaTec
                     contactReliefSampleAt077 = Time.time;
                     // The relief window grows with stage length plus a fixed 1.2 s, and SetMode
                     // receives the same remaining time.
-                    contactReliefUntil077 = Time.time + length / TankHalfWidth + 1.2f;
+                    contactReliefUntil077 = Time.time + length / 1.5f + 1.2f;
                     stagedRearApproved150 = length;
                     noYawContactSlide173 = false;
                     contactExtension0931 = false;
@@ -639,7 +639,7 @@ namespace VallaTec
                     cornerExit242 = exit;
                     cornerStageFacing309 = facing;
                     cornerExitActive309 = cornerExitLaneClear309 = false;
-                    nextStageCheck242 = Time.time + WallYawMovingSquared233;
+                    nextStageCheck242 = Time.time + 0.2f;
                     Debug.Log("[MelsavelNav299] " + Kind + " #" + GetInstanceID() +
                         " checked corner route: " +
                         (contactBack ? "contact backout " : backing ? "back " : "forward ") +
@@ -663,7 +663,7 @@ namespace VallaTec
         private bool CornerTurnAndLane310(Vector3 facing, Vector3 heading, float length)
         {
             if (!PlannedYawSweepWithMargin0931282(
-                    anchor.position, facing, heading, WallYawMovingSquared233)) return false;
+                    anchor.position, facing, heading, 0.2f)) return false;
             Vector3 axis = HullPivotLocal180();
             // The hull turns about the pivot, not the anchor. The pivot sits at position +
             // R(facing)·axis, so after turning to heading the anchor lands at pivot −
