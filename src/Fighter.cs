@@ -253,8 +253,8 @@ public partial class MelsavelFighterAI : MonoBehaviour {
             internal bool Observe(float gap, float closure, float now)
             {
                 // Counting restarts when the gap exceeds 96 or when the last miss is older than
-                // AvoidanceRadius in seconds.
-                if (gap > 96f || misses > 0 && now - lastMiss > AvoidanceRadius) this = default(DuelPasses239);
+                // 14 seconds.
+                if (gap > 96f || misses > 0 && now - lastMiss > 14f) this = default(DuelPasses239);
                 if (waitingForSpace)
                 {
                     closest = Mathf.Min(closest, gap);
@@ -344,7 +344,7 @@ public partial class MelsavelFighterAI : MonoBehaviour {
                 // since write is even after every other add.
                 if (count < samples.Length || (write & 1) != 0) return false;
                 seconds = current.Time - Ago(count - 1).Time;
-                if (seconds < FwRecoveryRollCooldown || seconds > 18f) return false;
+                if (seconds < 13f || seconds > 18f) return false;
                 // Each half of the history must both wander and turn.
                 for (int half = 0; half < 2; half++)
                 {

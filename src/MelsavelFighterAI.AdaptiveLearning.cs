@@ -31,7 +31,7 @@ namespace VallaTec
                 float curve=progress*progress*(3f-2f*progress);
                 return bfVisualRollDirection186*360f*curve;
             }
-            bool turningHard=target!=null&&target.Alive&&speed>=YakCruiseSpeed183&&flightPosition.y>floor+3f&&Mathf.Abs(bank)>9f;
+            bool turningHard=target!=null&&target.Alive&&speed>=25f&&flightPosition.y>floor+3f&&Mathf.Abs(bank)>9f;
             // Turn time builds at 1x dt up to 1.5 s and drains at 2x, so brief banks never
             // accumulate to the 0.28 s needed below.
             bfVisualRollTurnTime186=turningHard?Mathf.Min(1.5f,bfVisualRollTurnTime186+dt):Mathf.Max(0f,bfVisualRollTurnTime186-dt*2f);
@@ -79,7 +79,7 @@ namespace VallaTec
             /* Specific contexts blend in the ordinary policy, preserving
                competent starting behaviour while allowing specific contexts
                to diverge after real evidence. */
-            return context==BfAdaptiveContext.Ordinary?specific:specific*FwPostRollAgilityFadeSeconds+general*0.2f;
+            return context==BfAdaptiveContext.Ordinary?specific:specific*0.8f+general*0.2f;
         }
         private BfAdaptiveContext BfAdaptiveSituation()
         {
@@ -117,10 +117,10 @@ namespace VallaTec
             // counted twice. For example, 30 dealt with 30 early-rewarded adds nothing further.
             float damageTaken=Mathf.Max(0f,episode.DamageTaken-episode.EarlyPenalizedDamage);
             float damageDealt=Mathf.Max(0f,episode.DamageDealt-episode.EarlyRewardedDamage);
-            float reward=Mathf.Min(7f,damageDealt/YakCruiseSpeed183*1.65f);
+            float reward=Mathf.Min(7f,damageDealt/25f*1.65f);
             // Every 18 damage taken costs 1.75, capped at 8, which is reached at about 82 damage.
             reward-=Mathf.Min(8f,damageTaken/18f*1.75f);
-            reward+=Mathf.Min(BfBreakTurnDuration,episode.AimSeconds*0.43f);
+            reward+=Mathf.Min(1.8f,episode.AimSeconds*0.43f);
             // The exposure penalty is capped at 1.6, which is reached after about 2.5 s.
             reward-=Mathf.Min(1.6f,episode.ExposedSeconds*0.65f);
             // This is an else-if chain, so at most one action-specific adjustment applies.
@@ -142,7 +142,7 @@ namespace VallaTec
             int c=(int)episode.Context;
             int a=(int)episode.Action;
             float oldValue=bfAdaptiveScores[c,a];
-            float newValue=Mathf.Clamp(oldValue+(reward*0.72f),YakPursuitSpeed183,65f);
+            float newValue=Mathf.Clamp(oldValue+(reward*0.72f),35f,65f);
             bfAdaptiveScores[c,a]=newValue;
             bfAdaptiveExperiences++;
             if(MelsavelDiagnostics.Verbose)
@@ -243,7 +243,7 @@ namespace VallaTec
                 float old=bfAdaptiveScores[c,a];
                 // Each damage point adds 0.06, capped at 2.2 per hit, which is reached at about 37
                 // damage.
-                bfAdaptiveScores[c,a]=Mathf.Clamp(old+Mathf.Min(2.2f,amount*0.06f),YakPursuitSpeed183,65f);
+                bfAdaptiveScores[c,a]=Mathf.Clamp(old+Mathf.Min(2.2f,amount*0.06f),35f,65f);
                 if(MelsavelDiagnostics.Verbose)
                     Debug.Log("[MelsavelAdaptive] Bf#"+GetInstanceID()+" early-hit-dealt "+bfAdaptiveActive.Context+"/"+bfAdaptiveActive.Action+
                               " score="+old.ToString("F1")+"->"+bfAdaptiveScores[c,a].ToString("F1"));
@@ -265,8 +265,8 @@ namespace VallaTec
                 int c=(int)bfAdaptiveActive.Context;
                 int a=(int)bfAdaptiveActive.Action;
                 float old=bfAdaptiveScores[c,a];
-                float penalty=Mathf.Min(VisualLoopDuration370,amount*0.105f);
-                bfAdaptiveScores[c,a]=Mathf.Clamp(old-penalty,YakPursuitSpeed183,65f);
+                float penalty=Mathf.Min(2.6f,amount*0.105f);
+                bfAdaptiveScores[c,a]=Mathf.Clamp(old-penalty,35f,65f);
                 if(MelsavelDiagnostics.Verbose)
                     Debug.Log("[MelsavelAdaptive] Bf#"+GetInstanceID()+" early-hit "+bfAdaptiveActive.Context+"/"+bfAdaptiveActive.Action+
                               " score="+old.ToString("F1")+"->"+bfAdaptiveScores[c,a].ToString("F1"));
@@ -286,7 +286,7 @@ namespace VallaTec
                 {
                     int c=(int)bfAdaptiveActive.Context;
                     int a=(int)bfAdaptiveActive.Action;
-                    bfAdaptiveScores[c,a]=Mathf.Clamp(bfAdaptiveScores[c,a]-1.25f,YakPursuitSpeed183,65f);
+                    bfAdaptiveScores[c,a]=Mathf.Clamp(bfAdaptiveScores[c,a]-1.25f,35f,65f);
                     if(MelsavelDiagnostics.Verbose)
                         Debug.Log("[MelsavelAdaptive] Bf#"+GetInstanceID()+" repeated-hit exposure penalty for "+bfAdaptiveActive.Action);
                 }
@@ -375,7 +375,7 @@ namespace VallaTec
             get
             {
                 return speed*DamageSpeedFactor287*AceSpeedFactor*
-                       (LoopBonusActive?YakWeaveExitExtra315:1f);
+                       (LoopBonusActive?1.10f:1f);
             }
         }
         /* Ace training counts only confirmed aircraft kills. */
@@ -527,7 +527,7 @@ namespace VallaTec
                     main.startSize=next==AircraftDamageStage.Critical?2.05f:1.22f;
                     main.startLifetime=next==AircraftDamageStage.Critical?2.05f:1.55f;
                     var emission=engineSmoke.emission;
-                    emission.rateOverTime=next==AircraftDamageStage.Critical?MinimumFlightHeight:AvoidanceRadius;
+                    emission.rateOverTime=next==AircraftDamageStage.Critical?22f:14f;
                     if(!engineSmoke.isPlaying)engineSmoke.Play();
                 }
             }

@@ -82,14 +82,14 @@ namespace VallaTec
                 // The jink point is a fixed angle off the current level heading, recomputed every
                 // call. The aircraft therefore keeps turning the same way for as long as the jink
                 // lasts.
-                Vector3 jinkDir = Quaternion.AngleAxis(YakFwCatchupTopSpeed184 * spitfireJinkSign, Vector3.up) * fighterPlayerDir;
+                Vector3 jinkDir = Quaternion.AngleAxis(62f * spitfireJinkSign, Vector3.up) * fighterPlayerDir;
                 return Center + jinkDir * 78f;
             }
             if (observedDuel)
             {
                 if (!spitfireHasObservation)
                 {
-                    return Center + Forward * YakFwCatchupTopSpeed184;
+                    return Center + Forward * 62f;
                 }
                 Vector3 fireOffset = ObservedSpitfireContact236() - Center; float fireDist = fireOffset.magnitude;
                 // Positive when the observed heading points back at this fighter. Below −0.25 the
@@ -171,7 +171,7 @@ namespace VallaTec
 
         private Vector3 Bf109CurvedLeadPoint(float seconds)
         {
-            if (target == null) return Center + Forward * YakPursuitSpeed183;
+            if (target == null) return Center + Forward * 35f;
             seconds = Mathf.Clamp(seconds, 0.03f, 1.65f);
             Vector3 targetPlanarForward = Vector3.ProjectOnPlane(target.Forward, Vector3.up);
             if (targetPlanarForward.sqrMagnitude < 0.01f)
@@ -180,7 +180,7 @@ namespace VallaTec
             targetPlanarForward.Normalize();
             // Solve a moving (not straight) intercept: estimate the turn during
             // the advance if the target continues with its observed yaw rate.
-            float estimatedTurn = Mathf.Clamp(bfTargetYawRate * seconds * 0.5f, -55f, FwDiveSpeed);
+            float estimatedTurn = Mathf.Clamp(bfTargetYawRate * seconds * 0.5f, -55f, 55f);
             Vector3 curvedDir = Quaternion.AngleAxis(estimatedTurn, Vector3.up) * targetPlanarForward;
             return target.Center + curvedDir * target.speed * seconds;
         }
@@ -201,7 +201,7 @@ namespace VallaTec
             // otherwise normal altitude clamping truncates the circle.
             float apex = Mathf.Max(cruiseFloor + 12f, Mathf.Min(home.y + MaximumHeightAboveHome + MinimumFlightHeight, ahead + MaximumHeightAboveTerrain + MinimumFlightHeight));
             // The loop needs clearance above the floor and headroom below the computed apex.
-            if (Center.y < cruiseFloor + 8f || Center.y + JetDiveHeightAdvantage + 4f > apex) return false;
+            if (Center.y < cruiseFloor + 8f || Center.y + 30f + 4f > apex) return false;
             BfAdaptiveQueueTransition();
             bfLoopBaseRotation = Quaternion.LookRotation(planar, Vector3.up);
             bfLoopRight = bfLoopBaseRotation * Vector3.right;          // fixed lateral axis
@@ -288,7 +288,7 @@ namespace VallaTec
             // Pitch-only rotation around the fixed lateral axis, wings level throughout.
             Quaternion commandedRotation = Quaternion.AngleAxis(-angle * Mathf.Rad2Deg, bfLoopRight) * bfLoopBaseRotation;
             float pitchRateLoop = speed / radius * Mathf.Rad2Deg;
-            ApplyFighterSpeedPhysics(FwDiveBrakeSpeed, Mathf.Max(0.001f, Time.fixedDeltaTime), pitchRateLoop, (commandedRotation * Vector3.forward).y);
+            ApplyFighterSpeedPhysics(34f, Mathf.Max(0.001f, Time.fixedDeltaTime), pitchRateLoop, (commandedRotation * Vector3.forward).y);
             angle = Mathf.Min(loopLimit, bfLoopRadians + EffectiveTravelSpeed / radius * Mathf.Max(0.001f, Time.fixedDeltaTime));
             Quaternion pitchRotation = Quaternion.AngleAxis(-angle * Mathf.Rad2Deg, bfLoopRight) * bfLoopBaseRotation;
             Vector3 horizontal = bfLoopBaseRotation * Vector3.forward;
@@ -351,7 +351,7 @@ namespace VallaTec
             // the fighter and close, break upright and reverse hard instead.
             if (dist < 130f && enemyNose > 0.75f) return false;
             bool enemyBehind = enemyNose < -0.25f;
-            return exitNose > BfPostLoopTurnBonusFraction && (enemyBehind || exitNose > enemyNose + 0.25f);
+            return exitNose > 0.35f && (enemyBehind || exitNose > enemyNose + 0.25f);
         }
 
         private void FlyBfLoopRollOut()
@@ -362,13 +362,13 @@ namespace VallaTec
             if (exitDir.sqrMagnitude < 0.5f) { FinishBfVerticalLoop(false); return; }
             // Aim at the target's predicted position; the heading still turns at a
             // finite rate, so this remains a controlled exit.
-            float exitPreviewSeconds = Mathf.Clamp(Vector3.Distance(Center, target.Center) / Mathf.Max(20f, speed) * BfPostLoopTurnBonusFraction, 0.25f, 0.85f);
+            float exitPreviewSeconds = Mathf.Clamp(Vector3.Distance(Center, target.Center) / Mathf.Max(20f, speed) * 0.35f, 0.25f, 0.85f);
             Vector3 exitGoal = Vector3.ProjectOnPlane(target.Center + target.AircraftVelocity * exitPreviewSeconds - Center, Vector3.up);
             if (exitGoal.sqrMagnitude < 1f) exitGoal = exitDir;
             // Heading change per step is limited by the turn authority in degrees per second.
-            Vector3 turnedExit = Vector3.RotateTowards(exitDir, exitGoal.normalized, FighterTurnAuthority(BfAdaptiveBaseline) * Mathf.Deg2Rad * dt, 0f).normalized;
+            Vector3 turnedExit = Vector3.RotateTowards(exitDir, exitGoal.normalized, FighterTurnAuthority(50f) * Mathf.Deg2Rad * dt, 0f).normalized;
             float exitYawRate = Vector3.Angle(exitDir, turnedExit) / dt;
-            ApplyFighterSpeedPhysics(FwDiveBrakeSpeed, dt, exitYawRate, 0f);
+            ApplyFighterSpeedPhysics(34f, dt, exitYawRate, 0f);
             Vector3 nextPosition = flightPosition + turnedExit * EffectiveTravelSpeed * dt;
             float ground = GroundHeightAt(nextPosition, home.y);
             float lowerBand = Mathf.Max(home.y + MinimumFlightHeight, ground + MinimumFlightHeight);
@@ -420,8 +420,8 @@ namespace VallaTec
             p.Normalize();
             // Same pattern: the angle is taken from the current heading each call, so separation
             // is a continuing turn to one side rather than a fixed destination.
-            Vector3 away = Quaternion.AngleAxis(JetCruiseSpeed * bfSeparationSideSign, Vector3.up) * p;
-            return flightPosition + away * JetAttackSpeed;
+            Vector3 away = Quaternion.AngleAxis(70f * bfSeparationSideSign, Vector3.up) * p;
+            return flightPosition + away * 85f;
         }
 
         private void BeginBfIntercept()
@@ -494,7 +494,7 @@ namespace VallaTec
             if (range < 1f || range > 132f) return false;
             if (Vector3.Dot(target.Forward, apex / range) > 0.84f && range < MaxFireDistance) return true;
             // Or a coarse simultaneous-motion solution for the gun line.
-            Vector3 relative = apex + (Forward * speed - target.Forward * target.speed) * BfPostLoopTurnBonusFraction;
+            Vector3 relative = apex + (Forward * speed - target.Forward * target.speed) * 0.35f;
             float relativeRange = relative.magnitude;
             return relativeRange > 1f && relativeRange < MaxFireDistance && Vector3.Dot(target.Forward, relative / relativeRange) > 0.87f;
         }
@@ -502,7 +502,7 @@ namespace VallaTec
         private bool TryBeginBfCounterattack(float range, float nose)
         {
             // The Spitfire's gun lane must have stayed clear for at least 0.36 s.
-            if (!FacingSpitfire || bfCounterattackRolledThisBreak || Time.time < bfCounterattackReadyAt || bfCounterattackClearSince <= 0f || Time.time - bfCounterattackClearSince < 0.36f || range < 20f || range > 133f || nose < -0.58f || speed < CruiseSpeed)
+            if (!FacingSpitfire || bfCounterattackRolledThisBreak || Time.time < bfCounterattackReadyAt || bfCounterattackClearSince <= 0f || Time.time - bfCounterattackClearSince < 0.36f || range < 20f || range > 133f || nose < -0.58f || speed < 23f)
                 return false;
             float ground = GroundHeightAt(Center, home.y);
             if (Center.y < Mathf.Max(home.y, ground) + MinimumFlightHeight + 3f) return false;
@@ -540,7 +540,7 @@ namespace VallaTec
                 return target.Center + target.Forward * target.speed * 0.045f;
             if (Time.time >= bfCounterattackNextAim)
             {
-                float seconds = Mathf.Clamp(range / FwHeightAboveTerrain, 0.28f, 0.72f);
+                float seconds = Mathf.Clamp(range / 155f, 0.28f, 0.72f);
                 bfCounterattackAim = Bf109CurvedLeadPoint(seconds);
                 // The counterattack lead point is refreshed every 0.42 s.
                 bfCounterattackNextAim = Time.time + 0.42f;

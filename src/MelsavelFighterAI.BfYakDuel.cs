@@ -120,11 +120,11 @@ namespace VallaTec
             }
 
             float progress = Mathf.Clamp01(elapsed / (BfDuelActive235
-                ? YakWeaveCooldown313 : FwLoopDiveSeconds));
+                ? 1.85f : 2.5f));
             float exitSpeed = BfDuelActive235
-                ? YakFwCatchupWantedSpeed184 : 98f;
+                ? 58f : 98f;
             // A zero arc side defaults to a right turn. The yaw grows from 12° to 12° plus
-            // exitSpeed degrees; outside a duel that is 110° over FwLoopDiveSeconds.
+            // exitSpeed degrees; outside a duel that is 110° over 2.5 s.
             float yaw = (Mathf.Abs(bfYakArcSide202) < .5f
                 ? 1f : Mathf.Sign(bfYakArcSide202)) *
                 (12f + exitSpeed * Mathf.SmoothStep(0f, 1f, progress));
@@ -161,9 +161,9 @@ namespace VallaTec
                 // Non-circular corner cut: ask where the Yak heading and the Fw
                 // track can meet.  A straight Yak gets a straight aim; an
                 // actively turning Yak gets an aim shifted into that turn.
-                float closing = Mathf.Max(JetAttackSpeed, EffectiveTravelSpeed + target.EffectiveTravelSpeed);
+                float closing = Mathf.Max(85f, EffectiveTravelSpeed + target.EffectiveTravelSpeed);
                 // Lead time is gap divided by closing speed, clamped to 0.12–0.57 s; for example,
-                // 200 units at 400 gives 0.5 s. Flooring the closing speed at JetAttackSpeed keeps
+                // 200 units at 400 gives 0.5 s. Flooring the closing speed at 85 keeps
                 // the lead from growing when both aircraft are slow.
                 float lead = Mathf.Clamp(r / closing, .12f, .57f);
                 Vector3 yakHeading = Vector3.ProjectOnPlane(target.Forward, Vector3.up);
@@ -343,7 +343,7 @@ namespace VallaTec
             // Deliberately softer than the observer: one frame is not a chase.
             bfYakRearThreatTime198 = rearThreat
                 ? Mathf.Min(1.5f, bfYakRearThreatTime198 + dt)
-                : Mathf.Max(0f, bfYakRearThreatTime198 - dt * FwLoopDiveSeconds);
+                : Mathf.Max(0f, bfYakRearThreatTime198 - dt * 2.5f);
             // A sustained rear threat, or a close head-on gun line, justifies
             // leaving the fight.
             bool threatened = closingAirToAir ||
@@ -463,7 +463,7 @@ namespace VallaTec
                 // A directed break may complete once the BF has a real shot.
                 // Otherwise keep the established far-side break, and only after
                 // a real separation hand off to the steering Reattack state.
-                bool t4Joins = age > BfPostLoopTurnBonusFraction && shot && !rearThreat;
+                bool t4Joins = age > 0.35f && shot && !rearThreat;
                 bool separated = age >= 1.75f && range > 110f &&
                     !threatened;
                 bool cleared = age >= 2.3f && (range > 66f || !threatened);
@@ -477,7 +477,7 @@ namespace VallaTec
                 }
                 if (separated || cleared ||
                     (BfDuelActive235 && (!extensionFollowerPhase ||
-                        age >= YakWeaveCooldown313 || (age >= 1.15f && !rearThreat)) ||
+                        age >= 1.85f || (age >= 1.15f && !rearThreat)) ||
                      age >= 2.55f))
                 {
                     StartBfYakReturn237(range, nose, separated
@@ -499,8 +499,7 @@ namespace VallaTec
                 bfYakReturnLastGap198 = range;
                 bfYakReturnLastNose198 = nose;
 
-                // JetTopSpeed is compared here as a distance.
-                bool arrived = shot || near || (range < JetTopSpeed &&
+                bool arrived = shot || near || (range < 94f &&
                     nose > 0.78f && !threatened);
                 if (arrived)
                 {
@@ -513,7 +512,7 @@ namespace VallaTec
                 }
                 else if ((threatened && age > .65f) ||
                     (!BfDuelActive235 && bfYakReturnNoHeadway198 > 2.7f &&
-                     age > VisualLoopDuration370))
+                     age > 2.6f))
                 {
                     // An escape from Reattack also needs the escape timer to have expired, no gun
                     // commitment, and either extension range or an unsafe close exit.
@@ -586,7 +585,7 @@ namespace VallaTec
             if (target == null || !target.Alive) return SteeringPoint(true);
             // Keep the pursuit pivot close enough that the commanded turn can
             // reach and sustain a usable radius.
-            float aheadSeconds = Mathf.Clamp((Vector3.Distance(Center, target.Center) - MinimumFlightHeight) / 230f, .035f, .20f);
+            float aheadSeconds = Mathf.Clamp((Vector3.Distance(Center, target.Center) - 22f) / 230f, .035f, .20f);
             return target.Center + target.Forward * target.EffectiveTravelSpeed * aheadSeconds;
         }
         private Vector3 BfYakArcadeCurvePoint185()
@@ -595,8 +594,7 @@ namespace VallaTec
             if (outward.sqrMagnitude < .001f) outward = Vector3.forward;
             Vector3 right = Vector3.ProjectOnPlane(flightRotation * Vector3.right, Vector3.up);
             if (right.sqrMagnitude < .001f) right = Vector3.right;
-            // The lateral offset uses YakPursuitSpeed183 as a distance in units.
-            return Center + outward.normalized * 92f + right.normalized * (bfYakCurveSign185 * YakPursuitSpeed183);
+            return Center + outward.normalized * 92f + right.normalized * (bfYakCurveSign185 * 35f);
         }
         private void UpdateBfYakArcade185(float range, float nose)
         {
@@ -630,7 +628,7 @@ namespace VallaTec
             bfYakLastSample185 = Time.time;
 
             // Only sustained lack of nose progress starts a curve reset.
-            if (bfYakNoProgress185 >= DangerTimeHorizon && Time.time >= bfYakCurveReadyAt185 && !BfYakCurveActive185)
+            if (bfYakNoProgress185 >= 2.4f && Time.time >= bfYakCurveReadyAt185 && !BfYakCurveActive185)
             {
                 Vector3 right = Vector3.ProjectOnPlane(flightRotation * Vector3.right, Vector3.up);
                 // A Yak on the right gives a sign of -1.
@@ -661,7 +659,7 @@ namespace VallaTec
             Vector3 turnInstead = flightRotation * Vector3.right * toward * 0.23f;
             extensionDirection = Vector3.ProjectOnPlane(alongThreat + turnInstead, Vector3.up).normalized;
             // Instance ID mod 3 adds 0, 0.28 or 0.56 s to the duration.
-            extendUntil = Time.time + FwLoopDiveSeconds +
+            extendUntil = Time.time + 2.5f +
                 Mathf.Abs(GetInstanceID()) % 3 * 0.28f;
             turnStallSeconds = 0f;
             if (MelsavelDiagnostics.Verbose)

@@ -129,7 +129,7 @@ Vector3 contact=target.Center-Center;
 float gap=contact.magnitude;
 if (gap>.01f) {
 float nose=Vector3.Dot(Forward,contact/gap);
-bool sustainedTrailing=(!spitfireHunting&&!FacingSpitfire)&&targeted&&gap<JetAttackSpeed&&nose<.77f&&Time.time>=extendUntil;
+bool sustainedTrailing=(!spitfireHunting&&!FacingSpitfire)&&targeted&&gap<85f&&nose<.77f&&Time.time>=extendUntil;
 if (duelTracking) { turnStallSeconds=0f; bfYakCurveUntil185=0f; bfYakNoProgress185=0f; }
 else {
 // The stall timer grows by one tick while trailing and decays at twice that rate otherwise.
@@ -161,7 +161,7 @@ if (target!=null && target.Alive) {
 float trackedHeight=duelObservation
 ?(spitfireHasObservation?ObservedSpitfireContact236().y:desiredY)
 :target.Center.y;
-float preferred=Mathf.Clamp(trackedHeight,minimumY+6f,minimumY+BfCruiseSpeed);
+float preferred=Mathf.Clamp(trackedHeight,minimumY+6f,minimumY+27f);
 desiredY=Mathf.Lerp(desiredY,preferred,.24f);
 if (FacingSpitfire || spitfireHunting) desiredY=Mathf.Clamp(trackedHeight,minimumY+4f,terrainHeight+74f);
 if (IsSpitfire && target.IsFw190) {
@@ -173,8 +173,8 @@ if (spitfireFwPursuitHeight<=0f) spitfireFwPursuitHeight=Mathf.Max(flightPositio
 bool flyingHigh=target.Center.y>flightPosition.y+12f;
 float wantedFwHeight=(!SpitfireHasImmediateRearThreat() && (highAttackApproach||flyingHigh))
 ?Mathf.Max(fwPreferredHeight,target.Center.y-7f):fwPreferredHeight;
-// Climbs at FwLoopDiveSeconds units per second and descends at a fixed 3.5 units per second.
-float fwHeightRate=wantedFwHeight>spitfireFwPursuitHeight?FwLoopDiveSeconds:3.5f;
+// Climbs at 2.5 units per second and descends at a fixed 3.5 units per second.
+float fwHeightRate=wantedFwHeight>spitfireFwPursuitHeight?2.5f:3.5f;
 spitfireFwPursuitHeight=Mathf.MoveTowards(spitfireFwPursuitHeight,wantedFwHeight,fwHeightRate*Time.fixedDeltaTime);
 desiredY=Mathf.Max(fwPreferredHeight,spitfireFwPursuitHeight);
 // Under a rear threat or while jinking, the goal is never above the current height.
@@ -212,8 +212,8 @@ desiredY=Mathf.Clamp(desiredY,minimumY+6f,maximumY-4f);
 Vector3 horizontal=Vector3.ProjectOnPlane(delta,Vector3.up);
 if (horizontal.sqrMagnitude<1f) horizontal=Vector3.ProjectOnPlane(Forward,Vector3.up).normalized*40f;
 // Vertical correction is 2.8 times the height error. For example, 5 units low asks for 14 up,
-// capped at -22 down and MinimumFlightHeight up.
-float verticalCorrection=Mathf.Clamp((desiredY-flightPosition.y)*2.8f,-22f,MinimumFlightHeight);
+// capped at -22 down and 22 up.
+float verticalCorrection=Mathf.Clamp((desiredY-flightPosition.y)*2.8f,-22f,22f);
 if (highAttackApproach) {
 float qualifiedHeight=Mathf.Max(0f,desiredY-flightPosition.y);
 float qualifiedDive=Mathf.Min(.1f,2f/Mathf.Max(18f,speed));
@@ -241,9 +241,9 @@ if (delta.sqrMagnitude<.001f) delta=Forward;
 delta=ApplyHitReaction328(delta);
 Quaternion desired=Quaternion.LookRotation(delta.normalized,Vector3.up);
 float horizontalError=Vector3.Cross(Forward,delta.normalized).y;
-float wantedBank=IsBf109Visual186?Mathf.Clamp(-horizontalError*78f,-58f,YakFwCatchupWantedSpeed184)
+float wantedBank=IsBf109Visual186?Mathf.Clamp(-horizontalError*78f,-58f,58f)
 :Mathf.Clamp(-horizontalError*40f,completingLoop?-43f:-33f,completingLoop?43f:33f);
-bank=Mathf.MoveTowards(bank,wantedBank,(IsBf109Visual186?132f:JetAttackSpeed)*Time.fixedDeltaTime);
+bank=Mathf.MoveTowards(bank,wantedBank,(IsBf109Visual186?132f:85f)*Time.fixedDeltaTime);
 Vector3 frameStartForward=Forward;
 flightRotation=Quaternion.RotateTowards(flightRotation,desired,FighterTurnAuthority(EffectiveDogfightTurnRate)*Time.fixedDeltaTime);
 // Actual turn rate, in degrees per second, is measured from the rotation applied this tick. The
@@ -251,45 +251,45 @@ flightRotation=Quaternion.RotateTowards(flightRotation,desired,FighterTurnAuthor
 float turnRate=Vector3.Angle(frameStartForward,Forward)/Mathf.Max(.001f,Time.fixedDeltaTime);
 float wantedSpeed=IsSpitfire?CruiseSpeed:BfCruiseSpeed;
 float pursuitWantedSpeed=IsSpitfire?32f:BfPursuitSpeed;
-float actualWantedSpeed=completingLoop?BfPursuitSpeed:UnityEngine.Time.time<extendUntil?JetDiveHeightAdvantage:(target!=null)&&targeted?pursuitWantedSpeed:wantedSpeed;
+float actualWantedSpeed=completingLoop?BfPursuitSpeed:UnityEngine.Time.time<extendUntil?30f:(target!=null)&&targeted?pursuitWantedSpeed:wantedSpeed;
 if (spitfireHunting) {
 Vector3 contact=duelObservation?(spitfireHasObservation?ObservedSpitfireContact236()-Center:Forward*75f):target.Center-Center;
 Vector3 targetNose=duelObservation?spitfireObservedHeading:target.Forward;
 float gap=contact.magnitude;
 float nose=gap>.01f?Vector3.Dot(targetNose,-contact/gap):0f;
-actualWantedSpeed=(gap>.01f?Vector3.Dot(Forward,contact/gap):1f)<BfPostLoopTurnBonusFraction?FwDiveBrakeDeceleration:32f;
-if (nose<-.25f && gap<65f) actualWantedSpeed=Mathf.Clamp((duelObservation?spitfireObservedSpeed:target.speed)+(gap-32f)*.2f,20f,PreferredCruiseHeight);
-else if (gap>100f) actualWantedSpeed=PreferredCruiseHeight;
-if (Time.time<spitfireJinkUntil) actualWantedSpeed=JetDiveHeightAdvantage;
+actualWantedSpeed=(gap>.01f?Vector3.Dot(Forward,contact/gap):1f)<0.35f?24f:32f;
+if (nose<-.25f && gap<65f) actualWantedSpeed=Mathf.Clamp((duelObservation?spitfireObservedSpeed:target.speed)+(gap-32f)*.2f,20f,36f);
+else if (gap>100f) actualWantedSpeed=36f;
+if (Time.time<spitfireJinkUntil) actualWantedSpeed=30f;
 }
 if (duelTracking && target!=null && target.Alive) {
 Vector3 contact=target.Center-Center;
 float gap=contact.magnitude,nose=gap>.01f?Vector3.Dot(Forward,contact/gap):1f;
 if (bfYakDecision196==BfYakDecision196.CloseBreak) actualWantedSpeed=31f;
 else if (bfYakDecision196==BfYakDecision196.Extend || bfYakDecision196==BfYakDecision196.Reposition) actualWantedSpeed=BfPursuitSpeed;
-else if (bfYakDecision196==BfYakDecision196.Reattack) actualWantedSpeed=gap>78f?BfPursuitSpeed:nose>.82f?YakPursuitSpeed183:38f;
-else if (Time.time<bfYakGunCommit196) actualWantedSpeed=gap>80f?38f:Mathf.Clamp(target.EffectiveTravelSpeed+(gap-YakPursuitSpeed183)*.09f,31f,PreferredCruiseHeight);
+else if (bfYakDecision196==BfYakDecision196.Reattack) actualWantedSpeed=gap>78f?BfPursuitSpeed:nose>.82f?35f:38f;
+else if (Time.time<bfYakGunCommit196) actualWantedSpeed=gap>80f?38f:Mathf.Clamp(target.EffectiveTravelSpeed+(gap-35f)*.09f,31f,36f);
 else if (BfYakCurveActive185) actualWantedSpeed=34.5f;
 else if (gap>135f) actualWantedSpeed=BfPursuitSpeed;
 else if (gap>80f) actualWantedSpeed=nose<.3f?32.5f:38f;
-else if (nose<.64f) actualWantedSpeed=PreferredCruiseHeight;
-else actualWantedSpeed=Mathf.Clamp(target.EffectiveTravelSpeed+(gap-JetDiveHeightAdvantage)*.09f,29.5f,PreferredCruiseHeight);
+else if (nose<.64f) actualWantedSpeed=36f;
+else actualWantedSpeed=Mathf.Clamp(target.EffectiveTravelSpeed+(gap-30f)*.09f,29.5f,36f);
 }
 if (FacingSpitfire) {
 float gap=Vector3.Distance(Center,target.Center);
 Vector3 contact=target.Center-Center;
 float nose=gap>.01f?Vector3.Dot(Forward,contact/gap):1f;
 if (separating) actualWantedSpeed=29f;
-else if (intercepting) actualWantedSpeed=gap>100f?40f:nose>.82f?Mathf.Clamp(target.speed+(gap-PreferredCruiseHeight)*.1f,28f,YakPursuitSpeed183):38f;
-else if (completingLoop) { float loopProgress=Mathf.Clamp01((UnityEngine.Time.time-spitfireResponseStarts)/BfCircleDuration); actualWantedSpeed=Mathf.Lerp(BfPursuitSpeed,YakPursuitSpeed183,Mathf.Clamp01((loopProgress-.65f)/BfPostLoopTurnBonusFraction)); }
+else if (intercepting) actualWantedSpeed=gap>100f?40f:nose>.82f?Mathf.Clamp(target.speed+(gap-36f)*.1f,28f,35f):38f;
+else if (completingLoop) { float loopProgress=Mathf.Clamp01((UnityEngine.Time.time-spitfireResponseStarts)/BfCircleDuration); actualWantedSpeed=Mathf.Lerp(BfPursuitSpeed,35f,Mathf.Clamp01((loopProgress-.65f)/0.35f)); }
 else if (breakTurn) actualWantedSpeed=BfCruiseSpeed;
-else if (counterattacking) actualWantedSpeed=gap>92f?38f:nose>.78f?Mathf.Clamp(target.speed+(gap-FwDiveBrakeSpeed)*.1f,BfCruiseSpeed,FwDiveBrakeSpeed):FwDiveBrakeSpeed;
+else if (counterattacking) actualWantedSpeed=gap>92f?38f:nose>.78f?Mathf.Clamp(target.speed+(gap-34f)*.1f,BfCruiseSpeed,34f):34f;
 else if (spitfireResponse==SpitfireResponse.Reattack) {
-actualWantedSpeed=gap>110f?YakTopSpeed183:gap>JetAttackSpeed?37f:32f;
-if (gap<95f && nose<FwPostRollAgilityFadeSeconds) actualWantedSpeed=PreferredCruiseHeight;
-else if (gap<JetAttackSpeed && nose>=.7f) actualWantedSpeed=Mathf.Clamp(target.speed+(gap-YakPursuitSpeed183)*.11f,BfCruiseSpeed,FwDiveBrakeSpeed);
+actualWantedSpeed=gap>110f?41f:gap>85f?37f:32f;
+if (gap<95f && nose<0.8f) actualWantedSpeed=36f;
+else if (gap<85f && nose>=.7f) actualWantedSpeed=Mathf.Clamp(target.speed+(gap-35f)*.11f,BfCruiseSpeed,34f);
 }
-else if (gap<100f) actualWantedSpeed=nose<FwPostRollAgilityFadeSeconds?PreferredCruiseHeight:Mathf.Clamp(target.speed+(gap-YakPursuitSpeed183)*.1f,BfCruiseSpeed,FwDiveBrakeSpeed);
+else if (gap<100f) actualWantedSpeed=nose<0.8f?36f:Mathf.Clamp(target.speed+(gap-35f)*.1f,BfCruiseSpeed,34f);
 else actualWantedSpeed=BfPursuitSpeed;
 }
 if (bfDuel && bfDuelAttack) {
@@ -300,16 +300,16 @@ Vector3.Dot(AircraftVelocity-target.AircraftVelocity,bfDuelDirection),EffectiveT
 :BfDuelAttackSpeed235(actualWantedSpeed,bfDuelGap,bfDuelNose,targetAlongHeading,target.EffectiveTravelSpeed,duelTracking);
 }
 if (duelTracking && bfDuel && bfDuelAttack && (bfYakDecision196==BfYakDecision196.Engage || bfYakDecision196==BfYakDecision196.Reattack)
-&& bfDuelGap>6f && bfDuelGap<32f && bfDuelNose<BfPostLoopTurnBonusFraction
+&& bfDuelGap>6f && bfDuelGap<32f && bfDuelNose<0.35f
 && Time.time>=bfYakGunCommit196 && !attacking) {
 // The pace eases in by gap from 12 to 32 units and is only ever used to lower the request.
-float tightTurnPace=Mathf.Lerp(CruiseSpeed,PreferredCruiseHeight,Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(12f,32f,bfDuelGap)));
+float tightTurnPace=Mathf.Lerp(23f,36f,Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(12f,32f,bfDuelGap)));
 float beforeTightTurn=actualWantedSpeed;
 actualWantedSpeed=Mathf.Min(actualWantedSpeed,tightTurnPace);
 if (beforeTightTurn-actualWantedSpeed>.5f && Time.time>=bfYakTightTurnNextLog285) { bfYakTightTurnNextLog285=Time.time+5; Debug.Log("[MelsavelBfTightTurn-v285] id="+GetInstanceID()+" gap="+bfDuelGap.ToString("F1")+" nose="+bfDuelNose.ToString("F2")+" request="+beforeTightTurn.ToString("F1")+" -> "+actualWantedSpeed.ToString("F1")+" motor="+speed.ToString("F1")); }
 }
 // Added after every cap above, so the group dive can exceed them.
-if (groupDogfight && climbDiveOffset<-2f) actualWantedSpeed+=FwLoopDiveSeconds;
+if (groupDogfight && climbDiveOffset<-2f) actualWantedSpeed+=2.5f;
 if (duelTracking && !bfDuel && target!=null && target.Alive && bfYakDecision196==BfYakDecision196.Engage) {
 float loopGap=Vector3.Distance(Center,target.Center);
 // At 40 units or closer the pace is BfCruiseSpeed; at 80 or more the request stands. At 60 it is
@@ -338,14 +338,14 @@ SeparateOverlappingPlanes();
 }
 /// <summary>
 /// Only ever lowers the wanted speed. A negative closure counts as zero, and the turn cut distance
-/// grows with the square of closure. The result never drops below GroupManeuverCycle.
+/// grows with the square of closure. The result never drops below 21.
 /// </summary>
 private static float BfYakTailSpeed237(float wanted,float gap,float targetAlong,float closure,float ownTravelScale)
 {
 float observedClosure=Mathf.Max(0f,closure);
-float turnCutDistance=observedClosure*(BfPostLoopTurnBonusFraction+observedClosure/(8.8f*Mathf.Max(.1f,ownTravelScale)));
-float placement=Mathf.Clamp((gap-turnCutDistance-FwDiveBrakeSpeed)*.33f,-7f,12f);
-float energyAllowance=Mathf.Max(GroupManeuverCycle,(targetAlong+placement)/Mathf.Max(.1f,ownTravelScale));
+float turnCutDistance=observedClosure*(0.35f+observedClosure/(8.8f*Mathf.Max(.1f,ownTravelScale)));
+float placement=Mathf.Clamp((gap-turnCutDistance-34f)*.33f,-7f,12f);
+float energyAllowance=Mathf.Max(21f,(targetAlong+placement)/Mathf.Max(.1f,ownTravelScale));
 return Mathf.Min(wanted,energyAllowance);
 }
 /// <summary>
@@ -377,16 +377,16 @@ Vector3 relativeVelocity=target.AircraftVelocity-AircraftVelocity;
 Vector3 lateral=Vector3.ProjectOnPlane(relativeVelocity,traffic);
 // Keeps the previous goal when sideways motion is small or the target is not closing (relative
 // velocity along the line is zero or positive).
-if (lateral.sqrMagnitude<PreferredCruiseHeight || Vector3.Dot(relativeVelocity,traffic)>=0f) return previousGoal;
+if (lateral.sqrMagnitude<36f || Vector3.Dot(relativeVelocity,traffic)>=0f) return previousGoal;
 // Time to bring the nose onto the target, from angle over turn authority. The lead point is capped
 // at 36% of the gap.
 float timeToTraffic=Vector3.Angle(Forward,traffic)/Mathf.Max(1f,FighterTurnAuthority(FlightTurnRate));
-return target.Center+Vector3.ClampMagnitude(lateral*Mathf.Clamp(timeToTraffic,BfYakAngleBreakSeconds315,.48f),gap*.36f);
+return target.Center+Vector3.ClampMagnitude(lateral*Mathf.Clamp(timeToTraffic,0.08f,.48f),gap*.36f);
 }
 private Vector3 YakInterceptPoint237(float lead)
 {
 // Rotates the target's velocity by half the yaw expected over the lead time, clamped.
-Vector3 predictedHeading=Quaternion.AngleAxis(Mathf.Clamp(yakObservedBfYaw*lead*.5f,-35,YakPursuitSpeed183),Vector3.up)*target.AircraftVelocity;
+Vector3 predictedHeading=Quaternion.AngleAxis(Mathf.Clamp(yakObservedBfYaw*lead*.5f,-35,35f),Vector3.up)*target.AircraftVelocity;
 return target.Center+predictedHeading*lead;
 }
 private Vector3 YakGroupFiringApproach317(float range,float nose,float dt,ref float wantedSpeed,ref float desiredY)
@@ -396,14 +396,14 @@ private Vector3 YakGroupFiringApproach317(float range,float nose,float dt,ref fl
 float lead=Mathf.Clamp(range/190f,.1f,.43f)*(1f-Mathf.InverseLerp(.68f,.91f,nose));
 Vector3 predictedPoint=YakInterceptPoint237(lead);
 Vector3 behindTarget=Vector3.ProjectOnPlane(target.Forward,Vector3.up).normalized;
-float lineOffset=Mathf.Clamp(range*.13f,FwLoopDiveSeconds,10.5f)*Mathf.InverseLerp(
-FwLoopRadius,BfYakExtendMinRange237,range)*(1f-Mathf.InverseLerp(.6f,.86f,nose));
+float lineOffset=Mathf.Clamp(range*.13f,2.5f,10.5f)*Mathf.InverseLerp(
+19f,42f,range)*(1f-Mathf.InverseLerp(.6f,.86f,nose));
 Vector3 desiredGoal=predictedPoint-behindTarget*lineOffset; desiredGoal.y=predictedPoint.y;
 // Snaps on a new target, otherwise eases 5.5 per second (about 11% at dt 0.02).
 if (yakGroupGoalTarget317!=target) { yakGroupGoalTarget317=target; yakGroupGoal317=desiredGoal; }
 else yakGroupGoal317=Vector3.Lerp(yakGroupGoal317,desiredGoal,Mathf.Clamp01(dt*5.5f));
-if (range<JetCruiseSpeed && nose<.77f) {
-float pace=Mathf.Lerp(26.5f,31.5f,Mathf.InverseLerp(FwDiveBrakeDeceleration,JetCruiseSpeed,range));
+if (range<70f && nose<.77f) {
+float pace=Mathf.Lerp(26.5f,31.5f,Mathf.InverseLerp(24f,70f,range));
 wantedSpeed=Mathf.Min(wantedSpeed,pace);
 }
 desiredY=yakGroupGoal317.y;

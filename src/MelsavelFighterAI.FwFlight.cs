@@ -157,7 +157,7 @@ namespace VallaTec
                 // Time spent within 8 m of the target's height accumulates, and it resets as soon
                 // as the gap grows.
                 fwDiveLevelSeconds402 = noDiveGap ? fwDiveLevelSeconds402 + dt : 0f;
-                if (fwDiveLevelSeconds402 >= BfPostLoopTurnBonusFraction)
+                if (fwDiveLevelSeconds402 >= 0.35f)
                 {
                     fwDivePassArmed = false;
                     fwDiveBraking = false;
@@ -189,9 +189,9 @@ namespace VallaTec
                 float targetDot = targetDistance > 0.1f ? Vector3.Dot(Forward, toTarget / targetDistance) : -1f;
 
                 // The lost-lane timer only runs during an attack older than 0.75 s, between
-                // FwDiveBrakeSpeed and 150 m away. Anywhere else it is zero.
+                // 34 and 150 m away. Anywhere else it is zero.
                 if (fwPhase == FwPhase.Attack && age > 0.75f
-                    && targetDistance >= FwDiveBrakeSpeed && targetDistance < 150f)
+                    && targetDistance >= 34f && targetDistance < 150f)
                 {
                     // 4.7 m ahead of Center is used as the gun origin, here and in the aim block
                     // below.
@@ -200,7 +200,7 @@ namespace VallaTec
                     float wideLeadDot = wideLeadDistance > 0.001f ? Vector3.Dot(Forward, wideLead / wideLeadDistance) : -1f;
                     bool centeredGunLane = HasFighterShot();
                     bool targetManeuver = fwPassShots > 0
-                        || Mathf.Abs(fwObservedTargetYawRate) >= YakFwCatchupWantedSpeed184 && wideLeadDot < 0.82f;
+                        || Mathf.Abs(fwObservedTargetYawRate) >= 58f && wideLeadDot < 0.82f;
 
                     // A centered lane clears the timer. A maneuvering target adds dt up to 0.9,
                     // which stays above both abort thresholds (0.85 and 0.42, less 0.06 for an
@@ -214,7 +214,7 @@ namespace VallaTec
                     fwLostShotLaneSeconds = 0f;
                 }
 
-                if (fwPhase == FwPhase.Setup && age >= BfVisualRollSeconds186)
+                if (fwPhase == FwPhase.Setup && age >= 1.3f)
                     ChangeFwPhase(fwClimbsCompleted == 0 || FwReadyForAltitudeRecovery(target) ? FwPhase.Climb : FwPhase.Attack);
                 else
                 {
@@ -228,7 +228,7 @@ namespace VallaTec
                     else if (fwPhase == FwPhase.Attack && fwDivePassArmed
                         && (age > 0.6f && targetDistance < 33f
                             || age > 0.6f && Forward.y < -0.10f && Center.y < localMinimumAltitude + 33f
-                            || age > 8f && Center.y < target.Center.y + FwDiveBrakeSpeed && !HasFighterShot()))
+                            || age > 8f && Center.y < target.Center.y + 34f && !HasFighterShot()))
                         ChangeFwPhase(FwPhase.PullUp);
 
                     // After a sample of passes under pressure, release
@@ -242,14 +242,14 @@ namespace VallaTec
                         // straight out instead.
                         ChangeFwPhase(fwDivePassArmed ? FwPhase.Reposition : FwPhase.Extend);
                     }
-                    else if (fwPhase == FwPhase.Attack && age > BfPostLoopAgilityFadeSeconds
+                    else if (fwPhase == FwPhase.Attack && age > 1.2f
                         && fwLostShotLaneSeconds >= (Center.y > localMinimumAltitude + 38f && targetDistance > 40f && targetDot > 0.2f && !FwHasRearThreat() ? 0.85f : 0.42f) - (acePilot ? 0.06f : 0f))
                     {
                         if (MelsavelDiagnostics.Verbose)
                             Debug.Log("[MelsavelFw190] Attack aborted: target turned out of gun lane; targetYaw=" + fwObservedTargetYawRate.ToString("F1"));
                         ChangeFwPhase(fwDivePassArmed ? FwPhase.Reposition : FwPhase.Extend);
                     }
-                    else if (fwPhase == FwPhase.Attack && (age > YakWeaveExitExtra315 && targetDistance < MinimumFlightHeight || age > 1.4f && targetDot < -0.48f && targetDistance < 100f || age >= 12f))
+                    else if (fwPhase == FwPhase.Attack && (age > 1.10f && targetDistance < 22f || age > 1.4f && targetDot < -0.48f && targetDistance < 100f || age >= 12f))
                         ChangeFwPhase(fwDivePassArmed ? FwPhase.Reposition : FwPhase.Extend);
                     else if (fwPhase == FwPhase.PullUp && (age >= 2.0f || age >= 1.35f && Forward.y > 0.53f))
                         ChangeFwPhase(FwPhase.Exit);
@@ -282,7 +282,7 @@ namespace VallaTec
                         bool noseSetupReady = targetDot > 0.65f && flatDistance > 65f && flatDistance < 190f;
                         // If the target already sits in the forward gun window
                         // while we are still turning, roll onto that live lane immediately.
-                        if (age > FwPostRollAgilityFadeSeconds && HasFighterShot()
+                        if (age > 0.8f && HasFighterShot()
                             || age > 1.4f && (repositionComplete || noseSetupReady)
                             || age > 5f)
                             ChangeFwPhase(FwPhase.Attack);
@@ -292,7 +292,7 @@ namespace VallaTec
                         // Resume the setup side; do not re-attack the tail.
                         ChangeFwPhase(FwPhase.Reposition);
                     }
-                    else if (fwPhase == FwPhase.Evasive && age >= BfVisualRollSeconds186)
+                    else if (fwPhase == FwPhase.Evasive && age >= 1.3f)
                         ChangeFwPhase(FwPhase.Exit);
                 }
             }
@@ -309,22 +309,22 @@ namespace VallaTec
             if (Time.time >= fwNextWaypoint || fwWaypoint.sqrMagnitude < 1f)
             {
                 // Refresh only about every 0.3 s outside an attack.
-                fwNextWaypoint = Time.time + (fwPhase == FwPhase.Attack ? JetShotInterval : 0.32f);
+                fwNextWaypoint = Time.time + (fwPhase == FwPhase.Attack ? 0.18f : 0.32f);
                 if (target == null || !target.Alive)
                 {
-                    fwWaypoint = home + Vector3.up * FwCruiseSpeed
-                        + new Vector3(Mathf.Sin(Time.time * 0.3f + cruisePhase) * JetAttackSpeed, 0f,
-                            Mathf.Cos(Time.time * 0.3f + cruisePhase) * JetAttackSpeed);
+                    fwWaypoint = home + Vector3.up * 48f
+                        + new Vector3(Mathf.Sin(Time.time * 0.3f + cruisePhase) * 85f, 0f,
+                            Mathf.Cos(Time.time * 0.3f + cruisePhase) * 85f);
                 }
                 else if (fwPhase == FwPhase.Setup)
                 {
-                    fwWaypoint = Center + fwBreakHeading * JetCruiseSpeed + Vector3.up * 72f;
+                    fwWaypoint = Center + fwBreakHeading * 70f + Vector3.up * 72f;
                 }
                 else if (fwPhase == FwPhase.Climb)
                 {
                     Vector3 climbSide = Vector3.Cross(Vector3.up, fwBreakHeading) * fwSideSign;
-                    float climbWeave = Mathf.Sin(age * 2.1f) * FwRecoveryRollCooldown;
-                    fwWaypoint = Center + fwBreakHeading * FwTopSpeed + climbSide * climbWeave;
+                    float climbWeave = Mathf.Sin(age * 2.1f) * 13f;
+                    fwWaypoint = Center + fwBreakHeading * 60f + climbSide * climbWeave;
                     // The same band as desiredY: at least 4 m above the floor and 3 m below the
                     // ceiling.
                     fwWaypoint.y = Mathf.Clamp(fwClimbGoal, localMinimumAltitude + 4f, localCeiling - 3f);
@@ -346,9 +346,9 @@ namespace VallaTec
                 else if (fwPhase == FwPhase.Attack)
                 {
                     float dist = Vector3.Distance(Center, target.Center);
-                    // Lead time grows with range past FwDiveSpeed. A gap of 190 m would give 1.0,
+                    // Lead time grows with range past 55. A gap of 190 m would give 1.0,
                     // which is capped at 0.95; short range bottoms out at 0.045 s.
-                    float t = Mathf.Clamp((dist - FwDiveSpeed) / 190f, 0.045f, 0.95f);
+                    float t = Mathf.Clamp((dist - 55f) / 190f, 0.045f, 0.95f);
                     fwWaypoint = FwPredictedTargetPoint(t);
                 }
                 else if (fwPhase == FwPhase.PullUp)
@@ -360,15 +360,15 @@ namespace VallaTec
                 {
                     if (fwExitHeading.sqrMagnitude < 0.01f) fwExitHeading = flatForward;
                     Vector3 weaveSide = Vector3.Cross(Vector3.up, fwExitHeading.normalized) * fwSideSign;
-                    fwWaypoint = Center + fwExitHeading * YakFwCatchupTopSpeed184 + weaveSide * 90f + Vector3.up * 20f;
+                    fwWaypoint = Center + fwExitHeading * 62f + weaveSide * 90f + Vector3.up * 20f;
                 }
                 else // Evasive
                 {
                     if (fwEvadeHeading.sqrMagnitude < 0.01f) fwEvadeHeading = flatForward;
                     Vector3 side = Vector3.Cross(Vector3.up, fwEvadeHeading.normalized) * fwSideSign;
                     fwWaypoint = fwEvadeWithClimb
-                        ? Center + fwEvadeHeading * JetAttackSpeed + side * FwDiveBrakeDeceleration + Vector3.up * JetCruiseSpeed
-                        : Center + fwEvadeHeading * MaximumHeightAboveTerrain + side * FwLoopTopSpeed + Vector3.up * AvoidanceRadius;
+                        ? Center + fwEvadeHeading * 85f + side * 24f + Vector3.up * 70f
+                        : Center + fwEvadeHeading * 52f + side * 68f + Vector3.up * 14f;
                 }
             }
 
@@ -396,7 +396,7 @@ namespace VallaTec
             // Normalizing to at most 1 makes the detour strength depend only on the scale factor,
             // not on the raw avoidance size.
             if (cooldownFixedIntent.sqrMagnitude > 0.0001f)
-                rawDesired += Vector3.ClampMagnitude(cooldownFixedIntent, 1f) * YakPursuitSpeed183;
+                rawDesired += Vector3.ClampMagnitude(cooldownFixedIntent, 1f) * 35f;
 
             if (fwPhase == FwPhase.Attack && target != null && target.Alive)
             {
@@ -404,18 +404,18 @@ namespace VallaTec
                 float leadDist = lead.magnitude;
                 // Direct gun aim needs the target in front of the nose: a dot above 0.38, or
                 // within about 68 degrees. This replaces the waypoint steer entirely.
-                if (leadDist >= CruiseSpeed && leadDist <= 137f
+                if (leadDist >= 23f && leadDist <= 137f
                     && Vector3.Dot(Forward, lead.normalized) > 0.38f)
                 {
                     // Lead time is 0.09 s at or beyond MaxFireDistance and shrinks toward 0.035 s
                     // as the range closes.
-                    float t = Mathf.Lerp(0.09f, 0.035f, Mathf.Clamp01((MaxFireDistance - leadDist) / JetAttackSpeed));
+                    float t = Mathf.Lerp(0.09f, 0.035f, Mathf.Clamp01((MaxFireDistance - leadDist) / 85f));
                     // Once the bow gun already has the target, stop
                     // chasing a future point and steer at the target itself.
                     Vector3 fixedAim = HasFighterShot() ? target.Center : FwPredictedTargetPoint(t);
                     rawDesired = fixedAim - (Center + Forward * 4.7f) + AvoidAntiAir();
                     if (cooldownFixedIntent.sqrMagnitude > 0.0001f)
-                        rawDesired += Vector3.ClampMagnitude(cooldownFixedIntent, 1f) * FwDiveBrakeDeceleration;
+                        rawDesired += Vector3.ClampMagnitude(cooldownFixedIntent, 1f) * 24f;
                     desiredY = Mathf.Clamp(fixedAim.y, localMinimumAltitude + 4f, localCeiling - 3f);
                 }
             }
@@ -478,8 +478,8 @@ namespace VallaTec
             float pitchIntent = desiredPlanar.magnitude * (fwPhase == FwPhase.Setup ? 0.75f
                 : fwPhase == FwPhase.Climb ? 1.16f
                 : fwPhase == FwPhase.PullUp ? 1.48f
-                : fwPhase == FwPhase.Attack ? YakWeaveExitExtra315
-                : FwPostRollAgilityFadeSeconds);
+                : fwPhase == FwPhase.Attack ? 1.10f
+                : 0.8f);
             // The vertical part is capped at pitchIntent times the planar distance. Climb (1.16)
             // and PullUp (1.48) caps sit just above their 1.08 and 1.42 profiles.
             rawDesired = desiredPlanar + Vector3.up * Mathf.Clamp(desiredPitchProfile, -pitchIntent, pitchIntent);
@@ -491,14 +491,14 @@ namespace VallaTec
             // The Y of the cross product is a signed measure of the turn still needed. The bank it
             // drives moves at most 140 degrees per second.
             float yawForBank = Vector3.Cross(Forward, rawDesired.normalized).y;
-            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-yawForBank * FwCruiseSpeed, -52f, MaximumHeightAboveTerrain), 140f * dt);
+            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-yawForBank * 48f, -52f, 52f), 140f * dt);
             flightRotation = Quaternion.RotateTowards(flightRotation, desiredRotation,
                 FighterTurnAuthority(FwEffectiveTurnRate()) * dt);
             // Measures the degrees per second actually turned this step, for the speed physics.
             float physicsYawAfter = Vector3.Angle(previousForward, Forward) / dt;
             fwDiveBraking = fwPhase == FwPhase.Attack && fwDivePassArmed && target != null && target.Alive
                 && Center.y > target.Center.y + 10f
-                && Vector3.Distance(Center, target.Center) < FwHeightAboveTerrain && Forward.y < -0.08f;
+                && Vector3.Distance(Center, target.Center) < 155f && Forward.y < -0.08f;
             float speedProfile = fwDiveBraking ? FwDiveBrakeSpeed
                 : fwPhase == FwPhase.Attack ? (Time.time < fwPostLoopDiveUntil ? 65f : FwDiveSpeed)
                 : fwPhase == FwPhase.PullUp ? 53f

@@ -15,7 +15,7 @@ namespace VallaTec
             // At most two rolls per battle, spaced by FwRecoveryRollCooldown, and only from an
             // armed dive pass.
             if (!armedDive || fwRecoveryRollActive || fwRecoveryRollsThisBattle >= 2 ||
-                Time.time < fwRecoveryRollReadyAt || speed < JetDiveHeightAdvantage) return;
+                Time.time < fwRecoveryRollReadyAt || speed < 30f) return;
             float ground = GroundHeightAt(Center, home.y);
             // The floor is the higher of the home-relative and terrain-relative minimums. The same
             // rule is repeated wherever a floor is built below.
@@ -59,10 +59,10 @@ namespace VallaTec
         {
             if (fwPhase != FwPhase.Exit || target == null || !target.Alive || !target.IsSpitfire ||
                 Time.time < fwLoopReadyAt || fwLoopsThisBattle >= 2 ||
-                fwAttackPasses < 1 || fwRecoveryRollActive || speed < BfYakExtendMinRange237 ||
+                fwAttackPasses < 1 || fwRecoveryRollActive || speed < 42f ||
                 Mathf.Abs(Forward.y) > 0.46f || FwHasRearThreat()) return false;
             float range = Vector3.Distance(Center, target.Center);
-            if (range < FwCruiseSpeed || range > 245f ||
+            if (range < 48f || range > 245f ||
                 Center.y < target.Center.y + 8f) return false;
             Vector3 headingFlat = Vector3.ProjectOnPlane(Forward, Vector3.up);
             if (headingFlat.sqrMagnitude < 0.25f) return false;
@@ -131,10 +131,10 @@ namespace VallaTec
         {
             float fullLoop = 2f * Mathf.PI;
             float nextRadians = Mathf.Min(fullLoop, fwLoopRadians +
-                Mathf.Max(YakCruiseSpeed183, speed) * DamageSpeedFactor287 * AceSpeedFactor / FwLoopRadius * dt);
+                Mathf.Max(25f, speed) * DamageSpeedFactor287 * AceSpeedFactor / FwLoopRadius * dt);
             float climbComponent = (Quaternion.AngleAxis(-nextRadians * Mathf.Rad2Deg, fwLoopRight) *
                 fwLoopBaseRotation * Vector3.forward).y;
-            float loopTurnDegrees = Mathf.Max(YakCruiseSpeed183, speed) / FwLoopRadius * Mathf.Rad2Deg;
+            float loopTurnDegrees = Mathf.Max(25f, speed) / FwLoopRadius * Mathf.Rad2Deg;
             ApplyFighterSpeedPhysics(53f, dt, loopTurnDegrees, climbComponent);
             // After the top, while the nose points down, speed rises by 10 times the dive
             // steepness per second. The Min also pulls any speed above FwLoopTopSpeed down to it.
@@ -233,7 +233,7 @@ namespace VallaTec
                 fwRepositionPoint = FwPredictedTargetPoint(0.85f) - arrivalHeading * 75f + side * (75f + fwFailedPasses * 15f);
                 float ground = GroundHeightAt(fwRepositionPoint, home.y);
                 float labFloor = Mathf.Max(home.y, ground) + MinimumFlightHeight;
-                fwRepositionPoint.y = Mathf.Clamp(Mathf.Max(Center.y, target.Center.y + MinimumFlightHeight), labFloor + 8f, FwCeiling(ground, labFloor) - 8f);
+                fwRepositionPoint.y = Mathf.Clamp(Mathf.Max(Center.y, target.Center.y + 22f), labFloor + 8f, FwCeiling(ground, labFloor) - 8f);
                 fwDivePassArmed = false;
             } else if (next == FwPhase.Turn) {
                 fwSideSign = -fwSideSign;
@@ -257,11 +257,11 @@ namespace VallaTec
                 fwOrbitSampleHeading = Vector3.zero;
                 fwPassShots = 0;
                 // The dive pass is armed only with enough height over the target. Inside the
-                // post-loop dive window, AvoidanceRadius is the margin instead of
-                // MinimumFlightHeight.
+                // post-loop dive window, the margin is 14 instead of
+                // 22.
                 fwDivePassArmed = target != null && target.Alive &&
                     Center.y >= target.Center.y + (Time.time < fwPostLoopDiveUntil
-                        ? AvoidanceRadius : MinimumFlightHeight);
+                        ? 14f : 22f);
                 fwDiveBraking = false;
                 fwFirstPassUsed = true;
             } else if (next == FwPhase.PullUp) {
@@ -286,8 +286,8 @@ namespace VallaTec
                 fwEvadeWithClimb = (fwAlignedPursuers > 0 || Time.time < fwRecentlyHitUntil) &&
                     EffectiveTravelSpeed >= 40f && damageSpeedFactor287 > 0.75f &&
                     FwCeiling(ground, floor) - Center.y > 38f;
-                fwEvadeHeading = Quaternion.AngleAxis((fwEvadeWithClimb ? 32f : YakFwCatchupTopSpeed184) * fwSideSign, Vector3.up) * evadeHeading.normalized;
-                fwRecoveryExitUntil = Time.time + (fwEvadeWithClimb ? 3f : VisualLoopDuration370);
+                fwEvadeHeading = Quaternion.AngleAxis((fwEvadeWithClimb ? 32f : 62f) * fwSideSign, Vector3.up) * evadeHeading.normalized;
+                fwRecoveryExitUntil = Time.time + (fwEvadeWithClimb ? 3f : 2.6f);
             }
             if (MelsavelDiagnostics.Verbose)
                 Debug.Log("[MelsavelFw190] Phase=" + next + " speed=" + speed.ToString("F1") + " climbs=" + fwClimbsCompleted + " passes=" + fwAttackPasses);
@@ -297,7 +297,7 @@ namespace VallaTec
         {
             if (Time.time < fwNextPressureScan) return;
             // The scan is throttled. All counts restart from zero on each scan.
-            fwNextPressureScan = Time.time + BfPostLoopTurnBonusFraction;
+            fwNextPressureScan = Time.time + 0.35f;
             fwNearbyHostiles = fwAlignedPursuers = 0;
             for (int i = 0; i < Fighters.Count; i++) {
                 MelsavelFighterAI other = Fighters[i];
@@ -326,7 +326,7 @@ namespace VallaTec
                 fwPhase == FwPhase.Extend || fwPhase == FwPhase.Cover ||
                 (fwPhase == FwPhase.Attack && !pressureGetaway) || Time.time < fwExtendReadyAt ||
                 (fwPhase != FwPhase.Attack && Time.time - fwLastAttackEnteredAt < 6f) || fwNearbyHostiles == 0 ||
-                Center.y < localFlightFloor + FwCruiseSpeed || Center.y < target.Center.y - 12f || HasFighterShot()) {
+                Center.y < localFlightFloor + 48f || Center.y < target.Center.y - 12f || HasFighterShot()) {
                 // An ineligible moment resets the window, so turning counts only over an unbroken
                 // eligible stretch.
                 fwOrbitWindowStarted = Time.time;
@@ -341,7 +341,7 @@ namespace VallaTec
                 fwOrbitTurnDegrees += Mathf.Abs(Vector3.SignedAngle(fwOrbitSampleHeading, heading, Vector3.up));
             fwOrbitSampleHeading = heading;
             if (Time.time - fwOrbitWindowStarted >= 6f) {
-                if (fwOrbitTurnDegrees >= JetCeilingAboveTerrain) {
+                if (fwOrbitTurnDegrees >= 205f) {
                     ChangeFwPhase(FwPhase.Extend);
                     return;
                 }
@@ -391,7 +391,7 @@ namespace VallaTec
             fwPartner = null;
             fwWingman = false;
             fwPairDeadline = 0f;
-            fwPairReadyAt = Time.time + FwLoopDiveSeconds;
+            fwPairReadyAt = Time.time + 2.5f;
             if (fwPhase == FwPhase.Cover) ChangeFwPhase(FwPhase.Attack);
             // The partner is cleared only if it still points back to this plane, so a pair the
             // partner has already re-formed is left alone.
@@ -399,7 +399,7 @@ namespace VallaTec
                 old.fwPartner = null;
                 old.fwWingman = false;
                 old.fwPairDeadline = 0f;
-                old.fwPairReadyAt = Time.time + FwLoopDiveSeconds;
+                old.fwPairReadyAt = Time.time + 2.5f;
                 if (old.fwPhase == FwPhase.Cover) old.ChangeFwPhase(FwPhase.Attack);
             }
         }
@@ -420,8 +420,8 @@ namespace VallaTec
             float d = diff.magnitude;
             return Vector3.Dot(Forward, diff.normalized) * 100f -
                 d * 0.22f +
-                Mathf.Clamp(speed - YakPursuitSpeed183, -10f, 20f) * BfPostLoopAgilityFadeSeconds +
-                Mathf.Clamp(Center.y - target.Center.y, -30f, FwTopSpeed) * BfPostLoopTurnBonusFraction +
+                Mathf.Clamp(speed - 35f, -10f, 20f) * 1.2f +
+                Mathf.Clamp(Center.y - target.Center.y, -30f, 60f) * 0.35f +
                 (HasFighterShot() ? 150f : 0f) +
                 (fwPassShots > 0 && fwPhase == FwPhase.Attack ? 45f : 0f);
         }
@@ -478,8 +478,8 @@ namespace VallaTec
                         Vector3 diff = rescuer.Center + rescuer.AircraftVelocity * 0.55f - Center;
                         float d = diff.magnitude;
                         float dot = Vector3.Dot(Forward, diff.normalized);
-                        float requiredDot = wounded.IsFw190 ? BfPostLoopTurnBonusFraction : 0.6f;
-                        if (d < YakCruiseSpeed183 || d > 210f || dot < requiredDot || rescuer.Center.y > Center.y + YakPursuitSpeed183) continue;
+                        float requiredDot = wounded.IsFw190 ? 0.35f : 0.6f;
+                        if (d < 25f || d > 210f || dot < requiredDot || rescuer.Center.y > Center.y + 35f) continue;
                         float score = dot * 100f - d * 0.25f;
                         if (score > bestRescueScore) { bestRescueScore = score; bestRescuer = rescuer; supported = wounded; }
                     }
@@ -492,11 +492,11 @@ namespace VallaTec
                         target = bestRescuer;
                     }
                     fwRescueTarget = bestRescuer;
-                    fwRescueUntil = Time.time + FwLoopDiveSeconds;
+                    fwRescueUntil = Time.time + 2.5f;
                     fwRescueReadyAt = Time.time + 4f;
                     ChangeFwPhase(FwPhase.Attack);
                     supported.fwSupportedBy = this;
-                    supported.fwSupportedUntil = Time.time + FwLoopDiveSeconds;
+                    supported.fwSupportedUntil = Time.time + 2.5f;
                     fwNextWaypoint = 0f;
                     return;
                 }
@@ -536,7 +536,7 @@ namespace VallaTec
             Vector3 right = Vector3.Cross(Vector3.up, flatAway);
             // The cover stays on whichever side of the target it is already on.
             float sign = Vector3.Dot(cover.Center - target.Center, right) >= 0f ? 1f : -1f;
-            cover.fwCoverPoint = target.Center + target.AircraftVelocity * 0.6f + flatAway * FwDiveSpeed + right * sign * JetAttackSpeed;
+            cover.fwCoverPoint = target.Center + target.AircraftVelocity * 0.6f + flatAway * 55f + right * sign * 85f;
             // The cover point sits at least 28 above the target and never below the cover's
             // current height.
             cover.fwCoverPoint.y = Mathf.Max(target.Center.y + 28f, cover.Center.y);

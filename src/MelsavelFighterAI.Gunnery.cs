@@ -38,14 +38,14 @@ namespace VallaTec
                 if (groundTarget != null && bombRun != BombRun.Recover) PlanApproach();
             }
             float groundHeight = GroundHeightAt(Center, home.y);
-            Vector3 aim; float targetSpeed = FwDiveBrakeDeceleration;
+            Vector3 aim; float targetSpeed = 24f;
             if (bombRun == BombRun.Recover)
             {
                 aim = Center + escapeDirection * 65f;
                 aim.y = Mathf.Max(home.y, groundHeight) + MaximumHeightAboveHome;
                 // Recovery lasts at least 6 s and ends only with enough height and a reloaded
                 // bomb.
-                if (Time.time - runStarted > 6f && Center.y > groundHeight + FwCruiseSpeed
+                if (Time.time - runStarted > 6f && Center.y > groundHeight + 48f
                     && Time.time >= bombReadyAt)
                 {
                     bombRun = BombRun.Approach;
@@ -56,18 +56,18 @@ namespace VallaTec
             {
                 // Loiter circle around home. At 0.12 rad/s one lap takes about 52 s, and
                 // cruisePhase keeps bombers off the same spot.
-                aim = home + new Vector3(Mathf.Sin(Time.time * 0.12f + cruisePhase) * JetCruiseSpeed, FwTopSpeed,
-                    Mathf.Cos(Time.time * 0.12f + cruisePhase) * JetCruiseSpeed);
-                aim.y = Mathf.Max(aim.y, groundHeight + BfAdaptiveBaseline);
+                aim = home + new Vector3(Mathf.Sin(Time.time * 0.12f + cruisePhase) * 70f, 60f,
+                    Mathf.Cos(Time.time * 0.12f + cruisePhase) * 70f);
+                aim.y = Mathf.Max(aim.y, groundHeight + 50f);
             }
             else if (bombRun == BombRun.Approach)
             {
                 aim = approachPoint;
-                aim.y = Mathf.Max(aim.y, groundHeight + YakFwCatchupWantedSpeed184);
+                aim.y = Mathf.Max(aim.y, groundHeight + 58f);
                 // approachReached latches. Once set, the plane heads for a point above the target
                 // until PlanApproach clears it.
-                if ((Center - aim).magnitude < FwDiveBrakeDeceleration) approachReached = true;
-                if (approachReached) aim = GroundCenter(groundTarget) + Vector3.up * YakFwCatchupTopSpeed184;
+                if ((Center - aim).magnitude < 24f) approachReached = true;
+                if (approachReached) aim = GroundCenter(groundTarget) + Vector3.up * 62f;
                 Vector3 toTarget = GroundCenter(groundTarget) - Center;
                 float range = Vector3.ProjectOnPlane(toTarget, Vector3.up).magnitude;
                 Vector3 flatNose = Vector3.ProjectOnPlane(Forward, Vector3.up).normalized;
@@ -75,8 +75,8 @@ namespace VallaTec
                 // A dot above 0.65 means the flat heading is within about 49° of the target
                 // bearing.
                 bool pointedAtTarget = Vector3.Dot(flatNose, flatTarget) > 0.65f;
-                if (range > YakPursuitSpeed183 && range < 115f
-                    && Center.y > groundHeight + BfYakExtendMinRange237 && pointedAtTarget
+                if (range > 35f && range < 115f
+                    && Center.y > groundHeight + 42f && pointedAtTarget
                     && Time.time - runStarted > 0.6f && Time.time >= bombReadyAt)
                 {
                     bombRun = BombRun.Dive;
@@ -84,12 +84,12 @@ namespace VallaTec
                     aim = GroundCenter(groundTarget);
                     if (MelsavelDiagnostics.Verbose) Debug.Log("[MelsavelBomber] Dive committed.");
                 }
-                else if (Time.time - runStarted > 18f || range < YakCruiseSpeed183) PlanApproach();
+                else if (Time.time - runStarted > 18f || range < 25f) PlanApproach();
             }
             else
             {
                 Vector3 point = GroundCenter(groundTarget);
-                targetSpeed = FwDiveBrakeSpeed;
+                targetSpeed = 34f;
                 Vector3 velocity = Forward * speed, bombOrigin = Center - Vector3.up * 1.5f, targetVelocity = Vector3.zero;
                 if (groundTarget.data != null && groundTarget.data.mainRig != null)
                 {
@@ -122,9 +122,9 @@ namespace VallaTec
                 float clearance = Center.y - groundHeight;
                 // Release and cancel both require a nose-down attitude and a minimum time in the
                 // dive.
-                bool postLoop = Forward.y < -0.12f && Time.time - runStarted > BfPostLoopTurnBonusFraction;
-                bool trajectoryReady = clearance < BfAdaptiveBaseline && predictedMiss < 4f;
-                bool actionTooLow = clearance <= FwDiveBrakeDeceleration;
+                bool postLoop = Forward.y < -0.12f && Time.time - runStarted > 0.35f;
+                bool trajectoryReady = clearance < 50f && predictedMiss < 4f;
+                bool actionTooLow = clearance <= 24f;
                 // All four conditions must hold at once: reloaded, above 15 m, diving, and a
                 // predicted miss under 4 m.
                 if (Time.time >= bombReadyAt && clearance > 15f
@@ -134,18 +134,18 @@ namespace VallaTec
                     if (MelsavelDiagnostics.Verbose)
                         Debug.Log("[MelsavelBomber] BOMB AWAY; clearance=" + clearance.ToString("F1")
                             + " predicted miss=" + predictedMiss.ToString("F1"));
-                    // AvoidanceRadius is read here as seconds of reload before the next bomb. The
+                    // The next bomb is ready 14 s later. The
                     // carried bomb stays hidden until then.
-                    bombReadyAt = Time.time + AvoidanceRadius; StartRecovery();
-                    aim = Center + escapeDirection * 65f + Vector3.up * FwTopSpeed;
+                    bombReadyAt = Time.time + 14f; StartRecovery();
+                    aim = Center + escapeDirection * 65f + Vector3.up * 60f;
                 }
-                else if ((postLoop && actionTooLow) || Center.y < groundHeight + FwLoopRadius
+                else if ((postLoop && actionTooLow) || Center.y < groundHeight + 19f
                     || Time.time - runStarted > 6f)
                 {
                     if (MelsavelDiagnostics.Verbose)
                         Debug.Log("[MelsavelBomber] Cancelling invalid or unsafe dive action; retrying approach.");
                     StartRecovery();
-                    aim = Center + escapeDirection * 65f + Vector3.up * FwTopSpeed;
+                    aim = Center + escapeDirection * 65f + Vector3.up * 60f;
                 }
             }
             // Steering sums the aim offset, anti-air avoidance and terrain clearance. Clearance is
@@ -165,8 +165,8 @@ namespace VallaTec
             // instead.
             if (steeringError.sqrMagnitude < .01f) steeringError = Forward;
             steeringError = ApplyHitReaction328(steeringError);
-            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-Vector3.Cross(Forward, steeringError.normalized).y * 40f, -35f, YakPursuitSpeed183), JetCruiseSpeed * dt);
-            flightRotation = Quaternion.RotateTowards(flightRotation, Quaternion.LookRotation(steeringError.normalized, Vector3.up), FwLoopTopSpeed * dt);
+            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-Vector3.Cross(Forward, steeringError.normalized).y * 40f, -35f, 35f), 70f * dt);
+            flightRotation = Quaternion.RotateTowards(flightRotation, Quaternion.LookRotation(steeringError.normalized, Vector3.up), 68f * dt);
             speed = Mathf.MoveTowards(speed, targetSpeed, 10f * dt);
             flightPosition += Forward * EffectiveTravelSpeed * dt;
             // Hard floor of 10 m over terrain at the new position, whatever the steering did.
@@ -280,7 +280,7 @@ namespace VallaTec
         }
         private Vector3 MissTracerEnd(Vector3 targetPoint, float distance)
         {
-            float imprecision = Mathf.Lerp(FwPostRollAgilityFadeSeconds, 1.7f, Mathf.Clamp01((distance - 10f) / 108f));
+            float imprecision = Mathf.Lerp(0.8f, 1.7f, Mathf.Clamp01((distance - 10f) / 108f));
             float spread = UnityEngine.Random.Range(4.5f, 7.5f) * imprecision;
             float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
             Vector3 right = flightRotation * Vector3.right, up = flightRotation * Vector3.up;
@@ -361,7 +361,7 @@ namespace VallaTec
                 return;
             }
             if (IsMe262 && jetPhase != JetPhase.Attack && jetPhase != JetPhase.SetUp) return;
-            if (IsMe262 && jetPhase == JetPhase.SetUp && speed < FwCruiseSpeed) return;
+            if (IsMe262 && jetPhase == JetPhase.SetUp && speed < 48f) return;
             if (IsMe262 && MelsavelDiagnostics.Verbose && Time.time >= jetNextGunStatusAt && target != null && target.Alive)
             {
                 jetNextGunStatusAt = Time.time + 1.7f;
@@ -430,7 +430,7 @@ namespace VallaTec
                 }
                 if (MelsavelDiagnostics.Verbose && shotDuel238 && Time.time >= yakNextDuelShotLog)
                 {
-                    yakNextDuelShotLog = Time.time + FwLoopDiveSeconds;
+                    yakNextDuelShotLog = Time.time + 2.5f;
                     Debug.Log("[MelsavelDuel237] Yak-3 firing: stage=" + damageStage + " Bf109=" + target.damageStage + " muzzleRange=" + distance.ToString("F1"));
                 }
                 target.UnderGameGunfire328(this);
@@ -460,7 +460,7 @@ namespace VallaTec
                         // The Spitfire alternates inner and outer wing-gun pairs by shot parity.
                         // Each wing checks line of sight and rolls its hit separately.
                         float damage = 9f, spread = shotsInBurst % 2 == 0 ? 1.72f : 1.48f;
-                        float breadth = shotsInBurst % 2 == 0 ? DangerTimeHorizon : 3.1f;
+                        float breadth = shotsInBurst % 2 == 0 ? 2.4f : 3.1f;
                         for (int side = -1; side <= 1; side += 2)
                         {
                             Vector3 visualOrigin = model.transform.TransformPoint(new Vector3(side * breadth, -.12f, spread));
@@ -482,7 +482,7 @@ namespace VallaTec
                         bool weaponHit = UnityEngine.Random.value < accuracy;
                         if (weaponHit) {
                             float beforeHealth298 = target.unit.data.health;
-                            health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? 17f : IsFw190 ? 26f : GroupManeuverCycle), direction * (IsFw190 ? 2f : 2f), unit, default(global::DamageType));
+                            health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? 17f : IsFw190 ? 26f : 21f), direction * (IsFw190 ? 2f : 2f), unit, default(global::DamageType));
                             CreditAceKillIfLethal(target, beforeHealth298);
                             // Hit statistics count only real health loss, so shots absorbed
                             // without damage are ignored.
@@ -495,7 +495,7 @@ namespace VallaTec
                                 if (shotDuel238) target.bfPasses239.Hit(Vector3.Distance(Center, target.Center));
                                 else if (BfYakArcadeMatch185 && BfDuelActive235) bfPasses239.Hit(Vector3.Distance(Center, target.Center));
                             }
-                            if (!IsYak3 && !IsFw190 && !IsMe262 && target.IsSpitfire) BfAdaptiveRecordDealt(MelsavelAircraftBalance201.ScaleDamage(GroupManeuverCycle));
+                            if (!IsYak3 && !IsFw190 && !IsMe262 && target.IsSpitfire) BfAdaptiveRecordDealt(MelsavelAircraftBalance201.ScaleDamage(21f));
                         }
                         ShowTracer(nose, weaponHit ? aim : MissTracerEnd(aim, distance), false);
                     }
@@ -536,7 +536,7 @@ namespace VallaTec
                 {
                     bool inner = shotsInBurst % 2 == 0;
                     float spread = inner ? 1.72f : 1.48f;
-                    origin = model.transform.TransformPoint(new Vector3((weapon == 0 ? -1f : 1f) * (inner ? DangerTimeHorizon : 3.1f), -.12f, spread));
+                    origin = model.transform.TransformPoint(new Vector3((weapon == 0 ? -1f : 1f) * (inner ? 2.4f : 3.1f), -.12f, spread));
                     if (!ClearShot(origin, aim, unit, victim)) continue;
                 }
                 bool hit = UnityEngine.Random.value < accuracy;

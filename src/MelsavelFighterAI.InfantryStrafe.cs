@@ -44,7 +44,7 @@ namespace VallaTec
             nextTargetCheck = 0f;
             jetNextWaypointAt = 0f;
         }
-        float StrafeMinimumClearance138 => IsMe262 ? FwRecoveryRollCooldown : 10f;
+        float StrafeMinimumClearance138 => IsMe262 ? 13f : 10f;
         static Vector3 StrafeAimPoint136(Unit victim) { return GroundCenter(victim) + Vector3.up * 1.55f; }
         void LogStrafeGun136(string status, float distance, float nose)
         {
@@ -162,9 +162,9 @@ namespace VallaTec
                     distance <= (IsMe262 ? 220f : 180f) && trackForward > 0.63f;
                 bool overheadReady = rangeAlongIngress >= (IsMe262 ? 125f : 100f) &&
                     rangeAlongIngress <= (IsMe262 ? 235f : 190f) &&
-                    lateral < (IsMe262 ? FwLoopTopSpeed : FwCruiseSpeed) && noseTrack > 0.66f;
+                    lateral < (IsMe262 ? 68f : 48f) && noseTrack > 0.66f;
                 bool turnedReady = distance <= (IsMe262 ? 205f : 158f) &&
-                    distance >= (IsMe262 ? 42f : FwDiveBrakeSpeed) && trackForward > 0.53f &&
+                    distance >= (IsMe262 ? 42f : 34f) && trackForward > 0.53f &&
                     heightAbove >= StrafeMinimumClearance138 - 2f;
                 if ((standoffReady && (lineReady || overheadReady)) || turnedReady)
                 {
@@ -195,13 +195,13 @@ namespace VallaTec
                 Vector3 pass = Vector3.ProjectOnPlane(aim - Center, Vector3.up);
                 Vector3 nose = Vector3.ProjectOnPlane(Forward, Vector3.up);
                 // Overshoot is measured as the target's distance ahead along the flattened nose.
-                bool overshot = Vector3.Dot(pass, nose.normalized) < (IsMe262 ? YakPursuitSpeed183 : CruiseSpeed);
+                bool overshot = Vector3.Dot(pass, nose.normalized) < (IsMe262 ? 35f : 23f);
                 if (overshot || Time.time - strafeStageAt135 > (IsMe262 ? 3.7f : 4.4f)) EndStrafePass135();
             }
             Vector3 goal;
             if (strafeStage135 == StrafeStage135.Exit)
             {
-                goal = Center + strafeExitHeading135 * 150f + Vector3.up * FwTopSpeed;
+                goal = Center + strafeExitHeading135 * 150f + Vector3.up * 60f;
                 float exitGround = GroundHeightAt(Center, home.y);
                 bool exitSafe = Center.y >= Mathf.Max(home.y, exitGround) + MinimumFlightHeight + 2f;
                 // Exit ends only after a minimum time and with terrain clearance restored.
@@ -220,15 +220,15 @@ namespace VallaTec
                 float noseToAim = toAimNow.sqrMagnitude > 1f ? Vector3.Dot(Forward, toAimNow.normalized) : -1f;
                 // Head straight for the target only when far out, or when the nose already points
                 // roughly at it; otherwise fly to the setup point.
-                bool usableTrackOnApproach = distance > (IsMe262 ? JetAttackSpeed : 69f) &&
+                bool usableTrackOnApproach = distance > (IsMe262 ? 85f : 69f) &&
                     (distance > (IsMe262 ? 225f : 185f) || noseToAim > 0.35f);
-                goal = usableTrackOnApproach ? aim + Vector3.up * (IsMe262 ? 29f : CruiseSpeed) : strafeSetupPoint136;
+                goal = usableTrackOnApproach ? aim + Vector3.up * (IsMe262 ? 29f : 23f) : strafeSetupPoint136;
                 Vector3 setupGround = Vector3.ProjectOnPlane(strafeSetupPoint136 - Center, Vector3.up);
                 // Close to the setup point but not yet lined up with the ingress: move the goal
                 // further back along the ingress to leave room to turn in.
                 if (!usableTrackOnApproach && setupGround.sqrMagnitude < (IsMe262 ? 7225f : 2304f) &&
                     noseTrack < 0.55f)
-                    goal -= strafeIngressHeading136 * (IsMe262 ? 110f : FwDiveSpeed);
+                    goal -= strafeIngressHeading136 * (IsMe262 ? 110f : 55f);
             }
             else goal = aim;
             float dt = Time.fixedDeltaTime;
@@ -251,7 +251,7 @@ namespace VallaTec
                 // The terrain floor ahead is the higher of the ground here and the ground ahead,
                 // so a ridge raises it before the plane reaches it.
                 Vector3 groundAhead = horizontal.normalized;
-                float floorAhead = Mathf.Max(groundBefore, GroundHeightAt(Center + groundAhead * (IsMe262 ? 37f : CruiseSpeed), groundBefore)) + StrafeMinimumClearance138;
+                float floorAhead = Mathf.Max(groundBefore, GroundHeightAt(Center + groundAhead * (IsMe262 ? 37f : 23f), groundBefore)) + StrafeMinimumClearance138;
                 float descentStart = IsMe262 ? 12f : 10f;
                 float clearanceSlope = Center.y - floorAhead;
                 if (clearanceSlope < descentStart)
@@ -276,17 +276,17 @@ namespace VallaTec
             bank = Mathf.MoveTowards(bank, Mathf.Clamp(-Vector3.Cross(Forward, desired.normalized).y * 44f, -43f, 43f), 115f * dt);
             flightRotation = Quaternion.RotateTowards(flightRotation, desiredRotation, FighterTurnAuthority(IsFw190 ? FwEffectiveTurnRate() : FlightTurnRate) * dt);
             float turnRate = Vector3.Angle(previousForward, Forward) / Mathf.Max(0.001f, dt);
-            float pursuitSpeed = testProfile != null ? testProfile.Pursuit : IsMe262 ? (strafeStage135 == StrafeStage135.Exit ? TurnRate : JetAttackSpeed) :
+            float pursuitSpeed = testProfile != null ? testProfile.Pursuit : IsMe262 ? (strafeStage135 == StrafeStage135.Exit ? 91f : JetAttackSpeed) :
                 IsFw190 ? FwDiveSpeed : IsYak3 ? YakPursuitSpeed183 : IsSpitfire ? 32f : BfPursuitSpeed;
             ApplyFighterSpeedPhysics(pursuitSpeed, dt, turnRate, Forward.y);
             float previousY = flightPosition.y;
             flightPosition += Forward * EffectiveTravelSpeed * dt;
             float groundAfter = GroundHeightAt(flightPosition, groundBefore);
             float floorAfter = groundAfter + StrafeMinimumClearance138;
-            float localCeiling = IsMe262 ? Mathf.Max(floorAfter + 75f, Mathf.Min(home.y + JetCeilingAboveHome, groundAfter + JetCeilingAboveTerrain)) : Mathf.Max(floorAfter + YakCruiseSpeed183, Mathf.Min(home.y + MaximumHeightAboveHome, groundAfter + MaximumHeightAboveTerrain));
+            float localCeiling = IsMe262 ? Mathf.Max(floorAfter + 75f, Mathf.Min(home.y + JetCeilingAboveHome, groundAfter + JetCeilingAboveTerrain)) : Mathf.Max(floorAfter + 25f, Mathf.Min(home.y + MaximumHeightAboveHome, groundAfter + MaximumHeightAboveTerrain));
             if (flightPosition.y < floorAfter)
             {
-                float maximumRecoveryRate = (IsMe262 ? GroupManeuverCycle : 16f) * dt;
+                float maximumRecoveryRate = (IsMe262 ? 21f : 16f) * dt;
                 // Max keeps this from lowering the plane. Rising back to the floor is limited to
                 // the recovery rate per tick instead of snapping up.
                 flightPosition.y = Mathf.Max(flightPosition.y, Mathf.Min(floorAfter, previousY + maximumRecoveryRate));
@@ -304,7 +304,7 @@ namespace VallaTec
             }
             // Above the ceiling, only further climb is limited. The plane is not pushed down.
             if (flightPosition.y > localCeiling)
-                flightPosition.y = Mathf.Min(flightPosition.y, previousY + (IsMe262 ? GroupManeuverCycle : 16f) * dt);
+                flightPosition.y = Mathf.Min(flightPosition.y, previousY + (IsMe262 ? 21f : 16f) * dt);
             if (Time.time >= strafeNextAltitudeLog138)
             {
                 strafeNextAltitudeLog138 = Time.time + 4f;

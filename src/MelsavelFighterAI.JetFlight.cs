@@ -75,21 +75,21 @@ namespace VallaTec
             // Head-on means the target faces us (dot above 0.6), our nose is on it, and the two
             // headings point roughly opposite ways (dot below -0.12).
             bool headOn = targetUsable && distance > 1f && Vector3.Dot(target.Forward, -toTarget / distance) > 0.6f
-                && nose > JetShotInterval && Vector3.Dot(target.Forward, Forward) < -0.12f;
+                && nose > 0.18f && Vector3.Dot(target.Forward, Forward) < -0.12f;
 
             // A head-on meeting inside close range is an immediate threat.
-            bool highHeadOnThreat = headOn && distance < FwHeightAboveHome && nose > 0.4f;
+            bool highHeadOnThreat = headOn && distance < 165f && nose > 0.4f;
 
             bool attackButtonHeld = Time.time < jetAttackCommitUntil;
             bool comfortablyAboveTarget = heightDelta >= 26f || (Center.y >= maxHeight - 17f && heightDelta >= 10f);
             bool targetCloserToCeiling = Center.y < maxHeight - 17f;
-            bool nearTargetHigher = targetUsable && !targetCloserToCeiling && distance < 235f && nose > FwPostRollAgilityFadeSeconds && heightDelta >= -12f;
-            bool themPassesBelow140 = targetUsable && distance < JetCeilingAboveTerrain && nose > 0.83f && heightDelta >= -18f && !headOn && !jetPursuerOnTail;
+            bool nearTargetHigher = targetUsable && !targetCloserToCeiling && distance < 235f && nose > 0.8f && heightDelta >= -12f;
+            bool themPassesBelow140 = targetUsable && distance < 205f && nose > 0.83f && heightDelta >= -18f && !headOn && !jetPursuerOnTail;
             bool bandit300Visible = targetUsable && distance < 245f && nose > 0.42f && heightDelta >= -30f && !headOn;
             bool enemyHigherEntry = comfortablyAboveTarget || nearTargetHigher || themPassesBelow140;
             bool aligned = nose > (distance < 180f ? 0.87f : distance < 270f ? 0.72f : 0.45f);
-            bool headOnMerge = headOn && distance < 180f && nose > BfPostLoopTurnBonusFraction;
-            bool visualClearShot = targetUsable && distance < 235f && nose < 0.82f && distance > 0.1f && Vector3.Dot(target.Forward, -toTarget / distance) > FwPostRollAgilityFadeSeconds && ClearShot(target.Center, Center, target.unit, unit);
+            bool headOnMerge = headOn && distance < 180f && nose > 0.35f;
+            bool visualClearShot = targetUsable && distance < 235f && nose < 0.82f && distance > 0.1f && Vector3.Dot(target.Forward, -toTarget / distance) > 0.8f && ClearShot(target.Center, Center, target.unit, unit);
 
             // Closing speed along the line of sight, floored at 20 so that the division below
             // stays positive and finite even while the range is opening.
@@ -99,7 +99,7 @@ namespace VallaTec
             // Seconds needed to swing the nose onto the target: the off-nose angle in degrees
             // divided by the turn rate in degrees per second. For example, nose 0.5 is 60 degrees,
             // which takes 1.5 s at 40 degrees per second.
-            float requiredArc = Mathf.Acos(Mathf.Clamp(nose, -1f, 1f)) * Mathf.Rad2Deg / Mathf.Max(YakCruiseSpeed183, FighterTurnAuthority(FlightTurnRate));
+            float requiredArc = Mathf.Acos(Mathf.Clamp(nose, -1f, 1f)) * Mathf.Rad2Deg / Mathf.Max(25f, FighterTurnAuthority(FlightTurnRate));
             // A gun lane exists when the nose is already within about 17 degrees (0.955), or when
             // the turn finishes at least 0.15 s before the closing time runs out.
             bool gunLaneNow = targetUsable && (nose > 0.955f || requiredArc + 0.15f < projectileSeconds);
@@ -110,7 +110,7 @@ namespace VallaTec
                 jetSetupGateV95 = !targetUsable
                     ? "no target"
                     : !enemyHigherEntry ? "altitude condition"
-                    : speed <= FwTopSpeed ? "speed condition"
+                    : speed <= 60f ? "speed condition"
                     : distance >= 360f ? "out of entry range"
                     : Time.time < jetReattackAllowedAt ? "re-entry cooldown"
                     : headOnMerge || highHeadOnThreat ? "close face-off"
@@ -118,7 +118,7 @@ namespace VallaTec
                     : !aligned ? "nose alignment"
                     : !gunLaneNow ? "not enough time to align"
                     : jetPursuerOnTail ? "pursuer warning"
-                    : phaseSeconds <= YakWeaveExitExtra315 && (phaseSeconds <= 0.55f || distance >= 210f || nose <= BfPostLoopTurnBonusFraction)
+                    : phaseSeconds <= 1.10f && (phaseSeconds <= 0.55f || distance >= 210f || nose <= 0.35f)
                         ? "setup timer"
                         : "entry allowed";
             }
@@ -128,12 +128,12 @@ namespace VallaTec
             }
             if (MelsavelDiagnostics.Verbose && Time.time >= jetLastStatusAtV95)
             {
-                jetLastStatusAtV95 = Time.time + BfBreakTurnDuration;
+                jetLastStatusAtV95 = Time.time + 1.8f;
                 Debug.Log("[MelsavelMe262-v95] id=" + GetInstanceID() + " phase=" + jetPhase + " phaseSeconds=" + phaseSeconds.ToString("F1") + " gate=" + jetSetupGateV95 + " range=" + distance.ToString("F0") + " nose=" + nose.ToString("F2") + " shots=" + jetShotsThisPass + " targetTurn=" + jetTargetTurnDegPerSec133.ToString("F0") + " hits=" + jetRegisteredHitsThisPass + " phaseChanges=" + jetPhaseSwitchesV95 + " attackStarts=" + jetAttackStartsV95);
             }
 
             // Recovery must happen near where the contact occurred.
-            if (jetPhase == JetPhase.Attack && Time.time < jetRecentlyHitUntil && jetUnderGunThreat && phaseSeconds > BfPostLoopTurnBonusFraction)
+            if (jetPhase == JetPhase.Attack && Time.time < jetRecentlyHitUntil && jetUnderGunThreat && phaseSeconds > 0.35f)
             {
                 // Keep pressing while the nose is on the target; break off once it is not
                 // or the range has closed too far.
@@ -151,7 +151,7 @@ namespace VallaTec
             else
             {
                 if (jetPhase == JetPhase.Climb
-                    && ((targetUsable && comfortablyAboveTarget && phaseSeconds > BfVisualRollSeconds186)
+                    && ((targetUsable && comfortablyAboveTarget && phaseSeconds > 1.3f)
                         || (themPassesBelow140 && phaseSeconds > 1.05f)
                         || (!targetCloserToCeiling && phaseSeconds > 2f)
                         || (!targetUsable && phaseSeconds > 5.2f)))
@@ -169,12 +169,12 @@ namespace VallaTec
                     // than enter an attack.
                     ChangeJetPhase(JetPhase.Extend);
                 }
-                else if (jetPhase == JetPhase.SetUp && targetUsable && speed > FwTopSpeed && distance < 360f
+                else if (jetPhase == JetPhase.SetUp && targetUsable && speed > 60f && distance < 360f
                     && enemyHigherEntry
                     && Time.time >= jetReattackAllowedAt && !headOnMerge && !highHeadOnThreat && !visualClearShot
                     && aligned && gunLaneNow && !jetPursuerOnTail
-                    && (phaseSeconds > YakWeaveExitExtra315
-                        || (phaseSeconds > 0.55f && distance < 210f && nose > BfPostLoopTurnBonusFraction)))
+                    && (phaseSeconds > 1.10f
+                        || (phaseSeconds > 0.55f && distance < 210f && nose > 0.35f)))
                 {
                     ChangeJetPhase(JetPhase.Attack);
                 }
@@ -183,7 +183,7 @@ namespace VallaTec
                     ChangeJetPhase(JetPhase.Climb);
                 }
                 else if (jetPhase == JetPhase.Attack
-                    && ((targetUsable && phaseSeconds > BfPostLoopTurnBonusFraction && distance < 140f && nose < -0.09f)
+                    && ((targetUsable && phaseSeconds > 0.35f && distance < 140f && nose < -0.09f)
                         || (highHeadOnThreat && distance < 140f && phaseSeconds > 0.3f)
                         || (!attackButtonHeld && jetPursuerOnTail && jetClosestHostileRange < 87f)))
                 {
@@ -192,9 +192,9 @@ namespace VallaTec
                     ChangeJetPhase(JetPhase.Extend);
                 }
                 else if (jetPhase == JetPhase.Attack && (!targetUsable || (phaseSeconds > 0.95f && ((jetShotsThisPass >= 24 && phaseSeconds > 1.6f)
-                    || distance < FwLoopRadius
+                    || distance < 19f
                     || (distance < 110f && nose < -0.38f)
-                    || phaseSeconds > (jetShotsThisPass == 0 && distance > 120f && nose > 0.22f ? 7.6f : BfCircleDuration)))))
+                    || phaseSeconds > (jetShotsThisPass == 0 && distance > 120f && nose > 0.22f ? 7.6f : 5.1f)))))
                 {
                     // End the pass after enough shots, when too close, when the target has
                     // fallen behind, or when the pass has lasted too long.
@@ -220,7 +220,7 @@ namespace VallaTec
                         && extended >= 265f
                         && speed >= 73f
                         && jetClosestHostileRange > 245f
-                        && (!targetUsable || distance > GroupDogfightRadius)
+                        && (!targetUsable || distance > 260f)
                         && !jetPursuerOnTail && !jetUnderGunThreat && !jetTurnbackThreat
                         && Time.time >= jetRecentlyHitUntil;
 
@@ -231,7 +231,7 @@ namespace VallaTec
                     bool universalTimeFallback = phaseSeconds >= 5.7f
                         && extended >= 240f
                         && speed >= 73f
-                        && jetClosestHostileRange > JetCeilingAboveTerrain
+                        && jetClosestHostileRange > 205f
                         && (!targetUsable || distance > 210f)
                         && !jetPursuerOnTail && !jetUnderGunThreat && !jetTurnbackThreat
                         && Time.time >= jetRecentlyHitUntil;
@@ -248,7 +248,7 @@ namespace VallaTec
                     }
                 }
                 else if (jetPhase == JetPhase.Reposition
-                    && Time.time - jetReturnTurnStartedAt > DangerTimeHorizon
+                    && Time.time - jetReturnTurnStartedAt > 2.4f
                     && !jetPursuerOnTail && !jetUnderGunThreat
                     && Time.time >= jetRecentlyHitUntil
                     && ((!jetReturnHeld && !jetTurnbackThreat && jetClosestHostileRange > 235f
@@ -296,11 +296,11 @@ namespace VallaTec
                     // The angle is wrapped to 0..2π. At 0.14 rad/s a full 140 m circle around home
                     // takes about 45 s, and cruisePhase offsets each fighter.
                     float orbit = (Time.time * 0.14f + cruisePhase) % (Mathf.PI * 2f);
-                    jetWaypoint = home + new Vector3(Mathf.Cos(orbit) * 140f, JetTopSpeed, Mathf.Sin(orbit) * 140f);
+                    jetWaypoint = home + new Vector3(Mathf.Cos(orbit) * 140f, 94f, Mathf.Sin(orbit) * 140f);
                 }
                 else if (jetPhase == JetPhase.BuildSpeed)
                 {
-                    jetWaypoint = Center + Forward * 180f + Vector3.up * YakCruiseSpeed183;
+                    jetWaypoint = Center + Forward * 180f + Vector3.up * 25f;
                 }
                 else if (jetPhase == JetPhase.Climb)
                 {
@@ -319,7 +319,7 @@ namespace VallaTec
                         climbHeading = (flatForward.normalized * 0.86f + toTargetForClimb.normalized * 0.14f).normalized;
                     }
 
-                    float climbHeight = Mathf.Clamp(Mathf.Max(target.Center.y + FwCruiseSpeed, home.y + 90f), minHeight + 18f, maxHeight - 8f);
+                    float climbHeight = Mathf.Clamp(Mathf.Max(target.Center.y + 48f, home.y + 90f), minHeight + 18f, maxHeight - 8f);
                     jetWaypoint = Center + climbHeading * 130f;
                     jetWaypoint.y = climbHeight;
                 }
@@ -340,13 +340,13 @@ namespace VallaTec
                     float extended = Vector3.ProjectOnPlane(Center - jetExitOrigin, Vector3.up).magnitude;
 
                     // Once well clear of the exit point, let the extension climb gradually.
-                    if (jetPhase == JetPhase.Extend && extended > JetAttackSpeed)
+                    if (jetPhase == JetPhase.Extend && extended > 85f)
                     {
                         // Climbs from 5 m up to the full extend height over the 110 m after the
                         // threshold.
-                        extendHeight = Mathf.Lerp(5f, BfCruiseSpeed, Mathf.Clamp01((extended - JetAttackSpeed) / 110f));
+                        extendHeight = Mathf.Lerp(5f, 27f, Mathf.Clamp01((extended - 85f) / 110f));
                     }
-                    float sideOffset = jetUnderGunThreat ? JetCruiseSpeed : BfYakExtendMinRange237;
+                    float sideOffset = jetUnderGunThreat ? 70f : 42f;
                     // The point stays at least 240 m past the exit origin and always 185 m beyond
                     // the distance already run, so the extension keeps moving away.
                     jetWaypoint = jetExitOrigin
@@ -357,13 +357,13 @@ namespace VallaTec
                 else if (jetPhase == JetPhase.Reposition)
                 {
                     // Hold off the return arc while a turn-back or gun threat is within 225 m.
-                    bool repositionFirst = (jetTurnbackThreat || jetUnderGunThreat) && jetClosestHostileRange < 225f && (Time.time - jetReturnTurnStartedAt >= 5.4f || jetClosestHostileRange < FwHeightAboveHome || jetUnderGunThreat);
+                    bool repositionFirst = (jetTurnbackThreat || jetUnderGunThreat) && jetClosestHostileRange < 225f && (Time.time - jetReturnTurnStartedAt >= 5.4f || jetClosestHostileRange < 165f || jetUnderGunThreat);
 
                     if (repositionFirst)
                     {
                         jetReturnHeld = true;
-                        Vector3 arc = (jetReturnHeading + Vector3.Cross(Vector3.up, jetReturnHeading) * (jetSide * BfYakAngleBreakSeconds315)).normalized;
-                        jetWaypoint = Center + arc * JetGunRange134 + Vector3.up * 20f;
+                        Vector3 arc = (jetReturnHeading + Vector3.Cross(Vector3.up, jetReturnHeading) * (jetSide * 0.08f)).normalized;
+                        jetWaypoint = Center + arc * 175f + Vector3.up * 20f;
                     }
                     else
                     {
@@ -381,19 +381,19 @@ namespace VallaTec
                 }
                 else
                 {
-                    float intercept = Mathf.Clamp((distance - FwDiveSpeed) / 470f, 0.025f, 0.38f);
+                    float intercept = Mathf.Clamp((distance - 55f) / 470f, 0.025f, 0.38f);
                     intercept *= Mathf.Lerp(1f, 0.46f, Mathf.Clamp01((jetTargetTurnDegPerSec133 - 18f) / 90f));
                     jetWaypoint = target.Center + target.AircraftVelocity * intercept;
                     if (headOn)
                     {
                         Vector3 targetCross = Vector3.Cross(Vector3.up, target.Forward);
-                        float offset = Mathf.Lerp(FwCruiseSpeed, 105f, Mathf.Clamp01((distance - 115f) / 180f));
+                        float offset = Mathf.Lerp(48f, 105f, Mathf.Clamp01((distance - 115f) / 180f));
                         if (targetCross.sqrMagnitude > 0.01f) jetWaypoint += targetCross.normalized * (jetSide * offset);
                         // In a head-on setup, aim beside and behind the target so the pass does
                         // not meet it nose to nose.
                         jetWaypoint -= target.Forward * Mathf.Lerp(32f, 75f, Mathf.Clamp01((distance - 115f) / 180f));
                     }
-                    float farAttackHeight = Mathf.Lerp(31f, FwDiveSpeed, Mathf.Clamp01(distance / 280f));
+                    float farAttackHeight = Mathf.Lerp(31f, 55f, Mathf.Clamp01(distance / 280f));
                     // The blend is 0 at 115 m and 1 at 260 m, so the height lead fades as the
                     // merge closes.
                     float setupBlend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((distance - 115f) / 145f));
@@ -409,7 +409,7 @@ namespace VallaTec
             {
                 // Lead of at most 0.1 s, cut further for a turning target. Aim is taken from a
                 // point 4.7 m ahead of the jet.
-                float overshoot = Mathf.Clamp((distance - FwCruiseSpeed) / 740f, 0f, 0.1f)
+                float overshoot = Mathf.Clamp((distance - 48f) / 740f, 0f, 0.1f)
                     * Mathf.Lerp(1f, 0.25f, Mathf.Clamp01((jetTargetTurnDegPerSec133 - 18f) / 90f));
                 flatHeading = target.Center + target.AircraftVelocity * overshoot - (Center + Forward * 4.7f);
             }
@@ -423,12 +423,12 @@ namespace VallaTec
             if (flatDirection.sqrMagnitude < 1f)
             {
                 // Keep the current heading when the waypoint lies almost straight above or below.
-                flatDirection = Vector3.ProjectOnPlane(Forward, Vector3.up) * JetCruiseSpeed;
+                flatDirection = Vector3.ProjectOnPlane(Forward, Vector3.up) * 70f;
             }
             // Proportional height control at 2.1 per metre of error, clamped asymmetrically.
-            float verticalRate = Mathf.Clamp((desiredAltitude - Center.y) * 2.1f, -57f, BfAdaptiveBaseline);
+            float verticalRate = Mathf.Clamp((desiredAltitude - Center.y) * 2.1f, -57f, 50f);
             // Near the floor, force at least this climb rate whatever the target altitude.
-            if (Center.y < minHeight + 7f) verticalRate = Mathf.Max(verticalRate, FwDiveBrakeDeceleration);
+            if (Center.y < minHeight + 7f) verticalRate = Mathf.Max(verticalRate, 24f);
             // Vertical demand is capped at 0.85 of the horizontal component, which limits pitch to
             // about 40 degrees.
             float maximumVertical = flatDirection.magnitude * 0.85f;
@@ -456,7 +456,7 @@ namespace VallaTec
             // The sign of the cross product's y component gives the turn side. Bank leans into it,
             // limited to ±44 degrees and to 115 degrees per second.
             float currentYawCross = Vector3.Cross(Forward, flatHeading.normalized).y;
-            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-currentYawCross * BfYakExtendMinRange237, -44f, 44f), 115f * deltaTime);
+            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-currentYawCross * 42f, -44f, 44f), 115f * deltaTime);
             float turnAuthority = FighterTurnAuthority(FlightTurnRate);
             // Turn more gently while repositioning.
             if (jetPhase == JetPhase.Reposition) turnAuthority *= 0.73f;
@@ -472,8 +472,8 @@ namespace VallaTec
                 && Time.time >= jetRecentlyHitUntil;
             float flightTarget =
                 jetPhase == JetPhase.Attack ? (projectileDangerClose ? 78f : JetAttackSpeed)
-                : jetPhase == JetPhase.Extend ? TurnRate
-                : jetPhase == JetPhase.Defensive ? TurnRate
+                : jetPhase == JetPhase.Extend ? 91f
+                : jetPhase == JetPhase.Defensive ? 91f
                 : jetPhase == JetPhase.Climb ? 81f
                 : JetCruiseSpeed;
             ApplyFighterSpeedPhysics(flightTarget, deltaTime, actualTurn, Forward.y);
@@ -570,10 +570,10 @@ namespace VallaTec
             float groundHeight = GroundHeightAt(Center, home.y);
             float floor = Mathf.Max(home.y + MinimumFlightHeight, groundHeight + MinimumFlightHeight);
             float ceiling = FwCeiling(groundHeight, floor);
-            // Only when less than 29 m above the opponent and with more than FwCruiseSpeed of room
+            // Only when less than 29 m above the opponent and with more than 48 m of room
             // below the ceiling.
             return Center.y - opponent.Center.y < 29f
-                && ceiling - Center.y > FwCruiseSpeed;
+                && ceiling - Center.y > 48f;
         }
 
         // Resets the per-target state when the fighter switches to a new target.
@@ -602,8 +602,8 @@ namespace VallaTec
                 return;
             }
             // Climb and PullUp are kept. A Setup that follows a climb is kept for its first
-            // BfVisualRollSeconds186 seconds.
-            if (fwPhase == FwPhase.Climb || fwPhase == FwPhase.PullUp || (fwPhase == FwPhase.Setup && fwClimbsCompleted > 0 && Time.time - fwPhaseStarted < BfVisualRollSeconds186))
+            // 1.3 seconds.
+            if (fwPhase == FwPhase.Climb || fwPhase == FwPhase.PullUp || (fwPhase == FwPhase.Setup && fwClimbsCompleted > 0 && Time.time - fwPhaseStarted < 1.3f))
             {
                 return;
             }
@@ -615,7 +615,7 @@ namespace VallaTec
             fwNextWaypoint = 0f;
             fwWaypoint = Vector3.zero;
             // Arm a diving pass only when entering Attack well above the new target.
-            fwDivePassArmed = fwPhase == FwPhase.Attack && nextTarget != null && nextTarget.Alive && Center.y > nextTarget.Center.y + MinimumFlightHeight;
+            fwDivePassArmed = fwPhase == FwPhase.Attack && nextTarget != null && nextTarget.Alive && Center.y > nextTarget.Center.y + 22f;
             fwDiveBraking = false;
             fwDiveLevelSeconds402 = 0f;
             fwPassShots = 0;

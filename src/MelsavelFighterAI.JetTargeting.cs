@@ -66,7 +66,7 @@ namespace VallaTec
                     && Vector3.Dot(fighter.Forward, -delta.normalized) > 0.65f
                     && delta.sqrMagnitude > 14f * 14f)
                     weight *= Mathf.SmoothStep(1f, 0f, Mathf.InverseLerp(0.75f, 1.6f, horizon));
-                hostileRep += (awayFromEnemy * 0.65f + ownRight * side * FwPostRollAgilityFadeSeconds + Vector3.up * side * 0.06f) * weight;
+                hostileRep += (awayFromEnemy * 0.65f + ownRight * side * 0.8f + Vector3.up * side * 0.06f) * weight;
             }
 
             if (spaceTeammates)
@@ -107,13 +107,13 @@ namespace VallaTec
                     jetAttackStartHealth - curHealth >= 12f)
                 {
                     // jetFailedPasses stays within 0..3. Each failure lengthens the re-attack
-                    // delay by FwPostRollAgilityFadeSeconds, up to three times.
+                    // delay by 0.8 s, up to three times.
                     jetFailedPasses = Mathf.Min(3, jetFailedPasses + 1);
                     jetSide = -jetSide;
                 }
                 else jetFailedPasses = Mathf.Max(0, jetFailedPasses - 1);
                 jetReattackAllowedAt =
-                    Time.time + BfBreakTurnDuration + FwPostRollAgilityFadeSeconds * jetFailedPasses;
+                    Time.time + 1.8f + 0.8f * jetFailedPasses;
             }
 
             if (phase == JetPhase.Reposition)
@@ -245,7 +245,7 @@ namespace VallaTec
                     // teammate and a hostile near this jet rank first; nearer
                     // teammates are mildly preferred.
                     float score = (145f - dist) * 0.65f
-                                + allyAlign * FwDiveSpeed
+                                + allyAlign * 55f
                                 - hostileDist * 0.32f
                                 - allyDist    * 0.1f;
 
@@ -273,7 +273,7 @@ namespace VallaTec
             jetSupportReadyAt    = Time.time + 6.5f;
             target               = bestEnemy;
 
-            jetTargetLockUntil  = Time.time + DangerTimeHorizon;
+            jetTargetLockUntil  = Time.time + 2.4f;
             jetNextWaypointAt = 0f;
 
             if (MelsavelDiagnostics.Verbose)
@@ -328,8 +328,8 @@ namespace VallaTec
                 if (distance > 520f || distance < 0.1f) continue;
                 float align = Vector3.Dot(Forward, delta / distance);
                 // Penalty ramps from 0 when the enemy's nose is at 0.48 toward this jet to the
-                // full JetAttackSpeed at 0.9. For example, 0.69 gives half.
-                float sideThreat = Mathf.Clamp01((Vector3.Dot(enemy.Forward, -delta / distance) - 0.48f) / 0.42f) * JetAttackSpeed;
+                // full 85 at 0.9. For example, 0.69 gives half.
+                float sideThreat = Mathf.Clamp01((Vector3.Dot(enemy.Forward, -delta / distance) - 0.48f) / 0.42f) * 85f;
                 float score = 340f - distance * 0.42f + align * 57f +
                               Mathf.Clamp(Center.y - enemy.Center.y, -50f, 65f) * 0.12f
                               - sideThreat;
@@ -347,13 +347,13 @@ namespace VallaTec
         }
 
         /// <summary>
-        /// Rescans are throttled to one every JetShotInterval. All threat flags are cleared and
+        /// Rescans are throttled to one every 0.18 s. All threat flags are cleared and
         /// rebuilt from scratch on each scan.
         /// </summary>
         private void RefreshJetThreats()
         {
             if (Time.time < jetNextThreatScanAt) return;
-            jetNextThreatScanAt = Time.time + JetShotInterval;
+            jetNextThreatScanAt = Time.time + 0.18f;
             // 999 marks no hostile found. The range is updated before the 310 cut, so farther
             // enemies still count.
             jetClosestHostileRange = 999f;
@@ -375,13 +375,13 @@ namespace VallaTec
                 bool lineOfFire = hostileAim > 0.62f && ClearShot(enemy.Center, Center, enemy.unit, unit);
                 // A hostile inside 225 m with its guns on the jet counts as a
                 // return threat when it is close or not falling behind.
-                if (distance < 225f && hostileAim > FwPostRollAgilityFadeSeconds
+                if (distance < 225f && hostileAim > 0.8f
                     && lineOfFire
                     && (distance < 168f || closingSpeed > -8f)) jetTurnbackThreat = true;
                 if (distance < 145f && hostileAim > 0.78f && lineOfFire) jetUnderGunThreat = true;
                 if (distance < 145f && Vector3.Dot(Forward, axis) > 0.48f && hostileAim > 0.7f && lineOfFire) jetPursuerOnTail = true;
                 if (distance < 310f && hostileAim > 0.66f && lineOfFire &&
-                    targetLead > JetShotInterval && Vector3.Dot(enemy.Forward, Forward) < -0.12f) jetHeadOnThreat = true;
+                    targetLead > 0.18f && Vector3.Dot(enemy.Forward, Forward) < -0.12f) jetHeadOnThreat = true;
             }
         }
 
@@ -403,7 +403,7 @@ namespace VallaTec
                 (Right + 0.16f < lieft ? 1 : jetSide);
             jetSide = side;
             jetReturnWaypoint = Center + jetReturnHeading * 210f +
-                right * (side * FwHeightAboveTerrain) + Vector3.up * FwDiveBrakeSpeed;
+                right * (side * 155f) + Vector3.up * 34f;
             if (MelsavelDiagnostics.Verbose)
                 Debug.Log($"[MelsavelMe262-v133] return side={side} riskLeft={lieft:F2} riskRight={Right:F2}");
         }
@@ -412,8 +412,8 @@ namespace VallaTec
         {
             // Risk is sampled at two points on the planned arc: a junction 110 ahead and the
             // arrival 210 ahead, matching the waypoint set in PlanJetReturnArc.
-            Vector3 junction = Center + forward * 110f + across * (side * JetAttackSpeed);
-            Vector3 arrival = Center + forward * 210f + across * (side * FwHeightAboveTerrain);
+            Vector3 junction = Center + forward * 110f + across * (side * 85f);
+            Vector3 arrival = Center + forward * 210f + across * (side * 155f);
             float risk = 0f;
             foreach (var enemy in Fighters)
             {
@@ -428,10 +428,10 @@ namespace VallaTec
                 {
                     float aim = Vector3.Dot(enemy.Forward, j / jd);
                     // Proximity weight is 1 at 20 m or closer and 0 at 230 m. The aim term adds
-                    // DangerTimeHorizon as the enemy's nose goes from 0.48 to 0.92 toward the
+                    // 2.4 as the enemy's nose goes from 0.48 to 0.92 toward the
                     // junction.
                     risk += Mathf.Clamp01((230f - jd) / 210f) *
-                        (0.65f + DangerTimeHorizon * Mathf.Clamp01((aim - 0.48f) / 0.44f));
+                        (0.65f + 2.4f * Mathf.Clamp01((aim - 0.48f) / 0.44f));
                 }
                 if (ad > 0.1f && ad < 190f)
                 {

@@ -58,12 +58,12 @@ namespace VallaTec
             bfPursuerAim = Mathf.Clamp01((chaseDot - 0.69f) * 3.5f) * Mathf.Clamp01((135f - dist) / 90f);
             bfTailPressure = threatened ? bfTailPressure + Time.fixedDeltaTime : Mathf.Max(0f, bfTailPressure - Time.fixedDeltaTime * 2f);
             bool badTurn = dist > 16f && dist < 105f && noseDot < 0.77f;
-            bfLosingTurn = badTurn ? bfLosingTurn + Time.fixedDeltaTime : Mathf.Max(0f, bfLosingTurn - Time.fixedDeltaTime * FwLoopDiveSeconds);
+            bfLosingTurn = badTurn ? bfLosingTurn + Time.fixedDeltaTime : Mathf.Max(0f, bfLosingTurn - Time.fixedDeltaTime * 2.5f);
             bool goodTurn = dist > 12f && dist < 112f && noseDot > 0.83f;
             bool targetGunFiredRecently = HasFighterShot();
             float loopDt = Mathf.Max(0.001f, Time.fixedDeltaTime);
             bool sustainedReturn = dist > 28f && dist < 105f && (noseDot < 0.73f || gunLineLikely);
-            if (targetGunFiredRecently || goodTurn) bfLoopPressure = Mathf.Max(0f, bfLoopPressure - loopDt * BfBreakTurnDuration);
+            if (targetGunFiredRecently || goodTurn) bfLoopPressure = Mathf.Max(0f, bfLoopPressure - loopDt * 1.8f);
             else if (sustainedReturn) bfLoopPressure = Mathf.Min(3.4f, bfLoopPressure + loopDt * (gunLineLikely ? 1.35f : 1f));
             else bfLoopPressure = Mathf.Max(0f, bfLoopPressure - loopDt * .38f);
             if (targetGunFiredRecently)
@@ -141,7 +141,7 @@ namespace VallaTec
                 bool returnHitMade = bfReturnShots >= 3;
                 float interceptSeconds = returnHitMade ? 4.8f : 3.7f;
 
-                if (interceptTime >= interceptSeconds || dist > JetCeilingAboveHome)
+                if (interceptTime >= interceptSeconds || dist > 215f)
                 {
                     spitfireResponse = SpitfireResponse.Engage; spitfireResponseEnds = Time.time + 1.5f; bfLosingTurn = 0f;
                     // The unproductive loop count stays within 0 to 3 and feeds the escape delay
@@ -196,7 +196,7 @@ namespace VallaTec
                     bool hitConfirmed = bfAdaptiveConfirmedHits > bfCounterattackHitsAtStart;
 
                     spitfireResponse = SpitfireResponse.Reattack; spitfireResponseStarts = Time.time;
-                    spitfireResponseEnds = Time.time + (targetGunFiredRecently ? YakWeaveExitExtra315 : BfBreakTurnDuration);
+                    spitfireResponseEnds = Time.time + (targetGunFiredRecently ? 1.10f : 1.8f);
                     bfLosingTurn = 0f; bfReturnShots = 0;
                     if (MelsavelDiagnostics.Verbose) Debug.Log("[MelsavelBf109] Counterattack finished: hit=" + hitConfirmed + " aim=" + goodTurn + " time=" + counterTime.ToString("F1") + "s");
                 }
@@ -240,8 +240,8 @@ namespace VallaTec
             if (BfDuelActive235 && !gunLineLikely) bfLoopPressureThreshold += 0.45f;
             bool bfTailLoss = dist > 18f && dist < 105f && noseDot < 0.70f && bfLosingTurn > bfLoopPressureThreshold;
             bool bfAdaptiveUnarmedLoss = Time.time < bfAdaptiveEmergencyUntil && dist > 18f && dist < 105f && noseDot < 0.70f && bfLosingTurn > 0.55f && !targetGunFiredRecently && !goodTurn;
-            bool bfGunLineRoamingLoss = threatened && bfThreatRange < 110f && (bfTailPressure > BfPostLoopTurnBonusFraction || (bfThreatHasAim && bfThreatRange < 82f));
-            bool bfRealBulletOnBfThreat = bfThreatHasAim && (bfTailPressure > .12f || bfThreatRange < JetCruiseSpeed);
+            bool bfGunLineRoamingLoss = threatened && bfThreatRange < 110f && (bfTailPressure > 0.35f || (bfThreatHasAim && bfThreatRange < 82f));
+            bool bfRealBulletOnBfThreat = bfThreatHasAim && (bfTailPressure > .12f || bfThreatRange < 70f);
             bool bfPreemptiveBreak = bfThreat != null && bfThreatApproachingAim && bfThreatRange < 113f && !targetGunFiredRecently && !goodTurn && Time.time >= bfPreemptiveReadyAt;
             // In the second clause && binds tighter than ||, so the fired and good-turn exclusions
             // apply only to the tail-pressure test, not to the preemptive or real-bullet cases.
@@ -258,8 +258,8 @@ namespace VallaTec
 
             if ((bfTailLoss || bfAdaptiveUnarmedLoss) && (spitfireResponse == SpitfireResponse.Engage || spitfireResponse == SpitfireResponse.Reattack) &&
                 (Time.time >= bfTurnResetReadyAt || bfAdaptiveUnarmedLoss) && !targetGunFiredRecently && !goodTurn &&
-                (bfAdaptiveUnarmedLoss || Time.time >= bfFirePassUntil || bfLosingTurn > FwLoopDiveSeconds) &&
-                (bfAdaptiveUnarmedLoss || Time.time >= bfAttackCommitUntil || bfLosingTurn > FwLoopDiveSeconds))
+                (bfAdaptiveUnarmedLoss || Time.time >= bfFirePassUntil || bfLosingTurn > 2.5f) &&
+                (bfAdaptiveUnarmedLoss || Time.time >= bfAttackCommitUntil || bfLosingTurn > 2.5f))
             {
                 if (bfAdaptiveUnarmedLoss) bfAdaptiveEmergencyUntil = 0f;
                 bool loopStarted = false;
@@ -292,7 +292,7 @@ namespace VallaTec
             // at least 0.85, or a losing turn of at least 3.4 s while the target is behind with
             // chaseDot of at least 0.45.
             if (targetGunFiredRecently || goodTurn || Time.time < bfAttackCommitUntil || Time.time < bfNextEscape || Time.time < bfTurnResetReadyAt ||
-                dist > 95f || noseDot > BfPostLoopTurnBonusFraction ||
+                dist > 95f || noseDot > 0.35f ||
                 (bfTailPressure < .85f && (bfLosingTurn < 3.4f || chaseDot < .45f))) return;
             spitfireResponse = SpitfireResponse.LoopOver;
             spitfireResponseStarts = Time.time; spitfireResponseEnds = Time.time + BfCircleDuration;
@@ -304,7 +304,7 @@ namespace VallaTec
             // The angle uses Atan2(z, x) to match the cos-on-x, sin-on-z layout in
             // SpitfireCirclePoint.
             bfOrbitStartAngle = Mathf.Atan2(flatFromT.z, flatFromT.x);
-            bfOrbitRadius = Mathf.Clamp(flatFromT.magnitude * FwPostRollAgilityFadeSeconds, FwDiveBrakeDeceleration, 38f);
+            bfOrbitRadius = Mathf.Clamp(flatFromT.magnitude * 0.8f, 24f, 38f);
             Vector3 bfRightFlat = Vector3.ProjectOnPlane(flightRotation * Vector3.right, Vector3.up);
             spitfireSideSign = Vector3.Dot(bfRightFlat, dir) > 0f ? -1f : 1f;
             extendUntil = 0f; turnStallSeconds = 0f;
@@ -323,7 +323,7 @@ namespace VallaTec
             float radius=Mathf.Lerp(bfOrbitRadius,26f,Mathf.SmoothStep(0,1,u));
             Vector3 flat=target.Center+new Vector3(Mathf.Cos(flatAngle),0,Mathf.Sin(flatAngle))*radius;
             // The height rises by up to 20 m at mid-circle and returns at the end.
-            flat.y=target.Center.y+YakFwCatchupSeconds184+20f*Mathf.Sin(u*Mathf.PI);
+            flat.y=target.Center.y+11f+20f*Mathf.Sin(u*Mathf.PI);
 
             // Near the end of the circle, wings-level solution point.
             float solution=Mathf.SmoothStep(0,1,Mathf.Clamp01((u-.68f)/.32f));
@@ -339,7 +339,7 @@ namespace VallaTec
             start.Normalize();
             // The turn point lies 80 degrees off the current flat heading, toward the break side.
             Vector3 lateral=Quaternion.AngleAxis(80f*bfBreakTurnSideSign,Vector3.up)*start;
-            Vector3 turnPoint=flightPosition+lateral*JetAttackSpeed;
+            Vector3 turnPoint=flightPosition+lateral*85f;
             float u=Time.time-bfBreakTurnStarts;
             // The blend toward the attack point starts 0.85 s into the break, is complete at 1.8
             // s, and never exceeds 75%.
@@ -360,7 +360,7 @@ namespace VallaTec
             // The lead is dist/95 seconds. For example, 60 m gives about 0.63 s, within 0.26 to
             // 1.15 s.
             float leadSeconds=Mathf.Clamp(dist/95f,.26f,1.15f);
-            if(spitfireResponse==SpitfireResponse.Reattack) leadSeconds=Mathf.Clamp(dist/76f,.48f,BfVisualRollSeconds186);
+            if(spitfireResponse==SpitfireResponse.Reattack) leadSeconds=Mathf.Clamp(dist/76f,.48f,1.3f);
             // Reduce the full straight-line lead as target turn rate rises.
             leadSeconds *= Mathf.Lerp(1f,.72f,bfTargetTurning);
             // A fully turning target cuts the lead to 72%.
@@ -374,9 +374,9 @@ namespace VallaTec
             // The cycle climbs to the offset over 4 s and holds until 5.5 s. It then descends to
             // -9 by 10 s, holds until 11.5 s, and returns to 0 by 14.5 s. It stays at 0 for the
             // rest of the cycle.
-            if (t < 4f) return Mathf.SmoothStep(0f, YakFwCatchupSeconds184, t / 4f);
-            if (t < 5.5f) return YakFwCatchupSeconds184;
-            if (t < 10f) return Mathf.SmoothStep(YakFwCatchupSeconds184, -9f, (t - 5.5f) / 4.5f);
+            if (t < 4f) return Mathf.SmoothStep(0f, 11f, t / 4f);
+            if (t < 5.5f) return 11f;
+            if (t < 10f) return Mathf.SmoothStep(11f, -9f, (t - 5.5f) / 4.5f);
             if (t < 11.5f) return -9f;
             if (t < 14.5f) return Mathf.SmoothStep(-9f, 0f, (t - 11.5f) / 3f);
             return 0f;
@@ -389,7 +389,7 @@ namespace VallaTec
                 // With no live target, the plane orbits 46 m around home at cruise height, with a
                 // slow height swell.
                 float t = Time.time * 0.28f + cruisePhase;
-                return home + Vector3.up * (PreferredCruiseHeight + Mathf.Sin(t * 0.6f) * FwLoopDiveSeconds)
+                return home + Vector3.up * (PreferredCruiseHeight + Mathf.Sin(t * 0.6f) * 2.5f)
                     + new Vector3(Mathf.Sin(t) * 46f, 0f, Mathf.Cos(t) * 46f);
             }
 
@@ -421,7 +421,7 @@ namespace VallaTec
             {
                 // From behind, the plane aims short of the lead point by 24% of the distance, at
                 // least 18 m.
-                float standoff = Mathf.Clamp(dist * 0.24f, 18f, YakPursuitSpeed183);
+                float standoff = Mathf.Clamp(dist * 0.24f, 18f, 35f);
                 return leadPoint - tFwd * standoff;
             }
 
@@ -453,7 +453,7 @@ namespace VallaTec
             bool targetFiredSoon=HasFighterShot();
             // A candidate needs near-level flight, with |Forward.y| under 0.28, speed of at least
             // 26, and no shot chance or recent target fire.
-            bool candidate = gap >= (bfSoloYakLoopOwner ? 28f : JetDiveHeightAdvantage) && gap <= 100 && speed >= 26 && Mathf.Abs(Forward.y) < .28f && !shotOpportunity && !targetFiredSoon && aligned;
+            bool candidate = gap >= (bfSoloYakLoopOwner ? 28f : 30f) && gap <= 100 && speed >= 26 && Mathf.Abs(Forward.y) < .28f && !shotOpportunity && !targetFiredSoon && aligned;
             float bfYakLoopDt193=Mathf.Max(.001f,Time.fixedDeltaTime);
             // Loop pressure is capped at 3.6, grows 1.35 times faster under a Yak gun line, and
             // decays at 1.5 per second.
@@ -461,7 +461,7 @@ namespace VallaTec
             if (Time.time >= bfYakLoopNextLog241) { bfYakLoopNextLog241 = Time.time + 4f;
                 Debug.Log("[MelsavelBfLoop-v278] id="+GetInstanceID()+" solo="+bfSoloYakLoopOwner+" loop check phase="+bfYakDecision196+" gap="+gap.ToString("F0")+" nose="+nose.ToString("F2")+" speed="+speed.ToString("F1")+" pressure="+bfYakLoopPressure193.ToString("F2")+" candidate="+candidate+" shot="+targetFiredSoon+" altitude="+Center.y.ToString("F1")+" cooldown="+Mathf.Max(0,Mathf.Max(bfYakLoopRetryAt193,bfLoopReadyAt)-Time.time).ToString("F1")); }
             // The loop counter is never reset here, so at most 5 loops start through this path.
-            if (!candidate || bfYakLoopPressure193 < (bfSoloYakLoopOwner ? BfVisualRollSeconds186 : YakWeaveCooldown313) ||
+            if (!candidate || bfYakLoopPressure193 < (bfSoloYakLoopOwner ? 1.3f : 1.85f) ||
                 bfYakRealLoops193 >= 5 || Time.time < bfYakLoopRetryAt193 || Time.time < bfLoopReadyAt) return false;
             if (TryBeginBfVerticalLoop()) {
                 bfYakRealLoops193++;
@@ -475,7 +475,7 @@ namespace VallaTec
             }
             // A rejected start waits before another try, so the request is not repeated every
             // frame.
-            bfYakLoopRetryAt193 = Time.time + FwLoopDiveSeconds;
+            bfYakLoopRetryAt193 = Time.time + 2.5f;
             Debug.Log("[MelsavelBfLoop-v278] id="+GetInstanceID()+" loop deferred: existing game physics envelope rejected start.");
             return false;
         }

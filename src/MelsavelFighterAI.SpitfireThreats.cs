@@ -14,7 +14,7 @@ namespace VallaTec
             bfDuelRoster235 = bfGroupFightSeen235 = bfDuelLogged235 = false;
             // Short post-loop agility.
             // Yak pursuit lifecycle: clear groups/goals; one-shot init.
-            bfDuelReadyAt235 = Time.time + BfPostLoopAgilityFadeSeconds;
+            bfDuelReadyAt235 = Time.time + 1.2f;
             spitfireObservedDuelTarget = null; 
             spitfireHasObservation = false; 
             spitfireNextObservation = 0f;
@@ -75,7 +75,7 @@ namespace VallaTec
                 jetPhaseAt = Time.time;
                 jetNextWaypointAt = 0f;
                 jetShotsThisPass = 0;
-                jetTargetLockUntil = Time.time + DangerTimeHorizon;
+                jetTargetLockUntil = Time.time + 2.4f;
                 jetNextGunStatusAt = 0f;
                 jetExitHeading = Forward; jetExitOrigin = Center;
                 jetNextThreatScanAt = 0f; jetClosestHostileRange = 999f; jetPursuerOnTail = false;
@@ -167,7 +167,7 @@ namespace VallaTec
             bfTurnResetReadyAt = 0f;
             bfLoopRadians = 0f; bfLoopRollingOut = bfLoopCommitFull = false;
             bfLoopRollElapsed = 0f;
-            bfLoopReadyAt = Time.time + FwLoopDiveSeconds;
+            bfLoopReadyAt = Time.time + 2.5f;
             bfPostLoopAgilityUntil = 0f;
             bfCounterattackClearSince = 0f; bfCounterattackRolledThisBreak = false;
             bfCounterattackStarts = bfCounterattackEnds = bfCounterattackReadyAt = 0f;
@@ -206,7 +206,7 @@ namespace VallaTec
             spitfireWidenUntil = 0f; spitfireWidenStartedAt = 0f;
             // Widening first opens 5 s in, plus a per-aircraft share of cruisePhase that spreads
             // aircraft apart.
-            spitfireWidenReadyAt = Time.time + 5f + cruisePhase * BfPostLoopTurnBonusFraction;
+            spitfireWidenReadyAt = Time.time + 5f + cruisePhase * 0.35f;
             spitfireWidenHeading = Vector3.zero; spitfireWidenSign = 1f;
             spitfireFwClimbActive = false; spitfireFwPursuitHeight = 0f;
         }
@@ -363,9 +363,9 @@ namespace VallaTec
             }
             // Closest-approach time of the ally relative to the enemy, -dot(r, v) / |v|^2. It is
             // clamped to at least 0.15 s, with a ceiling of 0.6 s in a duel and
-            // YakWeaveCooldown313 otherwise.
+            // 1.85 s otherwise.
             float timeToClosest = Mathf.Clamp(-Vector3.Dot(toAlly, relativeVelocity) / speedSquared,
-                0.15f, duel ? 0.6f : YakWeaveCooldown313);
+                0.15f, duel ? 0.6f : 1.85f);
             Vector3 projected = toAlly + relativeVelocity * timeToClosest;
             float projectedRange = projected.magnitude;
             if (projectedRange > 46f)
@@ -397,7 +397,7 @@ namespace VallaTec
                 0.19f * Mathf.Clamp01((46f - projectedRange) / 40f) +
                 0.2f * Mathf.Clamp01((Mathf.Max(Vector3.Dot(enemy.Forward, direct), projectedPursuit) - 0.67f) /
                     0.33f) +
-                0.12f * Mathf.Clamp01((YakWeaveCooldown313 - timeToClosest) / 1.45f));
+                0.12f * Mathf.Clamp01((1.85f - timeToClosest) / 1.45f));
             return danger >= 0.48f;
         }
 
@@ -442,10 +442,10 @@ namespace VallaTec
                 return false;
             }
             // The threat must sit more than about 114 degrees off this nose. Its own nose must
-            // point here within about 31 degrees when the range is under BfCruiseSpeed, and within
+            // point here within about 31 degrees when the range is under 27, and within
             // about 23 degrees beyond that.
             return Vector3.Dot(spitfireRearThreat.Forward, -direct) >
-                (range < BfCruiseSpeed ? 0.86f : 0.92f);
+                (range < 27f ? 0.86f : 0.92f);
         }
 
         private bool SpitfireIncomingEmergency()
@@ -467,11 +467,11 @@ namespace VallaTec
             {
                 return false;
             }
-            // In a duel only a range under FwCruiseSpeed qualifies, otherwise being the threat's
+            // In a duel only a range under 48 qualifies, otherwise being the threat's
             // target does. Either way, being inside 40 units with a risk of 0.94 or more is
             // enough.
             return (spitfireIncomingThreat.IsBfDuelAgainst236(this)
-                       ? range < FwCruiseSpeed
+                       ? range < 48f
                        : spitfireIncomingThreat.target == this) ||
                    (range < 40f && spitfireIncomingRisk >= 0.94f);
         }
@@ -488,7 +488,7 @@ namespace VallaTec
             // aircraft off the attack.
             if (spitfireWasJinking && !jinking && target != null && target.Alive)
             {
-                spitfireAttackRecoveryUntil = Time.time + YakWeaveExitExtra315;
+                spitfireAttackRecoveryUntil = Time.time + 1.10f;
                 spitfireTurnCautionUntil = 0f;
                 spitfireWidenUntil = 0f;
             }
@@ -507,7 +507,7 @@ namespace VallaTec
             {
                 return;
             }
-            spitfireNextCommitCheck = Time.time + JetShotInterval;
+            spitfireNextCommitCheck = Time.time + 0.18f;
             Vector3 toTarget = target.Center - Center;
             float range = toTarget.magnitude;
             if (range < AvoidanceRadius || range > 126f)
@@ -556,11 +556,11 @@ namespace VallaTec
                 {
                     count++;
                 }
-                // The current candidate or threat gets BfYakAngleBreakSeconds315 added to its
+                // The current candidate or threat gets 0.08 added to its
                 // risk, so a rival must beat it by that margin before the pick switches. The
                 // stored spitfireIncomingRisk keeps this bonus.
                 float effectiveRisk = risk + (enemy == spitfireIncomingCandidate ||
-                    enemy == spitfireIncomingThreat ? BfYakAngleBreakSeconds315 : 0f);
+                    enemy == spitfireIncomingThreat ? 0.08f : 0f);
                 if (effectiveRisk > bestRisk)
                 {
                     bestRisk = effectiveRisk;
@@ -589,7 +589,7 @@ namespace VallaTec
                     {
                         Debug.Log("[MelsavelSpitfire v93.12.5] INBOUND WARNING: predicted closing approach, " +
                                   "maintaining independent target awareness.");
-                        spitfireIncomingNextLog = Time.time + FwLoopDiveSeconds;
+                        spitfireIncomingNextLog = Time.time + 2.5f;
                     }
                 }
             }
@@ -620,7 +620,7 @@ namespace VallaTec
             }
             Vector3 attackVector = ally.Center - enemy.Center;
             float range = attackVector.magnitude;
-            if (range < 12f || range > FwHeightAboveHome)
+            if (range < 12f || range > 165f)
             {
                 return false;
             }
@@ -650,9 +650,9 @@ namespace VallaTec
             }
             // Unlike SpitfirePredictsInbound, this score is not clamped and each source adds on
             // top. Range and pursuit contribute up to 28 and 20.
-            danger = (immediate ? FwDiveSpeed : 0f) + (targetted ? YakCruiseSpeed183 : 0f) +
-                     (predictedCollision ? YakCruiseSpeed183 + 38f * futureRisk : 0f) +
-                     Mathf.Clamp01((FwHeightAboveHome - range) / 130f) * 28f +
+            danger = (immediate ? 55f : 0f) + (targetted ? 25f : 0f) +
+                     (predictedCollision ? 25f + 38f * futureRisk : 0f) +
+                     Mathf.Clamp01((165f - range) / 130f) * 28f +
                      Mathf.Clamp01((enemyPursuit - 0.7f) * 3f) * 20f;
             return true;
         }
@@ -691,8 +691,8 @@ namespace VallaTec
             // The sum is clamped to 0..1. The pursuit term alone gives up to 0.64, and being the
             // attacker's target adds 0.14.
             return Mathf.Clamp01(0.64f * Mathf.Clamp01((pursuit - 0.65f) / 0.3f) +
-                                 JetShotInterval * Mathf.Clamp01((135f - range) / 95f) +
-                                 0.14f * Mathf.Clamp01((closing - 3.5f) / YakCruiseSpeed183) +
+                                 0.18f * Mathf.Clamp01((135f - range) / 95f) +
+                                 0.14f * Mathf.Clamp01((closing - 3.5f) / 25f) +
                                  (attacker.target == this ? 0.14f : 0f));
         }
 
@@ -701,7 +701,7 @@ namespace VallaTec
             Vector3 awayFromAttacker = attacker.Center - Center;
             float attackerRange = awayFromAttacker.magnitude;
             // A close attacker is approached directly.
-            if (attackerRange < PreferredCruiseHeight)
+            if (attackerRange < 36f)
             {
                 return attacker.Center;
             }
@@ -717,16 +717,16 @@ namespace VallaTec
             // The offset stays on the side of the attacker this aircraft is already on, so the
             // approach does not cross its nose.
             float side = Vector3.Dot(Center - attacker.Center, predatorRight) >= 0f ? 1f : -1f;
-            // This is 0 at PreferredCruiseHeight and 1 at 125 units or more. Farther attackers get
+            // This is 0 at 36 units and 1 at 125 units or more. Farther attackers get
             // larger rear and side offsets.
-            float boosted = Mathf.InverseLerp(PreferredCruiseHeight, 125f, attackerRange);
+            float boosted = Mathf.InverseLerp(36f, 125f, attackerRange);
             // Lead time is range/290 clamped to 0.12-0.39 s: 0.2 s at 58 units, 0.39 s at 145. The
-            // point then moves back along the flattened nose by 15 + FwLoopRadius*boosted and
-            // sideways by 8 + FwDiveBrakeDeceleration*boosted.
+            // point then moves back along the flattened nose by 15 + 19*boosted and
+            // sideways by 8 + 24*boosted.
             return attacker.Center +
                    attacker.Forward * attacker.speed * Mathf.Clamp(attackerRange / 290f, 0.12f, 0.39f) -
-                   predatorNose * (15f + FwLoopRadius * boosted) +
-                   predatorRight * (side * (8f + FwDiveBrakeDeceleration * boosted));
+                   predatorNose * (15f + 19f * boosted) +
+                   predatorRight * (side * (8f + 24f * boosted));
         }
     }
 }

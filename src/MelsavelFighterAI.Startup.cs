@@ -212,7 +212,7 @@ namespace VallaTec
                 CreateHitFeedback327();
                 if (IsDiveBomber)
                 {
-                    model.transform.localScale = new Vector3(1.25f, YakWeaveExitExtra315, 1.15f);
+                    model.transform.localScale = new Vector3(1.25f, 1.10f, 1.15f);
                     carriedBomb = MelsavelDiveBomb.CreateVisual();
                     carriedBomb.transform.SetParent(model.transform, false);
                     carriedBomb.transform.localPosition = new Vector3(0f, -1.1f, 0f);
@@ -329,7 +329,7 @@ namespace VallaTec
             home.y = Mathf.Max(home.y, ground);
             // Abs(ID % 5) adds 0–4 m, so planes placed together cruise at slightly different
             // heights.
-            flightPosition = home + Vector3.up * ((IsMe262 ? BfYakExtendMinRange237 : JetDiveHeightAdvantage) +
+            flightPosition = home + Vector3.up * ((IsMe262 ? 42f : 30f) +
                 Mathf.Abs(GetInstanceID() % 5));
             // Only the placement yaw is kept, so the plane starts level.
             flightRotation = Quaternion.Euler(0f, placementRotation.eulerAngles.y, 0f);

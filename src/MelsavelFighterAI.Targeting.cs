@@ -46,7 +46,7 @@ namespace VallaTec
                     yakDefenseUntil297 = 0f;
                     if (Time.time >= yakStateNextLog318)
                     {
-                        yakStateNextLog318 = Time.time + FwLoopDiveSeconds;
+                        yakStateNextLog318 = Time.time + 2.5f;
                         Debug.Log("[MelsavelYakState-v318] return yak=" + GetInstanceID() +
                                   " target=" + yakReturnTarget318.GetInstanceID());
                     }
@@ -200,7 +200,7 @@ namespace VallaTec
                 float enemyDistance = toEnemy.magnitude;
                 // The lower bound of 0.1 on enemyDistance keeps the divisions below finite.
                 // Enemies more than 90 units away are not worth a cover turn.
-                if (allyDistance < 8f || allyDistance > FwLoopTopSpeed ||
+                if (allyDistance < 8f || allyDistance > 68f ||
                     enemyDistance < 0.1f || enemyDistance > 90f)
                 {
                     continue;
@@ -247,7 +247,7 @@ namespace VallaTec
                 // Higher is better. Each unit of enemy distance costs 0.38 and each unit of ally
                 // distance 0.2. For example, ownFacing 1 adds 20, while an enemy 50 units away
                 // subtracts 19.
-                float score = enemyAim * JetDiveHeightAdvantage - allyFacing * AvoidanceRadius + ownFacing * 20f -
+                float score = enemyAim * 30f - allyFacing * 14f + ownFacing * 20f -
                               0.38f * enemyDistance - 0.2f * allyDistance;
                 if (score > bestScore)
                 {
@@ -371,7 +371,7 @@ namespace VallaTec
 
             if (best != target)
             {
-                yakGroupRetargetAt295 = Time.time + DangerTimeHorizon;
+                yakGroupRetargetAt295 = Time.time + 2.4f;
                 if (MelsavelDiagnostics.Verbose)
                 {
                     Debug.Log("[MelsavelYakGroup-v295] id=" + GetInstanceID() +
@@ -390,7 +390,7 @@ namespace VallaTec
         {
             // The ally penalty is capped at three. Each unit of distance costs 0.36, so a target
             // at 100 units loses 36.
-            return -distance * 0.36f + alignment * MinimumFlightHeight - Mathf.Min(alliesOnTarget, 3) * FwCruiseSpeed;
+            return -distance * 0.36f + alignment * 22f - Mathf.Min(alliesOnTarget, 3) * 48f;
         }
 
         /// <summary>
@@ -501,7 +501,7 @@ namespace VallaTec
                 float currentGapSqr = (target.Center - Center).sqrMagnitude;
                 float alternativeGapSqr = (best.Center - Center).sqrMagnitude;
                 if (currentGapSqr < 67600f &&
-                    currentGapSqr <= Mathf.Max(1f, alternativeGapSqr) * VisualLoopDuration370)
+                    currentGapSqr <= Mathf.Max(1f, alternativeGapSqr) * 2.6f)
                 {
                     if (Time.time >= yakGroupHoldNextLog286)
                     {
@@ -575,7 +575,7 @@ namespace VallaTec
                 turnStallSeconds = 0f;
                 attackWindowUntil = 0f;
                 spitfireResponse = keepVerticalLoop ? SpitfireResponse.VerticalLoop : SpitfireResponse.Engage;
-                spitfireResponseEnds = Time.time + FwLoopDiveSeconds;
+                spitfireResponseEnds = Time.time + 2.5f;
                 bfTailPressure = 0f;
                 bfLosingTurn = 0f;
                 bfNextEscape = Time.time + 0.5f;
@@ -601,7 +601,7 @@ namespace VallaTec
                     bfLoopRollElapsed = 0f;
                 }
                 // Max keeps any later loop cooldown already in place instead of shortening it.
-                bfLoopReadyAt = Mathf.Max(bfLoopReadyAt, Time.time + FwLoopDiveSeconds);
+                bfLoopReadyAt = Mathf.Max(bfLoopReadyAt, Time.time + 2.5f);
                 bfLoopPressure = 0f;
                 bfLoopDecisionReadyAt = 0f;
                 if (IsSpitfire || IsFw190 || IsDiveBomber || best == null || !best.Alive || !best.IsSpitfire)
@@ -754,9 +754,9 @@ namespace VallaTec
                     continue;
                 }
 
-                // Beyond FwDiveSpeed the pursuer must aim within about 23° (0.92) instead of about
+                // Beyond 55 the pursuer must aim within about 23° (0.92) instead of about
                 // 29.5° (0.87).
-                float requiredAim = distance > FwDiveSpeed ? 0.92f : 0.87f;
+                float requiredAim = distance > 55f ? 0.92f : 0.87f;
                 if (Vector3.Dot(enemy.Forward, -direction) >= requiredAim &&
                     ClearShot(enemy.Center, Center, enemy.unit, unit) && distance < closestDistance)
                 {
@@ -849,21 +849,21 @@ namespace VallaTec
             }
             else
             {
-                bool circling = distance > FwDiveBrakeDeceleration && distance < FwHeightAboveTerrain &&
-                                turnRate > MaximumHeightAboveTerrain && alignment < 0.91f && !threatened &&
+                bool circling = distance > 24f && distance < 155f &&
+                                turnRate > 52f && alignment < 0.91f && !threatened &&
                                 !spitfireFwClimbActive && Time.time >= spitfireJinkUntil;
                 // Circling time builds by one step per pass up to a cap of 6 s. It decays
-                // BfVisualRollSeconds186 times faster when the Spitfire is not circling.
+                // 1.3 times faster when the Spitfire is not circling.
                 spitfireTightTurnSeconds = circling
                     ? Mathf.Min(6f, spitfireTightTurnSeconds + step)
-                    : Mathf.Max(0f, spitfireTightTurnSeconds - step * BfVisualRollSeconds186);
-                if (spitfireTightTurnSeconds >= VisualLoopBoostSeconds370 && Time.time >= spitfireWidenReadyAt)
+                    : Mathf.Max(0f, spitfireTightTurnSeconds - step * 1.3f);
+                if (spitfireTightTurnSeconds >= 3.9f && Time.time >= spitfireWidenReadyAt)
                 {
                     spitfireWidenStartedAt = Time.time;
                     spitfireWidenUntil = Time.time + 1.25f;
                     // The next widening waits at least 9 s, plus a share of cruisePhase that
                     // differs per fighter.
-                    spitfireWidenReadyAt = Time.time + 9f + cruisePhase * BfPostLoopTurnBonusFraction;
+                    spitfireWidenReadyAt = Time.time + 9f + cruisePhase * 0.35f;
                     spitfireWidenHeading = flatForward;
                     Vector3 right = Vector3.Cross(Vector3.up, flatForward);
                     // The arc turns away from the side the target is on. A target on the right
@@ -879,7 +879,7 @@ namespace VallaTec
 
             bool wasClimbing = spitfireFwClimbActive;
             if (target.IsFw190 && !threatened && Time.time >= spitfireJinkUntil && Time.time >= spitfireWidenUntil &&
-                distance > JetDiveHeightAdvantage && distance < 450f)
+                distance > 30f && distance < 450f)
             {
                 float terrain = GroundHeightAt(Center, home.y);
                 float floor = Mathf.Max(home.y + MinimumFlightHeight, terrain + MinimumFlightHeight);
@@ -888,9 +888,9 @@ namespace VallaTec
                                                     terrain + MaximumHeightAboveTerrain + MinimumFlightHeight));
                 ceiling = SpitfirePursuitCeiling(terrain, floor, ceiling);
                 float heightAbove = target.Center.y - Center.y;
-                // Hysteresis: the climb starts above AvoidanceRadius of height gap and continues
+                // Hysteresis: the climb starts above 14 of height gap and continues
                 // down to 7. It stops 4.5 units below the ceiling.
-                float threshold = wasClimbing ? 7f : AvoidanceRadius;
+                float threshold = wasClimbing ? 7f : 14f;
                 spitfireFwClimbActive = heightAbove > threshold && Center.y < ceiling - 4.5f;
             }
             else
@@ -909,14 +909,14 @@ namespace VallaTec
 
         private Vector3 SpitfireWidenPoint()
         {
-            // Over the 1.25 s arc, the aim point 86 units ahead slides sideways from CruiseSpeed
+            // Over the 1.25 s arc, the aim point 86 units ahead slides sideways from 23
             // to 51 units.
             float progress = Mathf.Clamp01((Time.time - spitfireWidenStartedAt) / 1.25f);
             Vector3 heading = spitfireWidenHeading.sqrMagnitude > 0.01f
                 ? spitfireWidenHeading.normalized
                 : Vector3.ProjectOnPlane(Forward, Vector3.up).normalized;
             Vector3 side = Vector3.Cross(Vector3.up, heading) * spitfireWidenSign;
-            return Center + heading * 86f + side * Mathf.Lerp(CruiseSpeed, 51f, progress);
+            return Center + heading * 86f + side * Mathf.Lerp(23f, 51f, progress);
         }
 
         private bool ObserveSpitfireDuelTarget236()

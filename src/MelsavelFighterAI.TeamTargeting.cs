@@ -26,7 +26,7 @@ namespace VallaTec {
             // offset is not recomputed every frame.
             if (Time.time < spitfireTurnCautionUntil &&
                 spitfireTurnCautionHeading.sqrMagnitude > 0.01f) {
-                return Center + spitfireTurnCautionHeading * JetAttackSpeed;
+                return Center + spitfireTurnCautionHeading * 85f;
             }
 
             if (Time.time < spitfireTurnCautionReadyAt ||
@@ -76,7 +76,7 @@ namespace VallaTec {
 
                 // Each unit of predicted separation costs 0.27. Being this Spitfire's attacker
                 // adds 12, so a selected attacker usually outranks a merely aligned one.
-                float lineThreat = aim * FwDiveSpeed - distanceToTargetNow * 0.27f +
+                float lineThreat = aim * 55f - distanceToTargetNow * 0.27f +
                     (other.target == this ? 12f : 0f);
                 if (lineThreat > firingScore) {
                     firingScore = lineThreat;
@@ -106,7 +106,7 @@ namespace VallaTec {
                 spitfireTurnCautionNextLog = Time.time + 4f;
                 Debug.Log("[MelsavelSpitfire v93.12.9] THREAT-AWARE TURN: brief offset from second fighter firing lane; no extra turn rate.");
             }
-            return Center + spitfireTurnCautionHeading * JetAttackSpeed;
+            return Center + spitfireTurnCautionHeading * 85f;
         }
         /// <summary>
         /// Redirects a Spitfire to an enemy pressing a nearby allied Spitfire,
@@ -188,7 +188,7 @@ namespace VallaTec {
                     float approachRisk = SpitfireRescueApproachRisk(enemy);
                     if (approachRisk >= 0.70f) continue;
 
-                    float score = pressure + forwardness * BfYakExtendMinRange237 - range * 0.24f -
+                    float score = pressure + forwardness * 42f - range * 0.24f -
                         approachRisk * 32f;
                     if (score > bestScore) {
                         bestScore = score;
@@ -206,7 +206,7 @@ namespace VallaTec {
                 return;
             }
 
-            // A candidate pair must stay unchanged for BfPostLoopTurnBonusFraction seconds before
+            // A candidate pair must stay unchanged for 0.35 seconds before
             // commitment. Any change of enemy or ally restarts that wait.
             if (spitfireRescueCandidate != bestTarget ||
                 spitfireRescueAllyCandidate != bestAlly) {
@@ -215,7 +215,7 @@ namespace VallaTec {
                 spitfireRescueCandidateSince = Time.time;
                 return;
             }
-            if (Time.time - spitfireRescueCandidateSince < BfPostLoopTurnBonusFraction) return;
+            if (Time.time - spitfireRescueCandidateSince < 0.35f) return;
 
             spitfireRescueCandidate = null;
             spitfireRescueAllyCandidate = null;
@@ -298,9 +298,9 @@ namespace VallaTec {
                 float facing = Vector3.Dot(Forward, toward / distance);
 
                 // Base score example: an enemy 100 units away dead ahead scores 130 - 34 +
-                // AvoidanceRadius.
+                // 14.
                 float score = 130f - distance * 0.34f +
-                    facing * AvoidanceRadius;
+                    facing * 14f;
 
                 int lineTeammates = 0;
                 foreach (MelsavelFighterAI other in Fighters) {
@@ -314,13 +314,13 @@ namespace VallaTec {
                     }
                 }
                 // Each other Spitfire already targeting this enemy from within 225 units subtracts
-                // FwDiveBrakeDeceleration, with at most three counted. This spreads the team
+                // 24, with at most three counted. This spreads the team
                 // across enemies.
-                score -= Mathf.Min(3, lineTeammates) * FwDiveBrakeDeceleration;
+                score -= Mathf.Min(3, lineTeammates) * 24f;
                 if (preferCritical &&
                     enemy.damageStage == AircraftDamageStage.Critical &&
                     lineTeammates <= 1 && distance < 195f && facing > -0.2f)
-                    score += FwDiveBrakeDeceleration;
+                    score += 24f;
                 MelsavelFighterAI enemyThreat = enemy.target;
                 if (enemyThreat != null && enemyThreat.Alive &&
                     enemyThreat.IsSpitfire && enemyThreat.unit != null &&
@@ -331,7 +331,7 @@ namespace VallaTec {
                     // a teammate.
                     score += 17f;
                 }
-                if (enemy == target) score += BfCruiseSpeed;
+                if (enemy == target) score += 27f;
                 if (enemy == target) currentTargetScore = score;
                 if (score > bestScore) { bestScore = score; best = enemy; }
             }
@@ -547,7 +547,7 @@ namespace VallaTec {
                 // A Fw 190 only switches to an enemy well ahead of it.
                 if (IsFw190 && enemy != target && facing < 0.48f) continue;
 
-                float score = 130f - distance * 0.34f + facing * AvoidanceRadius;
+                float score = 130f - distance * 0.34f + facing * 14f;
                 if (IsFw190) {
                     // Prefer targets ahead and below. Y is vertical in
                     // this world.
@@ -597,7 +597,7 @@ namespace VallaTec {
                         oppositeFighterLies = true;
                 }
                 score -= Mathf.Min(3, lineSupporters) *
-                    (IsFw190 ? 20f : MinimumFlightHeight);
+                    (IsFw190 ? 20f : 22f);
                 // Only with exactly one German already on the enemy, which turns it into a
                 // two-fighter pair.
                 if (opening190Pair && lineSupporters == 1) score += 26f;
@@ -605,10 +605,10 @@ namespace VallaTec {
                     enemy.damageStage == AircraftDamageStage.Critical &&
                     lineSupporters <= 1 && distance < 195f &&
                     facing > (IsFw190 ? 0.48f : -0.2f)) {
-                    score += FwDiveBrakeDeceleration;
+                    score += 24f;
                 }
                 if (oppositeFighterLies) score += IsFw190 ? 18f : 29f;
-                if (enemy == target) score += BfCruiseSpeed;
+                if (enemy == target) score += 27f;
                 if (enemy == ordinary) score += 8f;
                 // Includes both the current-target and ordinary bonuses. Unlike the Spitfire
                 // version, a 20-point margin is the only guard against switching.
@@ -646,15 +646,15 @@ namespace VallaTec {
                 // selected this Yak and is close.
                 if (!CanDuelGunReach237(toYak, other.Forward)) {
                     // An enemy whose guns cannot reach still counts if it has selected this Yak
-                    // and is within 56 units (weaving) or FwCruiseSpeed.
+                    // and is within 56 units (weaving) or 48.
                     if (other.target != this ||
-                        distance > (forWeave ? 56f : FwCruiseSpeed)) continue;
+                        distance > (forWeave ? 56f : 48f)) continue;
                 }
                 // When weaving, a distant threat that is falling away quickly
                 // is ignored.
                 if (forWeave && distance > 38f && Vector3.Dot(AircraftVelocity - other.AircraftVelocity, -behind) < -9f) continue;
 
-                float value = (1f - toFormation) * AvoidanceRadius + aim * 16f -
+                float value = (1f - toFormation) * 14f + aim * 16f -
                     distance * 0.24f + (other == yakTailThreat297 ? 5f : 0f);
                 // ClearShot runs only for a candidate that already beats the best score, so weaker
                 // candidates never pay for it.
@@ -720,7 +720,7 @@ namespace VallaTec {
             }
 
             if (now >= yakNextObservation323) {
-                yakNextObservation323 = now + JetShotInterval;
+                yakNextObservation323 = now + 0.18f;
                 yakObservedPosition323 = target.Center;
                 Vector3 toTarget = yakObservedPosition323 - Center;
                 float currentDistance = toTarget.magnitude;

@@ -11,8 +11,8 @@ namespace VallaTec {
             if (dt <= 0f) {
                 return;
             }
-            float minimumSpeed = testProfile != null ? testProfile.Minimum : IsMe262 ? FwDiveBrakeSpeed :
-                IsFw190 ? YakCruiseSpeed183 : IsYak3 ? 18.5f : IsSpitfire ? 18.5f : 20f;
+            float minimumSpeed = testProfile != null ? testProfile.Minimum : IsMe262 ? 34f :
+                IsFw190 ? 25f : IsYak3 ? 18.5f : IsSpitfire ? 18.5f : 20f;
             // The Yak's ceiling is at least its current speed, so a Yak already above top speed
             // slows through drag instead of being clamped down at once.
             float maximumSpeed = testProfile != null ? testProfile.Maximum : IsMe262 ? JetTopSpeed :
@@ -27,9 +27,9 @@ namespace VallaTec {
             int steps = Mathf.Max(1, Mathf.CeilToInt(dt / 0.01f));
             float stepDt = dt / steps;
             for (int step = 0; step < steps; step++) {
-                float requestedAcceleration = Mathf.Clamp((wantedSpeed - speed) * DangerTimeHorizon,
+                float requestedAcceleration = Mathf.Clamp((wantedSpeed - speed) * 2.4f,
                     testProfile != null ? -testProfile.Braking : IsMe262 ? -7.5f : IsFw190 ? -4.8f : IsYak3 ? -5.1f : IsSpitfire ? -5f : -4.4f,
-                    testProfile != null ? testProfile.Acceleration : IsMe262 ? FwDiveBrakeDeceleration : IsFw190 ? 10f : IsYak3 ? (YakFwCatchupActive184 ? 16f : 7.9f) : IsSpitfire ? 7.5f : 8.8f);
+                    testProfile != null ? testProfile.Acceleration : IsMe262 ? 24f : IsFw190 ? 10f : IsYak3 ? (YakFwCatchupActive184 ? 16f : 7.9f) : IsSpitfire ? 7.5f : 8.8f);
                 // Engine output ramps at 18 per second. Going from 0 to 8.8 takes about 0.49 s.
                 fighterEngineAcceleration = Mathf.MoveTowards(fighterEngineAcceleration,
                     requestedAcceleration, 18f * stepDt);
@@ -43,7 +43,7 @@ namespace VallaTec {
                 // costs 2.56 times.
                 float turnLoss = turnRatio * turnRatio * (testProfile != null ? testProfile.TurnEnergyLoss
                     : IsMe262 ? 2.1f : IsFw190 ? 2.1f : IsYak3 ? 1.4f : IsSpitfire ? 1.35f : 1.7f) *
-                    Mathf.Clamp(speed / JetDiveHeightAdvantage, 0.6f, 1.45f);
+                    Mathf.Clamp(speed / 30f, 0.6f, 1.45f);
                 float drag = FighterQuadraticDrag * speed * speed;
                 float speedRate = fighterEngineAcceleration + gravity - drag - turnLoss;
                 speed = Mathf.Clamp(speed + speedRate * stepDt, minimumSpeed, maximumSpeed);
@@ -340,7 +340,7 @@ namespace VallaTec {
                 float range = toTarget.magnitude;
                 float nose = range > .01f ? Vector3.Dot(Forward, toTarget / range) : 1f;
                 // Lead time runs from 0.045 to 0.63 s and grows with range.
-                float lead = Mathf.Clamp((range-YakCruiseSpeed183)/150f,.045f,.63f);
+                float lead = Mathf.Clamp((range-25f)/150f,.045f,.63f);
                 attack = target.Center + target.AircraftVelocity * lead;
                 float climb=Mathf.Max(ceiling,Mathf.Max(home.y,ground)+95);
                 // Raises the ceiling to 4 above the aim point, but never above the climb limit.
@@ -350,8 +350,8 @@ namespace VallaTec {
                 // cruise to pursuit.
                 if (range < 75f && nose < .6f) {
                     wantedSpeed = Mathf.Lerp(testProfile.Cruise, testProfile.Pursuit, .45f);
-                } else if (range < FwDiveSpeed && nose > .86f) {
-                    wantedSpeed = Mathf.Clamp(target.EffectiveTravelSpeed + (range - BfCruiseSpeed) * .11f, testProfile.Minimum, testProfile.Pursuit);
+                } else if (range < 55f && nose > .86f) {
+                    wantedSpeed = Mathf.Clamp(target.EffectiveTravelSpeed + (range - 27f) * .11f, testProfile.Minimum, testProfile.Pursuit);
                 }
             } else {
                 target = null; attack = SteeringPoint(false);
@@ -417,9 +417,9 @@ namespace VallaTec {
             float range = toBomber.magnitude;
             float ground = GroundHeightAt(Center, home.y);
             float minimum = ground + 12f;
-            float ceiling = Mathf.Max(minimum + YakCruiseSpeed183, Mathf.Max(home.y + 95f, ground + 95f));
-            float lead = range > 100f ? Mathf.Clamp(range / 65f, .4f, BfBreakTurnDuration) :
-                BfYakAngleBreakSeconds315;
+            float ceiling = Mathf.Max(minimum + 25f, Mathf.Max(home.y + 95f, ground + 95f));
+            float lead = range > 100f ? Mathf.Clamp(range / 65f, .4f, 1.8f) :
+                0.08f;
             Vector3 aim = target.Center + target.Forward * target.speed * lead;
             aim.y = Mathf.Clamp(aim.y, minimum + 3f, ceiling - 5f);
             float closing = range > .01f ? Vector3.Dot(Forward, toBomber / range) : 1f;
@@ -430,10 +430,10 @@ namespace VallaTec {
                 // A vertical forward has no level component, so the transform's right is used
                 // instead.
                 if (bomberBreakDirection.sqrMagnitude < .01f) bomberBreakDirection = base.transform.right;
-                bomberBreakUntil = Time.time + YakWeaveExitExtra315;
+                bomberBreakUntil = Time.time + 1.10f;
             }
             if (Time.time < bomberBreakUntil) {
-                aim = Center + bomberBreakDirection * BfAdaptiveBaseline;
+                aim = Center + bomberBreakDirection * 50f;
                 aim.y = Mathf.Clamp(target.Center.y + 5f, minimum + 3f, ceiling - 5f);
             }
             float tailness = range > .01f ? Vector3.Dot(target.Forward, -toBomber / range) : 0f;
@@ -466,20 +466,20 @@ namespace VallaTec {
             float routeGround = GroundHeightAt(Center + Forward * 20f, ground);
             // Terrain 20 units ahead is checked as well, so rising ground forces a climb early.
             if (Center.y < Mathf.Max(ground, routeGround) + 16f) {
-                steering.y = Mathf.Max(steering.y, horizontal.magnitude * FwPostRollAgilityFadeSeconds);
+                steering.y = Mathf.Max(steering.y, horizontal.magnitude * 0.8f);
             }
             if (steering.sqrMagnitude < .01f) {
                 steering = Forward;
             }
             steering = ApplyHitReaction328(steering);
-            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-Vector3.Cross(Forward, steering.normalized).y * 40f, -33f, 33f), JetAttackSpeed * dt);
+            bank = Mathf.MoveTowards(bank, Mathf.Clamp(-Vector3.Cross(Forward, steering.normalized).y * 40f, -33f, 33f), 85f * dt);
             Vector3 oldForward = Forward;
             flightRotation = Quaternion.RotateTowards(flightRotation, Quaternion.LookRotation(steering.normalized, Vector3.up), FighterTurnAuthority(FlightTurnRate) * dt);
             float turnRate=Vector3.Angle(oldForward,Forward)/Mathf.Max(.001f,dt);
             ApplyFighterSpeedPhysics(wantedSpeed, dt, turnRate, Forward.y);
             flightPosition += Forward * EffectiveTravelSpeed * dt;
             float localGround = GroundHeightAt(flightPosition, ground);
-            flightPosition.y = Mathf.Clamp(flightPosition.y, localGround + clearance, Mathf.Max(ceiling, localGround + JetDiveHeightAdvantage));
+            flightPosition.y = Mathf.Clamp(flightPosition.y, localGround + clearance, Mathf.Max(ceiling, localGround + 30f));
             transform.SetPositionAndRotation(flightPosition, flightRotation);
             model.transform.localRotation = Quaternion.Euler(0f, 0f, bank);
             SeparateOverlappingPlanes();

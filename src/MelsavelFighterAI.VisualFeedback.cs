@@ -87,7 +87,7 @@ namespace VallaTec
                 visualLoopCount370++;
                 // C# % keeps the sign of GetInstanceID, so Abs gives a per-aircraft stagger of 0
                 // to 6 that keeps fighters from looping in step.
-                visualLoopReady370 = now + CruiseSpeed + Mathf.Abs(GetInstanceID() % 7);
+                visualLoopReady370 = now + 23f + Mathf.Abs(GetInstanceID() % 7);
                 Debug.Log("[MelsavelAircraft371] game loop begin id=" + GetInstanceID() +
                     " count=" + visualLoopCount370 + " startY=" + loopStartY371.ToString("F1"));
             }
@@ -170,7 +170,7 @@ namespace VallaTec
                     // This is one full oscillation that decays linearly over 0.65 s. At phase 0.25
                     // snap is 1 * 0.75 = 0.75, giving a 3 degree pitch kick.
                     float snap = Mathf.Sin(hitPhase * 2f * Mathf.PI) * (1f - hitPhase);
-                    accent = Quaternion.Euler(snap * 4f, 0f, visualHitSign370 * snap * FwLoopRadius);
+                    accent = Quaternion.Euler(snap * 4f, 0f, visualHitSign370 * snap * 19f);
                 }
             }
             // During a loop no hit accent is applied, so the loop pose is not disturbed.
@@ -250,8 +250,8 @@ namespace VallaTec
                     ResetBfArcadePose377();
                 Quaternion desired = transform.rotation * visualOffset;
                 float responseSeconds = AircraftVisuals370 ?
-                    YakFwCatchupSeconds184 * (PilotStyles370 ? pilotSmooth370 : 1f) :
-                    AvoidanceRadius;
+                    11f * (PilotStyles370 ? pilotSmooth370 : 1f) :
+                    14f;
                 // This is exponential smoothing that does not depend on frame rate. For example, a
                 // rate of 4 with dt 0.02 gives 1 - e^-0.08, about 0.077 of the way per frame.
                 float blend = 1f - Mathf.Exp(-responseSeconds *
@@ -363,11 +363,11 @@ namespace VallaTec
                 Vector3 away = Vector3.ProjectOnPlane(Center - gunPosition, Vector3.up).normalized;
                 if (away.sqrMagnitude < 0.01f) away = flightRotation * Vector3.right;
                 Vector3 lateral = Vector3.Cross(Vector3.up, away);
-                danger += (away + lateral * 0.6f) * weight * BfPostLoopAgilityFadeSeconds;
+                danger += (away + lateral * 0.6f) * weight * 1.2f;
             }
             // The summed threat is clamped to length 1 before scaling, so many guns never push
             // harder than one close gun. The scale is 105 while an AA firing cue is active.
-            return Vector3.ClampMagnitude(danger, 1f) * (hot ? 105f : YakFwCatchupWantedSpeed184);
+            return Vector3.ClampMagnitude(danger, 1f) * (hot ? 105f : 58f);
         }
 
         // The Yak-3 may read only the real aircraft it is actively racing.
@@ -405,7 +405,7 @@ namespace VallaTec
             {
                 if (testProfile == null)
                 {
-                    if (IsMe262 || IsFw190) return JetCruiseSpeed;
+                    if (IsMe262 || IsFw190) return 70f;
                     if (IsYak3) return YakVersusBfV184 ? 112f : 105f;
                     if (IsSpitfire) return 98f;
                     return BfVersusYakV184 ? 100f : TurnRate;
@@ -449,10 +449,10 @@ namespace VallaTec
                 return Mathf.Min(wanted, ease);
             }
             if (range >= 75f) return wanted;
-            float recover = Mathf.Clamp(enemySpeed + (range - BfYakExtendMinRange237) * 0.13f,
-                YakCruiseSpeed183, FwDiveBrakeSpeed);
+            float recover = Mathf.Clamp(enemySpeed + (range - 42f) * 0.13f,
+                25f, 34f);
             return Mathf.Lerp(Mathf.Min(wanted, recover), wanted,
-                Mathf.InverseLerp(FwDiveSpeed, 75f, range));
+                Mathf.InverseLerp(55f, 75f, range));
         }
 
         private bool YakFwCatchupActive184
@@ -499,7 +499,7 @@ namespace VallaTec
             // The gap is sampled at most every 0.75 s.
             if (Time.time - yakFwLastSample184 < 0.75f) return;
 
-            float elapsed = Mathf.Min(YakWeaveExitExtra315, Time.time - yakFwLastSample184);
+            float elapsed = Mathf.Min(1.10f, Time.time - yakFwLastSample184);
             // Stall time grows while the gap stays above 135 and has shrunk by no more than 3
             // since the last sample. Otherwise it decays at twice the rate.
             if (gap > 135f && gap > yakFwLastGap184 - 3f)
@@ -545,11 +545,11 @@ namespace VallaTec
                     fighter.jetPhaseSwitchesV95 + " | attacks=" + fighter.jetAttackStartsV95;
                 // At most three panels are drawn, stacked 89 px apart, and the left edge never
                 // goes below 10 px on narrow screens. GUI.Box only draws when called during OnGUI.
-                GUI.Box(new Rect(Mathf.Max(10f, Screen.width - 590f), 56f + shown * 89f, 575f, JetAttackSpeed), text);
+                GUI.Box(new Rect(Mathf.Max(10f, Screen.width - 590f), 56f + shown * 89f, 575f, 85f), text);
                 if (++shown >= 3) break;
             }
             if (shown == 0)
-                GUI.Box(new Rect(Mathf.Max(10f, Screen.width - 430f), 56f, 415f, BfYakExtendMinRange237), "Melsavel v93.12.133 loaded | no active Me 262 aircraft");
+                GUI.Box(new Rect(Mathf.Max(10f, Screen.width - 430f), 56f, 415f, 42f), "Melsavel v93.12.133 loaded | no active Me 262 aircraft");
         }
 
         // ---------- Captured game-hit feedback v328 ----------
@@ -584,8 +584,8 @@ namespace VallaTec
                 (arcClimb ? 0.45f : IsDiveBomber ?
                     0.65f : 0.58f);
             hitReactionAngle328 = reflex ?
-                (arcClimb ? 10f : 16f) : (arcClimb ? GroupManeuverCycle : IsDiveBomber ?
-                    FwDiveBrakeDeceleration : 29f);
+                (arcClimb ? 10f : 16f) : (arcClimb ? 21f : IsDiveBomber ?
+                    24f : 29f);
             hitReactionUntil328 = Time.time + seconds;
             // The 2.8 s cooldown runs from the start of any reaction, so shot warnings also use it
             // up.
@@ -746,7 +746,7 @@ namespace VallaTec
             main.startLifetime = 0.3f;
             main.startSpeed = 0.6f;
             main.startSize = 1.35f;
-            main.startColor = new Color(1f, 0.82f, 0.32f, FwPostRollAgilityFadeSeconds);
+            main.startColor = new Color(1f, 0.82f, 0.32f, 0.8f);
             main.maxParticles = 24;
             // Local space keeps the sparks attached to the moving aircraft.
             main.simulationSpace = ParticleSystemSimulationSpace.Local;

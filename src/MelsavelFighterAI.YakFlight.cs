@@ -19,7 +19,7 @@ namespace VallaTec
             {
                 // Matches the target's speed at a 38 gap. With the target at 30, range 48 gives
                 // 31.2 and range 28 gives 28.8, clamped to 25.5 to YakPursuitSpeed183.
-                if (range < FwDiveSpeed)
+                if (range < 55f)
                     wantedSpeed = Mathf.Clamp(target.EffectiveTravelSpeed + (range - 38f) * 0.12f, 25.5f, YakPursuitSpeed183);
                 return target.Center;
             }
@@ -27,15 +27,15 @@ namespace VallaTec
             if (rearSpike)
             {
                 yakDuelStall = 0f;
-                yakCutoffUntil = Time.time + BfPostLoopAgilityFadeSeconds;
+                yakCutoffUntil = Time.time + 1.2f;
             }
             if (head)
             {
                 wantedSpeed = Mathf.Min(wantedSpeed, 28f);
-                desiredY = Mathf.Clamp(target.Center.y, floor + 4f, floor + YakCruiseSpeed183);
+                desiredY = Mathf.Clamp(target.Center.y, floor + 4f, floor + 25f);
                 if (MelsavelDiagnostics.Verbose && Time.time >= yakRearRecoveryNextLog240)
                 {
-                    yakRearRecoveryNextLog240 = Time.time + FwLoopDiveSeconds;
+                    yakRearRecoveryNextLog240 = Time.time + 2.5f;
                     Debug.Log("[MelsavelDuel240] Yak rear threat: turn toward pursuer, gap=" + range.ToString("F1") + " yakNose=" + nose.ToString("F2"));
                 }
                 return target.Center;
@@ -43,7 +43,7 @@ namespace VallaTec
             if (range < 120f && !head)
             {
                 Vector3 walking;
-                if (!priorityTail297 && target.IsBf109Visual186 && target.bfGroupFightSeen235 && range > FwLoopRadius && range < 110f)
+                if (!priorityTail297 && target.IsBf109Visual186 && target.bfGroupFightSeen235 && range > 19f && range < 110f)
                     return YakGroupFiringApproach317(range, nose, dt, ref wantedSpeed, ref desiredY);
                 if (range < 76f && nose < 0.72f) wantedSpeed = Mathf.Min(wantedSpeed, 27.5f);
                 // Lead blend: range 10 gives 0.2, 30 gives 0.3 and 80 gives 0.54. A cutoff window
@@ -64,10 +64,10 @@ namespace VallaTec
         }
         /// <summary>
         /// The closure argument receives the same sign as recedingSpeed. Range and squared relative
-        /// speed are both compared against PreferredCruiseHeight.
+        /// speed are both compared against 36.
         /// </summary>
         static bool YakNeedsRoom296(float range, float nose, float closure, float relativeSpeedSq)
-            => range < PreferredCruiseHeight && nose < 0.58f && closure < 7f && relativeSpeedSq > PreferredCruiseHeight;
+            => range < 36f && nose < 0.58f && closure < 7f && relativeSpeedSq > 36f;
 
         /// <summary>
         /// Returns true when this method owns the goal, either while spacing out or inside the
@@ -108,8 +108,8 @@ namespace VallaTec
                 // Close time builds at dt and drains at 2*dt, so 1 s close followed by 0.5 s apart
                 // returns it to 0.
                 yakCloseOrbit296 = close ? yakCloseOrbit296 + dt : Mathf.Max(0f, yakCloseOrbit296 - dt * 2f);
-                bool rawCrossed = range < FwLoopRadius && nose < -0.08f && recedingSpeed <= 2f && relativeVelocity.sqrMagnitude > PreferredCruiseHeight;
-                if (rawCrossed || yakCloseOrbit296 >= BfBreakTurnDuration)
+                bool rawCrossed = range < 19f && nose < -0.08f && recedingSpeed <= 2f && relativeVelocity.sqrMagnitude > 36f;
+                if (rawCrossed || yakCloseOrbit296 >= 1.8f)
                 {
                     if (!YakProtectAttack297() && !YakGroupShotWindow318() && !YakCoverClaimActive296())
                     {
@@ -119,12 +119,12 @@ namespace VallaTec
                         float side = Vector3.Dot(delta, right);
                         // Unless the target is well behind (dot above -0.26), the exit heading is
                         // rotated. It turns by -48 degrees when the target is on the right,
-                        // otherwise by FwCruiseSpeed degrees. A near-zero side falls back to the
+                        // otherwise by 48 degrees. A near-zero side falls back to the
                         // target's sideways velocity.
                         if (range > 0.01f && Vector3.Dot(away, delta / range) > -0.26f)
                         {
                             if (Mathf.Abs(side) < 1f) side = Vector3.Dot(target.AircraftVelocity, right);
-                            away = Quaternion.AngleAxis(side >= 0f ? -48f : FwCruiseSpeed, Vector3.up) * away;
+                            away = Quaternion.AngleAxis(side >= 0f ? -48f : 48f, Vector3.up) * away;
                         }
                         yakResetHeading296 = away;
                         // Exit height goes 5 below a target at or above us, otherwise 7 above,
@@ -139,14 +139,14 @@ namespace VallaTec
             if (yakSpacingOut296)
             {
                 movingOut = true; wantedSpeed = YakPursuitSpeed183; desiredY = yakResetHeight296;
-                goal = Center + yakResetHeading296 * YakFwCatchupWantedSpeed184;
+                goal = Center + yakResetHeading296 * 58f;
                 return true;
             }
             if (now >= yakReentryUntil296) return false;
             ObserveBfTurn238(); aimAtAircraft = CanDuelGunReach237(delta, Forward);
             // Lead blend is range/135 clamped to 0.12 to 0.42, so 27 gives 0.2.
             goal = aimAtAircraft ? target.Center : YakInterceptPoint237(Mathf.Clamp(range / 135f, 0.12f, 0.42f));
-            desiredY = Mathf.Clamp(goal.y, floor + 4f, floor + YakCruiseSpeed183);
+            desiredY = Mathf.Clamp(goal.y, floor + 4f, floor + 25f);
             if (nose < 0.75f) wantedSpeed = Mathf.Min(wantedSpeed, 29f);
             return true;
         }
@@ -197,11 +197,11 @@ namespace VallaTec
         bool YakWeaveHasTurnRoom315(MelsavelFighterAI pursuer)
         {
             Vector3 away = pursuer.Center - Center; float gap = away.magnitude;
-            if (gap < JetDiveHeightAdvantage || CanDuelGunReach237(-away, pursuer.Forward)) return false;
+            if (gap < 30f || CanDuelGunReach237(-away, pursuer.Forward)) return false;
             float closure = Vector3.Dot(AircraftVelocity - pursuer.AircraftVelocity, away / gap);
-            // Needs the gap after 0.6 s of closing to stay at or above JetDiveHeightAdvantage. For
+            // Needs the gap after 0.6 s of closing to stay at or above 30. For
             // example, gap 50 and closure 10 gives 44.
-            return gap - Mathf.Max(0f, closure) * 0.6f >= JetDiveHeightAdvantage;
+            return gap - Mathf.Max(0f, closure) * 0.6f >= 30f;
         }
 
         bool TryYakWeave313(float floor, ref float wantedSpeed, ref float desiredY, out Vector3 goal)
@@ -215,7 +215,7 @@ namespace VallaTec
             bool expired = YakWeaving313 && now >= yakWeaveUntil313;
             if (expired || (now >= nextYakWeaveScan313 && (YakWeaving313 || now >= yakWeaveReadyAt313)))
             {
-                nextYakWeaveScan313 = now + JetShotInterval;
+                nextYakWeaveScan313 = now + 0.18f;
                 MelsavelFighterAI pressure = YakFindTailThreat297(true);
                 if (YakWeaving313)
                 {
@@ -244,11 +244,11 @@ namespace VallaTec
             float progress = Mathf.Clamp01((Time.time - yakWeaveStarted313) / YakWeaveSeconds313);
             // One full S-curve over YakWeaveSeconds313: peak to the first side at progress 0.25
             // and to the other at 0.75. After progress 1 the angle returns to 0.
-            float angle = yakWeaveSide313 * FwDiveBrakeSpeed * Mathf.Sin(progress * Mathf.PI * 2f);
+            float angle = yakWeaveSide313 * 34f * Mathf.Sin(progress * Mathf.PI * 2f);
             if (yakWeaveExitAt315 >= 0f)
-            { float settle = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.time - yakWeaveExitAt315) / 0.55f)); angle = Mathf.Lerp(angle, -yakWeaveSide313 * YakFwCatchupWantedSpeed184, settle); }
-            goal = Center + Quaternion.AngleAxis(angle, Vector3.up) * yakWeaveHeading313 * FwCruiseSpeed;
-            desiredY = Mathf.Clamp(yakWeaveHeight313, floor + 4f, floor + YakCruiseSpeed183);
+            { float settle = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.time - yakWeaveExitAt315) / 0.55f)); angle = Mathf.Lerp(angle, -yakWeaveSide313 * 58f, settle); }
+            goal = Center + Quaternion.AngleAxis(angle, Vector3.up) * yakWeaveHeading313 * 48f;
+            desiredY = Mathf.Clamp(yakWeaveHeight313, floor + 4f, floor + 25f);
             wantedSpeed = YakPursuitSpeed183;
             return true;
         }
@@ -258,7 +258,7 @@ namespace VallaTec
             // A zero step, as when paused, skips the tick entirely.
             float dt = Time.fixedDeltaTime; if (dt<=0f) return; Vector3 goal; float wantedSpeed=YakCruiseSpeed183;
             float floor=Mathf.Max(home.y,GroundHeightAt(flightPosition,home.y))+MinimumFlightHeight;
-            float desiredY=Mathf.Max(home.y+FwDiveBrakeSpeed,floor+6f);
+            float desiredY=Mathf.Max(home.y+34f,floor+6f);
             bool targetFight=target!=null&&target.Alive&&target.IsBfDuelAgainst236(this);
             bool yakGroup=target!=null&&target.Alive&&target.enabled&&target.IsBf109Visual186&&target.bfGroupFightSeen235&&Time.time>=target.bfDuelReadyAt235;
             // Tracking is reset whenever group mode toggles or the group target changes.
@@ -278,12 +278,12 @@ namespace VallaTec
             {
                 Vector3 delta=target.Center-Center; float range=delta.magnitude;
                 float nose=range>0.01f?Vector3.Dot(Forward,delta/range):1f;
-                // Lead time is (range-YakCruiseSpeed183)/150, clamped to 0.045 to 0.63 s.
-                goal=target.Center+target.Forward*target.EffectiveTravelSpeed*Mathf.Clamp((range-YakCruiseSpeed183)/150f,0.045f,0.63f);
-                desiredY=Mathf.Clamp(Mathf.Lerp(desiredY,target.Center.y,0.38f),floor+4f,floor+YakCruiseSpeed183); wantedSpeed=YakPursuitSpeed183;
+                // Lead time is (range-25)/150, clamped to 0.045 to 0.63 s.
+                goal=target.Center+target.Forward*target.EffectiveTravelSpeed*Mathf.Clamp((range-25f)/150f,0.045f,0.63f);
+                desiredY=Mathf.Clamp(Mathf.Lerp(desiredY,target.Center.y,0.38f),floor+4f,floor+25f); wantedSpeed=YakPursuitSpeed183;
                 UpdateYakFwPacing184(range);
                 if(range<75f&&nose<0.6f)wantedSpeed=29.5f;
-                else if(range<FwDiveSpeed&&nose>0.86f)wantedSpeed=Mathf.Clamp(target.EffectiveTravelSpeed+(range-BfCruiseSpeed)*0.11f,BfCruiseSpeed,YakPursuitSpeed183);
+                else if(range<55f&&nose>0.86f)wantedSpeed=Mathf.Clamp(target.EffectiveTravelSpeed+(range-27f)*0.11f,27f,YakPursuitSpeed183);
                 if(YakFwCatchupActive184&&range>110f)wantedSpeed=YakFwCatchupWantedSpeed184;
                 if(duel)
                 {
@@ -298,7 +298,7 @@ namespace VallaTec
                 UpdateYakFwPacing184(0f);
                 // Idle circle around home with a period of 2π/0.24, about 26.2 s; cruisePhase
                 // offsets each plane.
-                float t=Time.time*0.24f+cruisePhase; goal=home+new Vector3(Mathf.Sin(t)*YakFwCatchupTopSpeed184,PreferredCruiseHeight,Mathf.Cos(t)*YakFwCatchupTopSpeed184);
+                float t=Time.time*0.24f+cruisePhase; goal=home+new Vector3(Mathf.Sin(t)*62f,PreferredCruiseHeight,Mathf.Cos(t)*62f);
             }
             Vector3 steer=goal-Center+AvoidAntiAir(); Vector3 predictiveSafety=PredictiveAvoidance(false);
             if(predictiveSafety.sqrMagnitude>0.001f) steer+=Vector3.ClampMagnitude(predictiveSafety,1f)*78f;
@@ -388,10 +388,10 @@ namespace VallaTec
         /// </summary>
         float FighterTurnAuthority(float nominalRate)
         {
-            float low=testProfile!=null?testProfile.Minimum:(IsMe262?FwDiveBrakeSpeed:IsFw190?YakCruiseSpeed183:(IsYak3||IsSpitfire?18.5f:20f));
+            float low=testProfile!=null?testProfile.Minimum:(IsMe262?34f:IsFw190?25f:(IsYak3||IsSpitfire?18.5f:20f));
             float speedLoss=Mathf.Lerp(0.82f,1f,Mathf.InverseLerp(low,IsMe262?44f:28f,speed));
-            float highSpeedLoss=Mathf.InverseLerp(PreferredCruiseHeight,testProfile!=null?testProfile.Maximum:(IsMe262?JetTopSpeed:(IsFw190?FwTopSpeed:(IsYak3?(YakFwCatchupActive184?YakFwCatchupTopSpeed184:YakTopSpeed183):(IsSpitfire?40.5f:47f)))),speed);
-            // The high-speed penalty ramps from PreferredCruiseHeight to the top speed, down to
+            float highSpeedLoss=Mathf.InverseLerp(36f,testProfile!=null?testProfile.Maximum:(IsMe262?JetTopSpeed:(IsFw190?FwTopSpeed:(IsYak3?(YakFwCatchupActive184?YakFwCatchupTopSpeed184:YakTopSpeed183):(IsSpitfire?40.5f:47f)))),speed);
+            // The high-speed penalty ramps from 36 to the top speed, down to
             // 0.92, or 0.78 for Me262 and Fw190.
             return nominalRate*speedLoss*Mathf.Lerp(1f,IsMe262||IsFw190?0.78f:0.92f,highSpeedLoss)*AceTurnFactor;
         }
