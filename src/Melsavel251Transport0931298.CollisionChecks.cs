@@ -413,7 +413,7 @@ namespace VallaTec
             {
                 return false;
             }
-            const float maximumDrop = MaximumDropCover304;
+            const float maximumDrop = 12f;
             Vector3 source = transform.position;
             Quaternion rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
             // The ray starts 1 m above the transform and is 13 m long. RaycastAll returns hits in
@@ -445,7 +445,7 @@ namespace VallaTec
                     continue;
                 }
                 // Candidates may lie at most 0.25 m above the spawn point and at most
-                // MaximumDropCover304 below it.
+                // 12 m below it.
                 if (hit.point.y > source.y + 0.25f || source.y - hit.point.y > maximumDrop)
                 {
                     continue;
@@ -766,9 +766,9 @@ namespace VallaTec
                 terrainRejectedSlot392 = (terrainRejectedSlot392 + 1) % terrainRejected392.Length;
             }
             terrainRejected392[slot] = point;
-            // Entries expire after MaximumDropCover304 seconds. Zeroing routeCheckUntil lets
+            // Entries expire after 12 seconds. Zeroing routeCheckUntil lets
             // anything gated on it run at once.
-            terrainRejectedUntil392[slot] = Time.time + MaximumDropCover304;
+            terrainRejectedUntil392[slot] = Time.time + 12f;
             routeCheckUntil = 0f;
         }
     }

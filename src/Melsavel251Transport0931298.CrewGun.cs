@@ -449,7 +449,7 @@ namespace VallaTec
                 return;
             }
             Quaternion target = Quaternion.LookRotation(to.normalized, Vector3.up);
-            float maxTurn = PickupThreatSpacing301 * PublicTurnFactor060() * dt;
+            float maxTurn = 43f * PublicTurnFactor060() * dt;
             Quaternion desiredIdle = Quaternion.RotateTowards(transform.rotation, target, maxTurn);
             // Both the current and the turned footprint must have ground. While covering a drop,
             // the turned yaw must also pass RecoveryYawFree181.

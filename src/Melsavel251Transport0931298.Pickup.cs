@@ -83,8 +83,8 @@ if(Time.time>=nextGunnerScan&&Time.time>=departureAt&&!cleaned&&!pickupSeeking30
 TryRecruitGunner(5.5f);
 if(!reportedMissingGunner&&(gunner==null||!gunner.Mounted)){reportedMissingGunner=true;Debug.Log(Log+"MG is unmanned: no eligible friendly infantry near gun position.");}}
 UpdateCrewMG();
-// Last-resort guard for a wedged carrier: unload through the rear once it has made no progress for the maximum cover time.
-if(deliveryStarted304&&!dismounting&&!completedDrop&&passengers.Count>0&&Time.time>departureAt+MaximumDropCover304&&Time.time-lastProgressAt>MaximumDropCover304){dismounting=true;nextDrop=Time.time+.1f;Debug.LogWarning(Log+"Emergency rear unload: carrier immobilized for 12s. Last obstruction="+lastObstacle+"; passengers="+passengers.Count);}
+// Last-resort guard for a wedged carrier: unload through the rear once it has made no progress for 12s.
+if(deliveryStarted304&&!dismounting&&!completedDrop&&passengers.Count>0&&Time.time>departureAt+12f&&Time.time-lastProgressAt>12f){dismounting=true;nextDrop=Time.time+.1f;Debug.LogWarning(Log+"Emergency rear unload: carrier immobilized for 12s. Last obstruction="+lastObstacle+"; passengers="+passengers.Count);}
 if(dismounting)DropNext();}
 int CountMountedPassengers304(){int n=0;foreach(var p in passengers)if(p!=null&&p.Mounted&&p.Alive)n++;return n;}
 bool TryBeginDropoff300(){
