@@ -395,7 +395,7 @@ namespace VallaTec
                 SolidBox(
                     "PanzerFrontMGBox",
                     model.transform,
-                    new Vector3(0.32f, roof + 0.04f, hullLength * PanzerIIShotSpacing0931245),
+                    new Vector3(0.32f, roof + 0.04f, hullLength * .2f),
                     new Vector3(0.34f, 0.14f, 0.31f),
                     lightPaint);
 
@@ -403,7 +403,7 @@ namespace VallaTec
                     "PanzerFrontGlacis",
                     model.transform,
                     new Vector3(0f, 1.11f, hullLength * 0.39f),
-                    new Vector3(hullWidth - 0.66f, PanzerIICoaxSpacing0931248, 0.58f),
+                    new Vector3(hullWidth - 0.66f, .1f, 0.58f),
                     lightPaint,
                     Quaternion.Euler(23, 0, 0));
 
@@ -439,7 +439,7 @@ namespace VallaTec
                         "ShermanFender" + side,
                         model.transform,
                         new Vector3(side * (hullWidth * 0.54f), 1.04f, -0.04f),
-                        new Vector3(0.27f, 0.065f, hullLength - PanzerIIShotSpacing0931245),
+                        new Vector3(0.27f, 0.065f, hullLength - .2f),
                         basePaint);
 
                     SolidBox(
@@ -453,7 +453,7 @@ namespace VallaTec
                         "ShermanFuelCap" + side,
                         model.transform,
                         new Vector3(side * 0.55f, roof + 0.03f, -0.6f),
-                        PanzerIICoaxSpacing0931248,
+                        .1f,
                         0.06f,
                         darkPaint,
                         false);
@@ -510,7 +510,7 @@ namespace VallaTec
                     SolidBox(
                         "T34VentSlot" + i,
                         model.transform,
-                        new Vector3((i - 1.5f) * 0.29f, roof + PanzerIICoaxSpacing0931248, -hullLength * 0.36f),
+                        new Vector3((i - 1.5f) * 0.29f, roof + .1f, -hullLength * 0.36f),
                         new Vector3(0.065f, 0.025f, 0.37f),
                         black);
                 }
@@ -545,14 +545,14 @@ namespace VallaTec
                         "IS2SideStowage" + side,
                         model.transform,
                         new Vector3(side * (hullWidth * 0.43f), roof - 0.11f, -1.04f),
-                        new Vector3(0.24f, PanzerIIShotSpacing0931245, 0.61f),
+                        new Vector3(0.24f, .2f, 0.61f),
                         basePaint);
 
                     SolidBox(
                         "IS2ForwardTowMount" + side,
                         model.transform,
                         new Vector3(side * 0.53f, 0.61f, hullLength * 0.48f),
-                        new Vector3(0.18f, PanzerIIShotSpacing0931245, 0.18f),
+                        new Vector3(0.18f, .2f, 0.18f),
                         metal);
                 }
             }
@@ -634,7 +634,7 @@ namespace VallaTec
                     "KV1FenderEdge" + side,
                     model.transform,
                     new Vector3(side * 1.6f, 1.203f, -0.04f),
-                    new Vector3(0.042f, PanzerIICoaxSpacing0931248, 5.28f),
+                    new Vector3(0.042f, .1f, 5.28f),
                     darkPaint);
 
                 for (int i = 0; i < 3; i++)
@@ -708,7 +708,7 @@ namespace VallaTec
                 "KV1RearAccessHatch",
                 model.transform,
                 new Vector3(0f, roof + 0.13f, -2.21f),
-                new Vector3(VisualRearShift082, 0.065f, 0.34f),
+                new Vector3(.75f, 0.065f, 0.34f),
                 darkPaint);
         }
 

@@ -62,13 +62,13 @@ namespace VallaTec
             }
 
             // The divisor is the spacing between the front and rear samples, 2 * 0.32 = 0.64 of
-            // the hull length, with a floor from the constant. With a 5 unit hull and front 0.32
+            // the hull length, with a floor of 0.1. With a 5 unit hull and front 0.32
             // above rear: atan2(0.32, 3.2) is about 5.7 degrees, and the sign flips so the nose
             // rises.
-            float pitch = -Mathf.Atan2(front - rear, Mathf.Max(PanzerIICoaxSpacing0931248, hullLength * 0.64f)) * Mathf.Rad2Deg;
+            float pitch = -Mathf.Atan2(front - rear, Mathf.Max(.1f, hullLength * 0.64f)) * Mathf.Rad2Deg;
             // The same idea across the hull uses a 2 * 0.38 = 0.76 width spacing, so a higher
             // right side gives positive roll.
-            float roll = Mathf.Atan2(right - left, Mathf.Max(PanzerIICoaxSpacing0931248, hullWidth * 0.76f)) * Mathf.Rad2Deg;
+            float roll = Mathf.Atan2(right - left, Mathf.Max(.1f, hullWidth * 0.76f)) * Mathf.Rad2Deg;
             // This is the anchor's own pitch and roll with its yaw removed, used as the running
             // tilt that ChooseTilt weighs against the terrain slope.
             Quaternion anchorLocal = Quaternion.Inverse(yawOnly) * followAnchor.rotation;
@@ -80,7 +80,7 @@ namespace VallaTec
             // On near-flat ground, where roll is under 2.5 and pitch under 3 degrees, the sampled
             // roll is dropped. Roll then follows the anchor's side angle, scaled and held within
             // plus or minus 4 degrees.
-            if (Mathf.Abs(roll) < 2.5f && Mathf.Abs(pitch) < 3f) targetRoll = Mathf.Clamp(runSide * PanzerIIShotSpacing0931245, -4f, 4f);
+            if (Mathf.Abs(roll) < 2.5f && Mathf.Abs(pitch) < 3f) targetRoll = Mathf.Clamp(runSide * .2f, -4f, 4f);
 
             // Straight level movement uses the teammate's v1.0.21 anchor pose:
             // neighbouring terrain samples never alter pitch/roll.  Corners and
@@ -137,8 +137,8 @@ namespace VallaTec
             float right = SampleTerrain(center + rightAxis * (sampleWidth * 0.38f), fallbackGround);
             // The same 0.32 and 0.38 sample ratios and 38 and 32 degree limits as the follow pose
             // are reused here, applied as direct clamps.
-            float pitch = Mathf.Clamp(-Mathf.Atan2(front - rear, Mathf.Max(PanzerIICoaxSpacing0931248, sampleLength * 0.64f)) * Mathf.Rad2Deg, -38f, 38f);
-            float roll = Mathf.Clamp(Mathf.Atan2(right - left, Mathf.Max(PanzerIICoaxSpacing0931248, sampleWidth * 0.76f)) * Mathf.Rad2Deg, -32f, 32f);
+            float pitch = Mathf.Clamp(-Mathf.Atan2(front - rear, Mathf.Max(.1f, sampleLength * 0.64f)) * Mathf.Rad2Deg, -38f, 38f);
+            float roll = Mathf.Clamp(Mathf.Atan2(right - left, Mathf.Max(.1f, sampleWidth * 0.76f)) * Mathf.Rad2Deg, -32f, 32f);
             Quaternion tilt = Quaternion.Euler(pitch, 0f, roll);
             if (!tiltInitialized)
             {
@@ -499,7 +499,7 @@ namespace VallaTec
                     // large left/right cylinder axis. The real barrel is the
                     // slim coaxial body, seven centimetres off centreline.
                     Vector3 local=gun.InverseTransformPoint(centre)+Vector3.forward*0.03f;
-                    if(Mathf.Abs(local.x-muzzleLocal.x)>PanzerIICoaxSpacing0931248) optic=local;
+                    if(Mathf.Abs(local.x-muzzleLocal.x)>.1f) optic=local;
                 }
                 else driver=hull.InverseTransformPoint(centre)+Vector3.forward*0.03f;
             }
@@ -628,8 +628,8 @@ namespace VallaTec
                 yaw424=currentYaw+requestedYaw;
                 // Casemate yaw is bounded to a narrow traverse; turret yaw is only wrapped into
                 // -180..180 and may turn freely.
-                yaw424=isCasemate?Mathf.Clamp(yaw424,-10f,PanzerIICoaxReload0931248):Mathf.DeltaAngle(0f,yaw424);
-                pitch424=Mathf.Clamp(currentPitch+requestedPitch,-18f,PanzerIICoaxReload0931248);
+                yaw424=isCasemate?Mathf.Clamp(yaw424,-10f,10f):Mathf.DeltaAngle(0f,yaw424);
+                pitch424=Mathf.Clamp(currentPitch+requestedPitch,-18f,10f);
             }
             float yawNow=Mathf.MoveTowardsAngle(turret.localEulerAngles.y,yaw424,VisibleTurretYawSpeed194()*deltaTime);
             float pitchNow=Mathf.MoveTowardsAngle((isCasemate?turret:elevation424).localEulerAngles.x,pitch424,40f*deltaTime);

@@ -89,7 +89,7 @@ namespace VallaTec
                 // two external side cylinders, each with a rim at both ends
                 for(int hatch=0;hatch<2;hatch++)
                 {
-                    float z=-1.05f-hatch*VisualRearShift082;
+                    float z=-1.05f-hatch*.75f;
                     Cylinder("SU85_ExternalCylinder",p,new Vector3(side*1.26f,1.36f,z),0.17f,0.64f,basePaint,true);
                     for(int seal=-1;seal<=1;seal+=2)
                         Cylinder("SU85_CylinderRim",p,new Vector3(side*1.26f,1.36f,z+seal*0.27f),0.182f,0.055f,darkPaint,true);

@@ -126,11 +126,11 @@ namespace VallaTec
             if (sourceUnit == null) FindUnit();
             if (sourceUnit == null) return;
 
-            // Targets are re-chosen only every PanzerIIShotSpacing0931245 seconds. The turret
+            // Targets are re-chosen only every 0.2 seconds. The turret
             // keeps turning toward the cached enemy every frame.
             if (Time.time >= nextAimCheck)
             {
-                nextAimCheck = Time.time + PanzerIIShotSpacing0931245;
+                nextAimCheck = Time.time + .2f;
                 var ownerUnit = sourceUnit as Unit;
                 Vector3 visualMuzzle = model != null ? model.transform.position : transform.position;
                 // The test model takes its target from the transport runtime and drops it when out

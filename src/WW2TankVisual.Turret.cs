@@ -41,7 +41,7 @@ namespace VallaTec
                     Quaternion.identity, new Vector3(0.6f, 0.07f, 0.6f), darkPaint);
                 Primitive("KV1LoaderRoofHatch", PrimitiveType.Cylinder, turret, new Vector3(0.41f, 1.01f, -0.25f),
                     Quaternion.identity, new Vector3(0.52f, 0.07f, 0.52f), lightPaint);
-                SolidBox("KV1TurretRoofSight", turret, new Vector3(PanzerIICoaxSpacing0931248, 1.04f, 0.39f), new Vector3(0.17f, 0.15f, 0.22f), darkPaint);
+                SolidBox("KV1TurretRoofSight", turret, new Vector3(.1f, 1.04f, 0.39f), new Vector3(0.17f, 0.15f, 0.22f), darkPaint);
                 // side takes only -1 and +1, mirroring each part across the centre line. The side
                 // value in the name keeps the two names distinct.
                 for (int side = -1; side <= 1; side += 2)
@@ -66,7 +66,7 @@ namespace VallaTec
                     new HullRing(0.055f, 1.27f, 1.46f, -0.075f, 0.18f),
                     new HullRing(0.28f, 1.46f, 1.66f, -0.10f, 0.21f),
                     new HullRing(0.67f, 1.32f, 1.52f, -0.13f, 0.22f),
-                    new HullRing(0.78f, 1.18f, 1.34f, -0.15f, PanzerIIShotSpacing0931245)
+                    new HullRing(0.78f, 1.18f, 1.34f, -0.15f, .2f)
                 }, basePaint);
                 SolidBox("BT7AngularGunShield", turret, new Vector3(0, 0.410f, 0.78f), new Vector3(0.62f, 0.37f, 0.24f), darkPaint);
                 Cylinder("BT7RecoilCollar", turret, new Vector3(0, 0.43f, 0.99f), 0.127f, 0.31f, basePaint, true);
@@ -78,8 +78,8 @@ namespace VallaTec
                 Primitive("BT7LoaderRoofHatch", PrimitiveType.Cylinder, turret, new Vector3(0.35f, 0.807f, -0.23f),
                     Quaternion.identity, new Vector3(0.225f, 0.025f, 0.225f), lightPaint);
                 SolidBox("BT7HatchHandle", turret, new Vector3(-0.34f, 0.851f, -0.33f), new Vector3(0.22f, 0.045f, 0.045f), metal);
-                SolidBox("BT7LeftOptic", turret, new Vector3(-0.51f, 0.43f, 0.51f), new Vector3(0.17f, PanzerIICoaxSpacing0931248, 0.065f), black);
-                SolidBox("BT7RightOptic", turret, new Vector3(0.49f, 0.43f, 0.50f), new Vector3(0.17f, PanzerIICoaxSpacing0931248, 0.065f), black);
+                SolidBox("BT7LeftOptic", turret, new Vector3(-0.51f, 0.43f, 0.51f), new Vector3(0.17f, .1f, 0.065f), black);
+                SolidBox("BT7RightOptic", turret, new Vector3(0.49f, 0.43f, 0.50f), new Vector3(0.17f, .1f, 0.065f), black);
                 SolidBox("BT7RoofVent", turret, new Vector3(0, 0.848f, 0.13f), new Vector3(0.25f, 0.090f, 0.15f), darkPaint);
 
                 SolidBox("BT7TurretRearLocker", turret, new Vector3(0, 0.370f, -0.84f), new Vector3(0.84f, 0.27f, 0.22f), basePaint);
@@ -89,7 +89,7 @@ namespace VallaTec
                     SolidBox("BT7SideGrabRail" + side, turret, new Vector3(side * 0.66f, 0.875f, -0.33f), new Vector3(0.035f, 0.035f, 0.65f), metal);
                 }
                 SolidBox("BT7RearGrabRailCrossbar", turret, new Vector3(0, 0.885f, -0.66f), new Vector3(1.36f, 0.035f, 0.035f), metal);
-                SolidBox("BT7AntennaMount", turret, new Vector3(-0.55f, 0.70f, -0.54f), new Vector3(0.08f, PanzerIIShotSpacing0931245, 0.08f), metal);
+                SolidBox("BT7AntennaMount", turret, new Vector3(-0.55f, 0.70f, -0.54f), new Vector3(0.08f, .2f, 0.08f), metal);
                 SolidBox("BT7Antenna", turret, new Vector3(-0.55f, 1.19f, -0.54f), new Vector3(0.021f, 0.82f, 0.021f), darkPaint);
 
                 GameObject bt7Muzzle = new GameObject("VisualMuzzlePoint");
@@ -122,7 +122,7 @@ namespace VallaTec
             {
                 CreateRingMesh("T34_85FacetedTurret", turret, new[]
                 {
-                    new HullRing(0.06f, 1.54f, 1.65f, -0.08f, PanzerIIShotSpacing0931245),
+                    new HullRing(0.06f, 1.54f, 1.65f, -0.08f, .2f),
                     new HullRing(0.31f, 2.04f, 2.17f, -0.15f, 0.38f),
                     new HullRing(0.62f, 1.86f, 1.99f, -0.14f, 0.32f),
                     new HullRing(0.77f, 1.44f, 1.59f, -0.17f, 0.27f)
@@ -154,7 +154,7 @@ namespace VallaTec
                 SolidBox("PanzerMantletBase", turret, new Vector3(0, 0.34f, 0.62f), new Vector3(0.86f, 0.46f, 0.22f), darkPaint);
                 SolidBox("PanzerMantletInner", turret, new Vector3(0, 0.34f, 0.76f), new Vector3(0.48f, 0.28f, 0.18f), metal);
                 Cylinder("PanzerRecoilSleeve", turret, new Vector3(0, 0.34f, 0.96f), 0.140f, 0.42f, darkPaint, true);
-                Cylinder("PanzerBarrel", turret, new Vector3(0, 0.34f, 2.130f), PanzerIICoaxSpacing0931248, 2.34f, metal, true);
+                Cylinder("PanzerBarrel", turret, new Vector3(0, 0.34f, 2.130f), .1f, 2.34f, metal, true);
                 Cylinder("PanzerMuzzleBrakeRear", turret, new Vector3(0, 0.34f, 3.340f), 0.130f, 0.18f, darkPaint, true);
                 Cylinder("PanzerMuzzleBrakeFront", turret, new Vector3(0, 0.34f, 3.560f), 0.130f, 0.18f, darkPaint, true);
 
@@ -175,7 +175,7 @@ namespace VallaTec
             // firstBurst is the number of vertices around each ring; 14 gives a step of about 25.7
             // degrees.
             int firstBurst = Kind == WW2TankKind.PanzerIV ? 8 :
-                             Kind == WW2TankKind.T34 ? PanzerIIBurstSize0931245 : 14;
+                             Kind == WW2TankKind.T34 ? 10 : 14;
             float[] y = { 0.04f, 0.30f, 0.69f, 0.79f };
             float[] radiusX = Kind == WW2TankKind.PanzerIV ? new[] { 0.76f, 0.80f, 0.69f, 0.63f } :
                               Kind == WW2TankKind.Sherman ? new[] { 0.76f, 0.91f, 0.70f, 0.47f } :
@@ -189,7 +189,7 @@ namespace VallaTec
             // reads y[r], radiusX[r] and radiusZ[r].
             if (!(Kind == WW2TankKind.PanzerIV || Kind == WW2TankKind.Sherman || Kind == WW2TankKind.T34))
             {
-                y = new[] { 0.035f, 0.24f, 0.51f, 0.70f, VisualRearShift082 };
+                y = new[] { 0.035f, 0.24f, 0.51f, 0.70f, .75f };
             }
             // Each of the y.Length rings holds firstBurst vertices, and the last two slots are the
             // bottom and top centre points for the caps. Example: 5 rings of 14 give 72 vertices.
@@ -238,11 +238,11 @@ namespace VallaTec
             float gunRadius = Kind == WW2TankKind.IS2 ? 0.132f : 0.105f;
             if (Kind == WW2TankKind.IS2)
             {
-                Primitive("IS2CurvedGunMantlet", PrimitiveType.Sphere, turret, new Vector3(0, mantletY, mantletZ - PanzerIIShotSpacing0931245),
+                Primitive("IS2CurvedGunMantlet", PrimitiveType.Sphere, turret, new Vector3(0, mantletY, mantletZ - .2f),
                     Quaternion.identity, new Vector3(0.76f, 0.42f, 0.36f), darkPaint);
                 Cylinder("IS2GunCollar", turret, new Vector3(0, mantletY, mantletZ + 0.06f), 0.23f, 0.26f, metal, true);
                 Primitive("IS2LoaderHatch", PrimitiveType.Cylinder, turret, new Vector3(-0.48f, 0.77f, -0.03f),
-                    Quaternion.identity, new Vector3(PanzerIIShotSpacing0931245, 0.024f, PanzerIIShotSpacing0931245), darkPaint);
+                    Quaternion.identity, new Vector3(.2f, 0.024f, .2f), darkPaint);
                 SolidBox("IS2TurretRearVent", turret, new Vector3(0, 0.59f, -1.12f), new Vector3(0.50f, 0.13f, 0.13f), darkPaint);
             }
             else
@@ -274,7 +274,7 @@ namespace VallaTec
                 Cylinder("CupolaRoof", turret, new Vector3(cupolaX, roofY + 0.13f, -0.25f), 0.235f, 0.045f, lightPaint, false);
             }
             SolidBox("TurretPeriscope", turret, new Vector3(-0.32f, roofY + 0.08f, 0.17f),
-                new Vector3(PanzerIICoaxSpacing0931248, 0.17f, 0.14f), metal);
+                new Vector3(.1f, 0.17f, 0.14f), metal);
 
             GameObject muzzle = new GameObject("VisualMuzzlePoint");
             muzzle.transform.SetParent(turret, false);
