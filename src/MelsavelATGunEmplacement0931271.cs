@@ -513,8 +513,8 @@ namespace VallaTec
             destroyed = true; target = null;
             // The wreck stays in the world, detached from the dead unit.
             model.transform.SetParent(null, true);
-            if (traverse != null) traverse.localRotation = Quaternion.Euler(-8f, MaxElevation, 14f);
-            if (elevation != null) elevation.localRotation = Quaternion.Euler(37f, 0f, MinElevation);
+            if (traverse != null) traverse.localRotation = Quaternion.Euler(-8f, 29f, 14f);
+            if (elevation != null) elevation.localRotation = Quaternion.Euler(37f, 0f, -15f);
             if (loaderControl != null) { loaderControl.Release(); Destroy(loaderControl); loaderControl = null; loader = null; }
             // Bend the left shield panel and wheel.
             foreach (Transform child in model.GetComponentsInChildren<Transform>(true))

@@ -388,7 +388,7 @@ namespace VallaTec
                 {
                     if (!Live(friend) || !Friendly(friend)) continue;
                     Vector3 friendPoint = CombatPosition(friend);
-                    if (Mathf.Abs(friendPoint.y - point.y) < 3f && HorizontalDistance(friendPoint, point) < RecruitRange)
+                    if (Mathf.Abs(friendPoint.y - point.y) < 3f && HorizontalDistance(friendPoint, point) < 5.5f)
                     {
                         nearFriendly = true;
                         break;

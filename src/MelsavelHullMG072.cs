@@ -273,7 +273,7 @@ namespace VallaTec {
             // The miss offset runs from 0.95 units at point-blank to 3 units at 45. Example: 22.5
             // units gives about 1.98. The point falls on a random spot of a ring around the aim,
             // across the shot line.
-            float miss = Mathf.Lerp(MGCloseHitChance0936, 3f, Mathf.Clamp01(distance / 45f));
+            float miss = Mathf.Lerp(0.95f, 3f, Mathf.Clamp01(distance / 45f));
             return aim + miss * (side * Mathf.Cos(angle) + up * Mathf.Sin(angle));
         }
         private int bodyRays083;
@@ -333,7 +333,7 @@ namespace VallaTec {
 
         private float ShotInterval {
             // German tanks fire every 0.11 seconds, the others every 0.20.
-            get { return German ? 0.11f : MGFarHitChance0936; }
+            get { return German ? 0.11f : 0.20f; }
         }
 
         private float ShotDamage {

@@ -384,7 +384,7 @@ namespace VallaTec
                         float d = FlatDistance(here, o.Position);
                         if (d > 56f) continue;
                         bool close = d <= 22f;
-                        float factor = d <= CellWidth ? 1f : Mathf.Lerp(1f, 0.28f, Mathf.Clamp01((d - CellWidth) / (56f - CellWidth)));
+                        float factor = d <= 18f ? 1f : Mathf.Lerp(1f, 0.28f, Mathf.Clamp01((d - 18f) / (56f - 18f)));
                         factor *= o.HealthWeight * o.BaseStrength;
                         if (u.Team == s.Soldier.Team)
                         {
@@ -856,7 +856,7 @@ namespace VallaTec
                 float distance = n < 9 ? 11.5f : (n < 18 ? 7f : 3.5f);
                 Vector3 candidate = origin + bearing * distance;
                 if (FlatDistance(candidate, threat) < FlatDistance(origin, threat) + 0.55f) { veto++; continue; }
-                float score = FlatDistance(candidate, threat) * 0.65f + (friendCenter.sqrMagnitude > 0.1f ? (CellWidth - Mathf.Min(CellWidth, FlatDistance(candidate, friendCenter))) * 0.4f : 0f);
+                float score = FlatDistance(candidate, threat) * 0.65f + (friendCenter.sqrMagnitude > 0.1f ? (18f - Mathf.Min(18f, FlatDistance(candidate, friendCenter))) * 0.4f : 0f);
                 if (score + 8f <= best) continue;
                 if (!SnapRetreatFoot212(s.Soldier, ref candidate)) { groundVeto++; continue; }
                 score += CoverScore206(s.Soldier, threat, candidate);
@@ -1027,7 +1027,7 @@ namespace VallaTec
             // distance; one close approved mortar salvo may exceed the
             // immediate-retreat threshold while a distant same-position
             // ambient kill sequence is absorbed by the existing fight.
-            float casualtyEffect = 5f + CellWidth / (1f + support * 0.45f);
+            float casualtyEffect = 5f + 18f / (1f + support * 0.45f);
             s.CasualtyShock = Mathf.Min(40f, Mathf.Max(0f, s.CasualtyShock - dt * 2.4f) +
                 losses * casualtyEffect * (1.12f - 0.28f * s.Determination) *
                 (s.Fortified ? 0.8f : 1f));
@@ -1049,7 +1049,7 @@ namespace VallaTec
             // morale: cohesion, armor, approach and intact health lacked judgment.
             danger = contact && (outmatched || hurt || focused || armor || suppressed ||
                                 (collapsed && (line.EnemyStrength >= 1f || s.RecentWound > 0.04f)) ||
-                                (s.CasualtyShock > CellWidth &&
+                                (s.CasualtyShock > 18f &&
                                              (heavyLoss || support < 4f ||
                                               ratio > 1.05f)));
             stress = contact ? (outmatched ? 5.5f + Mathf.Min(3f, ratio) : 0f) +
@@ -1063,7 +1063,7 @@ namespace VallaTec
                 focused ? "focused engagement" :
                 suppressed ? "repeated blasts" :
                 collapsed ? "isolated" :
-                s.CasualtyShock > CellWidth && danger ? "casualties under pressure" :
+                s.CasualtyShock > 18f && danger ? "casualties under pressure" :
                 "holding";
             if (hp >= 0.8f && s.RecentWound < 0.05f && hits <= 0.35f && losses <= 0f && s.CasualtyShock < 7f && !armor &&
                 s.BlastExposure < 0.5f)

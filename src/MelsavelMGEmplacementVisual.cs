@@ -365,8 +365,8 @@ namespace VallaTec {
             Vector3 local = model.transform.InverseTransformDirection(toTarget);
             float yaw = Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg;
             float pitch = Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg;
-            // TraverseLimit doubles as the turn rate here, giving at most 135 degrees per second.
-            gunPivot.localRotation = Quaternion.RotateTowards(gunPivot.localRotation, Quaternion.Euler(-pitch, yaw, 0f), TraverseLimit * Time.deltaTime);
+            // The gun turns at most 135 degrees per second.
+            gunPivot.localRotation = Quaternion.RotateTowards(gunPivot.localRotation, Quaternion.Euler(-pitch, yaw, 0f), 135f * Time.deltaTime);
             if (Time.time < reloadingUntil) return;
             // One magazine is 100 shots at 0.14 s, about 14 s of fire, then a 10 s reload. The
             // count is refilled once that reload has passed.

@@ -994,9 +994,8 @@ namespace VallaTec
             }
             // Dividing by RequiredHits minus 0.35 makes exactly RequiredHits hits kill at the
             // reference HP, and one fewer fall short. Example: reference 2200 and 3 hits give
-            // 830.2 per hit: 1660.4 after two, 2490.6 after three. The 0.35 comes from
-            // UnattributedBlastCooldown, so changing that cooldown changes this damage too.
-            damage = enemyHP / (roll.RequiredHits - UnattributedBlastCooldown);
+            // 830.2 per hit: 1660.4 after two, 2490.6 after three.
+            damage = enemyHP / (roll.RequiredHits - 0.35f);
             return true;
         }
 
@@ -1082,7 +1081,7 @@ namespace VallaTec
             {
                 var blast = RecentBlasts[i];
                 float age = now - blast.Timestamp;
-                if (age < 0f || age > DeathBlastCallbackWindow168)
+                if (age < 0f || age > 0.28f)
                 {
                     continue;
                 }
@@ -1288,7 +1287,7 @@ namespace VallaTec
                     return true;
                 }
                 if (IsMelsavelTank(__2) && __2 != damagedDeath && __2.Team != damagedDeath.Team &&
-                    __0 >= HalftrackSmallArmsCeiling09312112)
+                    __0 >= 240f)
                 {
                     float at290Now = Time.time;
                     if (at290Now < lastATGunCacheReset0931290 ||
