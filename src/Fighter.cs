@@ -20,7 +20,7 @@ public partial class MelsavelFighterAI : MonoBehaviour {
         /// <summary>
         /// There is one score per BfAdaptiveContext (3) and BfAdaptiveAction (6) pair.
         /// </summary>
-        private readonly float[,] bfAdaptiveScores = new float[3, 6];
+        private readonly float[,] bfAdaptiveScores = new float[BfAdaptiveContextCount, BfAdaptiveActionCount];
         private float bfSeparationSideSign = 1f;
         private float bfBreakTurnSideSign = 1f;
         private float spitfireSideSign = 1f;

@@ -161,10 +161,10 @@ namespace VallaTec
             if (!Live(owner) || completedDrop || dismounting || pickupSeeking301) return;
             // passengerRadius is the number of seats tried per call. The cap is seven occupants,
             // gunner included.
-            if (Occupants() >=7) return; int passengerRadius=5; TryRecruitGunner(13f);
+            if (Occupants() >=DepartureOccupants) return; int passengerRadius=5; TryRecruitGunner(13f);
             for (int seat = 0; seat < passengerRadius; seat++)
             {
-                if (Occupants() >= 7) break;
+                if (Occupants() >= DepartureOccupants) break;
                 Landfall.TABS.Unit chosen = null; float chosenSq = float.PositiveInfinity;
                 foreach (Landfall.TABS.Unit unit in MelsavelUnitRoster.All())
                 {

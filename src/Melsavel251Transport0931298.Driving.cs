@@ -354,8 +354,8 @@ namespace VallaTec
                 // Grid cells are 4 units apart and the start sits on the centre cell. The height
                 // is copied from the current node until WideEdge406 returns the ground-following
                 // position.
-                Vector3 target = wideOrigin406 + new Vector3((nx - origin % RouteSide406) * 4f,
-                    0f, (ny - origin / RouteSide406) * 4f);
+                Vector3 target = wideOrigin406 + new Vector3((nx - origin % RouteSide406) * RouteStep406,
+                    0f, (ny - origin / RouteSide406) * RouteStep406);
                 target.y = widePos406[current].y;
                 float score = wideCost406[current] + HorizontalDistance(widePos406[current], target) +
                               RoutePenalty406(widePos406[current], target);

@@ -74,7 +74,7 @@ if(testTank378){return;}
 if(deliveryStarted304&&!completedDrop&&!dismounting&&passengers.Count>0&&Time.time>departureAt+3f&&farthestDistanceFromOrigin<1f&&Time.time>=nextDriveNotice)ReportDriveProblem("no physical progress; last state="+drivingStatus);
 // Scans four times a second while carrying riders, otherwise every 0.8s.
 if(Time.time>=nextSearch){nextSearch=Time.time+(passengers.Count>0&&!dismounting?.25f:.8f);RefreshEnemies();}
-if(!completedDrop&&!dismounting&&Occupants()<7&& !deliveryStarted304 && Time.time>=departureAt)firstCrewParked=true;
+if(!completedDrop&&!dismounting&&Occupants()<DepartureOccupants&& !deliveryStarted304 && Time.time>=departureAt)firstCrewParked=true;
 if(Time.time>=nextBoarding&&!deliveryStarted304&&AtSpawn()&&!completedDrop&&!dismounting&&!pickupSeeking301){
  nextBoarding=Time.time+.32f;Recruit();}
 if(mgTrace!=null&&mgTrace.enabled&&Time.time>=traceUntil)mgTrace.enabled=false;
@@ -159,7 +159,7 @@ if(Time.time>=supportUntil301)return false;drivingStatus="holding for ranged MG 
 /// only while the gunner fired within 4.5s. For example, elapsed 8s with a shot 2s ago keeps
 /// covering, and a shot 5s ago ends it.
 /// </summary>
-static bool ShouldCoverDrop304(float elapsed,float sinceShot){return elapsed<6f||(elapsed<MaximumDropCover304&&sinceShot<4.5f);}
+static bool ShouldCoverDrop304(float elapsed,float sinceShot){return elapsed<MinimumDropCover304||(elapsed<MaximumDropCover304&&sinceShot<4.5f);}
 /// <summary>
 /// Layer mask -5 clears only bit 2, so every layer except Unity's Ignore Raycast is tested. When
 /// the hit buffer comes back full, the cast is repeated with RaycastAll so no hit is lost.
@@ -247,7 +247,7 @@ if(completedDrop){
 int activeCount=CountMountedPassengers304();
 if(!deliveryStarted304){
  // Below 7 occupants the carrier keeps collecting; at 7 it departs once departureAt passes.
- if(Occupants()<7){
+ if(Occupants()<DepartureOccupants){
   if(DriveToPickup301(Time.fixedDeltaTime))return;
   // An empty carrier defends only after a completed delivery or an initial wait.
   if(activeCount==0&&(deliveredSquadBefore||firstCrewParked)&&haveSupportedPose&&Time.time>=defenseSafeAfter)DefendWhileEmpty(Time.fixedDeltaTime,false);

@@ -53,8 +53,8 @@ namespace VallaTec
         {
             // The array is sized 3 contexts by 6 actions, so its dimensions must match the counts
             // of the two enums.
-            for (int c=0;c<3;c++)
-                for(int a=0;a<6;a++)bfAdaptiveScores[c,a]=BfAdaptiveBaseline;
+            for (int c=0;c<BfAdaptiveContextCount;c++)
+                for(int a=0;a<BfAdaptiveActionCount;a++)bfAdaptiveScores[c,a]=BfAdaptiveBaseline;
             bfAdaptiveInitialized=true;bfAdaptiveLastTick=Time.time;bfAdaptiveNextLog=Time.time+6f;
             bfAdaptiveExperiences=0;bfAdaptiveConfirmedHits=0;bfAdaptiveReceivedHits=0;
             bfAdaptiveActive=null;bfAdaptivePending=null;bfAdaptiveHasQueuedContext=false;

@@ -221,7 +221,7 @@ namespace VallaTec
             spitfireResponse = SpitfireResponse.VerticalLoop;
             bfLoopPressure = 0f;
             bfLoopDecisionReadyAt = Time.time + 17f;
-            bfLoopReadyAt = Time.time + 17f;
+            bfLoopReadyAt = Time.time + BfVerticalLoopCooldown;
             bfLosingTurn = 0f;
             bfTailPressure = 0f;
             extendUntil = 0f;
@@ -239,13 +239,13 @@ namespace VallaTec
             bfLoopRollElapsed = 0f;
             // Max keeps any longer cooldown already set: 17 s after a completed loop, 9 s after an
             // abort.
-            bfLoopReadyAt = Mathf.Max(bfLoopReadyAt, Time.time + (completed ? 17f : 9f));
+            bfLoopReadyAt = Mathf.Max(bfLoopReadyAt, Time.time + (completed ? BfVerticalLoopCooldown : 9f));
             bfTurnResetReadyAt = Time.time + 4.5f;
             // Post-loop agility is granted only for a completed loop while the loop opponent is
             // still targeted.
             if (completed && FacingBfLoopOpponent193)
             {
-                bfPostLoopAgilityUntil = Time.time + 3.2f;
+                bfPostLoopAgilityUntil = Time.time + BfPostLoopAgilitySeconds;
                 bfPostLoopReviewed = false;
                 if (FacingSpitfire) BeginBfIntercept();
                 else
@@ -277,7 +277,7 @@ namespace VallaTec
             if (bfLoopRadians >= Mathf.PI * 0.5f && bfLoopRadians < Mathf.PI)
                 bfLoopCommitFull = BfFullLoopExitFavorable();
             // Once the course is committed, persist it through the completing semicircle.
-            float radius = 15f;
+            float radius = BfVerticalLoopRadius;
             // The angle is capped at π until the top decision is made, so no single step can pass
             // the top before the full-loop or roll-out choice. After commit the cap becomes 2π.
             float loopLimit = bfLoopRadians < Mathf.PI ? Mathf.PI : Mathf.PI * 2f;
@@ -334,10 +334,10 @@ namespace VallaTec
             // This is the point where a full loop would end, the circle's entry point, whatever
             // the current angle. At the top (angle π) it lies 30 units below the aircraft, at sin
             // π = 0 and 15·(cos π − 1) = −30.
-            Vector3 topPosition = Center - horizontal * (15f * Mathf.Sin(bfLoopRadians)) + Vector3.up * (15f * (Mathf.Cos(bfLoopRadians) - 1f));
+            Vector3 topPosition = Center - horizontal * (BfVerticalLoopRadius * Mathf.Sin(bfLoopRadians)) + Vector3.up * (BfVerticalLoopRadius * (Mathf.Cos(bfLoopRadians) - 1f));
             // Remaining arc length divided by speed. At the top at speed 40: π·15/40 ≈ 1.18 s,
             // capped by DangerTimeHorizon.
-            float remaining = Mathf.Clamp((Mathf.PI * 2f - bfLoopRadians) * 15f / Mathf.Max(20f, speed), 0f, DangerTimeHorizon);
+            float remaining = Mathf.Clamp((Mathf.PI * 2f - bfLoopRadians) * BfVerticalLoopRadius / Mathf.Max(20f, speed), 0f, DangerTimeHorizon);
             Vector3 predictedTarget = target.Center + target.AircraftVelocity * remaining;
             Vector3 toTarget = predictedTarget - topPosition;
             float dist = toTarget.magnitude;
@@ -374,8 +374,8 @@ namespace VallaTec
             float lowerBand = Mathf.Max(home.y + MinimumFlightHeight, ground + MinimumFlightHeight);
             float upperBand = Mathf.Max(lowerBand + 12f, Mathf.Min(home.y + MaximumHeightAboveHome + MinimumFlightHeight, ground + MaximumHeightAboveTerrain + MinimumFlightHeight));
             if (nextPosition.y < lowerBand + 3f || nextPosition.y > upperBand - 2f) { FinishBfVerticalLoop(false); return; }
-            bfLoopRollElapsed = Mathf.Min(1.05f, bfLoopRollElapsed + dt);
-            float phase = bfLoopRollElapsed / 1.05f;
+            bfLoopRollElapsed = Mathf.Min(BfLoopRollSeconds, bfLoopRollElapsed + dt);
+            float phase = bfLoopRollElapsed / BfLoopRollSeconds;
             float smooth = phase * phase * (3f - 2f * phase);
             // The roll starts inverted at 180° and eases to level with smoothstep. Halfway through
             // (phase 0.5) it is at 90°.
@@ -386,7 +386,7 @@ namespace VallaTec
             transform.SetPositionAndRotation(flightPosition, flightRotation);
             SeparateOverlappingPlanes();
             // A finished roll-out counts as a completed loop.
-            if (bfLoopRollElapsed >= 1.05f) FinishBfVerticalLoop(true);
+            if (bfLoopRollElapsed >= BfLoopRollSeconds) FinishBfVerticalLoop(true);
         }
 
         private void BeginBfSeparation()

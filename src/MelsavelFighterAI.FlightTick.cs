@@ -250,7 +250,7 @@ flightRotation=Quaternion.RotateTowards(flightRotation,desired,FighterTurnAuthor
 // speed physics uses it.
 float turnRate=Vector3.Angle(frameStartForward,Forward)/Mathf.Max(.001f,Time.fixedDeltaTime);
 float wantedSpeed=IsSpitfire?CruiseSpeed:BfCruiseSpeed;
-float pursuitWantedSpeed=IsSpitfire?32f:BfPursuitSpeed;
+float pursuitWantedSpeed=IsSpitfire?PursuitSpeed:BfPursuitSpeed;
 float actualWantedSpeed=completingLoop?BfPursuitSpeed:UnityEngine.Time.time<extendUntil?30f:(target!=null)&&targeted?pursuitWantedSpeed:wantedSpeed;
 if (spitfireHunting) {
 Vector3 contact=duelObservation?(spitfireHasObservation?ObservedSpitfireContact236()-Center:Forward*75f):target.Center-Center;

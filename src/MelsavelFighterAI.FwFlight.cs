@@ -99,7 +99,7 @@ namespace VallaTec
             float age = Time.time - fwPhaseStarted;
             // The 1.05 s here must match the roll length used for the side nudge and the visual
             // roll further down.
-            if (fwRecoveryRollActive && Time.time - fwRecoveryRollStartedAt >= 1.05f)
+            if (fwRecoveryRollActive && Time.time - fwRecoveryRollStartedAt >= FwRecoveryRollSeconds)
                 FinishFwRecoveryRoll();
             Vector3 flatForward = Vector3.ProjectOnPlane(Forward, Vector3.up);
             // With the nose straight up or down there is no level heading, so world forward is
@@ -251,7 +251,7 @@ namespace VallaTec
                     }
                     else if (fwPhase == FwPhase.Attack && (age > 1.10f && targetDistance < 22f || age > 1.4f && targetDot < -0.48f && targetDistance < 100f || age >= 12f))
                         ChangeFwPhase(fwDivePassArmed ? FwPhase.Reposition : FwPhase.Extend);
-                    else if (fwPhase == FwPhase.PullUp && (age >= 2.0f || age >= 1.35f && Forward.y > 0.53f))
+                    else if (fwPhase == FwPhase.PullUp && (age >= FwPullUpDuration || age >= 1.35f && Forward.y > 0.53f))
                         ChangeFwPhase(FwPhase.Exit);
                     else if (fwPhase == FwPhase.Exit && age >= 1.25f && Time.time >= fwRecoveryExitUntil)
                     {
@@ -422,7 +422,7 @@ namespace VallaTec
 
             if (fwRecoveryRollActive && fwPhase == FwPhase.PullUp)
             {
-                float rollProgress = Mathf.Clamp01((Time.time - fwRecoveryRollStartedAt) / 1.05f);
+                float rollProgress = Mathf.Clamp01((Time.time - fwRecoveryRollStartedAt) / FwRecoveryRollSeconds);
                 Vector3 recoverySide = Vector3.Cross(Vector3.up, flatForward) * fwRecoveryRollSign;
                 // Sine shaping makes the nudge zero at the start and end of the roll, with a peak
                 // of 16 at 0.525 s.
@@ -525,7 +525,7 @@ namespace VallaTec
             float visualRoll = 0f;
             if (fwRecoveryRollActive)
             {
-                float t = Mathf.Clamp01((Time.time - fwRecoveryRollStartedAt) / 1.05f);
+                float t = Mathf.Clamp01((Time.time - fwRecoveryRollStartedAt) / FwRecoveryRollSeconds);
                 // Smoothstep eases the roll in and out. For example, t = 0.5 gives 180 degrees,
                 // and a full 360 at the end restores the original attitude.
                 float smooth = t * t * (3f - 2f * t);

@@ -14,7 +14,7 @@ namespace VallaTec
         {
             // At most two rolls per battle, spaced by FwRecoveryRollCooldown, and only from an
             // armed dive pass.
-            if (!armedDive || fwRecoveryRollActive || fwRecoveryRollsThisBattle >= 2 ||
+            if (!armedDive || fwRecoveryRollActive || fwRecoveryRollsThisBattle >= FwMaxRecoveryRollsPerBattle ||
                 Time.time < fwRecoveryRollReadyAt || speed < 30f) return;
             float ground = GroundHeightAt(Center, home.y);
             // The floor is the higher of the home-relative and terrain-relative minimums. The same
@@ -38,7 +38,7 @@ namespace VallaTec
         {
             if (!fwRecoveryRollActive) return;
             fwRecoveryRollActive = false;
-            fwPostRollAgilityUntil = Time.time + 3.2f;
+            fwPostRollAgilityUntil = Time.time + FwPostRollAgilitySeconds;
             if (MelsavelDiagnostics.Verbose)
                 Debug.Log("[MelsavelFw190] Recovery roll COMPLETE; +25% nominal turning for up to 3.2s (70 -> 87.5 deg/s, fades at end).");
         }
@@ -52,13 +52,13 @@ namespace VallaTec
             // The bonus stays full until the last FwPostRollAgilityFadeSeconds, then fades
             // linearly. With a base of 70, it is 87.5 at full and 78.75 halfway through the fade.
             float remaining = Mathf.Clamp01((fwPostRollAgilityUntil - Time.time) / FwPostRollAgilityFadeSeconds);
-            return baseRate * (1f + 0.25f * remaining);
+            return baseRate * (1f + FwPostRollTurnBonusFraction * remaining);
         }
 
         private bool TryBeginFwVerticalLoop()
         {
             if (fwPhase != FwPhase.Exit || target == null || !target.Alive || !target.IsSpitfire ||
-                Time.time < fwLoopReadyAt || fwLoopsThisBattle >= 2 ||
+                Time.time < fwLoopReadyAt || fwLoopsThisBattle >= FwMaxLoopsPerBattle ||
                 fwAttackPasses < 1 || fwRecoveryRollActive || speed < 42f ||
                 Mathf.Abs(Forward.y) > 0.46f || FwHasRearThreat()) return false;
             float range = Vector3.Distance(Center, target.Center);
@@ -96,7 +96,7 @@ namespace VallaTec
             fwPhaseStarted = Time.time;
             fwLoopsThisBattle++;
             // At most two loops per battle, 15 s apart.
-            fwLoopReadyAt = Time.time + 15f;
+            fwLoopReadyAt = Time.time + FwLoopCooldown;
             fwPostRollAgilityUntil = 0f;
             fwPostLoopDiveUntil = 0f;
             fwNextWaypoint = 0f;

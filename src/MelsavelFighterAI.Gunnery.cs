@@ -325,7 +325,7 @@ namespace VallaTec
             if (distance >= 10f && distance <= MaxFireDistance) bfYakHadAim315 = true;
             if (!bfYakReaimPending315) return true;
             if (bfYakSteadyAimAt315 < 0f) bfYakSteadyAimAt315 = now;
-            if (now - bfYakSteadyAimAt315 < 0.25f) return false;
+            if (now - bfYakSteadyAimAt315 < BfYakSteadyAimSeconds315) return false;
             bfYakReaimPending315 = false;
             UnityEngine.Debug.Log("[MelsavelBfReaim-v315] fighter=" + GetInstanceID()
                 + " yak=" + specific.GetInstanceID() + " stableAim=" + (now - bfYakSteadyAimAt315).ToString("F2"));
@@ -482,7 +482,7 @@ namespace VallaTec
                         bool weaponHit = UnityEngine.Random.value < accuracy;
                         if (weaponHit) {
                             float beforeHealth298 = target.unit.data.health;
-                            health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? 17f : IsFw190 ? 26f : 21f), direction * (IsFw190 ? 2f : 2f), unit, default(global::DamageType));
+                            health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? YakGunDamage183 : IsFw190 ? 26f : 21f), direction * (IsFw190 ? 2f : 2f), unit, default(global::DamageType));
                             CreditAceKillIfLethal(target, beforeHealth298);
                             // Hit statistics count only real health loss, so shots absorbed
                             // without damage are ignored.

@@ -277,7 +277,7 @@ namespace VallaTec
             flightRotation = Quaternion.RotateTowards(flightRotation, desiredRotation, FighterTurnAuthority(IsFw190 ? FwEffectiveTurnRate() : FlightTurnRate) * dt);
             float turnRate = Vector3.Angle(previousForward, Forward) / Mathf.Max(0.001f, dt);
             float pursuitSpeed = testProfile != null ? testProfile.Pursuit : IsMe262 ? (strafeStage135 == StrafeStage135.Exit ? 91f : JetAttackSpeed) :
-                IsFw190 ? FwDiveSpeed : IsYak3 ? YakPursuitSpeed183 : IsSpitfire ? 32f : BfPursuitSpeed;
+                IsFw190 ? FwDiveSpeed : IsYak3 ? YakPursuitSpeed183 : IsSpitfire ? PursuitSpeed : BfPursuitSpeed;
             ApplyFighterSpeedPhysics(pursuitSpeed, dt, turnRate, Forward.y);
             float previousY = flightPosition.y;
             flightPosition += Forward * EffectiveTravelSpeed * dt;
@@ -396,7 +396,7 @@ namespace VallaTec
                 return;
             }
             bool hit = UnityEngine.Random.value < accuracy;
-            if (hit) health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? 17f : IsFw190 ? 26f : 21f),
+            if (hit) health.TakeDamage(MelsavelAircraftBalance201.ScaleDamage(IsYak3 ? YakGunDamage183 : IsFw190 ? 26f : 21f),
                 forwardDirection * 2f, unit, DamageType.Normal);
             strafeShotsThisRun136++;
             ShowTracer(muzzle, hit ? aim : MissTracerEnd(aim, distance), false);

@@ -410,7 +410,7 @@ namespace VallaTec
                 return Center + forward * 75f + right;
             }
 
-            float closureSpeed = IsYak3 ? YakPursuitSpeed183 : (IsSpitfire || IsDiveBomber ? 32f : BfPursuitSpeed);
+            float closureSpeed = IsYak3 ? YakPursuitSpeed183 : (IsSpitfire || IsDiveBomber ? PursuitSpeed : BfPursuitSpeed);
             // The anticipation is dist over twice the closure speed, within 0.12 to 1.6 s. For
             // example, 64 m at 32 gives 1.0 s.
             float anticipation = Mathf.Clamp(dist / (closureSpeed * 2f), 0.12f, 1.6f);
@@ -462,7 +462,7 @@ namespace VallaTec
                 Debug.Log("[MelsavelBfLoop-v278] id="+GetInstanceID()+" solo="+bfSoloYakLoopOwner+" loop check phase="+bfYakDecision196+" gap="+gap.ToString("F0")+" nose="+nose.ToString("F2")+" speed="+speed.ToString("F1")+" pressure="+bfYakLoopPressure193.ToString("F2")+" candidate="+candidate+" shot="+targetFiredSoon+" altitude="+Center.y.ToString("F1")+" cooldown="+Mathf.Max(0,Mathf.Max(bfYakLoopRetryAt193,bfLoopReadyAt)-Time.time).ToString("F1")); }
             // The loop counter is never reset here, so at most 5 loops start through this path.
             if (!candidate || bfYakLoopPressure193 < (bfSoloYakLoopOwner ? 1.3f : 1.85f) ||
-                bfYakRealLoops193 >= 5 || Time.time < bfYakLoopRetryAt193 || Time.time < bfLoopReadyAt) return false;
+                bfYakRealLoops193 >= BfYakMaxRealLoops193 || Time.time < bfYakLoopRetryAt193 || Time.time < bfLoopReadyAt) return false;
             if (TryBeginBfVerticalLoop()) {
                 bfYakRealLoops193++;
                 bfYakLoopPressure193 = 0;

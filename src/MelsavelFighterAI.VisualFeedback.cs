@@ -492,7 +492,7 @@ namespace VallaTec
             if (gap < 95f)
             {
                 if (YakFwCatchupActive184)
-                    yakFwCatchupReadyAt184 = Time.time + 3f;
+                    yakFwCatchupReadyAt184 = Time.time + YakFwCatchupCooldown184;
                 yakFwCatchupUntil184 = 0f;
                 yakFwStallSeconds184 = 0f;
             }
@@ -515,7 +515,7 @@ namespace VallaTec
                 Time.time >= yakFwCatchupReadyAt184)
             {
                 yakFwCatchupUntil184 = Time.time + YakFwCatchupSeconds184;
-                yakFwCatchupReadyAt184 = yakFwCatchupUntil184 + 3f;
+                yakFwCatchupReadyAt184 = yakFwCatchupUntil184 + YakFwCatchupCooldown184;
                 yakFwStallSeconds184 = 0f;
                 if (MelsavelDiagnostics.Verbose)
                     Debug.Log("[MelsavelBalance-v184] Yak-3 arcade catch-up enabled " +

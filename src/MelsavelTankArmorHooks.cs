@@ -1585,7 +1585,7 @@ namespace VallaTec
                     !HasSideDamageOverride421(cosmicOwner, damagedDeath) &&
                     CountAmmoRackSideShot146(cosmicOwner, damagedDeath, out ignoredSide);
                 // Example: a 1250 shell on a triggered rack lands as 5000.
-                __0 = directShellPower * (hasV2UsineSpeed ? 4f : 1f);
+                __0 = directShellPower * (hasV2UsineSpeed ? AmmoRackMultiplier0931240 : 1f);
                 NoteLethalHit169(damagedDeath, __0);
                 // Both timestamps start cooldowns. This pair's next shell within 0.65 s is
                 // cancelled, and so is any unattributed blast on this victim within 0.65 s.
@@ -2149,7 +2149,7 @@ namespace VallaTec
             // CountAmmoRackSideShot146 that the carrier is confirmed, so the infantry shooter is
             // accepted.
             bool ammoRack = sideHit && hitPart == "hull" && CountAmmoRackSideShot146(shooter, victim, out rackSide, true);
-            float applied = baseDamage * (ammoRack ? 4f : 1f);
+            float applied = baseDamage * (ammoRack ? AmmoRackMultiplier0931240 : 1f);
             Damagable handler = victim.data.healthHandler;
             if (handler == null)
             {

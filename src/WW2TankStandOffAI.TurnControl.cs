@@ -405,7 +405,7 @@ private bool TryWallApproach233(Vector3 forward, Vector3 exit, float turn)
     // its sweep is clear.
     if (wallStraightClear233 && !wallPivot233 && (turn <= 0.75f || wallTurnClear233)) return false;
     if (WouldDriveIntoRange230(forward, false) && WouldDriveIntoRange230(exit, false)) {
-        UnifiedMotorApply09310("ADVANCE", forward, 1.65f, 11f, exit, false);
+        UnifiedMotorApply09310("ADVANCE", forward, TightPassageSpeed233, 11f, exit, false);
         return true;
     }
     // Stop before turning near a wall.

@@ -70,7 +70,7 @@ namespace VallaTec
                 if (mode == DriveMode.Reverse)
                 {
                     if (!rearClear) { UnifiedMotorApply09310("REVERSE BLOCKED", Vector3.zero, 0f, 0f, reverseHeading, true, false); return; }
-                    UnifiedMotorApply09310("REVERSE", -reverseHeading, 8f, 44f, reverseHeading, false, false); return;
+                    UnifiedMotorApply09310("REVERSE", -reverseHeading, ReverseCruiseSpeed0936, ReverseAcceleration0936, reverseHeading, false, false); return;
                 }
                 if (escapingWall && !forwardBlocked && escapeHeading.sqrMagnitude > 0.01f)
                 {
@@ -218,7 +218,7 @@ namespace VallaTec
             float speed = UnifiedCruiseSpeed09310();
             bool tightClearance = closeWall233 && !hardTurn;
             // Close to a wall outside a hard turn, cruise speed is capped at 1.65.
-            if (tightClearance) speed = Mathf.Min(speed, 1.65f);
+            if (tightClearance) speed = Mathf.Min(speed, TightPassageSpeed233);
             // Near a wall with under 0.75° of error, the drive uses the hull's own forward so
             // small heading corrections do not steer it into the wall.
             Vector3 drive = tightClearance && angle <= 0.75f ? forward : desired;
@@ -458,7 +458,7 @@ namespace VallaTec
                 // Steer of -1, 0 or 1 turns the target heading 45° left of, along, or right of the
                 // hull.
                 Vector3 steerHeading = Quaternion.AngleAxis(steer * 45f, Vector3.up) * forward;
-                ExecuteDrive424("PLAYER", direct, throttle < 0 ? 8f : UnifiedCruiseSpeed09310(), throttle < 0 ? 44f : 11f, steerHeading, !shortGround, false);
+                ExecuteDrive424("PLAYER", direct, throttle < 0 ? ReverseCruiseSpeed0936 : UnifiedCruiseSpeed09310(), throttle < 0 ? ReverseAcceleration0936 : 11f, steerHeading, !shortGround, false);
                 return;
             }
             if (!SyncNavigationOwnership243())

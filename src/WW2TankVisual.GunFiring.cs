@@ -179,7 +179,7 @@ namespace VallaTec
             if (panzerIIBurstShots0931245 >= PanzerIIBurstSize0931245)
             {
                 panzerIIBurstShots0931245 = 0;
-                panzerIINextShot0931245 = Time.time + 5f;
+                panzerIINextShot0931245 = Time.time + PanzerIIReloadPause0931245;
             }
         }
 
@@ -229,7 +229,7 @@ namespace VallaTec
             MelsavelCharB1HullShell0931250.Fire(owner, target, origin, CannonDirection245(offset), CharB1Hull75Damage0931250);
             hullSlide321.Fire(0.21f, 0.29f);
             // A fixed 9 s reload, separate from the per-model main-gun table.
-            charB1NextHull75Shot0931250 = Time.time + 9f;
+            charB1NextHull75Shot0931250 = Time.time + CharB1Hull75Reload0931250;
         }
 
         private void TraceTigerIIFire162(string reason, Unit target)
